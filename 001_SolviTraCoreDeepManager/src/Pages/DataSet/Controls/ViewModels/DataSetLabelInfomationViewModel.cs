@@ -1,0 +1,339 @@
+using Avalonia.Controls.Notifications;
+using ReactiveUI;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Reactive;
+using SolviTra.Avalonia.Infrastructure.Common;
+using SolviTra.Avalonia.Infrastructure.Services;
+using SolviTra.Core.DeepManager.Core.Infomation;
+using SolviTra.Core.DeepManager.Shell.Controls;
+using SolviTra.Core.NN.Infomation;
+using SolviTra.Core.NN.Nets;
+using SolviTra.Core.NN.Structure.VisualTreeStructures;
+
+namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
+{
+    /// <summary>
+    /// Lists the labels of the current image as rows, keyed by LabelInfo in a map, and rebuilds the
+    /// visible collection from that map after each change.
+    /// </summary>
+    public class DataSetLabelInfomationViewModel : ViewModelBase
+    {
+        int labelsHeight;
+        public int LabelsHeight
+        {
+            get => labelsHeight;
+            set => this.RaiseAndSetIfChanged(ref labelsHeight, value);
+        }
+        ObservableCollection<DataSetLabelInfomationListViewModel> dataSetLabelInfomationListViewModels;
+        public ObservableCollection<DataSetLabelInfomationListViewModel> DataSetLabelInfomationListViewModels
+        {
+            get => dataSetLabelInfomationListViewModels;
+            set => this.RaiseAndSetIfChanged(ref dataSetLabelInfomationListViewModels, value);
+        }
+
+        ShellMessenger ShellMessenger { get; }
+        DataSetManagerMessenger DataSetManagerMessenger { get; }
+        ProjectInfo ProjectInfo { get; }
+
+        Dictionary<LabelInfo, DataSetLabelInfomationListViewModel> DataSetLabelInfomationListViewModelMap { get; set; }
+        List<DataSetLabelInfomationListViewModel> SelectedDataSetLabelInfomationListViewModels { get; set; }
+
+        public System.Windows.Input.ICommand SelectionChangedCommand { get; }
+        ImageInfo CurrentImageInfo { get; set; }
+
+
+        /// <summary>
+        /// Only the last image in the updated list becomes current; an empty list makes Last()
+        /// throw.
+        /// </summary>
+        private void ProjectInfo_ImageInfoList_Updated(List<ImageInfo> imageInfos, string type)
+        {
+            CurrentImageInfo = imageInfos.Last();
+            DataSetLabelInfomationListViewModelMapInit(CurrentImageInfo.LabelInfos);
+            DataSetLabelInfomationListViewModelsInit();
+        }
+        /// <summary>
+        /// Clears the old collection before replacing it and resets the shared row counter, so rows
+        /// built afterwards number from 1.
+        /// </summary>
+        public void DataSetLabelInfomationListViewModelsInit()
+        {
+            this.DataSetLabelInfomationListViewModels.Clear();
+            DataSetLabelInfomationListViewModel.ClearIndex();
+
+            // Rows keep the Index given when they were built; the map is not rebuilt here, so
+            // numbering follows build order, not position.
+            DataSetLabelInfomationListViewModels = new ObservableCollection<DataSetLabelInfomationListViewModel>(DataSetLabelInfomationListViewModelMap.Values.ToList());
+        }
+        /// <summary>
+        /// Adds rows to the map without clearing it, so a repeated LabelInfo replaces its row. The
+        /// counter is first moved to the last row's Index so new rows keep numbering on from it.
+        /// </summary>
+        public void DataSetLabelInfomationListViewModelMapInit(List<LabelInfo> labelInfos)
+        {
+            if (DataSetLabelInfomationListViewModelMap.Count != 0)
+                DataSetLabelInfomationListViewModel._index = long.Parse(DataSetLabelInfomationListViewModelMap.Last().Value.Index);
+            foreach (var labelInfo in labelInfos)
+            {
+                // Labels with Class -1 get no row.
+                if (labelInfo.Class == -1)
+                    continue;
+                DataSetLabelInfomationListViewModelMap[labelInfo] = new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo);
+            }
+        }
+        /// <summary>
+        /// Switching pages drops all rows before loading the new image's labels.
+        /// </summary>
+        public void DataSetManagerMessenger_DataSetPageListChanged(ImageInfo imageInfo)
+        {
+            DataSetLabelInfomationListViewModelMap.Clear();
+            CurrentImageInfo = imageInfo;
+            DataSetLabelInfomationListViewModelMapInit(imageInfo.LabelInfos);
+            DataSetLabelInfomationListViewModelsInit();
+        }
+        public void SelectionChangedCommandAction(DataSetLabelInfomationListViewModel dataSetLabelInfomationListViewModel)
+        {
+            if (dataSetLabelInfomationListViewModel == null)
+                return;
+            DataSetManagerMessenger.OnDataSetLabelInfomationViewLabelChanged(dataSetLabelInfomationListViewModel.LabelInfo);
+        }
+        public void ClearEvents()
+        {
+            foreach (var viewModel in DataSetLabelInfomationListViewModels)
+            {
+                viewModel.ClearEvents();
+            }
+        }
+        /// <summary>
+        /// One row is recolored and renamed in place; with no rows a new visible label is made from
+        /// the class name. More than one row throws.
+        /// </summary>
+        private void DataSetManagerMessenger_DataSetPageImageClassChanged(ClassInfo classInfo)
+        {
+            if (DataSetLabelInfomationListViewModels.Count == 1)
+            {
+                DataSetLabelInfomationListViewModels[0].Color = classInfo.Color;
+                DataSetLabelInfomationListViewModels[0].Name = classInfo.Name;
+            }
+            else if (DataSetLabelInfomationListViewModels.Count == 0)
+            {
+                // The class must already be registered by name in ClassInfoList.s2i, or the lookup
+                // throws.
+                LabelInfo labelInfo = new LabelInfo() { Class = ClassInfoList.s2i[classInfo.Name], View = true };
+                DataSetLabelInfomationListViewModels.Add(new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo));
+            }
+            else
+            {
+                throw new NotImplementedException();
+            }
+        }
+        /// <summary>
+        /// Rebuilds rows straight into the bound collection from the current image and bypasses the
+        /// map, so Class -1 labels are not filtered here, and old rows keep their ViewChanged
+        /// handlers.
+        /// </summary>
+        private void ProjectInfo_ClassesInfoList_ClassNameChanged(ClassInfo classInfo, string newClassName)
+        {
+            if (CurrentImageInfo == null)
+                return;
+            DataSetLabelInfomationListViewModels.Clear();
+            DataSetLabelInfomationListViewModel.ClearIndex();
+            foreach (LabelInfo labelInfo in CurrentImageInfo.LabelInfos)
+            {
+                DataSetLabelInfomationListViewModels.Add(new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo));
+            }
+        }
+
+        private void ProjectInfo_ClassesInfoList_ClassColorChanged(ClassInfo classInfo, string newClassColor)
+        {
+            if (CurrentImageInfo == null)
+                return;
+            DataSetLabelInfomationListViewModels.Clear();
+            DataSetLabelInfomationListViewModel.ClearIndex();
+            foreach (LabelInfo labelInfo in CurrentImageInfo.LabelInfos)
+            {
+                DataSetLabelInfomationListViewModels.Add(new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo));
+            }
+        }
+        /// <summary>
+        /// New labels join the existing map and are numbered after the last row.
+        /// </summary>
+        private void ProjectInfo_ImageInfoList_AddedLabel(List<LabelInfo> labelInfos)
+        {
+            DataSetLabelInfomationListViewModelMapInit(labelInfos);
+            DataSetLabelInfomationListViewModelsInit();
+        }
+        /// <summary>
+        /// Label nodes not found in ImageInfo.LabelInfoMap or in the row map are skipped without
+        /// error.
+        /// </summary>
+        private void ProjectInfo_ImageInfoList_RemovingLabel(List<LabelNode> labelNodes)
+        {
+            foreach (var labelNode in labelNodes)
+            {
+                if (ImageInfo.LabelInfoMap.ContainsKey(labelNode))
+                {
+                    if (DataSetLabelInfomationListViewModelMap.ContainsKey(ImageInfo.LabelInfoMap[labelNode]))
+                    {
+                        DataSetLabelInfomationListViewModelMap.Remove(ImageInfo.LabelInfoMap[labelNode]);
+                    }
+                }
+            }
+            DataSetLabelInfomationListViewModelsInit();
+        }
+        /// <summary>
+        /// The selected image's LabelInfoMap is refreshed first so the node lookups below resolve;
+        /// a node missing from either map throws.
+        /// </summary>
+        private void DataSetManagerMessenger_DataSetImageViewLabelClassChanged(List<LabelNode> labelNodes)
+        {
+            ProjectInfo.ImageInfoList.SelectedImageInfo.LabelInfoMapUpdate();
+            foreach (var labelNode in labelNodes)
+            {
+                LabelInfo labelInfo = ImageInfo.LabelInfoMap[labelNode];
+                DataSetLabelInfomationListViewModelMap[labelInfo].DataSetLabelInfomationListViewModelUpdate(labelInfo);
+            }
+            DataSetLabelInfomationListViewModelsInit();
+        }
+        /// <summary>
+        /// Nodes without a matching label on the current image, or without a row, are dropped from
+        /// the selection.
+        /// </summary>
+        private void DataSetManagerMessenger_DataSetImageViewLabelSelected(List<LabelNode> labelNodes)
+        {
+            if (CurrentImageInfo == null)
+                return;
+
+            List<LabelInfo> selectedLabelInfos = new List<LabelInfo>();
+            foreach (var labelNode in labelNodes)
+            {
+                var selectedLabelInfo = CurrentImageInfo.LabelInfos
+                    .Where(label => label.LabelNode == labelNode)
+                    .FirstOrDefault();
+                if (selectedLabelInfo != null)
+                {
+                    selectedLabelInfos.Add(selectedLabelInfo);
+                }
+            }
+
+
+            List<DataSetLabelInfomationListViewModel> selectedViewModels = new List<DataSetLabelInfomationListViewModel>();
+            foreach (LabelInfo labelInfo in selectedLabelInfos)
+            {
+                if (DataSetLabelInfomationListViewModelMap.ContainsKey(labelInfo))
+                    selectedViewModels.Add(DataSetLabelInfomationListViewModelMap[labelInfo]);
+            }
+            SelectedDataSetLabelInfomationListViewModels = selectedViewModels;
+        }
+        /// <summary>
+        /// Sets the list height from the project type; any type other than classification or
+        /// detection throws.
+        /// </summary>
+        private void ProjectInfo_ProjectLoaded()
+        {
+            LabelsHeight = ProjectInfo.EDeepType switch
+            {
+                DeepType.Classification => 65,
+                DeepType.Detection => 200,
+                _ => throw new NotImplementedException("구현 필요"),
+            };
+        }
+
+        /// <summary>
+        /// One row of the label list. It mirrors the label's visibility both ways and passes each
+        /// change on through the messenger.
+        /// </summary>
+        public class DataSetLabelInfomationListViewModel : ViewModelBase
+        {
+            /// <summary>
+            /// Shared by every row. Each new row takes the next number, so rebuilding callers reset
+            /// it with ClearIndex or move it forward.
+            /// </summary>
+            public static long _index = 0;
+            public LabelInfo LabelInfo { get; }
+            DataSetManagerMessenger DataSetManagerMessenger { get; }
+
+            string index;
+            string name;
+            string color;
+            bool view;
+            public System.Windows.Input.ICommand ViewChangedCommand { get; }
+
+            public DataSetLabelInfomationListViewModel(DataSetManagerMessenger dataSetManagerMessenger, LabelInfo labelInfo)
+            {
+                // Placeholders, overwritten at once by the class lookup below.
+                this.Name = "-";
+                this.Color = "-";
+                this.View = true;
+                DataSetManagerMessenger = dataSetManagerMessenger;
+                LabelInfo = labelInfo;
+
+                // Index is taken after the class lookup, so a Class missing from i2s throws before
+                // a number is used.
+                DataSetLabelInfomationListViewModelUpdate(this.LabelInfo);
+                this.Index = $"{_index += 1}";
+                this.ViewChangedCommand = ReactiveUI.ReactiveCommand.Create<bool?>(ViewChangedCommandAction);
+                // This subscription keeps the row alive through LabelInfo until ClearEvents
+                // removes it.
+                LabelInfo.ViewChanged += LabelInfo_ViewChanged;
+            }
+            public string Index
+            {
+                get => index;
+                set => this.RaiseAndSetIfChanged(ref index, value);
+            }
+            public string Name
+            {
+                get => name;
+                set => this.RaiseAndSetIfChanged(ref name, value);
+            }
+            public string Color
+            {
+                get => color;
+                set => this.RaiseAndSetIfChanged(ref color, value);
+            }
+            public bool View
+            {
+                get => view;
+                set => this.RaiseAndSetIfChanged(ref view, value);
+            }
+            public static void ClearIndex() => _index = 0;
+            public void DataSetLabelInfomationListViewModelUpdate(LabelInfo labelInfo)
+            {
+                this.Name = ClassInfoList.i2s[labelInfo.Class];
+                this.Color = ClassInfoList.i2ColorS[labelInfo.Class];
+                // Any refresh from the class lists shows the row as visible again.
+                this.View = true;
+            }
+            /// <summary>
+            /// A null check-box state is ignored. Otherwise the row's bound View value, not the
+            /// argument, is written to the label.
+            /// </summary>
+            private void ViewChangedCommandAction(bool? args)
+            {
+                if (args == null)
+                    return;
+                this.LabelInfo.View = this.View;
+                DataSetManagerMessenger.OnDataSetPageLabelViewChanged(LabelInfo);
+            }
+            /// <summary>
+            /// Changes raised on the label are mirrored into the row and forwarded to the
+            /// messenger.
+            /// </summary>
+            private void LabelInfo_ViewChanged(LabelInfo labelInfo)
+            {
+                this.View = labelInfo.View;
+                DataSetManagerMessenger.OnDataSetPageLabelViewChanged(labelInfo);
+            }
+
+            internal void ClearEvents()
+            {
+                LabelInfo.ViewChanged -= LabelInfo_ViewChanged;
+            }
+        }
+        public delegate DataSetLabelInfomationViewModel Factory(DataSetManagerMessenger dataSetManagerMessenger);
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using System.Linq;
+using SolviTra.Avalonia.Infrastructure.Common.Inputs;
+
+namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
+{
+    public class SettingTrainDataViewModel : SolviTra.Avalonia.Infrastructure.Common.ViewModelBase
+    {
+        private Point _startPoitn;
+        /// <summary>
+        /// Placeholder window that the constructor replaces when one is found. If none is found,
+        /// moving and closing act on this never-shown window.
+        /// </summary>
+        private Window _window = new Window();
+
+        public SettingTrainDataViewModel()
+        {
+            PointerPressedCommand = ReactiveUI.ReactiveCommand.Create<PointerPressedEventArgs>(PointerPressedCommandAction);
+            PointerMovedCommand = ReactiveUI.ReactiveCommand.Create<PointerEventArgs>(PointerMovedCommandAction);
+            PointerReleasedCommand = ReactiveUI.ReactiveCommand.Create<PointerReleasedEventArgs>(PointerReleasedCommandAction);
+
+            // ✅ 안전하게 IClassicDesktopStyleApplicationLifetime으로 캐스팅
+            var lifetime = global::Avalonia.Application.Current?.ApplicationLifetime
+                           as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+
+            // Constructing this view model outside a classic desktop lifetime, such as a
+            // single-view or browser host, throws.
+            if (lifetime is null)
+                throw new NotImplementedException();
+
+            // ✅ 활성화된 창 또는 메인 윈도우 가져오기
+            var window = lifetime.Windows.FirstOrDefault(w => w.IsActive && w.ShowInTaskbar)
+                         ?? lifetime.MainWindow;
+
+            // The active taskbar window is preferred, then MainWindow. If both are null, the
+            // placeholder window is kept.
+            if (window != null)
+            {
+                _window = window;
+            }
+            
+        }
+
+        private bool _isDragging = false;
+
+        public System.Windows.Input.ICommand PointerPressedCommand { get; }
+        public System.Windows.Input.ICommand PointerMovedCommand { get; }
+        public System.Windows.Input.ICommand PointerReleasedCommand { get; }
+
+        private void PointerPressedCommandAction(PointerPressedEventArgs? e)
+        {
+            if (e == null)
+            {
+                return;
+            }
+
+            // The global position is truncated to whole pixels because window positions are
+            // integer PixelPoints.
+            _startPoitn = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
+            _isDragging = true;
+        }
+
+        private void PointerMovedCommandAction(PointerEventArgs? e)
+        {
+            // Moves are ignored unless a press has started a drag.
+            if (e == null || _isDragging == false)
+            {
+                return;
+            }
+
+            Point endPoint = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
+
+            Point vectorLen = endPoint - _startPoitn;
+
+            // PixelPoint only accepts integers, so the offset is cast before it is added to the
+            // window position.
+            _window.Position = _window.Position + new PixelPoint((int)vectorLen.X, (int)vectorLen.Y);
+        }
+
+        private void PointerReleasedCommandAction(PointerReleasedEventArgs? e)
+        {
+            if (e == null)
+            {
+                return;
+            }
+
+            // A null release argument returns early and leaves dragging switched on.
+            _isDragging = false;
+           
+        }
+
+        private void CloseCommandAction()
+        {
+            _window.Close();
+        }
+
+        /// <summary>
+        /// Factory delegate resolved through Autofac.
+        /// </summary>
+        public delegate SettingTrainDataViewModel Factory();
+    }
+}

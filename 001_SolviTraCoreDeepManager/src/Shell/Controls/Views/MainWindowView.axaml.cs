@@ -1,0 +1,20 @@
+namespace SolviTra.Core.DeepManager.Shell.Controls.Views;
+
+
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Threading;
+
+public partial class MainWindowView : UserControl
+{
+    public MainWindowView()
+    {
+        // Loads the paired markup, whose bindings resolve by name at runtime.
+        this.InitializeComponent();
+    }
+}

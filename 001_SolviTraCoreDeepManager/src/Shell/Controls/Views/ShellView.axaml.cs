@@ -1,0 +1,72 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform;
+using Avalonia.Threading;
+using Avalonia.Xaml.Interactions.Core;
+using Avalonia.Xaml.Interactions.Custom;
+using Avalonia.Xaml.Interactivity;
+using Serilog;
+using SolviTra.Core.DeepManager.Shell.Controls.ViewModels;
+using SolviTra.Avalonia.Infrastructure.Common.Shells.Views;
+using SolviTra.Avalonia.Infrastructure.Common;
+
+namespace SolviTra.Core.DeepManager.Shell.Controls.Views
+{
+	public partial class ShellView : DefaultShellView
+	{
+		/// <summary>
+		/// Set only when the view model asks to close; OnClosing checks it.
+		/// </summary>
+		private bool ClosingRequested { get; set; } = false;
+
+		public ShellView()
+		{
+			this.InitializeComponent();
+			this.AttachDevTools();
+		}
+
+		#region 
+
+		protected override void OnOpened(EventArgs e)
+		{
+			var viewModel = DataContext as ShellViewModel;
+			// Ÿ ȣ, ̺Ʈ 
+			viewModel.ClosingRequested += ShellViewModel_ClosingRequested;
+
+			base.OnOpened(e);
+		}
+
+		protected override void OnClosed(EventArgs e)
+		{
+			var viewModel = DataContext as ShellViewModel;
+			// Ÿ ȣ, ̺Ʈ 
+			viewModel.ClosingRequested -= ShellViewModel_ClosingRequested;
+
+			base.OnClosed(e);
+		}
+		#endregion ʱȭ, 
+
+		protected override void OnClosing(WindowClosingEventArgs e)
+		{
+			// Any close that the view model did not ask for is cancelled, so the window stays
+			// open.
+			if (this.ClosingRequested == false) e.Cancel = true;
+
+			Log.CloseAndFlush();
+
+			base.OnClosing(e);
+		}
+
+		// ViewModeῡ ÿ
+		private void ShellViewModel_ClosingRequested() 
+		{
+			// Must be set before Close, or OnClosing cancels this close as well.
+			this.ClosingRequested = true;
+
+			Close();
+		}
+	}
+}

@@ -1,0 +1,202 @@
+using Emgu.CV;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using SolviTra.Core.DeepManager.Core.Infomation;
+using SolviTra.Core.DeepManager.Core.Structure;
+using SolviTra.Core.Infrastructure.Logging;
+using SolviTra.Core.NN.Structure;
+using SolviTra.Core.TorchSharp;
+
+namespace SolviTra.Core.NN.Services
+{
+    public interface IInspModelFileService
+    {
+        DirNode RootNode { get; }
+        void Refresh();
+        bool IsValidName(string inspModelName);
+        bool Contains(DirNode parentNode, string inspModelName);
+    }
+
+    /// <summary>
+    /// A folder in the model tree; a folder that holds the model file is a model, and the scan does
+    /// not go below it.
+    /// </summary>
+    public class DirNode:TreeNode
+    {
+        public int DepthLevel { get; private set; }
+        public override string TreeNodeName { get; } = string.Empty;
+        private List<DirNode> ChildDirNodes { get; } = new List<DirNode>();
+        public System.Collections.ObjectModel.ReadOnlyCollection<DirNode> ReadOnlyChildDirNodes => ChildDirNodes.AsReadOnly();
+        public string FullPath { get; set; } = string.Empty;
+
+        public string Name
+        {
+            get
+            {
+                // Model folders take their name from the description, so Name throws if the "Name"
+                // key was never filled in.
+                if (HasInspModel == true)
+                {
+                    return (string) Description[nameof(Name)];
+                }
+                else
+                {
+                    DirectoryInfo info = new DirectoryInfo(FullPath);
+                    return info.Name;
+                }
+            }
+        }
+        public Dictionary<string, object> Description { get; } = new Dictionary<string, object>();
+        public bool HasInspModel { get; set; } = false;
+        public override void Add(TreeNode child)
+        {
+            
+        }
+
+        public override void Remove(TreeNode child)
+        {
+            
+        }
+
+        /// <summary>
+        /// Rebuilds the subtree from disk on every call and creates the folder first if it is
+        /// missing.
+        /// </summary>
+        public void Generate(List<PropertyInfo> properties)
+        {
+            ProjectInfo temp = new ProjectInfo();
+            
+
+            // ToList takes a snapshot so the collection can be changed while looping.
+            foreach (var item in ChildDirNodes.ToList())
+                Remove(item);
+
+            if (Directory.Exists(FullPath) == false)
+                Directory.CreateDirectory(FullPath);
+            
+            var childDirs = Directory.GetDirectories(FullPath);
+
+            foreach (var item in childDirs)
+            {
+                DirNode node = new DirNode()
+                {
+                    FullPath = item,
+                };
+                Add(node);
+
+                // ModelName is used as a search pattern, so wildcard characters in it match many
+                // files.
+                var files = Directory.GetFiles(item, temp.ModelName, SearchOption.TopDirectoryOnly);
+
+                // A folder without the model file is searched recursively; a folder with it
+                // becomes a leaf.
+                if (files.Length == 0)
+                    node.Generate(properties);
+                else
+                    node.GenerateDescription(properties);
+            }
+        }
+
+        public void GenerateDescription(List<PropertyInfo> properties)
+        {
+            HasInspModel = true;
+            ProjectInfo temp = new ProjectInfo();
+            var path = Path.Combine(FullPath, temp.ModelName);
+            // Throws if the model file does not contain valid JSON.
+            var json = JObject.Parse(File.ReadAllText(path));
+            foreach (var prop in properties)
+            {
+               
+            }
+        }
+
+        internal Mat LoadPreviewImage()
+        {
+            return new Mat();
+        }
+    }
+    
+    /// <summary>
+    /// Scans the Model folder into a DirNode tree and checks the names of candidate models.
+    /// </summary>
+    public class InspModelFileService : IInspModelFileService
+    {
+        private ConfigSet ConfigSet { get; }
+        private ProjectInfo DefaultInspModel { get; }
+        
+        private List<PropertyInfo> InspModelProperties { get; }
+        public DirNode RootNode { get; }
+
+        public InspModelFileService(ProjectInfo defaultInspModel)
+        {
+            DefaultInspModel = defaultInspModel;
+            InspModelProperties = new List<PropertyInfo>();
+            // Only public properties marked with DescriptionPropertyAttribute are collected for
+            // descriptions.
+            PropertyInfo[] props = DefaultInspModel.GetType().GetProperties();
+            foreach (PropertyInfo prop in props)
+            {
+                DescriptionPropertyAttribute attribute =
+                    prop.GetCustomAttribute<DescriptionPropertyAttribute>();
+                if (attribute != null)
+                    InspModelProperties.Add(prop);
+            }
+
+            RootNode = new DirNode();
+            // No scan happens unless ConfigSet is set, so RootNode can stay empty with no path.
+            if (ConfigSet != null)
+            {
+                RootNode.FullPath = ConfigSet.Path.Model;
+                RootNode.Generate(InspModelProperties);
+            }
+        }
+
+        public void Refresh()
+        {
+            if (ConfigSet == null || RootNode == null)
+                return;
+
+            RootNode.FullPath = ConfigSet.Path.Model;
+            RootNode.Generate(InspModelProperties);
+        }
+
+        public bool IsValidName(string inspModelName)
+        {
+            if (inspModelName == null)
+                return false;
+
+            try
+            {
+                // Only exceptions thrown by GetFileName are treated as invalid; an empty name
+                // passes.
+                Path.GetFileName(inspModelName); 
+            }
+            catch(Exception ex)
+            {
+                LogHelper.Error($"잘못된 모델 이름: {inspModelName}.\n{ex}");
+                return false;
+            }
+            
+            return true;
+        }
+
+        public bool Contains(DirNode parentNode, string inspModelName)
+        {
+           return ContainsDirectory(parentNode, inspModelName);
+        }
+
+        public bool ContainsDirectory(DirNode parentNode, string dirName)
+        {
+            // Trims only the query, so a folder whose name has surrounding spaces never matches; a
+            // null dirName throws.
+            dirName = dirName.Trim();
+            var childs = parentNode.ReadOnlyChildDirNodes.Where(x => x.Name == dirName);
+            return childs.Count() > 0;
+        }
+    }
+}

@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using SolviTra.Core.DeepManager.Core.Infomation;
+using SolviTra.Core.NN.Data;
+using SolviTra.Core.NN.Infomation;
+using SolviTra.Core.NN.Nets.Common;
+
+namespace SolviTra.Core.NN.Trainer
+{
+    public class BackgroundFeeder : IFeeder
+    {
+        private string TrainKey { get; } = "TrainSet";
+        private string ValidKey { get; } = "ValidSet";
+        private string TestKey { get; } = "TestSet";
+
+        public string InputKey { get; } = "input";
+        public string LabelKey { get; } = "label";
+        private Dictionary<string, Dictionary<string, ImageInfo>> ClassifiedMap { get; set; } = new Dictionary<string, Dictionary<string, ImageInfo>>();
+        private List<ImageInfo> TrainEnqueueValues = new List<ImageInfo>();
+        private List<ImageInfo> ValidEnqueueValues = new List<ImageInfo>();
+        private List<ImageInfo> TestEnqueueValues = new List<ImageInfo>();
+        public IDictionary<string, Queue<IData>> Buffer { get; set; } = new Dictionary<string, Queue<IData>>();
+
+        private List<ImageInfo> TrainValues => ClassifiedMap[TrainKey].Values.ToList();
+        /// <summary>
+        /// Except compares ImageInfo references (unless equality is overridden), giving the group
+        /// images not yet drawn this pass.
+        /// </summary>
+        private List<ImageInfo> TrainExceptValues => TrainValues.Except(TrainEnqueueValues).ToList();
+
+        private List<ImageInfo> ValidValues => ClassifiedMap[ValidKey].Values.ToList();
+        private List<ImageInfo> ValidExceptValues => ValidValues.Except(ValidEnqueueValues).ToList();
+
+        private List<ImageInfo> TestValues => ClassifiedMap[TestKey].Values.ToList();
+        private List<ImageInfo> TestExceptValues => TestValues.Except(TestEnqueueValues).ToList();
+
+        private Dictionary<string, ImageInfo> ImageInfosMap => ProjectInfo.ImageInfoList.ImageInfosMap;
+
+        public ProjectInfo ProjectInfo { get; set; }
+        public Task LoadingTask { get; set; }
+        private Task GroupClassificationTask { get; set; } = null;
+        public FeederType  FeederType { get; set; }
+        public BackgroundFeeder(ProjectInfo projectInfo)
+        {
+            ProjectInfo = projectInfo;
+            ProjectInfo.ImageInfoList.Removed += ProjectInfo_ImageInfoList_Removed;
+            ProjectInfo.ImageInfoList.Added += ProjectInfo_ImageInfoList_Added;
+            ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
+            ProjectInfo.ImageInfoList.GroupAutoSplitted += ProjectInfo_ImageInfoList_GroupAutoSplitted;
+        }
+
+        public void ClassifiedMapInit()
+        {
+            ClassifiedMap.Clear();
+            ClassifiedMap[TrainKey] = new Dictionary<string, ImageInfo>();
+            ClassifiedMap[ValidKey] = new Dictionary<string, ImageInfo>();
+            ClassifiedMap[TestKey] = new Dictionary<string, ImageInfo>();
+            // Images with group "-" are kept here but never fed.
+            ClassifiedMap["-"] = new Dictionary<string, ImageInfo>();
+
+            // Buffers are replaced, so a re-split drops any images already queued.
+            Buffer[TrainKey] = new Queue<IData>();
+            Buffer[ValidKey] = new Queue<IData>();
+            Buffer[TestKey] = new Queue<IData>();
+
+            foreach (var info in ProjectInfo.ImageInfoList.ReadOnlyInfos)
+            {
+                // TrainGroup must be one of the four keys created above or the indexer throws; "-"
+                // holds images assigned to no group.
+                ClassifiedMap[info.TrainGroup][info.FullPath] = info;
+            }
+        }
+
+        public void GroupClassificationTaskRun()
+        {
+            // Starts the loader at most once per feeder; later calls do nothing.
+            if (GroupClassificationTask == null)
+            {
+                GroupClassificationTask = Task.Run(() => GroupClassificationTaskAction());
+            }
+
+        }
+
+        private void GroupClassificationTaskAction()
+        {
+            var rand = new Random();
+            // The loop never ends and queues are unbounded, so buffers grow by one item per group
+            // about every 100 ms until consumed.
+            while (true)
+            {
+                Thread.Sleep(100);
+
+                // Loading and enqueuing happen under the Buffer lock, so NextMinibatch waits while
+                // images are read from disk.
+                lock (Buffer)
+                {
+                    // Once every image of the group has been queued, the record is cleared so a
+                    // new pass begins; each pass draws every image once in random order.
+                    if (TrainExceptValues.Count == 0) TrainEnqueueValues.Clear();
+                    // If the train group is empty, Count is 0 after clearing and Next(0) returns
+                    // 0, so indexing throws and ends the loop task.
+                    var trainInfo = TrainExceptValues[rand.Next(TrainExceptValues.Count)];
+                    var seg = new SegGrayInputData();
+                    seg.LoadFromFile(trainInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
+                    seg.SetData(trainInfo);
+                    Buffer[TrainKey].Enqueue(seg);
+                    TrainEnqueueValues.Add(trainInfo);
+
+                    if (ValidExceptValues.Count == 0) ValidEnqueueValues.Clear();
+                    var validInfo = ValidExceptValues[rand.Next(ValidExceptValues.Count)];
+                    var seg2 = new SegGrayInputData();
+                    seg2.LoadFromFile(validInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
+                    seg2.SetData(validInfo);
+                    Buffer[ValidKey].Enqueue(seg2);
+                    ValidEnqueueValues.Add(validInfo);
+
+                    if (TestExceptValues.Count == 0) TestEnqueueValues.Clear();
+                    var testInfo = TestExceptValues[rand.Next(TestExceptValues.Count)];
+                    var seg3 = new SegGrayInputData();
+                    seg3.LoadFromFile(testInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
+                    seg3.SetData(testInfo);
+                    Buffer[TestKey].Enqueue(seg3);
+                    TestEnqueueValues.Add(testInfo);
+                }
+            }
+        }
+
+        public IDictionary<string, IList<IData>> NextMinibatch(int minibatchCount, string groupKey)
+        {
+            IDictionary<string, IList<IData>> batch = new Dictionary<string, IList<IData>>();
+            batch.Add(InputKey, new List<IData>());
+
+            // Blocks, polling every 5 ms, until the group has an item; returns one item whatever
+            // minibatchCount is, and loops forever if no image is queued for groupKey.
+            while (true)
+            {
+                lock (Buffer)
+                {
+                    // groupKey must be "TrainSet", "ValidSet" or "TestSet"; other keys throw.
+                    if (Buffer[groupKey].Count > 0)
+                    {
+                        batch[InputKey].Add(Buffer[groupKey].Dequeue());
+                        break;
+                    }
+                }
+                Thread.Sleep(5);
+            }
+
+            return batch;
+        }
+        private void ProjectInfo_ImageInfoList_Updated(List<ImageInfo> imageInfos, string type)
+        {
+        }
+
+        private void ProjectInfo_ImageInfoList_Added(List<ImageInfo> imageInfos, string type)
+        {
+            imageInfos.ForEach(info =>
+            {
+                // Added images go to their group without touching queues, so they enter draws on
+                // the next pass check.
+                if (!ClassifiedMap[info.TrainGroup].ContainsKey(info.FullPath))
+                {
+                    ClassifiedMap[info.TrainGroup][info.FullPath] = info;
+                }
+            });
+        }
+
+        private void ProjectInfo_ImageInfoList_Removed(List<ImageInfo> imageInfos)
+        {
+            imageInfos.ForEach(info =>
+            {
+                // Removal does not touch the enqueue records or buffers, so an already queued
+                // removed image can still be returned.
+                if (ClassifiedMap[info.TrainGroup].ContainsKey(info.FullPath))
+                {
+                    ClassifiedMap[info.TrainGroup].Remove(info.FullPath);
+                }
+            });
+        }
+        private void ProjectInfo_ImageInfoList_GroupAutoSplitted()
+        {
+            // A regrouping rebuilds the maps from the current image list and discards buffered
+            // data.
+            ClassifiedMapInit();
+        }
+        public void Setup(IEnumerable<DataSetDescription> dataSetDescriptions, int bufferSize, bool randomBatchMode = true, bool classBallanceMode = true)
+        {
+            throw new NotImplementedException();
+        }
+
+        public IDictionary<string, IList<IData>> NextMinibatch(int minibatchCount)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Run()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,306 @@
+using Emgu.CV;
+using Emgu.CV.CvEnum;
+using Emgu.CV.Util;
+using SolviTra.Core.DeepManager.Core.DeepTests;
+using SolviTra.Core.DeepManager.Core.Infomation;
+using SolviTra.Core.DeepManager.Core.Nets.Common;
+using SolviTra.Core.Infrastructure.Enums;
+using SolviTra.Core.Infrastructure.Logging;
+using SolviTra.Core.Infrastructure.Projects;
+using SolviTra.Core.NN.Nets.Common;
+using SolviTra.Core.NN.Results;
+using SolviTra.Core.NN.Trainer.Messages;
+using System.IO.Pipes;
+using System.Text;
+
+namespace SolviTra.Core.NN.Trainer
+{
+    /// <summary>
+    /// Feeder that takes images from another process over the local pipe "ClassificationPipe" and
+    /// writes back one predicted class index per image.
+    /// </summary>
+    public class ComFeeder : IFeeder, IDisposable
+    {
+        /// <summary>
+        /// 262144 byte, 256KB = 16 * 16 * 1024 
+        /// </summary>
+        public const int Size256KB = 262144;
+
+        public FeederType FeederType { get; set; } = FeederType.Invalid;
+
+        private bool IsDisposeLoadingTask { get; set; } = false;
+        private bool IsRunLoadingTask { get; set; } = true;
+
+        public Queue<List<Mat>> Buffer { get; set; } = new Queue<List<Mat>>();
+
+        /// <summary>
+        /// Client end of a pipe on this machine ("."), used both to read image messages and to
+        /// write results; the connection is started in the constructor.
+        /// </summary>
+        public NamedPipeClientStream Client { get; } = new NamedPipeClientStream(
+                                                                                 ".",
+                                                                                 "ClassificationPipe",
+                                                                                 PipeDirection.InOut,
+                                                                                 PipeOptions.Asynchronous);
+
+        public bool IsConnected = false;
+        public ComFeeder(ProjectInfo projectInfo, FeederType feederType)
+        {
+            this.ProjectInfo = projectInfo;
+            this.FeederType = feederType;
+
+            this.LoadingTask = Task.Run(this.LoadingTaskAction);
+
+            Client.ConnectAsync();
+        }
+
+        public ProjectInfo ProjectInfo { get; set; }
+        public Task LoadingTask { get; set; }
+
+        /// <summary>
+        /// Background loop. One read is one message: a 4-byte image count, then for each image a
+        /// 4-byte length and that many encoded bytes. E.g. 2 images of 100 and 50 bytes: 4 + 4 +
+        /// 100 + 4 + 50 = 162 bytes.
+        /// </summary>
+        private async void LoadingTaskAction()
+        {
+            while (!this.IsDisposeLoadingTask)
+            {
+                Thread.Sleep(1);
+
+                if (!this.IsRunLoadingTask)
+                    continue;
+
+                // 서버에 재연결
+                if (!Client.IsConnected)
+                {
+                    if (this.IsConnected == true)
+                    {
+                        await Client.ConnectAsync();
+                        this.IsConnected= false;
+                    }
+                }
+                else
+                {
+                    Thread.Sleep(1);
+                    IsConnected = true;
+                    // Only what a single read returns, at most 256KB, is parsed as one message.
+                    byte[] recvBuf = new byte[Size256KB];
+                    var nRead = await this.Client.ReadAsync(recvBuf);
+                    #region Connection Check
+                    // A zero-byte read means the other end closed the pipe, so it is marked as
+                    // disconnected.
+                    if (nRead == 0)
+                    {
+                        IsConnected = false;
+                    }
+                    else if (nRead == 4)
+                    {
+                        string message = Encoding.UTF8.GetString(recvBuf, 0, nRead);
+                        // A 4-byte "PING" is a keep-alive and queues nothing.
+                        if (message == "PING")
+                        {
+                            // PING 메시지는 로그 생략
+                            continue;
+                        }
+                    }
+                    #endregion
+
+                    var matList = new List<Mat>();
+                    if (nRead != 0)
+                    {
+                        int offset = 0;
+                        // Fewer than 4 bytes cannot hold the count, so the message is rejected.
+                        bool isValid = nRead >= 4;
+
+                        int count = isValid ? BitConverter.ToInt32(recvBuf, offset) : 0;
+                        offset += 4;
+
+                        if (count < 0)
+                            isValid = false;
+
+                        for (int i = 0; isValid && i < count; i++)
+                        {
+                            if (nRead - offset < 4)
+                            {
+                                isValid = false;
+                                break;
+                            }
+
+                            int length = BitConverter.ToInt32(recvBuf, offset);
+                            offset += 4;
+
+                            // Each length must fit in the bytes still unread, so the copy never
+                            // goes past nRead.
+                            if (length < 0 || length > nRead - offset)
+                            {
+                                isValid = false;
+                                break;
+                            }
+
+                            byte[] imageBytes = new byte[length];
+                            Array.Copy(recvBuf, offset, imageBytes, 0, length);
+                            offset += length;
+
+                            using (var buffer = new VectorOfByte(imageBytes))
+                            {
+                                var mat = new Mat();
+                                // Images are always decoded as single-channel grayscale.
+                                Emgu.CV.CvInvoke.Imdecode(imageBytes, ImreadModes.Grayscale, mat);
+                                matList.Add(mat);
+                            }
+                        }
+
+                        // On a bad message the Mats decoded so far are disposed and nothing is
+                        // queued, so a batch is either queued whole or not at all.
+                        if (!isValid)
+                        {
+                            foreach (var mat in matList)
+                            {
+                                mat.Dispose();
+                            }
+
+                            LogHelper.Error("ComFeeder: LoadingTaskAction: invalid message length");
+                            continue;
+                        }
+
+                        // Locked because NextMinibatch dequeues on the caller's thread.
+                        lock (this.Buffer)
+                        {
+                            this.Buffer.Enqueue(matList);
+                        }
+                    }
+                }
+            }
+        }
+
+        public void Setup(IEnumerable<DataSetDescription> dataSetDescriptions, int bufferSize, bool randomBatchMode = true, bool classBallanceMode = true)
+        {
+            // Drops queued batches and the project's test image list, then resumes loading.
+            this.Stop();
+
+            this.ProjectInfo.TestImageInfos.Clear();
+
+            this.IsRunLoadingTask = true;
+        }
+
+        public void Stop()
+        {
+            this.IsRunLoadingTask = false;
+
+            Buffer.Clear();
+        }
+
+        /// <summary>
+        /// Returns the oldest queued batch, polling every 1 ms with no timeout until one arrives.
+        /// </summary>
+        public List<Mat> NextMinibatch()
+        {
+            var matList = new List<Mat>();
+            // Feeding할 데이터가 없으면 대기.  
+
+            while (true)
+            {
+                lock (this.Buffer)
+                {
+                    if (this.Buffer.Count != 0)
+                    {
+                        matList = this.Buffer.Dequeue();
+                        break;
+                    }
+                }
+
+                Thread.Sleep(1);
+            }
+
+            return matList;
+        }
+
+        /// <summary>
+        /// Reply: a 4-byte count, then one 4-byte class index per input row, in input order.
+        /// </summary>
+        public void Write(IList<float[]> floatsList)
+        {
+            var maxInxes = MaxIndexList(floatsList);
+
+            using var ms = new MemoryStream();
+
+            ms.Write(BitConverter.GetBytes(maxInxes.Count), 0, 4); // 결과 수
+            foreach (var result in maxInxes)
+            {
+                ms.Write(BitConverter.GetBytes(result), 0, 4); // 결과
+            }
+
+            var sendData = ms.ToArray();
+            Client.Write(sendData, 0, sendData.Length);
+            Client.Flush();
+        }
+
+        /// <summary>
+        /// Arg max per row. Ties keep the lowest index because only a strictly larger value
+        /// replaces it, e.g. {0.1, 0.7, 0.7} gives 1.
+        /// </summary>
+        private List<int> MaxIndexList(IList<float[]> floatsList)
+        {
+            var resultList = new List<int>();
+            foreach (var floats in floatsList)
+            {
+                int maxIndex = 0;
+                float maxValue = floats[0];
+
+                for (int i = 1; i < floats.Length; i++)
+                {
+                    if (floats[i] > maxValue)
+                    {
+                        maxValue = floats[i];
+                        maxIndex = i;
+                    }
+                }
+
+                resultList.Add(maxIndex);
+            }
+
+            return resultList;
+
+        }
+
+        public IDictionary<string, IList<IData>> NextMinibatch(int minibatchCount)
+        {
+            return new Dictionary<string, IList<IData>>();
+        }
+
+        public void Run()
+        {
+            return;
+        }
+
+        #region IDisposable Support
+        private bool disposedValue = false;  
+        
+        /// <summary>
+        /// Sets the loop's exit flag, then waits for the loading task to end before disposing it.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!disposedValue)
+            {
+                if (disposing)
+                {
+                    this.IsDisposeLoadingTask = true;
+
+                    this.LoadingTask.Wait();
+                    this.LoadingTask.Dispose();
+                }
+
+                disposedValue = true;
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        #endregion IDisposable Support
+    }
+}

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Serilog;
+using SolviTra.Core.Infrastructure.Logging;
+using SolviTra.Core.Infrastructure.Spatials;
+using SolviTra.Core.VisualTree.Common;
+using SolviTra.Core.VisualTree.Shapes;
+using SolviTra.Core.Infrastructure.History;
+
+namespace SolviTra.Core.VisualTree.HistoryCommands
+{
+    public class ChangePolylineCommand : HistoryCommand, IDisposable
+    {
+        private VisualTreeNode Source { get; }
+        private int PointIndex { get; }
+        private Vector2d DeltaPosition { get; }
+
+        public ChangePolylineCommand
+        (
+            VisualTreeNode source,
+            int pointIndex,
+            Vector2d deltaPosition
+        )
+        {
+            Source = source;
+            PointIndex = pointIndex;
+            DeltaPosition = deltaPosition;
+        }
+
+        protected override void Forward()
+        {
+            // An index outside the current point count makes the whole command do nothing. Only
+            // the range is checked; the index is not otherwise used.
+            if (PointIndex < 0 || PointIndex >= Source.Shape.ReadOnlyPoints.Count)
+            {
+                return;
+            }
+
+            if (Source.Shape is PolylineShape polyLine)
+            {
+                // The delta is taken as global and rotated into the node's local frame using the
+                // node's full global rotation.
+                var alignMatrix = new TransformMatrix(0, 0, -Source.GlobalRotation);
+                var localDelta = alignMatrix.Transform(DeltaPosition);
+
+                var points = new List<Vector2d>();
+                foreach (var point in polyLine.ReadOnlyPoints)
+                {
+                    // Every point is offset by the delta, not just the point at PointIndex, so the
+                    // whole outline shifts.
+                    points.Add(new(point.X + localDelta.X, point.Y + localDelta.Y));
+                }
+
+                PolylineShape newShape;
+                // The exact runtime type is matched so that a polygon stays a polygon. Any other
+                // PolylineShape subtype is logged and throws.
+                if (Source.Shape.GetType() == typeof(PolylineShape))
+                {
+                    newShape = new PolylineShape();
+                }
+                else if (Source.Shape.GetType() == typeof(PolygonShape))
+                {
+                    newShape = new PolygonShape();
+                }
+                else
+                {
+                    LogHelper.Fatal($"{nameof(ChangePolylineCommand)}.{nameof(Forward)}: 미구현 타입({Source.Shape.GetType().Name})");
+                    throw new NotImplementedException();
+                }
+
+                // SetPoints reports a recentring offset through delta, in local axes.
+                newShape.SetPoints(points, out var delta);
+                // The offset is rotated back to the parent-aligned frame so the node's position
+                // compensates. This keeps the drawn points where they were placed.
+                var unaliginedDelta = alignMatrix.Inverse().Transform(delta);
+
+                // A new shape instance replaces the old one rather than editing points in place.
+                Source.Shape = newShape;
+                Source.Position += unaliginedDelta;
+            }
+        }
+
+        protected override void Backward()
+        {
+            if (PointIndex < 0 || PointIndex >= Source.Shape.ReadOnlyPoints.Count)
+            {
+                return;
+            }
+
+            if (Source.Shape is PolylineShape polyLine)
+            {
+                var alignMatrix = new TransformMatrix(0, 0, -Source.GlobalRotation);
+                var localDelta = alignMatrix.Transform(DeltaPosition);
+
+                var points = new List<Vector2d>();
+                foreach (var point in polyLine.ReadOnlyPoints)
+                {
+                    // Undo subtracts the same local delta. The node's own recentring step then
+                    // moves the position back.
+                    points.Add(new(point.X - localDelta.X, point.Y - localDelta.Y));
+                }
+
+                PolylineShape newShape;
+                if (Source.Shape.GetType() == typeof(PolylineShape))
+                {
+                    newShape = new PolylineShape();
+                }
+                else if (Source.Shape.GetType() == typeof(PolygonShape))
+                {
+                    newShape = new PolygonShape();
+                }
+                else
+                {
+                    LogHelper.Fatal($"{nameof(ChangePolylineCommand)}.{nameof(Backward)}: 미구현 타입({Source.Shape.GetType().Name})");
+                    throw new NotImplementedException();
+                }
+
+                newShape.SetPoints(points, out var delta);
+                var unaliginedDelta = alignMatrix.Inverse().Transform(delta);
+
+                Source.Shape = newShape;
+                Source.Position += unaliginedDelta;
+            }
+        }
+
+        private bool disposedValue = false;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (!disposedValue)
+            {
+                if (disposing)
+                {
+                    Source?.Dispose();
+                }
+
+                disposedValue = true;
+                base.Dispose(disposing);
+            }
+        }
+    }
+}
