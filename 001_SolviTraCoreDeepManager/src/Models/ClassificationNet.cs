@@ -10,7 +10,6 @@ using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Service;
 using SolviTra.Core.Image.Helpers;
 using SolviTra.Core.Infrastructure.Logging;
-using SolviTra.Core.NN.Common;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
@@ -78,7 +77,7 @@ namespace SolviTra.Core.DeepManager.Models
         public ClassificationNet(ProjectInfo projectInfo, ModelPackService modelPackService, string deviceType = "CUDA")
         {
             // Restricts TorchSharp CPU operations to a single thread.
-            num_threads = 1;
+            set_num_threads(1);
 
             this.DeviceType = deviceType;
 
@@ -111,10 +110,14 @@ namespace SolviTra.Core.DeepManager.Models
             ShapeMap[labelKey] = _module.LabelShape();
             ShapeMap[outputKey] = _module.OutputShape();
 
-            // An optimizer that already exists is kept, and AdamW is created only when none is
-            // present.
-            if (_optimizer == null)
-                _optimizer = new AdamWOptimizer(_module.parameters());
+            // The optimizer is made for the new module's parameters, of the project's optimizer
+            // type; an unsupported type throws. Load replaces both afterwards.
+            _optimizer = ProjectInfo.EOptimizerType switch
+            {
+                OptimizerType.Adam => new AdamOptimizer(_module.parameters()),
+                OptimizerType.AdamW => new AdamWOptimizer(_module.parameters()),
+                _ => throw new NotImplementedException()
+            };
 
             return true;
         }
@@ -145,7 +148,7 @@ namespace SolviTra.Core.DeepManager.Models
             {
                 // Gradients are cleared before the forward pass so that backward does not add to
                 // the previous step's values.
-                _optimizer.zero_grad();
+                _optimizer.ZeroGradient();
 
                 var gpuInput = tensor(rawMinibatch[inputKey], ScalarType.Float32, _device, true);
                 gpuInput = gpuInput.view(minibatchSize, ShapeMap[inputKey].Channel, ShapeMap[inputKey].Height, ShapeMap[inputKey].Width);
@@ -163,10 +166,10 @@ namespace SolviTra.Core.DeepManager.Models
                 gpuLabels = gpuLabels.to(ScalarType.Int64);
 
                 var loss = nn.functional.cross_entropy(gpuOutput, gpuLabels);
-                lossScalar = loss.ToSingle();
+                lossScalar = loss.item<float>();
 
                 loss.backward();
-                _optimizer.step();
+                _optimizer.Step();
             }
         }
 
@@ -179,12 +182,12 @@ namespace SolviTra.Core.DeepManager.Models
                 return;
             }
 
-            // Test always packs 1 x 128 x 128 per image, whatever shape Build stored in ShapeMap.
-            int channel = 1;
-            int height = 128;
-            int width = 128;
+            // Test packs each image in the input shape Build stored in ShapeMap.
+            Shape actualShape = ShapeMap[inputKey];
+            long channel = actualShape.Channel;
+            long height = actualShape.Height;
+            long width = actualShape.Width;
 
-            Shape actualShape = new Shape(channel, height, width);
             long onePic = channel * width * height;
             int picNumber = images.Count;
 
@@ -202,9 +205,8 @@ namespace SolviTra.Core.DeepManager.Models
                     // WxH
                     for (int i2 = 0; i2 < height * width; i2++)
                     {
-                        // Same interleaved-to-planar reordering as ConvertMinibatches, with the
-                        // fixed 1x128x128 shape. With channel 1 this is a straight copy of each
-                        // pixel.
+                        // Same interleaved-to-planar reordering as ConvertMinibatches. With channel
+                        // 1 this is a straight copy of each pixel.
                         rawInputArray[ch * height * width + i2 + i * onePic] = rawInput[i2 * channel + ch];
                     }
                 }
@@ -263,7 +265,7 @@ namespace SolviTra.Core.DeepManager.Models
                 gpuLabels = gpuLabels.to(ScalarType.Int64);
 
                 validOutputs[outputKey] = new List<float[]> { gpuOutput.softmax(1).data<float>().ToArray() };
-                validOutputs[labelKey] = new List<float[]> { TensorHelper.TensorToArray(gpuLabels, true) };
+                validOutputs[labelKey] = new List<float[]> { TensorHelper.TensorToArray(gpuLabels, false) };
 
                 // Just-Only 1 batch, Not used subbatch multiple
                 if (validOutputs[labelKey].First()[0] != -1)
@@ -423,7 +425,7 @@ namespace SolviTra.Core.DeepManager.Models
 
             Dictionary<string, List<string>> loadedClassInfo = null;
 
-            this.ModelPackService.UnPackLoad(ref _module, ref _optimizer, filePath, ref loadedClassInfo, DeviceType);
+            this.ModelPackService.UnPackLoad(out _module, out _optimizer, filePath, out loadedClassInfo, DeviceType);
 
             // Load fails when unpacking leaves the module or the optimizer null, and
             // modelClassInfo then stays empty.
@@ -447,18 +449,18 @@ namespace SolviTra.Core.DeepManager.Models
             // The project's model name selects the network, and "ResNet" always means ResNet50.
             var netType = projectInfo.ModelType switch
             {
-                "SampleNet" => NetType.SampleNet,
+                "SampleNet" => NetType.ClassificationSample,
                 "MobileNetV1" => NetType.MobileNetV1,
                 "MobileNetV2" => NetType.MobileNetV2,
                 "MobileNetV3" => NetType.MobileNetV3,
-                "ResNet" => NetType.ResNet50,
+                "ResNet" => NetType.ResNet,
                 "AlexNet" => NetType.AlexNet,
                 "DeepLabV3Plus" => NetType.DeepLabV3Plus,
-                _ => NetType.NoneType
+                _ => NetType.Invalid
             };
 
             // Unknown model names throw here, before any network is allocated.
-            if (netType == NetType.NoneType) { throw new NotImplementedException("확인되지 않은 모델 타입임."); }
+            if (netType == NetType.Invalid) { throw new NotImplementedException("확인되지 않은 모델 타입임."); }
 
             var inputWidth = projectInfo.InputWidth;
             var inputHeight = projectInfo.InputHeight;
@@ -468,13 +470,13 @@ namespace SolviTra.Core.DeepManager.Models
 
             return netType switch
             {
-                NetType.SampleNet => new SampleNet("SampleNet", inputWidth, inputHeight, inputChannel, outputChannel, _device),
+                NetType.ClassificationSample => new SampleNet("SampleNet", inputWidth, inputHeight, inputChannel, outputChannel, _device),
                 NetType.MobileNetV1 => new MobileNetV1("MobileNetV1", inputWidth, inputHeight, inputChannel, outputChannel, device: _device),
                 NetType.MobileNetV2 => new MobileNetV2("MobileNetV2", inputWidth, inputHeight, inputChannel, outputChannel, device: _device),
                 NetType.MobileNetV3 => new MobileNetV3("MobileNetV3", inputWidth, inputHeight, inputChannel, outputChannel, device: _device),
-                NetType.ResNet50 => new ResNet(ResNet.LayerType.Resnet50, inputWidth, inputHeight, inputChannel, outputChannel, device: _device),
+                NetType.ResNet => new ResNet(ResNet.LayerType.R050, inputWidth, inputHeight, inputChannel, outputChannel, device: _device),
                 NetType.AlexNet => new AlexNet("AlexNet", inputWidth, inputHeight, inputChannel, outputChannel, device: _device),
-                NetType.DeepLabV3Plus => new Modeling("Segmentation", inputWidth, inputHeight, inputChannel, encoderName: "ResNet101", outputChannel, device: _device),
+                NetType.DeepLabV3Plus => new Modeling("Segmentation", inputWidth, inputHeight, inputChannel, backboneName: "ResNet101", outputChannel, 16, device: _device),
                 _ => throw new Exception()
             };
         }

@@ -13,20 +13,15 @@ using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Helpers;
 using SolviTra.Core.NN.Infomation;
-using SolviTra.Core.NN.Infomation.ClassBalance;
-using SolviTra.Core.NN.Infomation.ROI;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Nets.Common;
 using SolviTra.Core.NN.Nets.Models;
-using SolviTra.Core.NN.Nets.Modules.LossFunctions;
 using SolviTra.Core.NN.Nets.Modules.Optimizer;
 using SolviTra.Core.NN.Nets.Modules.Sgmentation;
 using SolviTra.Core.NN.Services;
 using SolviTra.Core.TorchSharp.Common;
 using SolviTra.Core.TorchSharp.Helpers;
-using SolviTra.Core.TorchSharp.Init;
 using SolviTra.Core.TorchSharp.Module;
-using SolviTra.Core.TorchSharp.Module.Activation;
 
 #nullable enable
 namespace SolviTra.Core.DeepManager.Models
@@ -46,7 +41,7 @@ namespace SolviTra.Core.DeepManager.Models
         public SegmentationNet(string deviceType = "CUDA")
         {
             // Limits TorchSharp to one CPU thread for its operations.
-            torch.num_threads = 1;
+            torch.set_num_threads(1);
             DeviceType = deviceType;
             ProjectInfo = new ProjectInfo();
             ModelPackService = new ModelPackService(ProjectInfo);
@@ -61,7 +56,7 @@ namespace SolviTra.Core.DeepManager.Models
 
         public SegmentationNet(ProjectInfo projectInfo, ModelPackService modelPackService, string deviceType = "CUDA")
         {
-            torch.num_threads = 1;
+            torch.set_num_threads(1);
             DeviceType = deviceType;
             _device = torch.CPU;
             if (deviceType != "CPU")
@@ -89,9 +84,9 @@ namespace SolviTra.Core.DeepManager.Models
         public bool Build()
         {
             _module = CreateNetwork(ProjectInfo);
-            // An optimizer that already exists, for example one set by Load, is kept. Only the
-            // first Build creates one, and an unsupported type throws.
-            _optimizer ??= ProjectInfo.EOptimizerType switch
+            // The optimizer is made for the new module's parameters on every Build (Load replaces
+            // both afterwards), and an unsupported type throws.
+            _optimizer = ProjectInfo.EOptimizerType switch
             {
                 OptimizerType.Adam => new AdamOptimizer(_module.parameters()),
                 OptimizerType.AdamW => new AdamWOptimizer(_module.parameters()),
@@ -155,11 +150,11 @@ namespace SolviTra.Core.DeepManager.Models
             label = label.to(torch.ScalarType.Int64, copy: false, non_blocking: false);
             validOutputs[_outputKey] = new List<float[]>()
             {
-                output.TensorToArray(true)
+                TensorHelper.TensorToArray(output, true)
             };
             validOutputs[_labelKey] = new List<float[]>()
             {
-                label.TensorToArray(false)
+                TensorHelper.TensorToArray(label, false)
             };
             var cm = new ConfusionMatrix();
             cm.Reset(_device, ClassCount);
@@ -167,9 +162,7 @@ namespace SolviTra.Core.DeepManager.Models
             // Predicted class per pixel is the argmax over the class dimension (dim 1), compared
             // pixel by pixel with the label.
             cm.Update(label.flatten(), output.argmax(dim: 1).flatten());
-            float globalAccuracy = 0;
-            List<float> ious = null!;
-            cm.Compute(ref globalAccuracy, ref ious);
+            cm.Compute(out float globalAccuracy, out List<float> ious);
             // Kept so GetLastValidationScore can report the most recent validation.
             _last_global_accuracy = globalAccuracy;
             _last_ious = ious;
@@ -213,7 +206,7 @@ namespace SolviTra.Core.DeepManager.Models
         {
             modelClassInfo = [];
             Dictionary<string, List<string>> loadedClassInfo = null!;
-            ModelPackService.UnPackLoad(ref _module, ref _optimizer, filePath, ref loadedClassInfo, "CUDA");
+            ModelPackService.UnPackLoad(out _module, out _optimizer, filePath, out loadedClassInfo, DeviceType);
 
             if (_module == null || _optimizer == null)
                 return false;
@@ -387,9 +380,9 @@ namespace SolviTra.Core.DeepManager.Models
                 "PSPNet" => NetType.PSPNet,
                 "ResUNet" => NetType.ResUNet,
                 "ResNet" => NetType.ResNet,
-                "MobileNetV1" => NetType.Mobilenet_V1,
-                "MobileNetV2" => NetType.Mobilenet_V2,
-                "MobileNetV3" => NetType.Mobilenet_V3,
+                "MobileNetV1" => NetType.MobileNetV1,
+                "MobileNetV2" => NetType.MobileNetV2,
+                "MobileNetV3" => NetType.MobileNetV3,
                 "AlexNet" => NetType.AlexNet,
                 "DeepLabV3Plus" => NetType.DeepLabV3Plus,
                 _ => throw new NotImplementedException("다른 망은 구현되지 않음")
@@ -417,21 +410,21 @@ namespace SolviTra.Core.DeepManager.Models
                     {
                         return new PSPNet("PSPNet", InputWidth, InputHeight, ImageChannel, (long)ClassCount, _device);
                     }
-                case NetType.Mobilenet_V1:
+                case NetType.MobileNetV1:
                     {
                         return new MobileNetV1("MobileNetV1", InputWidth, InputHeight, ImageChannel, (long)ClassCount, _device);
                     }
-                case NetType.Mobilenet_V2:
+                case NetType.MobileNetV2:
                     {
                         return new MobileNetV2("MobileNetV2", InputWidth, InputHeight, ImageChannel, (long)ClassCount, 1.0, null, 8, null, null, 0.2, _device);
                     }
-                case NetType.Mobilenet_V3:
+                case NetType.MobileNetV3:
                     {
                         return new MobileNetV3("MobileNetV3", InputWidth, InputHeight, ImageChannel, (long)ClassCount, MobileNetV3.NetType.Large, null, null, 0.2, _device);
                     }
                 case NetType.ResNet:
                     {
-                        return new ResNet(ResNet.LayerType.Resnet101, InputWidth, InputHeight, ImageChannel, ClassCount, false, 1, 64, null, null, null, true, device: _device);
+                        return new ResNet(ResNet.LayerType.R101, InputWidth, InputHeight, ImageChannel, ClassCount, false, 1, 64, null, null, null, true, device: _device);
                     }
                 case NetType.AlexNet:
                     {
@@ -508,9 +501,9 @@ namespace SolviTra.Core.DeepManager.Models
             var testImage = new List<Mat>();
             foreach (var image in images)
             {
-                // An image is cropped to the ROI and resized only when both its width and its
-                // height differ from the tile size. Otherwise it is passed through unchanged.
-                if (image.Width != _testSize.Width && !(image.Height == _testSize.Height))
+                // An image is cropped to the ROI and resized when its width or its height differs
+                // from the tile size. Otherwise it is passed through unchanged.
+                if (image.Width != _testSize.Width || !(image.Height == _testSize.Height))
                 {
                     Mat src = new Mat(image, _testRoi);
                     CvInvoke.Resize(src, src, _testSize, 0, 0, Inter.Linear);
@@ -565,7 +558,7 @@ namespace SolviTra.Core.DeepManager.Models
                 input = input.view(testImageCount, shape.Channel, shape.Height, shape.Width);
                 var output = _module.forward(input);
 
-                resultRaw = [output.TensorToArray(true)];
+                resultRaw = [TensorHelper.TensorToArray(output, true)];
                 d.DisposeEverything();
 
                 foreach (var rr in resultRaw)

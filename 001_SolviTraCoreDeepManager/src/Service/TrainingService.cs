@@ -13,18 +13,14 @@ using System.Runtime.CompilerServices;
 using SolviTra.Avalonia.Infrastructure.Common.Helpers;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Models;
-using SolviTra.Core.DeepManager.Pages.NN.Controls.ViewModels;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.DeepManager.Shell.Controls.ViewModels;
 using SolviTra.Core.Image;
-using SolviTra.Core.Image.EmguImplements;
 using SolviTra.Core.Image.Helpers;
 using SolviTra.Core.Infrastructure.DataStructures;
 using SolviTra.Core.Infrastructure.Logging;
-using SolviTra.Core.Infrastructure.Studio;
 using SolviTra.Core.NN;
 using SolviTra.Core.NN.Data;
-using SolviTra.Core.NN.DeepManager;
 using SolviTra.Core.NN.Helpers;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
@@ -33,9 +29,7 @@ using SolviTra.Core.NN.Services;
 using SolviTra.Core.NN.Trainer;
 using SolviTra.Core.TorchSharp.Common;
 using SolviTra.Core.TorchSharp.Module;
-using SolviTra.Core.TorchSharp.Training;
 using SolviTra.Core.VisualTree;
-using SolviTra.Core.VisualTree.Dictionary;
 
 namespace SolviTra.Core.DeepManager.Service
 {
@@ -73,8 +67,8 @@ namespace SolviTra.Core.DeepManager.Service
             ProjectInfo = projectInfo;
             ModelPackService = modelPackService;
             CurrentWorkspace = new global::DeepManager.Structure.Workspace();
-            TrainFeeder = new Feeder(projectInfo, FeederType.Train);            
-            ValidFeeder = new Feeder(projectInfo, FeederType.Valid);
+            TrainFeeder = new Feeder(projectInfo, ProjectInfo.TrainKey);            
+            ValidFeeder = new Feeder(projectInfo, ProjectInfo.ValidKey);
             LastValidationImage = new List<Bitmap>();
             EvaluationMetricsValue = new Dictionary<string, double>();
             ShellMessenger.ModelChanged += ShellMessenger_ModelChanged;
@@ -174,12 +168,20 @@ namespace SolviTra.Core.DeepManager.Service
         #region Methods
         /// <summary>
         /// Toggles between starting and pausing. With no network loaded this does nothing; the
-        /// network is created on ModelChanged.
+        /// network is created on ModelChanged. A paused session resumes the same trainer, so the
+        /// weights, optimizer and epoch carry on; only a start from Stopped builds a new network.
         /// </summary>
         public void StartOrPause()
         {
             if (Network == null) return;
-            if (CurrentTrainingState != TrainingState.Running)
+            if (CurrentTrainingState == TrainingState.Paused)
+            {
+                // 재개
+                if (Trainer?.Resume() is not true) return;
+                StartOrPauseClicked?.Invoke(true);
+                CurrentTrainingState = TrainingState.Running;
+            }
+            else if (CurrentTrainingState != TrainingState.Running)
             {
                 try
                 {
@@ -200,9 +202,10 @@ namespace SolviTra.Core.DeepManager.Service
                     SetupFeeder(TrainFeeder, ProjectInfo.TrainImagePath);
                     SetupFeeder(ValidFeeder, ProjectInfo.ValidationImagePath);
                     // If setup or start fails, both feeders are stopped before rethrowing, so no
-                    // feeder stays running without a trainer.
-                    TrainFeeder.Run();
-                    ValidFeeder.Run();
+                    // feeder stays running without a trainer. Each feeder's loading task is
+                    // started once; later setups reuse it.
+                    if (TrainFeeder.LoadingTask is null) TrainFeeder.Run();
+                    if (ValidFeeder.LoadingTask is null) ValidFeeder.Run();
                 }
                 catch (Exception err)
                 {
@@ -220,11 +223,12 @@ namespace SolviTra.Core.DeepManager.Service
 
                 Network.ClassBalance = TrainFeeder.ClassBallance;
 
-                // Each start builds a new trainer with the epoch reset to 0, and the handlers are
-                // attached to that new instance.
+                // Each start from Stopped builds a new trainer with the epoch reset to 0, and the
+                // handlers are attached to that new instance. Backups go to the project's
+                // BackupModelPath.
                 Trainer = new TrainerBase(Network, TrainFeeder, ValidFeeder)
                 {
-                    WorkspaceDir = "D:",
+                    WorkspaceDir = ProjectInfo.BackupModelPath,
                     MinibatchSize = 2,
                     BackupPerBatch = 10.0,
                     ValidationPerBatch = 1.0,
@@ -244,8 +248,8 @@ namespace SolviTra.Core.DeepManager.Service
             }
             else
             {
-                // 정지
-                Trainer?.Stop();
+                // 일시 정지
+                Trainer?.Pause();
                 CurrentTrainingState = TrainingState.Paused;
                 StartOrPauseClicked?.Invoke(false);
             }
@@ -267,8 +271,8 @@ namespace SolviTra.Core.DeepManager.Service
         }
 
         /// <summary>
-        /// Runs after each validated minibatch. Only the global accuracy is smoothed here; the
-        /// preview shows the first output in the batch.
+        /// Runs after each validated minibatch. The global accuracy and the IoU are smoothed and
+        /// published under AccuracyKey and IOUKey; the preview shows the first output in the batch.
         /// </summary>
         private void Trainer_MinibatchValidated(IDictionary<string, IList<IData>> minibatch, IDictionary<string, IList<float[]>> outputs)
         {
@@ -276,6 +280,12 @@ namespace SolviTra.Core.DeepManager.Service
             Network.GetLastValidationScore(out float globalAcc, out float  iOverUList);
 
             GlobalAccuracySmoothed.Insert(globalAcc);
+            UpdateIouSmoothed(new List<float> { iOverUList });
+            EvaluationMetricsValue = new Dictionary<string, double>
+            {
+                [AccuracyKey] = GlobalAccuracySmoothed.Mean,
+                [IOUKey] = IouSmoothed[0].Mean
+            };
             Mat inputMat = Network.GetResizedImageFromMinibatch(minibatch, InputKey);
             Mat labelMat = Network.GetResizedImageFromMinibatch(minibatch, LabelKey);
             var outputShape = Network.ShapeMap[OutputKey];
@@ -400,11 +410,12 @@ namespace SolviTra.Core.DeepManager.Service
                     {
                        Network.GetLastValidationScore(out var globalAccuracy, out var IouList);
 
-                       // Accuracy is weighted by minibatch.Count, but IoU is added unweighted and
-                       // then divided by the same counter.
-                       totalGlobalAccuracy += globalAccuracy * minibatch.Count;
-                       totalIou += IouList;
-                       dataCounter += minibatch.Count;
+                       // Accuracy and IoU are both weighted by the number of samples in the
+                       // minibatch (minibatch.Count is the number of tensors).
+                       var sampleCount = minibatch.Values.FirstOrDefault()?.Count ?? 0;
+                       totalGlobalAccuracy += globalAccuracy * sampleCount;
+                       totalIou += IouList * sampleCount;
+                       dataCounter += sampleCount;
                     }
 
                 });
@@ -438,7 +449,7 @@ namespace SolviTra.Core.DeepManager.Service
         /// </summary>
         private void ShellMessenger_ModelChanged(ProjectInfo projectInfo)
         {
-            if (Trainer != null && Trainer.IsPaused) return;
+            if (CurrentTrainingState == TrainingState.Paused) return;
             // Both feeders and this service share the same ProjectInfo instance.
             TrainFeeder.ProjectInfo = ValidFeeder.ProjectInfo = ProjectInfo = projectInfo;
             SetAugmentableForFeeders(projectInfo.DeepType);

@@ -47,19 +47,21 @@ namespace SolviTra.Core.Image.Helpers
             // The last argument is the reprojection threshold of 3 units used by robust estimation
             // methods.
             var H = CvInvoke.FindHomography(srcPoints.ToArray(), dstPointFs.ToArray(), RobustEstimationAlgorithm.Default, 3);
+            // H is a 3x3 CV_64F Mat, so its elements are read as doubles.
+            var h = (double[,])H.GetData();
             homographyMatrix = new HomographyMatrix();
             // Stored row-major: indexes 0-2 hold the first row and 6-8 the projective row.
             homographyMatrix.H = new List<double>(9)
             {
-                (double)H.GetValue(0,0),
-                (double)H.GetValue(0,1),
-                (double)H.GetValue(0,2),
-                (double)H.GetValue(1,0),
-                (double)H.GetValue(1,1),
-                (double)H.GetValue(1,2),
-                (double)H.GetValue(2,0),
-                (double)H.GetValue(2,1),
-                (double)H.GetValue(2,2)
+                h[0,0],
+                h[0,1],
+                h[0,2],
+                h[1,0],
+                h[1,1],
+                h[1,2],
+                h[2,0],
+                h[2,1],
+                h[2,2]
             };
             return true;
         }

@@ -1,6 +1,4 @@
 using SolviTra.Core.Image.ImageManagements;
-using SolviTra.Core.Image.IImageApplications;
-using SolviTra.Core.Image.IImageApplications.SolviTra.Core.Image.IImageApplications;
 using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.Infrastructure.Spatials;
 

@@ -14,7 +14,7 @@ namespace SolviTra.Core.Image.Helpers
         /// Returns the raw bytes of one pixel as a byte array, one byte per channel, whatever the
         /// Mat depth.
         /// </summary>
-        public static object GetValue(this Mat mat, int row, int col)
+        public static byte[] GetValue(this Mat mat, int row, int col)
         {
             if (mat.IsEmpty || mat.DataPointer == IntPtr.Zero)
             {

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
-using Emgu.CV.Features2D;
 using Emgu.CV.Structure;
 using Emgu.CV.Util;
 using SolviTra.Core.Image.Enum;
@@ -16,7 +15,7 @@ using SolviTra.Core.Infrastructure.Spatials;
 
 namespace SolviTra.Core.Image.Helpers;
 
-public class MatHelper
+public static class MatHelper
 {
     /// <summary>
     /// The length of data should be width * height * channel, and the Mat is always 8-bit.
@@ -39,7 +38,7 @@ public class MatHelper
         return result;
     }
 
-    public static byte[] MatToByteArray(Mat mat)
+    public static byte[] MatToByteArray(this Mat mat)
     {
         var result = new byte[mat.Width * mat.Height * mat.NumberOfChannels];
         mat.CopyTo(result);
@@ -435,7 +434,7 @@ public class MatHelper
     /// zero borders; an odd leftover pixel goes to the bottom or right. For example, 400x200 into
     /// 300x300 scales by 0.75 to 300x150 and pads 75 above and 75 below.
     /// </summary>
-    public static Mat PaddingAndResize(Mat src, int dstWidth, int dstHeight,  bool interpolation)
+    public static Mat PaddingAndResize(this Mat src, int dstWidth, int dstHeight,  bool interpolation)
     {
         var srcRatio = (float)src.Height / src.Width;
         var dstRatio = (float)dstHeight / dstWidth;
@@ -512,16 +511,16 @@ public class MatHelper
                 case BayerType.None:
                     return MatToByteArray(PreallocatedMat, outputImage,taskCount:4);
                 case BayerType.GB:
-                    CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerGb2Gray);
+                    CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerGr2Gray);
                     break;
                 case BayerType.BG:
-                    CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerBg2Gray);
-                    break;
-                case BayerType.RG:
                     CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerRg2Gray);
                     break;
+                case BayerType.RG:
+                    CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerBg2Gray);
+                    break;
                 case BayerType.GR:
-                    CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerGr2Gray);
+                    CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerGb2Gray);
                     break;
                 default:
                     var msg = $"미구현 BayerType: {bayerType}";
@@ -1045,7 +1044,7 @@ public class MatHelper
     /// When the image already has the requested format, a copy is returned. An unsupported pair is
     /// only logged, and an empty Mat is returned.
     /// </summary>
-    public static Mat ConvertColor(Mat mat, ColorFormat colorFormat)
+    public static Mat ConvertColor(this Mat mat, ColorFormat colorFormat)
     {
         var output = new Mat();
 

@@ -120,6 +120,7 @@ namespace SolviTra.Core.Image.ImageManagements
                     double px = reader.ReadDouble();
                     double py = reader.ReadDouble();
                     MicrometerPerPixel = new DoubleSize(px, py);
+                    IsLoaded = true;
                 }
                 catch (Exception ex)
                 {
@@ -130,7 +131,6 @@ namespace SolviTra.Core.Image.ImageManagements
                 {
                     fs.Close();
                     reader.Close();
-                    IsLoaded = true;
                     Monitor.Exit(Lock);
                 }
             }

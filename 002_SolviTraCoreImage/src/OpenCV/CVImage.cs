@@ -79,7 +79,7 @@ namespace SolviTra.Core.Image.OpenCV
 
         public int Height => Mat.Height;
 
-        public int Pitch => Width;
+        public int Pitch => Mat.Step;
 
         public int NumberOfChannels => Mat.NumberOfChannels;
 

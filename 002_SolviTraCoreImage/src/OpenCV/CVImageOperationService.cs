@@ -50,11 +50,11 @@ public class CVImageOperationService : IImageOperationService
 
         Emgu.CV.Mat mat = new(new Size(width, height), DepthType.Cv8U, numberOfChannels, ptr, width * numberOfChannels);
 
-        // After Free the garbage collector may move the array while the Mat header still points at
-        // the old address.
+        // Create copies the pixels, so the array is released only after that copy is made.
+        IImage image = Create(mat);
         gch.Free();
 
-        return Create(mat);
+        return image;
     }
 
     public IImage Create(Emgu.CV.Mat mat, bool isPacked = false)
@@ -122,9 +122,9 @@ public class CVImageOperationService : IImageOperationService
         CVImage cvSource = (CVImage)source;
         CVImage cvResized = new();
 
-        // Interpolation values other than NEAREST_NEIGHBOR all map to bilinear. Zero scale factors
+        // Interpolation values other than Nearest all map to bilinear. Zero scale factors
         // make OpenCV use the given size as the output size.
-        CvInvoke.Resize(cvSource.Mat, cvResized.Mat, size, 0, 0, interpolation == Interpolation.NEAREST_NEIGHBOR ? Emgu.CV.CvEnum.Inter.Nearest : Emgu.CV.CvEnum.Inter.Linear);
+        CvInvoke.Resize(cvSource.Mat, cvResized.Mat, size, 0, 0, interpolation == Interpolation.Nearest ? Emgu.CV.CvEnum.Inter.Nearest : Emgu.CV.CvEnum.Inter.Linear);
 
         return cvResized;
     }

@@ -5,7 +5,7 @@ namespace SolviTra.Core.TorchSharp.Helpers;
 
 public static class TensorHelper
 {
-    public static float[] TensorToArray(torch.Tensor input, bool useSoftMax = true) {
+    public static float[] TensorToArray(this torch.Tensor input, bool useSoftMax = true) {
         float[] output;
         if (useSoftMax)
         {

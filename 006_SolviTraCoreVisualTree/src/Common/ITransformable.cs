@@ -1,6 +1,5 @@
 using SolviTra.Core.Infrastructure;
 using SolviTra.Core.Infrastructure.Spatials;
-using SolviTra.Core.Infrastructure.Spatials.Extensions;
 
 namespace SolviTra.Core.VisualTree.Common
 {

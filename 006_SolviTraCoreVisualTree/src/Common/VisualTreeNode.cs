@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using SolviTra.Core.Infrastructure;
 using SolviTra.Core.Infrastructure.DataStructures;
-using SolviTra.Core.Infrastructure.DataStructures.Extensions;
 using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.Infrastructure.Serialization;
 using SolviTra.Core.Infrastructure.Spatials;

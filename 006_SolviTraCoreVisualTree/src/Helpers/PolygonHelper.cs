@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolviTra.Core.Infrastructure.Logging;
-using SolviTra.Core.Infrastructure.PolygonClipper;
+using Clipper2Lib;
 using SolviTra.Core.Infrastructure.Spatials;
 using SolviTra.Core.VisualTree.Shapes;
 
@@ -179,7 +179,7 @@ public static class PolygonHelper
         // A shape counts as simple when simplifying it with a 0.0001 tolerance still leaves
         // exactly one path; a self-crossing ring breaks into several paths, and a degenerate one
         // into none.
-        var result = Clipper.SimplifyPaths(new() { pathA }, 0.0001, false);
+        var result = Clipper.SimplifyPaths(new PathsD() { pathA }, 0.0001, false);
         return result.Count == 1;
     }
 
@@ -587,7 +587,7 @@ public static class PolygonHelper
         }
         else
         {
-            var simple = Clipper.SimplifyPaths(new() { path }, 0.0001, false);
+            var simple = Clipper.SimplifyPaths(new PathsD() { path }, 0.0001, false);
             area = simple.Sum(p => Math.Abs(Clipper.Area(p)));
         }
 

@@ -257,11 +257,11 @@ public static class VisualTreeNodeHelper
     public static void PixelToWorld(DoubleSize imageSize, DoubleRotatedRect pixelRect, DoubleSize micrometerPerPixel, out DoubleRotatedRect localWorldRect)
         => localWorldRect =
             new DoubleRotatedRect(
-                pixelRect.Center.X * micrometerPerPixel.Width - (imageSize.Width / 2.0) + 0.5,
-                pixelRect.Center.Y * micrometerPerPixel.Height - (imageSize.Height / 2.0) + 0.5,
-                pixelRect.Size.Width * micrometerPerPixel.Width,
-                pixelRect.Size.Height * micrometerPerPixel.Height,
-                0.0);
+                new DoublePoint(pixelRect.Center.X * micrometerPerPixel.Width - (imageSize.Width / 2.0) + 0.5,
+                pixelRect.Center.Y * micrometerPerPixel.Height - (imageSize.Height / 2.0) + 0.5),
+                new DoubleSize(pixelRect.Size.Width * micrometerPerPixel.Width,
+                pixelRect.Size.Height * micrometerPerPixel.Height),
+                pixelRect.Rotation);
 
     /// <summary>
     ///     각각의 좌표계를 고려하여 World 좌표계 상의 좌표를 Pixel 좌표로 변환

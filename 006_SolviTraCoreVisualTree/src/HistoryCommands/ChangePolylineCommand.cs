@@ -30,8 +30,7 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
 
         protected override void Forward()
         {
-            // An index outside the current point count makes the whole command do nothing. Only
-            // the range is checked; the index is not otherwise used.
+            // An index outside the current point count makes the whole command do nothing.
             if (PointIndex < 0 || PointIndex >= Source.Shape.ReadOnlyPoints.Count)
             {
                 return;
@@ -47,9 +46,9 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
                 var points = new List<Vector2d>();
                 foreach (var point in polyLine.ReadOnlyPoints)
                 {
-                    // Every point is offset by the delta, not just the point at PointIndex, so the
-                    // whole outline shifts.
-                    points.Add(new(point.X + localDelta.X, point.Y + localDelta.Y));
+                    // Only the point at PointIndex is offset by the delta; the others keep their
+                    // place.
+                    points.Add(points.Count == PointIndex ? new(point.X + localDelta.X, point.Y + localDelta.Y) : new(point.X, point.Y));
                 }
 
                 PolylineShape newShape;
@@ -96,9 +95,9 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
                 var points = new List<Vector2d>();
                 foreach (var point in polyLine.ReadOnlyPoints)
                 {
-                    // Undo subtracts the same local delta. The node's own recentring step then
-                    // moves the position back.
-                    points.Add(new(point.X - localDelta.X, point.Y - localDelta.Y));
+                    // Undo subtracts the same local delta from the same point. The node's own
+                    // recentring step then moves the position back.
+                    points.Add(points.Count == PointIndex ? new(point.X - localDelta.X, point.Y - localDelta.Y) : new(point.X, point.Y));
                 }
 
                 PolylineShape newShape;

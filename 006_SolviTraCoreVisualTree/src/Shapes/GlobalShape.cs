@@ -155,7 +155,7 @@ namespace SolviTra.Core.VisualTree.Shapes
             if (!targetShapes.Any()) return new GlobalShape(this.ReadOnlyPoints);
             List<GlobalShape> shapes = targetShapes.ToList();
             shapes.Add(this);
-            PolygonHelper.Union(shapes, out var union);
+            PolygonHelper.Union(shapes, out GlobalShape union);
             return union;
         }
 

@@ -1,5 +1,4 @@
 using SolviTra.Core.Infrastructure.Logging;
-using SolviTra.Core.Infrastructure.Pathes;
 using SolviTra.Core.Infrastructure;
 using SolviTra.Core.Infrastructure.Spatials;
 using Newtonsoft.Json;

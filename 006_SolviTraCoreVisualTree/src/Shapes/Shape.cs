@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using SolviTra.Core.Infrastructure.Logging;
-using SolviTra.Core.Infrastructure.Pathes;
 using SolviTra.Core.Infrastructure;
 using SolviTra.Core.Infrastructure.Spatials;
 using System.Collections.Generic;
@@ -8,31 +7,6 @@ using System.Collections.ObjectModel;
 
 namespace SolviTra.Core.VisualTree.Shapes
 {
-    /// <summary>
-    /// VisualTreeNode의 도형 정보 인터페이스
-    /// </summary>
-    public interface IShape
-    {
-        /// <summary>
-        /// 자신과 같은 도형 타입, 설정 여부
-        /// </summary>
-        /// <param name="shape"></param>
-        /// <returns></returns>
-        public bool IsSameShape(Shape shape);
-
-        /// <summary>
-        /// 도형 정보에 대한 깊은 복사
-        /// </summary>
-        /// <returns></returns>
-        public Shape DeepCopy();
-
-        /// <summary>
-        /// 도형 정보에 대한 깊은 복사
-        /// </summary>
-        /// <returns></returns>
-        public bool DeepCopyFrom(Shape source);
-    }
-
     /// <summary>
     /// Shape 의 모든 클래스의 최상위 클래스. 직접 사용 x
     /// Point set을 설정한 가상 도형을 생성한다.

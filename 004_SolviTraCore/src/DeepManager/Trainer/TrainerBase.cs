@@ -134,12 +134,19 @@ namespace DeepManager.Trainer
 
         public bool Resume()
         {
+            IsPaused = false;
             return true;
         }
 
+        /// <summary>
+        /// Saves the network between steps, under the same lock as training.
+        /// </summary>
         public void Save(string fileName)
         {
-
+            lock (Network)
+            {
+                Network.Save(fileName);
+            }
         }
 
         private void TrainingTaskAction()

@@ -115,10 +115,9 @@ namespace SolviTra.Core.NN.Infomation
                     //imageInfolist에서도 클래스 바꿔줌 
                     (ClassInfos[i - 1], ClassInfos[i]) = (ClassInfos[i], ClassInfos[i - 1]);
                     ClassesInfoMapUpdate();
-                    // Indices passed here are list positions, while label Class values are ids
-                    // (position minus one); the swap acts on label Class values equal to these
-                    // numbers.
-                    ImageInfoList.ClassSwap(i, i - 1);
+                    // Label Class values are ids (position minus one), so the classes at positions
+                    // i and i - 1 are swapped in the labels as ids i - 1 and i - 2.
+                    ImageInfoList.ClassSwap(i - 1, i - 2);
                     ImageInfoList?.ImageInfoMapUpdate();
                     ClassUpped?.Invoke();
                     return true;
@@ -139,7 +138,7 @@ namespace SolviTra.Core.NN.Infomation
                     if (ImageInfoList == null) return false;
                     (ClassInfos[i + 1], ClassInfos[i]) = (ClassInfos[i], ClassInfos[i + 1]);
                     ClassesInfoMapUpdate();
-                    ImageInfoList.ClassSwap(i, i + 1);
+                    ImageInfoList.ClassSwap(i - 1, i);
                     ImageInfoList?.ImageInfoMapUpdate();
                     ClassDowned?.Invoke();
                     return true;

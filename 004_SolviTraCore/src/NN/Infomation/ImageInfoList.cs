@@ -352,7 +352,7 @@ namespace SolviTra.Core.NN.Infomation
             var directory = Path.GetDirectoryName(filePath);
             // The mask goes next to the source as "<name>.label.png", e.g. "a.bmp" gives
             // "a.label.png"; it overwrites any earlier mask.
-            string labelFileName = $"{directory}\\{fileNameWithoutExtension}.label.png";
+            string labelFileName = Path.Combine(directory ?? string.Empty, $"{fileNameWithoutExtension}.label.png");
             labelMat.Save($"{labelFileName}");
             imageInfo.LabelUpdated = true;
 

@@ -5,7 +5,7 @@ namespace SolviTra.Core.NN.Nets
     /// </summary>
     public enum ChannelType
     {
-        Origianl,
+        All,
         Red,
         Green,
         Blue,

@@ -28,8 +28,12 @@ namespace SolviTra.Core.NN.Nets
         /// Outputs are returned only for the tensor names requested.
         /// </summary>
         void Validation(IDictionary<string, IList<IData>> minibatch, IList<string> tensorNames, out IDictionary<string, IList<float[]>> validOutputs);
-        void Test(List<Mat> images, out List<float[]> outputs);
-        void Test(List<Mat> images, out List<Mat> outputs);
+        /// <summary>
+        /// A net implements the form that fits its output: class scores per image, or one result
+        /// image per image. The other form is not supported.
+        /// </summary>
+        void Test(List<Mat> images, out List<float[]> outputs) => throw new NotSupportedException();
+        void Test(List<Mat> images, out List<Mat> outputs) => throw new NotSupportedException();
         void Inference(IDictionary<string, IList<IData>> minibatch, out IDictionary<string, IList<float[]>> inferenceOutputs);
 
         /// <summary>

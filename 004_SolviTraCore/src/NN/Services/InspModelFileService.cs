@@ -1,4 +1,5 @@
 using Emgu.CV;
+using Emgu.CV.CvEnum;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -9,19 +10,12 @@ using System.Reflection;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Core.Structure;
 using SolviTra.Core.Infrastructure.Logging;
+using SolviTra.Core.Infrastructure.Serialization;
 using SolviTra.Core.NN.Structure;
 using SolviTra.Core.TorchSharp;
 
 namespace SolviTra.Core.NN.Services
 {
-    public interface IInspModelFileService
-    {
-        DirNode RootNode { get; }
-        void Refresh();
-        bool IsValidName(string inspModelName);
-        bool Contains(DirNode parentNode, string inspModelName);
-    }
-
     /// <summary>
     /// A folder in the model tree; a folder that holds the model file is a model, and the scan does
     /// not go below it.
@@ -38,11 +32,10 @@ namespace SolviTra.Core.NN.Services
         {
             get
             {
-                // Model folders take their name from the description, so Name throws if the "Name"
-                // key was never filled in.
+                // Model folders take their name from the ModelName in their model file.
                 if (HasInspModel == true)
                 {
-                    return (string) Description[nameof(Name)];
+                    return (string) Description[nameof(ProjectInfo.ModelName)];
                 }
                 else
                 {
@@ -55,12 +48,17 @@ namespace SolviTra.Core.NN.Services
         public bool HasInspModel { get; set; } = false;
         public override void Add(TreeNode child)
         {
-            
+            if (child is DirNode dirNode)
+            {
+                dirNode.DepthLevel = DepthLevel + 1;
+                ChildDirNodes.Add(dirNode);
+            }
         }
 
         public override void Remove(TreeNode child)
         {
-            
+            if (child is DirNode dirNode)
+                ChildDirNodes.Remove(dirNode);
         }
 
         /// <summary>
@@ -111,13 +109,17 @@ namespace SolviTra.Core.NN.Services
             var json = JObject.Parse(File.ReadAllText(path));
             foreach (var prop in properties)
             {
-               
+                Description[prop.Name] = json[prop.Name]?.ToObject(prop.PropertyType);
             }
         }
 
+        /// <summary>
+        /// Returns an empty Mat when the folder has no preview image.
+        /// </summary>
         internal Mat LoadPreviewImage()
         {
-            return new Mat();
+            var path = Path.Combine(FullPath, new ProjectInfo().PreviewImageFileName);
+            return File.Exists(path) ? new Mat(path, ImreadModes.Color) : new Mat();
         }
     }
     
@@ -132,9 +134,10 @@ namespace SolviTra.Core.NN.Services
         private List<PropertyInfo> InspModelProperties { get; }
         public DirNode RootNode { get; }
 
-        public InspModelFileService(ProjectInfo defaultInspModel)
+        public InspModelFileService(ProjectInfo defaultInspModel, ConfigSet configSet)
         {
             DefaultInspModel = defaultInspModel;
+            ConfigSet = configSet;
             InspModelProperties = new List<PropertyInfo>();
             // Only public properties marked with DescriptionPropertyAttribute are collected for
             // descriptions.
@@ -197,6 +200,112 @@ namespace SolviTra.Core.NN.Services
             dirName = dirName.Trim();
             var childs = parentNode.ReadOnlyChildDirNodes.Where(x => x.Name == dirName);
             return childs.Count() > 0;
+        }
+
+        /// <summary>
+        /// Model folders hold their project as JSON in a file named after the default model name,
+        /// the file that DirNode looks for.
+        /// </summary>
+        private static string ModelFileName => new ProjectInfo().ModelName;
+
+        private static IEnumerable<DirNode> Walk(DirNode node)
+            => node.ReadOnlyChildDirNodes.SelectMany(child => Walk(child).Prepend(child));
+
+        private DirNode? ParentOf(DirNode node)
+            => Walk(RootNode).Prepend(RootNode).FirstOrDefault(x => x.ReadOnlyChildDirNodes.Contains(node));
+
+        public DirNode? Find(string inspModelName)
+        {
+            return Walk(RootNode).FirstOrDefault(x => x.HasInspModel && x.Name == inspModelName);
+        }
+
+        /// <summary>
+        /// Each change below is made on disk, after which the tree is rebuilt, so nodes taken
+        /// from it before are stale. A name already used under the same parent, or a failing
+        /// file operation, gives false.
+        /// </summary>
+        public bool NewInspModel(DirNode parentNode, ProjectInfo newInspModel)
+        {
+            if (!IsValidName(newInspModel.ModelName) || Contains(parentNode, newInspModel.ModelName))
+                return false;
+
+            return Apply(() =>
+            {
+                var dir = Path.Combine(parentNode.FullPath, newInspModel.ModelName);
+                Directory.CreateDirectory(dir);
+                JsonConvertHelper.Save(Path.Combine(dir, ModelFileName), newInspModel);
+            });
+        }
+
+        public bool NewDirectory(DirNode parentNode, string dirName)
+        {
+            if (!IsValidName(dirName) || ContainsDirectory(parentNode, dirName))
+                return false;
+
+            return Apply(() => Directory.CreateDirectory(Path.Combine(parentNode.FullPath, dirName.Trim())));
+        }
+
+        public bool OverwriteInspModel(ProjectInfo newInspModel)
+        {
+            var node = Find(newInspModel.ModelName);
+            if (node == null)
+                return false;
+
+            return Apply(() => JsonConvertHelper.Save(Path.Combine(node.FullPath, ModelFileName), newInspModel));
+        }
+
+        public bool Move(DirNode node, DirNode newParent)
+        {
+            if (ParentOf(node) == null || Contains(newParent, node.Name))
+                return false;
+
+            return Apply(() => Directory.Move(node.FullPath, Path.Combine(newParent.FullPath, Path.GetFileName(node.FullPath))));
+        }
+
+        /// <summary>
+        /// Renames the folder; for a model folder the ModelName in its model file changes too.
+        /// </summary>
+        public bool ChangeName(DirNode node, string newName)
+        {
+            var parent = ParentOf(node);
+            if (parent == null || !IsValidName(newName) || Contains(parent, newName))
+                return false;
+
+            return Apply(() =>
+            {
+                if (node.HasInspModel)
+                {
+                    var path = Path.Combine(node.FullPath, ModelFileName);
+                    var json = JObject.Parse(File.ReadAllText(path));
+                    json[nameof(ProjectInfo.ModelName)] = newName;
+                    File.WriteAllText(path, json.ToString());
+                }
+                Directory.Move(node.FullPath, Path.Combine(parent.FullPath, newName.Trim()));
+            });
+        }
+
+        public bool Delete(DirNode node)
+        {
+            if (ParentOf(node) == null)
+                return false;
+
+            return Apply(() => Directory.Delete(node.FullPath, true));
+        }
+
+        private bool Apply(Action change)
+        {
+            try
+            {
+                change();
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Error($"모델 파일 작업 실패.\n{ex}");
+                return false;
+            }
+
+            Refresh();
+            return true;
         }
     }
 }

@@ -24,7 +24,7 @@ namespace SolviTra.Core.NN.Services
         private ProjectInfo ProjectInfo { get; }
 
         /// <summary>
-        /// File layout, in order: the project header, then a length-prefixed model state block,
+        /// File layout, in order: the project header, the net's name, then a length-prefixed model state block,
         /// then the optimizer state running to end of file. UnPackLoad reads the same order, so any
         /// field added here must be read at the same spot there.
         /// </summary>
@@ -35,6 +35,11 @@ namespace SolviTra.Core.NN.Services
             using var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
             using var writer = new BinaryWriter(fs);
             SaveClassInfos(writer, classInfos);
+            // The net's own name follows the header. For ResNet it is the depth, e.g. "R050",
+            // which the model type alone does not give.
+            byte[] netNameBytes = Encoding.UTF8.GetBytes(module.GetName());
+            writer.Write(netNameBytes.Length);
+            writer.Write(netNameBytes);
             SaveModelState(writer, stateDict);
             SaveOptimState(writer, optimizer);
         }
@@ -106,18 +111,18 @@ namespace SolviTra.Core.NN.Services
             writer.Write(ProjectInfo.RoiInfoList.Roi.Width);
             writer.Write(ProjectInfo.RoiInfoList.Roi.Height);
 
-            // Segmentation stores one more than the number of listed classes, so the count
-            // includes an extra output channel. Only the listed classes' name and colour pairs
-            // follow.
+            // Both deep types store one more than the number of listed classes. Only the listed
+            // classes' name and colour pairs follow.
             int classCount = ProjectInfo.EDeepType switch
             {
-                DeepType.Classification => classInfos.Count,
+                DeepType.Classification => classInfos.Count + 1,
                 DeepType.Segmentation => classInfos.Count + 1,
                 _ => throw new NotImplementedException("구현 필요")
             };
 
             // The loader reads this value minus one as both the output channel count and the
-            // number of name and colour pairs to read.
+            // number of name and colour pairs to read, so the rebuilt net has one output per
+            // listed class, as in training.
             writer.Write(classCount);
 
             foreach (var classInfo in classInfos)
@@ -196,6 +201,9 @@ namespace SolviTra.Core.NN.Services
                 modelClassInfos["ModelClassNameColor"].Add(className + "," + classColor);
             }
 
+            nameLength = reader.ReadInt32();
+            var netName = Encoding.UTF8.GetString(reader.ReadBytes(nameLength));
+
             var modelStateDataLength = reader.ReadInt64();
             // After ReadInt64 the position sits at the first byte of the model state block.
             var modelStateOffset = ms.Position;
@@ -217,7 +225,7 @@ namespace SolviTra.Core.NN.Services
                 "MobileNetV1" => new MobileNetV1("MobileNetV1", imagewidth, imageHeight, imageChannel, outputChannel,
                     device),
                 "MobileNetV2" => new MobileNetV2("MobileNetV2", imagewidth, imageHeight, imageChannel, outputChannel,
-                    dropOut: 0.2, device: device),
+                    dropout: 0.2, device: device),
                 "MobileNetV3" => new MobileNetV3("MobileNetV3",
                     imagewidth,
                     imageHeight,
@@ -227,11 +235,11 @@ namespace SolviTra.Core.NN.Services
                     dropOut: 0.2,
                     device: device),
                 "ResNet" => new ResNet(
-                    layerType: ResNet.LayerType.ResNetV2_TypeC_BottleNeck,
-                    width: imagewidth,
-                    height: imageHeight,
-                    input_channels: imageChannel,
-                    classCount: outputChannel,
+                    resType: Enum.Parse<ResNet.LayerType>(netName),
+                    input_width: imagewidth,
+                    input_height: imageHeight,
+                    input_channel: imageChannel,
+                    num_classes: outputChannel,
                     device: device),
                 "ResUNet" => new ResUNet("ResUNet",
                     imagewidth,
@@ -240,8 +248,9 @@ namespace SolviTra.Core.NN.Services
                     outputChannel,
                     device),
                 "AlexNet" => new AlexNet("AlexNet", imagewidth, imageHeight, imageChannel, outputChannel, device: device),
-                "DeepLabV3Plus" => new Modeling("DeepLabV3Plus", imagewidth, imageHeight, imageChannel,
-                    "ResNet101", outputChannel, device: device),
+                // Rebuilt under its saved name, which its layer names include.
+                "DeepLabV3Plus" => new Modeling(netName, imagewidth, imageHeight, imageChannel,
+                    "ResNet101", outputChannel, 16, device: device),
                 _ => throw new Exception()
             };
 

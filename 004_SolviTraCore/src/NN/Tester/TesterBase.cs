@@ -84,22 +84,25 @@ namespace SolviTra.Core.NN.Tester
             return false;
         }
 
+        /// <summary>
+        /// Stop and Pause take effect before the next minibatch; a stopped test does not restart.
+        /// </summary>
         public bool Stop()
         {
+            IsStopped = true;
             return true;
         }
 
         public bool Pause()
         {
-
-
+            IsPaused = true;
             return true;
         }
 
         public bool Resume()
         {
+            IsPaused = false;
             return true;
-
         }
 
         private void TestingTaskAction()

@@ -186,19 +186,28 @@ namespace SolviTra.Core.NN.Trainer
             // data.
             ClassifiedMapInit();
         }
+        /// <summary>
+        /// Splits the images into their groups; the descriptions, buffer size and modes do not
+        /// apply, since images are drawn per group at random.
+        /// </summary>
         public void Setup(IEnumerable<DataSetDescription> dataSetDescriptions, int bufferSize, bool randomBatchMode = true, bool classBallanceMode = true)
         {
-            throw new NotImplementedException();
+            ClassifiedMapInit();
         }
 
+        /// <summary>
+        /// Serves the group of FeederType: BackValidSet and BackTestSet their groups, any other
+        /// type the train group.
+        /// </summary>
         public IDictionary<string, IList<IData>> NextMinibatch(int minibatchCount)
         {
-            throw new NotImplementedException();
+            var groupKey = FeederType == FeederType.BackValidSet ? ValidKey : FeederType == FeederType.BackTestSet ? TestKey : TrainKey;
+            return NextMinibatch(minibatchCount, groupKey);
         }
 
         public void Run()
         {
-            throw new NotImplementedException();
+            GroupClassificationTaskRun();
         }
     }
 }

@@ -7,6 +7,7 @@ using SolviTra.Core.DeepManager.Core.Nets.Common;
 using SolviTra.Core.Infrastructure.Enums;
 using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.Infrastructure.Projects;
+using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Nets.Common;
 using SolviTra.Core.NN.Results;
 using SolviTra.Core.NN.Trainer.Messages;
@@ -264,14 +265,28 @@ namespace SolviTra.Core.NN.Trainer
 
         }
 
+        /// <summary>
+        /// Hands the images of the next received message on as "input" data, however many
+        /// minibatchCount asks for.
+        /// </summary>
         public IDictionary<string, IList<IData>> NextMinibatch(int minibatchCount)
         {
-            return new Dictionary<string, IList<IData>>();
+            var inputs = new List<IData>();
+            foreach (var mat in NextMinibatch())
+            {
+                var data = new SegGrayInputData();
+                data.LoadFromMat(mat);
+                inputs.Add(data);
+            }
+            return new Dictionary<string, IList<IData>> { ["input"] = inputs };
         }
 
+        /// <summary>
+        /// The loading loop runs from construction; Run lets it queue messages again after Stop.
+        /// </summary>
         public void Run()
         {
-            return;
+            this.IsRunLoadingTask = true;
         }
 
         #region IDisposable Support

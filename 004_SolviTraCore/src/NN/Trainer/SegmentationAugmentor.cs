@@ -252,8 +252,8 @@ namespace SolviTra.Core.NN.Trainer
                 }
             }
 
-            // The result is written back centred. For example, an original width of 512 and a
-            // result width of 400 give startX 56 and width 400.
+            // A cropped result is written back centred. For example, an original width of 512 and
+            // a result width of 400 give startX 56 and width 400.
             if (inputData.OriginImage.Size != inputMat.Size)
             {
                 var remainX = inputData.OriginImage.Width - inputMat.Width;
@@ -272,6 +272,13 @@ namespace SolviTra.Core.NN.Trainer
                     inputData.OriginImage = MatHelper.RoiResize(inputData.OriginImage, inputMat, interestArea, true);
                     labelData.OriginImage = MatHelper.RoiResize(labelData.OriginImage, labelMat, interestArea, true);
                 }
+            }
+            else
+            {
+                // Without a crop the size is unchanged and the results are written back as they
+                // are.
+                inputData.OriginImage = inputMat;
+                labelData.OriginImage = labelMat;
             }
         }
 

@@ -1,6 +1,3 @@
-namespace SolviTra.Core.DeepManager.Shell.Controls.Views;
-
-
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -9,6 +6,10 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
+
+namespace SolviTra.Core.DeepManager.Shell.Controls.Views;
+
+
 
 public partial class MainWindowView : UserControl
 {

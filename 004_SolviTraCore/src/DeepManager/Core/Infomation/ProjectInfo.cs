@@ -144,11 +144,11 @@ namespace SolviTra.Core.DeepManager.Core.Infomation
             ImageInfos.Clear();
             RoiInfos.Clear();
 
-            var info = JsonConvertHelper.Load<ProjectInfo>(path);
-            if (info != null)
+            // The file's values are loaded into this instance, which every holder of it shares.
+            if (JsonConvertHelper.LoadToExistingTarget(path, this))
             {
-                // The switch reads the DeepType string on this instance, not on the loaded info,
-                // and any value other than the two listed throws.
+                // The switch reads the DeepType string just loaded, and any value other than the
+                // two listed throws.
                 EDeepType = DeepType switch
                 {
                     "Segmentation" => SolviTra.Core.NN.Nets.DeepType.Segmentation,

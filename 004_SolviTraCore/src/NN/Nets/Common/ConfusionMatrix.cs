@@ -17,7 +17,7 @@ namespace SolviTra.Core.NN.Nets.Common
 
         public void Update(Tensor preds, Tensor labels)
         {
-            if (_tensor != null)
+            if (_tensor is not null)
             {
                 using (no_grad())
                 {
@@ -35,7 +35,7 @@ namespace SolviTra.Core.NN.Nets.Common
             ious = new List<float>();
             acc_global = 0;
 
-            if (_tensor != null)
+            if (_tensor is not null)
             {
                 for (var i = 0; i < _class_count; i++)
                 {

@@ -80,7 +80,9 @@ namespace SolviTra.Core.NN.Nets.Models
             this._classifier = Sequential(
                 Dropout(dropout),
                 Linear(this._last_channel, num_classes));
-            // Conv weights use fan-out Kaiming normal, and normalisation layers start as an
+            RegisterComponents();
+            // Runs after registration, which is what lets named_modules see the layers. Conv
+            // weights use fan-out Kaiming normal, and normalisation layers start as an
             // identity with scale 1 and shift 0. Linear weights start from a small normal
             // distribution with standard deviation 0.01, and every bias starts at zero.
             foreach (var (_, m) in named_modules())
@@ -111,7 +113,6 @@ namespace SolviTra.Core.NN.Nets.Models
                     continue;
                 }
             }
-            RegisterComponents();
             // The model is moved only for CUDA devices. For any other device it stays where it was
             // created.
             if (device != null && device.type == DeviceType.CUDA)

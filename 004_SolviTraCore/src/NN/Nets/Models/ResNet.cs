@@ -17,9 +17,6 @@ namespace SolviTra.Core.NN.Nets.Models
         private readonly Module<Tensor, Tensor> _bn1;
         private readonly Module<Tensor, Tensor> _relu;
         private readonly Module<Tensor, Tensor> _maxpool;
-        private readonly Module<Tensor, Tensor> _avgpool;
-        private readonly Module<Tensor, Tensor> _flatten;
-        private readonly Module<Tensor, Tensor> _fc;
         private readonly Func<int, Module<Tensor, Tensor>> _norm_layer;
 
         private int _dilation;
@@ -29,6 +26,11 @@ namespace SolviTra.Core.NN.Nets.Models
         private readonly Sequential _layer2 = Sequential();
         private readonly Sequential _layer3 = Sequential();
         private readonly Sequential _layer4 = Sequential();
+        // Declared after the stages so that children are registered in forward order, which
+        // IntermediateLayerGetter relies on.
+        private readonly Module<Tensor, Tensor> _avgpool;
+        private readonly Module<Tensor, Tensor> _flatten;
+        private readonly Module<Tensor, Tensor> _fc;
         private int _in_planes = 64;
 
         public ResNet(
@@ -55,14 +57,15 @@ namespace SolviTra.Core.NN.Nets.Models
             _groups = groups;
             _base_width = width_per_group;
 
-            // Each flag trades the stride of stages 2 to 4 for dilation. The default dilates only
-            // the last stage, so overall downsampling is 16 instead of 32. For example, a 224
-            // input ends at 14x14 rather than 7x7.
-            var (replaceStride1, replaceStride2, replaceStride3) = replace_stride_with_dilation ?? (false, false, true);
+            // Each flag trades the stride of stages 2 to 4 for dilation. For Bottleneck nets the
+            // default dilates only the last stage, so overall downsampling is 16 instead of 32. For
+            // example, a 224 input ends at 14x14 rather than 7x7. BasicBlock cannot dilate, so
+            // ResNet-18/34 keep all strides.
+            var (replaceStride1, replaceStride2, replaceStride3) = replace_stride_with_dilation ?? (false, false, expansion != 1);
 
             // The stem divides height and width by 4 before the first stage: 224 becomes 112 here
             // and 56 after the max pool.
-            _conv1 = Conv2d(input_channel, _in_planes, kernelSize: 7, stride: 2, padding: 3, dilation: 1, bias: false);
+            _conv1 = Conv2d(input_channel, _in_planes, kernel_size: 7, stride: 2, padding: 3, dilation: 1, bias: false);
             _bn1 = norm_layer(_in_planes);
             _relu = ReLU(inplace: true);
             _maxpool = MaxPool2d(kernel_size: 3, stride: 2, padding: 1);
@@ -219,7 +222,7 @@ namespace SolviTra.Core.NN.Nets.Models
             if (stride != 1 || _in_planes != planes * expansion)
             {
                 downsample = Sequential(
-                    Conv2d(_in_planes, planes * expansion, kernelSize: 1, stride: stride, bias: false),
+                    Conv2d(_in_planes, planes * expansion, kernel_size: 1, stride: stride, bias: false),
                     _norm_layer(planes * expansion));
             }
             modules.append(block(_in_planes, planes, stride, downsample, _groups, _base_width, dilation, _norm_layer));
@@ -300,10 +303,10 @@ namespace SolviTra.Core.NN.Nets.Models
                 if (norm_layer == null)
                     norm_layer = (c => BatchNorm2d(c));
 
-                _conv1 = Conv2d(in_planes, planes, kernelSize: 3, stride: stride, padding: 1, bias: false);
+                _conv1 = Conv2d(in_planes, planes, kernel_size: 3, stride: stride, padding: 1, bias: false);
                 _bn1 = norm_layer(planes);
                 _relu1 = ReLU(inplace: true);
-                _conv2 = Conv2d(planes, planes, kernelSize: 3, stride: 1, padding: 1, bias: false);
+                _conv2 = Conv2d(planes, planes, kernel_size: 3, stride: 1, padding: 1, bias: false);
                 _bn2 = norm_layer(planes);
                 _downsample = downsample;
                 RegisterComponents();
@@ -372,7 +375,7 @@ namespace SolviTra.Core.NN.Nets.Models
                 _relu1 = ReLU(inplace: true);
                 // Padding equal to dilation keeps height and width unchanged at stride 1 for a 3x3
                 // kernel.
-                _conv2 = Conv2d(width, width, kernelSize: 3, stride: stride, padding: dilation, groups: groups, dilation: dilation, bias: false);
+                _conv2 = Conv2d(width, width, kernel_size: 3, stride: stride, padding: dilation, groups: groups, dilation: dilation, bias: false);
                 _bn2 = norm_layer(width);
                 _relu2 = ReLU(inplace: true);
                 _conv3 = Conv2d(width, expansion * planes, 1, 1, 0, bias: false);

@@ -20,14 +20,17 @@ namespace SolviTra.Core.NN.Nets.Modules
             this.RegisterComponents();
 
             int layersToFind = 0;
-            // Modules are stored in named_modules order, and the loop stops once every requested
-            // layer has been seen. Layers after the last requested one are never kept or run.
-            foreach (var (key, value) in model.named_modules())
+            // Direct children are stored in registration order, which must be the model's forward
+            // order, and the loop stops once every requested layer has been seen. Layers after the
+            // last requested one, such as a classification head, are never kept or run. Each kept
+            // layer is registered here so its parameters are trained, saved and moved.
+            foreach (var (key, value) in model.named_children())
             {
                 var layerName = key;   // key
                 var module = value; // value
 
                 _layers[layerName] = module;
+                register_module(layerName, module);
 
                 if (_returnLayers.ContainsKey(layerName))
                 {

@@ -2,7 +2,7 @@ using SolviTra.Core.Infrastructure.History;
 using SolviTra.Core.VisualTree.Common;
 using SolviTra.Core.VisualTree.Shapes;
 
-namespace SolviTra.VisualTree.HistoryCommands
+namespace SolviTra.Core.VisualTree.HistoryCommands
 {
     public class ReshapeVisualTreeNodeCommand : HistoryCommand
     {

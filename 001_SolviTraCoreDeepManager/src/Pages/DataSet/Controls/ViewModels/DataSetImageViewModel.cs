@@ -84,7 +84,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		public ControlInteractor ControlInteractor { get; }
 		public DrawingPropertyMap DrawingPropertyMap { get; }
 		public ControlPropertyMap ControlPropertyMap { get; }
-		private ChannelType _lastChannelType = ChannelType.BGR;
+		private ChannelType _lastChannelType = ChannelType.All;
 		private bool CurrentHistOn { get; set; } = false;
 		private bool CurrentHsvOn { get; set; } = false;
 		private ShellMessenger.NodeShape _lastDrawingNodeShape = ShellMessenger.NodeShape.Invalid;
@@ -264,7 +264,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			// A single-channel view chosen earlier is reapplied to the new image, but only when
 			// that image has exactly three channels. OpenCV stores channels in B, G, R order, so
 			// Red is index 2.
-			if (_lastChannelType != ChannelType.BGR && currentImage.NumberOfChannels == 3)
+			if (_lastChannelType != ChannelType.All && currentImage.NumberOfChannels == 3)
 			{
 				var channels = MatHelper.SplitChannels(currentImage.Mat);
 				currentImage = _lastChannelType switch
@@ -623,7 +623,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				ChannelType.Blue => new CVImage(channels[0]),
 				ChannelType.Green => new CVImage(channels[1]),
 				ChannelType.Red => new CVImage(channels[2]),
-				ChannelType.BGR => new CVImage(GetCurrentImage().Mat),
+				ChannelType.All => new CVImage(GetCurrentImage().Mat),
 				_ => throw new Exception()
 			};
 			_onZoomFit = false;

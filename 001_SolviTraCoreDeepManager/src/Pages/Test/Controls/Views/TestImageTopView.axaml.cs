@@ -14,20 +14,11 @@ using SolviTra.Avalonia.Infrastructure.Localization;
 
 namespace SolviTra.Core.DeepManager.Pages.Test.Controls.Views;
 
-public class TestImageTopView : UserControl
+public partial class TestImageTopView : UserControl
 {
     public TestImageTopView()
     {
         InitializeComponent();
     }
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.5.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

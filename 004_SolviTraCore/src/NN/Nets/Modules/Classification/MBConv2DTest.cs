@@ -117,12 +117,12 @@ List<float> input_OP = input.data<float>().ToList();
 List<float> x_OP = x.data<float>().ToList();
             x = _bn_in.forward(x);
 List<float> x_1 = x.data<float>().ToList();
-            x = functional.relu(x);
+            x = nn.functional.relu(x);
 List<float> x_2 = x.data<float>().ToList();
             x = _depthwise_conv.forward(x);
 List<float> x_3 = x.data<float>().ToList();
             x = _depthwise_conv_bn.forward(x);
-            x = functional.relu(x);
+            x = nn.functional.relu(x);
             x = _se_layer.forward(x);
             x = _conv_out.forward(x);
             x = _bn_out.forward(x);
@@ -131,7 +131,7 @@ List<float> x_3 = x.data<float>().ToList();
             // projected before the add. An element-wise add needs equal shapes.
             if (_is_channel_resized)
             {
-                Tensor cc = functional.relu(_bn_connect.forward(input));
+                Tensor cc = nn.functional.relu(_bn_connect.forward(input));
                 cc = _conv_connect.forward(cc);
                 var final = cc.add(x);
 

@@ -34,8 +34,8 @@ namespace SolviTra.Core.NN.Nets.Modules.Classification
 
             // Expects a 4-D input whose channel count equals num_channels. Pooling to 1x1 gives
             // one mean per channel, shaped [N, C].
-            var y = functional.adaptive_avg_pool2d(input, new long[] { 1, 1 }).view(batch_size, channel_size);
-            y = _fc2.forward(functional.relu(_fc1.forward(y))).sigmoid();
+            var y = nn.functional.adaptive_avg_pool2d(input, new long[] { 1, 1 }).view(batch_size, channel_size);
+            y = _fc2.forward(nn.functional.relu(_fc1.forward(y))).sigmoid();
             // Broadcasts each channel's gate over its whole map.
             y = input * (y.view(batch_size, channel_size, 1, 1).expand_as(input));
             return y;

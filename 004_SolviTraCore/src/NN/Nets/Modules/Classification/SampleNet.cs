@@ -219,34 +219,34 @@ public class SampleNet : ModuleTensor
         var y_m1 = _mb_conv1.forward(y_cn1);
         var y_m2 = _mb_conv2.forward(y_m1);
         // Each 2x2 pool halves height and width. After four of them a 128-pixel side is down to 8.
-        y_m2 = functional.max_pool2d(y_m2, (2, 2));
+        y_m2 = nn.functional.max_pool2d(y_m2, (2, 2));
 
         var y_m3 = _mb_conv3.forward(y_m2);
         var y_m4 = _mb_conv4.forward(y_m3);
-        y_m4 = functional.max_pool2d(y_m4, (2, 2));
+        y_m4 = nn.functional.max_pool2d(y_m4, (2, 2));
 
         var y_m5 = _mb_conv5.forward(y_m4);
         var y_m6 = _mb_conv6.forward(y_m5);
         var y_m7 = _mb_conv7.forward(y_m6);
         var y_m8 = _mb_conv8.forward(y_m7);
         var y_m9 = _mb_conv9.forward(y_m8);
-        y_m9 = functional.max_pool2d(y_m9, (2, 2));
+        y_m9 = nn.functional.max_pool2d(y_m9, (2, 2));
 
         var y_m10 = _mb_conv10.forward(y_m9);
         var y_m11 = _mb_conv11.forward(y_m10);
         var y_m12 = _mb_conv12.forward(y_m11);
-        y_m12 = functional.max_pool2d(y_m12, (2, 2));
+        y_m12 = nn.functional.max_pool2d(y_m12, (2, 2));
 
         var y_m13 = _mb_conv13.forward(y_m12);
         var y_m14 = _mb_conv14.forward(y_m13);
         var y_m15 = _mb_conv15.forward(y_m14);
         var y_m16 = _mb_conv16.forward(y_m15);
 
-        y_m16 = functional.relu(_bn_head.forward(y_m16));
+        y_m16 = nn.functional.relu(_bn_head.forward(y_m16));
 
         y_m16 = _conv_head.forward(y_m16);
         // With an 8x8 map left, this pool reduces each class map to a single score.
-        y_m16 = functional.max_pool2d(y_m16, (8, 8));
+        y_m16 = nn.functional.max_pool2d(y_m16, (8, 8));
 
         return y_m16;
     }

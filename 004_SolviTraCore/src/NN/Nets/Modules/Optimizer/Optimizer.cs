@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using TorchSharp.Modules;
 using SolviTra.Core.NN.Helpers.TorchSharpHelpers;
+using static TorchSharp.torch;
 using static TorchSharp.torch.optim.lr_scheduler;
 using Adam = TorchSharp.Modules.Adam;
 using AdamW = TorchSharp.Modules.AdamW;
@@ -47,5 +48,18 @@ namespace SolviTra.Core.NN.Nets.Modules.Optimizer
         public abstract void Step();
 
         public abstract StateDictionary StateDictionary();
+
+        // The base class keeps no parameter groups or native handle of its own, so TorchSharp's
+        // optimizer calls are forwarded to the wrapped optimizer.
+        public override void zero_grad() => ZeroGradient();
+
+        public override Tensor step(Func<Tensor> closure = null)
+        {
+            var loss = closure?.Invoke();
+            Step();
+            return loss;
+        }
+
+        public override StateDictionary state_dict() => StateDictionary();
     }
 }

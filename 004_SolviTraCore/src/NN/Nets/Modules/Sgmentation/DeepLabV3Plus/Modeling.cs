@@ -31,8 +31,9 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation.DeepLabV3Plus
                 aspp = [6, 12, 18];
             }
 
-            var backbone = new ResNet(ResNet.LayerType.ResNet50, input_width, input_height, input_channel, num_classes,
-                groups: 1, width_per_group: 64, device: device, cifar_head: true);
+            var backbone = new ResNet(ResNet.LayerType.R050, input_width, input_height, input_channel, num_classes,
+                groups: 1, width_per_group: 64, device: device,
+                replace_stride_with_dilation: (replaceStideWithDilation[0], replaceStideWithDilation[1], replaceStideWithDilation[2]));
 
             // 2048 and 256 are the channel widths of ResNet-50's layer4 and layer1 outputs, which
             // become "out" and "low_level".

@@ -1,0 +1,5 @@
+namespace SolviTra.Avalonia.Common.Notification.Services;
+
+public class NotificationService : INotificationService
+{
+}

@@ -1,0 +1,105 @@
+using System.Drawing;
+using System.Runtime.InteropServices;
+using Emgu.CV;
+using Emgu.CV.CvEnum;
+using Emgu.CV.Structure;
+using SolviTra.Core.Image.Enum;
+using SolviTra.Core.Image.Helpers;
+using Xunit;
+
+namespace SolviTra.Tests.Image;
+
+public class MatHelperTests
+{
+    [Fact]
+    public void ConvertColor_MapsBetweenGrayBgrAndBgra()
+    {
+        using var gray = ImageTestData.GradientMat(4, 3);
+
+        using var bgr = gray.ConvertColor(ColorFormat.BGR);
+        using var bgra = gray.ConvertColor(ColorFormat.BGRA);
+        using var back = ImageTestData.Filled(2, 2, 3, 0, 0, 255).ConvertColor(ColorFormat.Gray);
+
+        Assert.Equal(new byte[] { 32, 32, 32 }, bgr.GetValue(2, 3));
+        Assert.Equal(new byte[] { 32, 32, 32, 255 }, bgra.GetValue(2, 3));
+        Assert.Equal(new byte[] { 76 }, back.GetValue(1, 1));
+    }
+
+    [Fact]
+    public void PaddingAndResize_KeepsTheAspectRatioAndCentres()
+    {
+        using var src = ImageTestData.Filled(400, 200, 1, 100);
+
+        using var result = src.PaddingAndResize(300, 300, true);
+
+        Assert.Equal(new Size(300, 300), result.Size);
+        Assert.Equal(0, result.GetValue(74, 150)[0]);
+        Assert.Equal(100, result.GetValue(75, 150)[0]);
+        Assert.Equal(100, result.GetValue(224, 0)[0]);
+        Assert.Equal(0, result.GetValue(225, 150)[0]);
+    }
+
+    [Fact]
+    public void Labeling_FindsADrawnRectangle()
+    {
+        using var image = ImageTestData.Filled(64, 64, 1, 0);
+        CvInvoke.Rectangle(image, new Rectangle(10, 20, 20, 15), new MCvScalar(255), -1);
+
+        var rects = MatHelper.Labeling(image, 5, 5, out List<Mat> labeled, out var contours);
+        var none = MatHelper.Labeling(image, 20, 20, out List<Mat> _, out var _);
+
+        var rect = Assert.Single(rects);
+        Assert.Equal(1, contours.Size);
+        Assert.Equal(19.5f, rect.Center.X, 0.01f);
+        Assert.Equal(27f, rect.Center.Y, 0.01f);
+        Assert.Equal(19f * 14f, rect.Size.Width * rect.Size.Height, 0.01f);
+        Assert.Equal(2, labeled[0].GetValue(27, 19)[0]);
+        Assert.Equal(1, labeled[0].GetValue(0, 0)[0]);
+        Assert.Empty(none);
+    }
+
+    [Fact]
+    public void CropRoi_PadsWhatLiesOutsideWithZeros()
+    {
+        using var mat = ImageTestData.GradientMat(10, 8);
+
+        Assert.True(MatHelper.CropRoi(mat, new Rectangle(-2, 6, 4, 4), out Mat cropped));
+
+        Assert.Equal(new Size(4, 4), cropped.Size);
+        Assert.Equal(0, cropped.GetValue(0, 1)[0]);
+        Assert.Equal(6, cropped.GetValue(0, 2)[0]);
+        Assert.Equal(17, cropped.GetValue(1, 3)[0]);
+        Assert.Equal(0, cropped.GetValue(2, 3)[0]);
+        Assert.False(MatHelper.CropRoi(mat, new Rectangle(0, 0, 0, 3), out _));
+    }
+
+    /// <summary>
+    /// An RGGB mosaic of one colour (B 50, G 100, R 200): the gray branch must give the gray of
+    /// the colour branch's result.
+    /// </summary>
+    [Fact]
+    public void BayerFilter_GrayAndColourAgree()
+    {
+        const int w = 12, h = 10;
+        var raw = new byte[w * h];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+                raw[y * w + x] = (byte)((y % 2, x % 2) switch { (0, 0) => 200, (1, 1) => 50, _ => 100 });
+        var gray = new byte[w * h];
+        var bgr = new byte[w * h * 3];
+        var handle = GCHandle.Alloc(raw, GCHandleType.Pinned);
+        try
+        {
+            Assert.True(MatHelper.BayerFilter(handle.AddrOfPinnedObject(), w, h, BayerType.RG, 1, gray, out _));
+            Assert.True(MatHelper.BayerFilter(handle.AddrOfPinnedObject(), w, h, BayerType.RG, 3, bgr, out _));
+        }
+        finally
+        {
+            handle.Free();
+        }
+
+        int centre = 5 * w + 6;
+        Assert.Equal(new byte[] { 50, 100, 200 }, bgr[(centre * 3)..(centre * 3 + 3)]);
+        Assert.InRange(gray[centre], 122, 126);
+    }
+}

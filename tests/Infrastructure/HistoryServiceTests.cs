@@ -1,0 +1,50 @@
+using SolviTra.Core.Infrastructure.History;
+using SolviTra.Core.Infrastructure.Spatials;
+using SolviTra.Core.VisualTree.HistoryCommands;
+using SolviTra.Tests.VisualTree;
+using Xunit;
+
+namespace SolviTra.Tests.Infrastructure;
+
+public class HistoryServiceTests
+{
+    [Fact]
+    public void UndoRedo_MoveNodeCommand()
+    {
+        var node = new TestNode();
+        var history = new HistoryService();
+        var undoable = new List<bool>();
+        history.UndoableChanged += undoable.Add;
+
+        history.Do(new AddPositionVisualTreeNodeCommand(node, new Vector2d(3, 4), false));
+        Assert.Equal(new Vector2d(3, 4), node.Position);
+        history.Undo();
+        Assert.Equal(new Vector2d(0, 0), node.Position);
+        history.Redo();
+        Assert.Equal(new Vector2d(3, 4), node.Position);
+        Assert.Equal([true, false, true], undoable);
+    }
+
+    [Fact]
+    public void GroupUndoesAsOne_AndNewCommandDropsRedoTail()
+    {
+        TestNode a = new(), b = new();
+        var history = new HistoryService();
+        history.Do(new HistoryCommandGroup(
+        [
+            new AddPositionVisualTreeNodeCommand(a, new Vector2d(1, 0), false),
+            new AddPositionVisualTreeNodeCommand(b, new Vector2d(0, 1), false),
+        ]));
+        Assert.Equal((new Vector2d(1, 0), new Vector2d(0, 1)), (a.Position, b.Position));
+
+        history.Undo();
+        Assert.Equal((new Vector2d(0, 0), new Vector2d(0, 0)), (a.Position, b.Position));
+
+        history.Do(new SetTransformVisualTreeNodeCommand(a, 5, 5, 0));
+        history.Redo();
+        Assert.Equal((new Vector2d(5, 5), new Vector2d(0, 0)), (a.Position, b.Position));
+        history.Undo();
+        history.Undo();
+        Assert.Equal(new Vector2d(0, 0), a.Position);
+    }
+}
