@@ -18,7 +18,7 @@ namespace Emgu.CV
         private static OCV.Point2f[] P(PointF[] points) => Array.ConvertAll(points, P);
         private static PointF[] P(OCV.Point2f[] points) => Array.ConvertAll(points, p => new PointF(p.X, p.Y));
         private static OCV.Mat[] M(VectorOfMat mats) => mats.Items.Select(m => m.Cv).ToArray();
-        private static OCV.Mat? In(IInputArray? array) => array?.Cv;
+        private static OCV.InputArray? In(IInputArray? array) => array is null ? null : (OCV.InputArray)array.Cv;
 
         #region Image processing
 
@@ -168,9 +168,7 @@ namespace Emgu.CV
 
         public static void Merge(VectorOfMat mv, IOutputArray dst)
         {
-            using var merged = new OCV.Mat();
-            OCV.Cv2.Merge(M(mv), merged);
-            merged.CopyTo(dst.Cv);
+            OCV.Cv2.Merge(M(mv), dst.Cv);
             dst.Written();
         }
 
@@ -293,7 +291,7 @@ namespace Emgu.CV
 
         public static void Rodrigues(IInputArray src, IOutputArray dst, IOutputArray? jacobian = null)
         {
-            OCV.Cv2.Rodrigues(src.Cv, dst.Cv, jacobian?.Cv);
+            OCV.Cv2.Rodrigues(src.Cv, dst.Cv, jacobian is null ? null : (OCV.OutputArray)jacobian.Cv);
             dst.Written();
             jacobian?.Written();
         }

@@ -148,17 +148,19 @@ namespace Emgu.CV
                 throw new IOException($"The image could not be written to {fileName}.");
         }
 
-        public static Mat operator -(double value, Mat mat)
-        {
-            var result = new OCV.Mat();
-            OCV.Cv2.Subtract(new OCV.Scalar(value), mat.Cv, result);
-            return new Mat(result);
-        }
+        // Arithmetic applies the value to every channel and saturates to the Mat's depth.
+        public static Mat operator +(Mat mat, double value) => Arithmetic(result => OCV.Cv2.Add(mat.Cv, OCV.Scalar.All(value), result));
 
-        public static Mat operator -(Mat mat, double value)
+        public static Mat operator -(Mat mat, double value) => Arithmetic(result => OCV.Cv2.Subtract(mat.Cv, OCV.Scalar.All(value), result));
+
+        public static Mat operator -(double value, Mat mat) => Arithmetic(result => OCV.Cv2.Subtract(OCV.Scalar.All(value), mat.Cv, result));
+
+        public static Mat operator *(double scale, Mat mat) => Arithmetic(result => mat.Cv.ConvertTo(result, mat.Cv.Type(), scale));
+
+        private static Mat Arithmetic(Action<OCV.Mat> compute)
         {
             var result = new OCV.Mat();
-            OCV.Cv2.Subtract(mat.Cv, new OCV.Scalar(value), result);
+            compute(result);
             return new Mat(result);
         }
 
@@ -166,20 +168,17 @@ namespace Emgu.CV
     }
 
     /// <summary>
-    /// A one-channel matrix whose elements live in the managed Data array; OpenCV reads and
-    /// writes that array through a pinned header.
+    /// A one-channel matrix whose elements live in the managed Data array. OpenCV works on a
+    /// native copy: Data is copied in whenever OpenCV reads the matrix and copied back after it
+    /// wrote into it.
     /// </summary>
     public class Matrix<TDepth> : IInputOutputArray where TDepth : struct
     {
-        private OCV.Mat _header;
+        private OCV.Mat? _native;
 
         public Matrix(int rows, int cols) : this(new TDepth[rows, cols]) { }
 
-        public Matrix(TDepth[,] data)
-        {
-            Data = data;
-            _header = CreateHeader(data);
-        }
+        public Matrix(TDepth[,] data) => Data = data;
 
         public TDepth[,] Data { get; private set; }
 
@@ -192,8 +191,6 @@ namespace Emgu.CV
             set => Data[row, col] = value;
         }
 
-        OCV.Mat IInputArray.Cv => _header;
-
         private static readonly OCV.MatType ElementType =
             typeof(TDepth) == typeof(double) ? OCV.MatType.CV_64FC1 :
             typeof(TDepth) == typeof(float) ? OCV.MatType.CV_32FC1 :
@@ -201,19 +198,36 @@ namespace Emgu.CV
             typeof(TDepth) == typeof(byte) ? OCV.MatType.CV_8UC1 :
             throw new NotSupportedException($"Matrix<{typeof(TDepth).Name}>");
 
-        // FromPixelData over a managed array keeps the array pinned for the header's lifetime.
-        private static OCV.Mat CreateHeader(TDepth[,] data) => OCV.Mat.FromPixelData(data.GetLength(0), data.GetLength(1), ElementType, data);
+        OCV.Mat IInputArray.Cv
+        {
+            get
+            {
+                _native ??= new OCV.Mat();
+                Copy(Data, header => header.CopyTo(_native));
+                return _native;
+            }
+        }
 
-        /// <summary>When OpenCV reallocated the header for another size, the result becomes the new Data.</summary>
+        /// <summary>OpenCV's result becomes Data, resized when OpenCV gave another size.</summary>
         void IInputArray.Written()
         {
-            if (_header.Rows == Rows && _header.Cols == Cols && _header.Type() == ElementType)
-                return;
-            OCV.Mat result = _header;
-            Data = new TDepth[result.Rows, result.Cols];
-            _header = CreateHeader(Data);
-            result.ConvertTo(_header, ElementType);
-            result.Dispose();
+            if (_native!.Rows != Rows || _native.Cols != Cols)
+                Data = new TDepth[_native.Rows, _native.Cols];
+            Copy(Data, header => _native.ConvertTo(header, ElementType));
+        }
+
+        private static void Copy(TDepth[,] data, Action<OCV.Mat> copy)
+        {
+            GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try
+            {
+                using var header = OCV.Mat.FromPixelData(data.GetLength(0), data.GetLength(1), ElementType, handle.AddrOfPinnedObject());
+                copy(header);
+            }
+            finally
+            {
+                handle.Free();
+            }
         }
 
         public void SetZero() => Array.Clear(Data);
@@ -223,18 +237,21 @@ namespace Emgu.CV
         /// <summary>This matrix with the columns of other appended on the right.</summary>
         public Matrix<TDepth> ConcateHorizontal(Matrix<TDepth> other)
         {
-            var result = new Matrix<TDepth>(Rows, Cols + other.Cols);
-            OCV.Cv2.HConcat(_header, other._header, result._header);
-            return result;
+            IOutputArray result = new Matrix<TDepth>(Rows, Cols + other.Cols);
+            OCV.Cv2.HConcat(((IInputArray)this).Cv, ((IInputArray)other).Cv, result.Cv);
+            result.Written();
+            return (Matrix<TDepth>)result;
         }
 
         public static Matrix<TDepth> operator *(Matrix<TDepth> a, Matrix<TDepth> b)
         {
-            var result = new Matrix<TDepth>(a.Rows, b.Cols);
-            OCV.Cv2.Gemm(a._header, b._header, 1, null, 0, result._header);
-            return result;
+            IOutputArray result = new Matrix<TDepth>(a.Rows, b.Cols);
+            using var none = new OCV.Mat();
+            OCV.Cv2.Gemm(((IInputArray)a).Cv, ((IInputArray)b).Cv, 1, none, 0, result.Cv);
+            result.Written();
+            return (Matrix<TDepth>)result;
         }
 
-        public void Dispose() => _header.Dispose();
+        public void Dispose() => _native?.Dispose();
     }
 }

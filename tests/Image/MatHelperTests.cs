@@ -40,6 +40,19 @@ public class MatHelperTests
     }
 
     [Fact]
+    public void Transform_ShiftsAndTurnsAboutTheCentre()
+    {
+        using var mat = ImageTestData.GradientMat(10, 8);
+
+        using var shifted = MatHelper.Transform(mat, 2, 1, 0, false);
+        using var turned = MatHelper.Transform(mat, 0, 0, 180, false);
+
+        Assert.Equal(22, shifted.GetValue(3, 4)[0]);
+        Assert.Equal(0, shifted.GetValue(0, 1)[0]);
+        Assert.Equal(97, turned.GetValue(0, 0)[0]);
+    }
+
+    [Fact]
     public void Labeling_FindsADrawnRectangle()
     {
         using var image = ImageTestData.Filled(64, 64, 1, 0);
@@ -71,6 +84,20 @@ public class MatHelperTests
         Assert.Equal(17, cropped.GetValue(1, 3)[0]);
         Assert.Equal(0, cropped.GetValue(2, 3)[0]);
         Assert.False(MatHelper.CropRoi(mat, new Rectangle(0, 0, 0, 3), out _));
+    }
+
+    [Fact]
+    public void CropRoi_SamplesBetweenPixelsAtFractionalPositions()
+    {
+        using var mat = ImageTestData.GradientMat(10, 8);
+
+        Assert.True(MatHelper.CropRoi(mat, new RotatedRect(new PointF(4.25f, 3f), new SizeF(4, 2), 0), true, out Mat cropped));
+        Assert.True(MatHelper.CropRoi(mat, new RotatedRect(new PointF(5f, 4f), new SizeF(4, 2), 90), true, out Mat turned));
+
+        // Pixel i of the upright crop samples the source at x = 2.25 + i, y = 2 + j; the turned
+        // crop runs down the source's columns 5 and 4.
+        Assert.Equal(new byte[] { 25, 35, 45, 55, 26, 36, 46, 56 }, cropped.MatToByteArray());
+        Assert.Equal(new byte[] { 52, 53, 54, 55, 42, 43, 44, 45 }, turned.MatToByteArray());
     }
 
     /// <summary>

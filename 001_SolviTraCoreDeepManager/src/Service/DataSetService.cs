@@ -1,10 +1,10 @@
+using Avalonia.Threading;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Core.Trainer;
 using SolviTra.Core.DeepManager.Models;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Infomation;
-using SolviTra.Core.NN.Inferencer;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Nets.Common;
 using SolviTra.Core.NN.Services;
@@ -38,8 +38,8 @@ namespace SolviTra.Core.DeepManager.Service
         #region Variables
 
         /// <summary>
-        /// Only Paused is ever assigned in the code here; Running is never set, so
-        /// CurrentBackModelState reports Stopped or Paused.
+        /// Running is set when a trainer starts and Paused when it is paused; Stopped is the
+        /// state before the first start.
         /// </summary>
         public enum BackModelState
         {
@@ -115,9 +115,10 @@ namespace SolviTra.Core.DeepManager.Service
                     // callers should read IsModelLoaded.
                     this.IsModelLoaded = inet.Load(ModelName, out _, true);
 
-                    for (int i = 0; i < ProjectInfo.ClassesInfoList.Count; i++)
+                    // Class ids run from -1 ("-") to Count-2, so the loop stops one short of Count.
+                    for (int i = 0; i < ProjectInfo.ClassesInfoList.Count - 1; i++)
                     {
-                        // Class colors map to 1-based indices; with three classes, colors 0,1,2
+                        // Class colors map to 1-based indices; with class ids 0,1,2, colors 0,1,2
                         // map to 1,2,3, leaving 0 for no class.
                         inet.ColorMap[ClassInfoList.i2Color[i]] = i + 1;
                     }
@@ -160,6 +161,8 @@ namespace SolviTra.Core.DeepManager.Service
                     {
                         return;
                     }
+
+                    CurrentBackModelState = BackModelState.Running;
                 }
                 catch (Exception ex)
                 {
@@ -236,7 +239,9 @@ namespace SolviTra.Core.DeepManager.Service
             // output; a non-SegGrayInputData input is skipped.
             siData.ImageInfo.AiLabelPredict = ClassInfoList.i2s[siData.ImageInfo.LabelInfos.First().Class];
 
-            ProjectInfo.ImageInfoList.AiLabelUpdate(siData.ImageInfo);
+            // The trainer raises its events on its own thread; the list and its rows are updated
+            // on the UI thread.
+            Dispatcher.UIThread.Post(() => ProjectInfo.ImageInfoList.AiLabelUpdate(siData.ImageInfo));
         }
 
         private int MaxIndex(float[] values)

@@ -51,6 +51,8 @@ public class TestingService
 
     public INeuralNet Network { get; private set; } = null;
     private IFeeder Feeder {  get; set; } = null;
+    // The pipe test keeps its own feeder, so neither mode runs on the other's.
+    private ComFeeder ComFeeder { get; set; } = null;
     private TesterBase Tester { get; set; } = null;
     private ComTesterBase ComTester { get; set; } = null;
 
@@ -144,17 +146,22 @@ public class TestingService
 
     public void StartOrPause()
     {
-        if (Feeder is null)
-        {
-            Feeder = new Feeder(ProjectInfo, FeederType.Train);
-        }
-
         if (CurrentTastingState != TestingState.Running)
         {
             // Without a built network and a successful load, the call does nothing and the state
             // stays as it was.
             if (!(Network is not null && IsModelLoaded)) { return; }
-            Feeder.FeederType = FeederType.Train;
+            // A paused test goes on where it was.
+            if (Tester is { IsPaused: true, IsStopped: false })
+            {
+                Tester.Resume();
+                CurrentTastingState = TestingState.Running;
+                return;
+            }
+            // Each run gets a new feeder over the test images: a test set feeder reads them once
+            // and does not start over.
+            (Feeder as IDisposable)?.Dispose();
+            Feeder = new Feeder(ProjectInfo, ProjectInfo.TestKey);
             SetupFeeder(Feeder, ProjectInfo.TrainImagePath);
             Feeder.Run();
 
@@ -204,17 +211,20 @@ public class TestingService
 
     public void ComStartOrPause()
     {
-        if (Feeder is null)
-        {
-            Feeder = new ComFeeder(ProjectInfo, FeederType.Com);
-        }
-        // The feeder is set up again on every call, including the pause branch.
-        SetupFeeder(Feeder, ProjectInfo.ValidationImagePath);
-
         if (CurrentTastingState != TestingState.ComRunning)
         {
             if (!(Network is not null && IsModelLoaded)) { return; }
-            ComTester = new ComTesterBase(Network, Feeder, ProjectInfo) { MinibatchSize = 1};
+            // A paused pipe test goes on where it was.
+            if (ComTester is { IsPaused: true, IsStopped: false })
+            {
+                ComTester.Resume();
+                CurrentTastingState = TestingState.ComRunning;
+                return;
+            }
+            // The feeder connects to the pipe once and is set up again on every new start.
+            ComFeeder ??= new ComFeeder(ProjectInfo, ProjectInfo.ComTestKey);
+            SetupFeeder(ComFeeder, ProjectInfo.ValidationImagePath);
+            ComTester = new ComTesterBase(Network, ComFeeder, ProjectInfo) { MinibatchSize = 1};
 
             ConfuseMatrix.Clear();
             int classCount = ProjectInfo.ClassesInfoList.Count;
@@ -228,7 +238,7 @@ public class TestingService
         }
         else
         {
-            Tester?.Pause();
+            ComTester?.Pause();
             CurrentTastingState = TestingState.ComStopped;
         }
     }
@@ -236,6 +246,11 @@ public class TestingService
     public void ComStop()
     {
         CurrentTastingState = TestingState.ComStopped;
+
+        // The tester ends after its current message; the feeder takes no more messages until the
+        // next start.
+        ComTester?.Stop();
+        ComFeeder?.Stop();
     }
 
     private void SetupFeeder(IFeeder feeder, string imagePath)
@@ -283,7 +298,7 @@ public class TestingService
                 foreach (var value in keyValuePair.Value)
                 {
                     if (value is not ImageData data) continue;
-                    UpdatedImageInfo = new ImageInfo() { FullPath = data.FileFullName, Detected = ClassInfoList.i2s[selectMin.Index] + $"({selectMin.Value:0}%)"};
+                    UpdatedImageInfo = new ImageInfo() { FullPath = data.FileFullName, LabelInfos = data.ImageInfo.LabelInfos, Detected = ClassInfoList.i2s[selectMin.Index] + $"({selectMin.Value:0}%)"};
                 }
             } 
         }
@@ -306,7 +321,7 @@ public class TestingService
                  
             List<Mat> label = null;
             VectorOfVectorOfPoint? contoursIndexs = null;
-            MatHelper.Labeling(rectMat, 0, 0, ref label, ref contoursIndexs, 1, 2);
+            MatHelper.Labeling(rectMat, 0, 0, out label, out contoursIndexs, 1, 2);
 
             // 만약 Segmentation의 MinibathData가 ImageData라면
             foreach (var keyValuePair in minibatch)
@@ -329,7 +344,7 @@ public class TestingService
                         // 실제 vaildation이미지 resized해서 저장
                         var inputNewMat = new Mat();
                         CvInvoke.CvtColor(imageData.OriginImage, inputNewMat, ColorConversion.Gray2Bgr);
-                        var newMat = MatHelper.RoiResize(inputNewMat, outputMat, roi, true);
+                        var newMat = MatHelper.RoiResize(inputNewMat, openmap, roi, true);
                         // The map is written beside the source image, e.g. "a.png" in a folder
                         // gives "a_tested(ProbabilityMap).png" there, overwriting any earlier
                         // result.
@@ -384,7 +399,8 @@ public class TestingService
             if (!double.IsNaN(rightPercentage) && !double.IsNaN(wrongPercentage))
             {
                 //When image is ZERO, Nan value is calculated
-                ProjectInfo.ClassesInfoList.UpdateResult(i, $"{rightPercentage:0}%", $"{wrongPercentage:0}%");
+                // i is a class id; its place in the class list is one further on, after "-".
+                ProjectInfo.ClassesInfoList.UpdateResult(i + 1, $"{rightPercentage:0}%", $"{wrongPercentage:0}%");
             }
         }
         // Finishing a test always stops the tester and detaches the handlers.

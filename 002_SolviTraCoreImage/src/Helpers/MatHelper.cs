@@ -258,10 +258,11 @@ public static class MatHelper
             return false;
         }
 
-        // The square around the circle through the vertices contains the rectangle at any angle,
-        // so rotating that square loses no pixels of the roi.
+        // The square around the circle through the vertices, its edges rounded outwards, contains
+        // the rectangle at any angle, so rotating that square loses no pixels of the roi.
         var distance = (float)Distance(roi.Center, roi.GetVertices()[0]);
-        var circumRect = Rectangle.Ceiling(new RectangleF(roi.Center.X - distance, roi.Center.Y - distance, distance * 2, distance * 2));
+        var circumRect = Rectangle.FromLTRB((int)Math.Floor(roi.Center.X - distance), (int)Math.Floor(roi.Center.Y - distance),
+            (int)Math.Ceiling(roi.Center.X + distance), (int)Math.Ceiling(roi.Center.Y + distance));
 
         var paddingLeft = 0 - circumRect.X;
         var paddingTop = 0 - circumRect.Y;

@@ -125,9 +125,12 @@ namespace SolviTra.Core.Image.ImageManagements
                 int roiY = (int)Math.Floor(offsetY);
                 double tempOffsetX = offsetX - roiX;
                 double tempOffsetY = offsetY - roiY;
+                // The window starts at offsetX - 1, so image pixel roiX lies at 1 - tempOffsetX in
+                // it (0.7 for offset 10.3). Resampling from there, one pixel wider than the ROI,
+                // puts the ROI and its partial last pixel back on the image's whole pixels.
                 if (!imageOperationService.CropRoi(
                     tempOriginImage,
-                    new DoubleRotatedRect(tempOffsetX, tempOffsetY, tempOffsetX + roiImage.Width + 1, tempOffsetY + roiImage.Height + 1, 0),
+                    new DoubleRotatedRect(1 - tempOffsetX, 1 - tempOffsetY, 1 - tempOffsetX + roiImage.Width + 1, 1 - tempOffsetY + roiImage.Height + 1, 0),
                     true,
                     out tempTargetImage) || tempTargetImage == null)
                 {
@@ -137,7 +140,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 // Pasted back at whole-pixel coordinates, so all resampling happens in the
                 // temporary images.
                 if (!imageOperationService.CopyRoi(
-                    Image, tempOriginImage, new Point(roiX, roiY)))
+                    Image, tempTargetImage, new Point(roiX, roiY)))
                 {
                     LogHelper.Error($"{nameof(LocalImage)}.{nameof(WriteRoiImage)}: {nameof(imageOperationService)}.{nameof(imageOperationService.CopyRoi)} 메서드가 false 를 반환함");
                     return false;

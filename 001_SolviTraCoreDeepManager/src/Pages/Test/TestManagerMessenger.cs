@@ -24,10 +24,10 @@ public class TestManagerMessenger {
         TestStopCommandClicked?.Invoke();
     }
 
-    internal delegate void TestStateChangeCommandExecutedEventHandler();
+    internal delegate void TestStateChangeCommandExecutedEventHandler(Service.TestingService.TestingState testingState);
     internal event TestStateChangeCommandExecutedEventHandler? TestStateChanged;
-    internal void OnTestStateChanged() {
-        TestStateChanged?.Invoke();
+    internal void OnTestStateChanged(Service.TestingService.TestingState testingState) {
+        TestStateChanged?.Invoke(testingState);
     }
 
     /// <summary>

@@ -1,7 +1,5 @@
-using SolviTra.Core.DeepManager.Core.Event;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.NN.Services;
-using SolviTra.Core.TimeChecker;
 
 namespace DeepManager.Services
 {

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using SolviTra.Core.Image;
 using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.Infrastructure.Spatials;
-using SolviTra.Core.VisualTree.Interface;
 using SolviTra.Core.NN.Trainer;
 
 namespace DeepManager.Structure

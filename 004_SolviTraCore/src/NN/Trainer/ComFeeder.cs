@@ -1,16 +1,10 @@
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Util;
-using SolviTra.Core.DeepManager.Core.DeepTests;
 using SolviTra.Core.DeepManager.Core.Infomation;
-using SolviTra.Core.DeepManager.Core.Nets.Common;
-using SolviTra.Core.Infrastructure.Enums;
 using SolviTra.Core.Infrastructure.Logging;
-using SolviTra.Core.Infrastructure.Projects;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Nets.Common;
-using SolviTra.Core.NN.Results;
-using SolviTra.Core.NN.Trainer.Messages;
 using System.IO.Pipes;
 using System.Text;
 

@@ -1,6 +1,5 @@
 using SolviTra.Core.Infrastructure.DataStructures;
 using SolviTra.Core.NN.Infomation;
-using SolviTra.Core.NN.Results;
 using System.IO;
 
 namespace SolviTra.Core.NN.Trainer

@@ -1,18 +1,13 @@
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Util;
-using SolviTra.Core.DeepManager.Core.DeepTests;
 using SolviTra.Core.DeepManager.Core.Infomation;
-using SolviTra.Core.DeepManager.Core.Nets.Common;
 using SolviTra.Core.Image.Helpers;
 using SolviTra.Core.Infrastructure.DataStructures;
-using SolviTra.Core.Infrastructure.Enums;
 using SolviTra.Core.Infrastructure.Logging;
-using SolviTra.Core.Infrastructure.Projects;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Nets.Common;
-using SolviTra.Core.NN.Results;
 using System.Drawing;
 
 namespace SolviTra.Core.NN.Trainer

@@ -1,4 +1,3 @@
-using SolviTra.Core.DeepManager.Core.Event;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.Infrastructure;
 using SolviTra.Core.Infrastructure.DataStructures;

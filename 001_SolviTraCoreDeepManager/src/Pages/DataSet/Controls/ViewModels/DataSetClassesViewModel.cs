@@ -11,16 +11,48 @@ using SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels;
 using ReactiveUI.Fody.Helpers;
 using SolviTra.Core.DeepManager.Shell.Controls.ViewModels;
 using SolviTra.Core.NN.Infomation;
-using SolviTra.Avalonia.CustomControl.MsgBoxes.ViewModels;
-using SolviTra.Core.Infrastructure.Common.Attribute;
 using SolviTra.Core.NN.Structure.VisualTreeStructures;
 using SolviTra.Core.DeepManager.Shell.Controls;
+using SolviTra.Core.NN.Nets;
+using ReactiveUI;
 
 namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels;
 
 public partial class DataSetClassesViewModel : ViewModelBase
 {
     public delegate DataSetClassesViewModel Factory(DataSetManagerMessenger dataSetManagerMessenger);
+
+    public DataSetClassesViewModel(ShellMessenger shellMessenger,
+                                   StatusLeftBarViewModel statusBarViewModel,
+                                   DataSetManagerMessenger dataSetManagerMessenger,
+                                   ProjectInfo projectInfo)
+    {
+        ShellMessenger = shellMessenger;
+        StatusBarViewModel = statusBarViewModel;
+        DataSetManagerMessenger = dataSetManagerMessenger;
+        ProjectInfo = projectInfo;
+
+        DataSetClassesListViewModels = new ObservableCollection<DataSetClassesListViewModel>();
+        DataSetClassesListViewModelMap = new Dictionary<string, DataSetClassesListViewModel>();
+
+        SelectionChangedCommand = ReactiveCommand.Create<DataSetClassesListViewModel>(SelectionChangedCommandAction);
+        ClassAddCommand = ReactiveCommand.Create(ClassAddCommandAction);
+        ClassRemoveCommand = ReactiveCommand.Create(ClassRemoveCommandAction);
+        ClassUpCommand = ReactiveCommand.Create(ClassUpCommandAction);
+        ClassDownCommand = ReactiveCommand.Create(ClassDownCommandAction);
+
+        ProjectInfo.ClassesInfoList.Added += ProjectInfo_ClassesInfosList_Added;
+        ProjectInfo.ClassesInfoList.Removed += ProjectInfo_ClassesInfoList_Removed;
+        ProjectInfo.ClassesInfoList.Updated += ProjectInfo_ClassesInfoList_Updated;
+        ProjectInfo.ClassesInfoList.ClassDowned += ProjectInfo_ClassesInfoList_ClassDowned;
+        ProjectInfo.ClassesInfoList.ClassUpped += ProjectInfo_ClassesInfoList_ClassUpped;
+        ProjectInfo.ClassesInfoList.ClassNameChanged += ProjectInfo_ClassesInfoList_ClassNameChanged;
+        ProjectInfo.ImageInfoList.Initialized += ProjectInfo_ImageInfoList_Initialized;
+        ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
+        ProjectInfo.ImageInfoList.AddedLabel += ProjectInfo_ImageInfoList_AddedLabel;
+        ProjectInfo.ImageInfoList.RemovingLabel += ProjectInfo_ImageInfoList_RemovingLabel;
+        DataSetManagerMessenger.DataSetImageViewLabelClassChanged += DataSetManagerMessenger_DataSetImageViewLabelClassChanged;
+    }
     private ShellMessenger ShellMessenger { get; }
     private StatusLeftBarViewModel StatusBarViewModel { get; }
     private DataSetManagerMessenger DataSetManagerMessenger { get; }
@@ -40,6 +72,10 @@ public partial class DataSetClassesViewModel : ViewModelBase
         }
 
         SelectedDataSetClassesListViewModel = dataSetClassesListViewModel;
+
+        // In a classification project, clicking a class row gives the current image that class.
+        if (ProjectInfo.EDeepType == DeepType.Classification)
+            DataSetManagerMessenger.OnDataSetPageImageClassChanged(dataSetClassesListViewModel.ClassInfo);
     }
     public ICommand ClassAddCommand { get; }
     private void ClassRemoveCommandAction()
@@ -262,6 +298,14 @@ public partial class DataSetClassesViewModel : ViewModelBase
         DataSetClassesListViewModelInit();
     }
 
+    /// <summary>
+    /// The row map is keyed by class name, so a renamed class is keyed again under its new name.
+    /// </summary>
+    private void ProjectInfo_ClassesInfoList_ClassNameChanged(ClassInfo classInfo, string newClassName)
+    {
+        DataSetClassesListViewModelMap = DataSetClassesListViewModels.ToDictionary(viewModel => viewModel.ClassInfo.Name);
+    }
+
     #region ViewModel   
     public partial class DataSetClassesListViewModel : ViewModelBase
     {
@@ -275,10 +319,19 @@ public partial class DataSetClassesViewModel : ViewModelBase
         public ClassInfo ClassInfo { get; set; }
         private ProjectInfo ProjectInfo { get; }
 
+        public DataSetClassesListViewModel(ProjectInfo projectInfo, ClassInfo classInfo)
+        {
+            ProjectInfo = projectInfo;
+            DataSetClassesUpdate(classInfo);
+            Index = $"{++_classIndex}";
+            PropertyChanged += DataSetClassesListViewModel_PropertyChanged;
+        }
+
         public void SyncClassInfo()
         {
-            // Stored upper-cased to match the form compared in the PropertyChanged handler.
-            ClassInfo.Color = Color.ToString().ToUpper();
+            // Stored as "#RRGGBB", the form ClassInfo colours take and the PropertyChanged handler
+            // compares.
+            ClassInfo.Color = $"#{Color.R:X2}{Color.G:X2}{Color.B:X2}";
             ClassInfo.Name = Name;
         }
 
@@ -309,9 +362,9 @@ public partial class DataSetClassesViewModel : ViewModelBase
             }
             else
             {
-                string hexColor = viewModel.Color.ToString().ToUpper();
-                // Both sides are upper-cased so that "#ff0000" and "#FF0000" count as the same
-                // colour.
+                string hexColor = $"#{viewModel.Color.R:X2}{viewModel.Color.G:X2}{viewModel.Color.B:X2}";
+                // Both sides are upper-cased "#RRGGBB" so that "#ff0000" and "#FF0000" count as
+                // the same colour.
                 if (viewModel.ClassInfo.Color.ToUpper() != hexColor)
                 {
                     ProjectInfo.ClassesInfoList.ClassColorChange(viewModel.ClassInfo, hexColor);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using SolviTra.Avalonia.Infrastructure.Common;
 using SolviTra.Core.DeepManager.Core.Infomation;
@@ -53,6 +54,36 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         }
 
         public delegate DataSetGroupViewModel Factory(DataSetManagerMessenger dataSetManagerMessenger);
+
+        public DataSetGroupViewModel(ShellMessenger shellMessenger,
+                                     StatusLeftBarViewModel statusBarViewModel,
+                                     DataSetManagerMessenger dataSetManagerMessenger,
+                                     ProjectInfo projectInfo)
+        {
+            ShellMessenger = shellMessenger;
+            StatusBarViewModel = statusBarViewModel;
+            DataSetManagerMessenger = dataSetManagerMessenger;
+            ProjectInfo = projectInfo;
+
+            // The keys of ImageInfoList.ImageGroupMap.
+            TrainSetKey = ProjectInfo.TrainKey.ToString();
+            ValidSetKey = ProjectInfo.ValidKey.ToString();
+            TestSetKey = ProjectInfo.TestKey.ToString();
+
+            ClassesInfoListGroupViewModels = new ObservableCollection<ClassesInfoListGroupViewModel>();
+            ClassesInfoListGroupViewModelMap = new Dictionary<string, ClassesInfoListGroupViewModel>();
+            AutoSplitGroupsCommand = ReactiveCommand.Create(AutoSplitGroupsCommandAction);
+
+            // A project opened or cleared rebuilds the rows.
+            ProjectInfo.ImageInfoList.Initialized += DataSetGroupsListViewModelInit;
+            ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
+            DataSetManagerMessenger.DataSetPageImageClassChanged += DataSetManagerMessenger_DataSetPageImageClassChanged;
+            ProjectInfo.ClassesInfoList.ClassNameChanged += ProjectInfo_ClassesInfoList_ClassNameChanged;
+            ProjectInfo.ClassesInfoList.Added += ProjectInfo_ClassesInfoList_Added;
+            ProjectInfo.ClassesInfoList.Removed += ProjectInfo_ClassesInfoList_Removed;
+            ProjectInfo.ClassesInfoList.ClassColorChanged += ProjectInfo_ClassesInfoList_ClassColorChanged;
+            ProjectInfo.ClassesInfoList.Updated += ProjectInfo_ClassesInfoList_Updated;
+        }
 
         #region Fields
 
@@ -131,7 +162,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                 if (info.LabelInfos.Last().Class != -1)
                     classSplit[info.LabelInfos.Last().Class].Add(info);
             });
-            classSplit.ForEach(cls => cls.Shuffle());
+            classSplit.ForEach(cls => RandomShuffle.Shuffle(cls));
 
             double validRatio = 0.1;
             double testRatio = 0.1;

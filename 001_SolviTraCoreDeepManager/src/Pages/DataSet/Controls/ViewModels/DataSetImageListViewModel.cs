@@ -10,6 +10,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Avalonia.Threading;
 using SolviTra.Avalonia.Infrastructure.Common;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs.Services;
 using SolviTra.Avalonia.Infrastructure.Common.Helpers;
@@ -85,6 +86,54 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         #region Factory
         public delegate DataSetImageListViewModel Factory(DataSetManagerMessenger dataSetManagerMessenger);
         #endregion
+
+        public DataSetImageListViewModel(ShellMessenger shellMessenger,
+                                         StatusLeftBarViewModel statusLeftBarViewModel,
+                                         DataSetManagerMessenger dataSetManagerMessenger,
+                                         IDialogService dialogService,
+                                         BackupData backupData,
+                                         ProjectInfo projectInfo,
+                                         DataSetService dataSetService)
+        {
+            ShellMessenger = shellMessenger;
+            StatusLeftBarViewModel = statusLeftBarViewModel;
+            DataSetManagerMessenger = dataSetManagerMessenger;
+            DialogService = dialogService;
+            BackupData = backupData;
+            ProjectInfo = projectInfo;
+            DataSetService = dataSetService;
+
+            KeyHashSet = new HashSet<Key>();
+            ShortcutKeyInit();
+            DataSetListViewModels = new ObservableCollection<DataSetListViewModel>();
+            DataSetListViewModelMap = new Dictionary<string, DataSetListViewModel>();
+            SelectedDataSetListViewModels = new List<DataSetListViewModel>();
+
+            ImageOpenCommand = ReactiveCommand.Create(ImageOpenCommandAction);
+            FolderOpenCommand = ReactiveCommand.Create(FolderOpenCommandAction);
+            DeleteCommand = ReactiveCommand.Create(DeleteCommandAction);
+            SelectionChangedCommand = ReactiveCommand.Create<SelectionChangedEventArgs?>(SelectionChangedCommandAction);
+            KeyDownCommand = ReactiveCommand.Create<KeyEventArgs?>(KeyDownCommandAction);
+            KeyUpCommand = ReactiveCommand.Create<KeyEventArgs?>(KeyUpCommandAction);
+            DragDropCommand = ReactiveCommand.Create<DragEventArgs>(DragDropCommandAction);
+            AILabelingCommand = ReactiveCommand.Create(AILabelingCommandAction);
+            ImageCollectCommand = ReactiveCommand.Create(ImageCollectCommandAction);
+            HotKeyGroupToTrainCommand = ReactiveCommand.Create(HotKeyGroupToTrainCommandAction);
+            HotKeyGroupToTestCommand = ReactiveCommand.Create(HotKeyGroupToTestCommandAction);
+            HotKeyGroupToValidCommand = ReactiveCommand.Create(HotKeyGroupToValidCommandAction);
+
+            DataSetManagerMessenger.DataSetPageImageClassChanged += DataSetManagerMessenger_DataSetPageImageClassChanged;
+            DataSetManagerMessenger.DataSetPageGroupChanged += DataSetManagerMessenger_DataSetPageGroupChanged;
+            ProjectInfo.ImageInfoList.Initialized += ProjectInfo_ImageInfoList_Initialized;
+            ProjectInfo.ImageInfoList.Removed += ProjectInfo_ImageInfoList_Removed;
+            ProjectInfo.ImageInfoList.Added += ProjectInfo_ImageInfoList_Added;
+            ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
+            ProjectInfo.ImageInfoList.AddedLabel += ProjectInfo_ImageInfoList_AddedLabel;
+            ProjectInfo.ImageInfoList.RemovedLabel += ProjectInfo_ImageInfoList_RemovedLabel;
+            ProjectInfo.ImageInfoList.AiLabelPredictUpdated += ProjectInfo_ImageInfoList_AiLabelPredictUpdated;
+            ProjectInfo.ClassesInfoList.ClassNameChanging += ProjectInfo_ClassesInfoList_ClassNameChanging;
+            ProjectInfo.ProjectLoaded += ProjectInfo_ProjectLoaded;
+        }
         #region Event Action
 
         /// <summary>
@@ -96,11 +145,11 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             if (classInfo.Name == "")
                 return;
 
-            if (ProjectInfo == null)
+            if (ProjectInfo == null || _currentImageInfo == null)
                 return;
 
             // An image with one label has it overwritten; an image with no label gets a new one
-            // and is put into the Train group.
+            // and is put into the TrainSet group.
             if (_currentImageInfo!.LabelInfos.Count == 1)
             {
                 _currentImageInfo.LabelInfos.First().Class = ClassInfoList.s2i[classInfo.Name];
@@ -110,7 +159,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             {
                 var label = new LabelInfo() { Class = ClassInfoList.s2i[classInfo.Name] };
                 _currentImageInfo.LabelInfos.Add(label);
-                _currentImageInfo.TrainGroup = "Train";
+                _currentImageInfo.TrainGroup = "TrainSet";
                 DataSetListViewModelMap[_currentImageInfo.FullPath].DataSetListViewUpdated(_currentImageInfo);
             }
             else
@@ -212,7 +261,8 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             List<ImageInfo>? newImageInfos = new List<ImageInfo>();
 
             // Folder open accepts jpeg, jpg, png, bmp, gif and tiff, while drag and drop of a
-            // folder accepts only bmp and png.
+            // folder accepts only bmp and png. The program's own label masks and tested results
+            // are left out in both.
             var fileExtensions = new Regex(@"\.(jpeg|jpg|png|bmp|gif|tiff)$", RegexOptions.IgnoreCase);
 
             selectedPaths
@@ -223,7 +273,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                     // whether the project already holds it; duplicates are dropped by the Added
                     // handler, which keys on the full path.
                     var files = new DirectoryInfo(path).GetFiles("*.*", SearchOption.AllDirectories)
-                                                         .Where(f => fileExtensions.IsMatch(f.Extension));
+                                                         .Where(f => fileExtensions.IsMatch(f.Extension) && !IsOwnOutput(f));
 
                     foreach (var file in files)
                     {
@@ -439,12 +489,23 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                 .GetFiles("*.*", SearchOption.AllDirectories)
                 .Where(file => file.Extension.Equals(".bmp", StringComparison.OrdinalIgnoreCase) ||
                                        file.Extension.Equals(".png", StringComparison.OrdinalIgnoreCase))
+                .Where(file => !IsOwnOutput(file))
                 .Select(file => file.FullName);
 
             foreach (string filePath in filePaths)
             {
                 AddImageInfo(newImageInfos, filePath);
             }
+        }
+
+        /// <summary>
+        /// The "name.label.png" masks and "name_tested(ProbabilityMap).png" results written next to
+        /// the images.
+        /// </summary>
+        private static bool IsOwnOutput(FileInfo file)
+        {
+            return file.Name.EndsWith(".label.png", StringComparison.OrdinalIgnoreCase) ||
+                   file.Name.EndsWith("_tested(ProbabilityMap).png", StringComparison.OrdinalIgnoreCase);
         }
         #endregion
         #endregion
@@ -672,9 +733,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
             await Task.WhenAll(tasks);
 
-            // Paths have changed, and the map is keyed by path, so it is rebuilt from scratch here
-            // and not patched.
-            DataSetListViewModelsInit();
+            // Paths have changed, and the maps are keyed by path, so the image list's map is rebuilt
+            // on the new paths; its Initialized event rebuilds the rows from scratch.
+            ProjectInfo.ImageInfoList.Init(ProjectInfo.ClassesInfoList);
             ProjectInfo.Save();
         }
         private async Task ImageLoadTask(ImageInfo info)
@@ -722,7 +783,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                     }
                 }
 
-                StatusLeftBarViewModel.KeyMessage("이미지 이동", fileName);
+                Dispatcher.UIThread.Post(() => StatusLeftBarViewModel.KeyMessage("이미지 이동", fileName));
                 // The source is deleted only after the copy finishes, so a failed copy leaves the
                 // original file in place.
                 File.Delete(beforePath);
@@ -818,6 +879,12 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             public ICommand ViewChangedCommand { get; }
             #endregion
 
+            public DataSetListViewModel(ImageInfo imageInfo)
+            {
+                Index = $"{++_index}";
+                DataSetListViewUpdated(imageInfo);
+            }
+
             /// <summary>
             /// Copies the display fields from the given ImageInfo and makes it the row's current
             /// ImageInfo.
@@ -836,8 +903,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                         Labels = ClassInfoList.i2s[imageInfo.LabelInfos.First().Class];
                         break;
                     case DeepType.Detection:
-                        // Detection rows show the label count minus one, e.g. an image with three
-                        // labels shows 2.
+                    case DeepType.Segmentation:
+                        // Detection and segmentation rows show the label count minus one, e.g. an
+                        // image with three labels shows 2.
                         Labels = $"{imageInfo.LabelInfos.Count - 1}";
                         break;
                     default:

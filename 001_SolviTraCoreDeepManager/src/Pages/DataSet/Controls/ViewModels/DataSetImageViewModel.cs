@@ -8,7 +8,6 @@ using Emgu.CV.CvEnum;
 using Emgu.CV.Util;
 using ReactiveUI.Fody.Helpers;
 using SolviTra.Avalonia.Infrastructure.Common;
-using SolviTra.Avalonia.Infrastructure.Common.Common;
 using SolviTra.Avalonia.Infrastructure.Common.Helpers;
 using SolviTra.Avalonia.Infrastructure.Common.Inputs;
 using SolviTra.Avalonia.VisualTree.Common;
@@ -26,28 +25,17 @@ using SolviTra.Core.NN.Structure.VisualTreeStructures;
 using SolviTra.Core.VisualTree.Common;
 using SolviTra.Core.VisualTree.Shapes;
 using Autofac;
+using ReactiveUI;
 using System;
 using System.Linq.Expressions;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using SolviTra.Avalonia.Infrastructure.Common.Converters;
-using SolviTra.Avalonia.Infrastructure.Common.ViewModels.Events;
-using SolviTra.Avalonia.VisualTree.Helpers;
-using SolviTra.Avalonia.VisualTree.Services;
-using SolviTra.Core.Authorization.Commons;
 using SolviTra.Core.DeepManager.Core.Infomation;
-using SolviTra.Core.DeepManager.Core.Services;
-using SolviTra.Core.DeepManager.Core.Structure.Species;
-using SolviTra.Core.DeepManager.Pages.DataSet.Controls.Helpers;
-using SolviTra.Core.DeepManager.Pages.DataSet.Controls.Strcuture;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.Infrastructure.Spatials;
-using SolviTra.Core.Infrastructure.Utils.Extentions;
-using SolviTra.Core.Recipe.Services;
 using SolviTra.Core.TorchSharp.Helpers;
-using SolviTra.Core.VisualTree.Image;
-using SolviTra.Core.VisualTree.Image.Common;
 using Color = System.Drawing.Color;
 using Logger = Serilog.Log;
 
@@ -102,6 +90,68 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		private List<LabelNode> SelectedNodes { get; set; }
 		private Key BeforeInputKey { get; set; }
 		private Dictionary<int, Action> LabelClassChangeShortcutKeyAction { get; set; }
+
+		public DataSetImageViewModel(ShellMessenger shellMessenger,
+									 StatusLeftBarViewModel statusLeftBarViewModel,
+									 StatusRightBarViewModel statusRightBarViewModel,
+									 DataSetManagerMessenger dataSetManagerMessenger,
+									 IImageOperationService imageOperationService,
+									 ProjectInfo projectInfo)
+		{
+			ShellMessenger = shellMessenger;
+			StatusLeftBarViewModel = statusLeftBarViewModel;
+			StatusRightBarViewModel = statusRightBarViewModel;
+			DataSetManagerMessenger = dataSetManagerMessenger;
+			ImageOperationService = imageOperationService;
+			ProjectInfo = projectInfo;
+
+			HistoryService = new HistoryService();
+			DecoratorWorld = new DecoratorWorld();
+			ViewRect = new ViewRect();
+			ControlInteractor = new ControlInteractor();
+			DrawingPropertyMap = new DrawingPropertyMap();
+			ControlPropertyMap = new ControlPropertyMap();
+			SelectedNodes = new List<LabelNode>();
+			LabelClassChangeShortcutKeyAction = new Dictionary<int, Action>();
+			ShortcutKyeInit();
+
+			AttachedToLogicalTreeCommand = ReactiveCommand.Create(AttachedToLogicalTreeCommandAction);
+			LoadedCommand = ReactiveCommand.Create(LoadedCommandAction);
+			KeyDownCommand = ReactiveCommand.Create<KeyEventArgs>(KeyDownCommandAction);
+			PointerMoveCommand = ReactiveCommand.Create<PointerEventArgs>(PointerMoveCommandAction);
+			MergeMaskCommand = ReactiveCommand.Create(MergeMaskCommandAction);
+			TruncMaskCommand = ReactiveCommand.Create(TruncMaskCommandAction);
+			UndoCommand = ReactiveCommand.Create(UndoCommandAction);
+			RedoCommand = ReactiveCommand.Create(RedoCommandAction);
+			HotKeyLabelNodesDeleteCommand = ReactiveCommand.Create(HotKeyLabelNodesDeleteCommandAction);
+			HotKeyLabelDrawEscapeCommand = ReactiveCommand.Create(HotKeyLabelDrawEscapeCommandAction);
+			HotKeyLabelToTestedLabelCommand = ReactiveCommand.Create(HotKeyLabelToTestedLabelCommandAction);
+
+			HistoryService.UndoableChanged += HistoryService_UndoableChanged;
+			HistoryService.RedoableChanged += HistoryService_RedoableChanged;
+
+			ControlInteractor.NodesSelected += ControlInteractor_NodesSelected;
+			ControlInteractor.NodeCreated += ControlInteractor_NodeCreated;
+			ControlInteractor.ResizingCompleted += ControlInteractor_ResizingCompleted;
+			ControlInteractor.RotatingCompleted += ControlInteractor_RotatingCompleted;
+			ControlInteractor.TranslationCompleted += ControlInteractor_TranslationCompleted;
+
+			DataSetManagerMessenger.DataSetPageListChanged += DataSetManagerMessenger_DataSetPageListChanged;
+			DataSetManagerMessenger.DataSetPageLabelViewChanged += DataSetManagerMessenger_DataSetPageLabelViewChanged;
+			DataSetManagerMessenger.DataSetImageTopBarHisEqualizationClicked += DataSetManagerMessenger_DataSetImageTopBarHisEqualizationClicked;
+			DataSetManagerMessenger.DataSetImageTopBarHsvClicked += DataSetManagerMessenger_DataSetImageTopBarHsvClicked;
+			DataSetManagerMessenger.DataSetImageTopBarTestedLabelClicked += DataSetManagerMessenger_DataSetImageTopBarTestedLabelClicked;
+			DataSetManagerMessenger.DataSetImageViewColorChanged += DataSetManagerMessenger_DataSetImageColorChanged;
+			DataSetManagerMessenger.DataSetLabelInfomationViewLabelChanged += DataSetManagerMessenger_DataSetLabelInfomationViewLabelChanged;
+			DataSetManagerMessenger.DataSetImageTopBarZoomFitClicked += DataSetManagerMessenger_DataSetImageTopBarZoomFitClicked;
+			DataSetManagerMessenger.DataSetImageTopBarRoiSettingClicked += DataSetManagerMessenger_DataSetImageTopBarRoiSettingClicked;
+			DataSetManagerMessenger.DataSetImageTopBarPolygonClicked += DataSetManagerMessenger_DataSetImageTopBarPolygonClicked;
+			DataSetManagerMessenger.DataSetImageTopBarRectClicked += DataSetManagerMessenger_DataSetImageTopBarRectClicked;
+			DataSetManagerMessenger.DataSetImageTopBarEllipseClicked += DataSetManagerMessenger_DataSetImageTopBarEllipseClicked;
+
+			ProjectInfo.ProjectLoaded += ProjectInfo_ProjectLoaded;
+			ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
+		}
 
 		public Core.Structure.VisualTreeStructures.Label SelectedLabel
 		{
@@ -165,13 +215,13 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				// the ROI (40, 50, 50, 40).
 				var margin = 10;
 				var roi = new System.Drawing.Rectangle((int)bound.X - margin, (int)bound.Y - margin, (int)bound.Width + margin * 2, (int)bound.Height + margin * 2);
-				TestedLabelImage.CropRoi(roi, ref croppedImage);
+				TestedLabelImage.CropRoi(roi, out croppedImage);
 				if (croppedImage == null)
 					continue;
 
-				// croppedImage, labeledMats and contours are passed by ref and reused across
-				// nodes, so each iteration overwrites the previous node's results.
-				MatHelper.Labeling(croppedImage.Mat, 0, 0, ref labeledMats, ref contours, 1, 2);
+				// croppedImage, labeledMats and contours are reused across nodes, so each iteration
+				// overwrites the previous node's results.
+				MatHelper.Labeling(croppedImage.Mat, 0, 0, out labeledMats, out contours, 1, 2);
 				if (contours.Size == 0)
 					continue;
 
@@ -198,7 +248,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				var polygonShape = new PolygonShape();
 				// SetPoints writes the shape's centre into position, and the node is then moved
 				// there so the points keep their global placement.
-				polygonShape.SetPoints(polygons.First(), ref position);
+				polygonShape.SetPoints(polygons.First(), out position);
 				node.Shape = polygonShape;
 				node.Position = position;
 			}
@@ -259,6 +309,10 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			var image = new Mat(imageInfo.FullPath, ImreadModes.Unchanged);
 			CurrentImage = ImageOperationService.Create(image.Width, image.Height, image.NumberOfChannels, image.DataPointer);
 			CurrentImageInfo = imageInfo;
+			// The tested-label image belongs to the previous image; it is loaded again for this one.
+			TestedLabelImage = null;
+			// A newly shown image shows all its labels, as its label rows do.
+			CurrentImageInfo.LabelInfos.ForEach(labelInfo => labelInfo.View = true);
 			SetProcessingImage();
 			var currentImage = GetCurrentImage();
 			// A single-channel view chosen earlier is reapplied to the new image, but only when
@@ -276,9 +330,10 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				};
 			}
 
-			// For a Train project, an image whose only label is unclassified (class -1) gets that
-			// label stretched to cover the whole image, centred at half the width and height.
-			if (ProjectInfo.EDeepType == DeepType.Train && CurrentImageInfo.LabelInfos.Count == 1)
+			// For a Classification project, an image whose only label is unclassified (class -1)
+			// gets that label stretched to cover the whole image, centred at half the width and
+			// height.
+			if (ProjectInfo.EDeepType == DeepType.Classification && CurrentImageInfo.LabelInfos.Count == 1)
 			{
 				var labelInfos = CurrentImageInfo.LabelInfos;
 				var labelInfo = labelInfos.First();
@@ -358,6 +413,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				CanResizing = true,
 				CanPolylineChanging = true
 			});
+			// The defaults are made again each time the view is attached, so the project's label
+			// lock is applied to them again.
+			ProjectInfo_ProjectLoaded();
 		}
 
 		private void LoadedCommandAction()
@@ -392,11 +450,10 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			if (pointerEventArgs == null)
 				return;
 
-			// The cursor is converted to world coordinates. The comparison uses <=, so a position
-			// exactly at Width or Height still counts as inside, and the pixel read below is then
-			// called with that index.
+			// The cursor is converted to world coordinates, which are image pixel coordinates; a
+			// position at Width or Height is already past the last pixel.
 			var pixelPos = ViewRect.MapPixelToWorld(pointerEventArgs.LocalPosition);
-			var isInImage = pixelPos.X >= 0 && pixelPos.Y >= 0 && pixelPos.X <= GetCurrentImage().Width && pixelPos.Y <= GetCurrentImage().Height;
+			var isInImage = pixelPos.X >= 0 && pixelPos.Y >= 0 && pixelPos.X < GetCurrentImage().Width && pixelPos.Y < GetCurrentImage().Height;
 			if (!isInImage)
 			{
 				StatusRightBarViewModel.KeyMessage("마우스 이동", "영역 밖 입니다.");
@@ -405,8 +462,8 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
 			var currentImage = GetCurrentImage();
 
-			// Check Channel Count
-			var scalarData = currentImage.Mat.GetValue((int)pixelPos.X, (int)pixelPos.Y);
+			// Check Channel Count; GetValue takes the row (Y) first, then the column (X).
+			var scalarData = currentImage.Mat.GetValue((int)pixelPos.Y, (int)pixelPos.X);
 			if (scalarData.Length == 3)
 			{
 				StatusRightBarViewModel.KeyMessage("마우스 이동", $"X={pixelPos.X:0}, Y={pixelPos.Y:0}, (R, G, B)=({scalarData[2]}, {scalarData[1]}, {scalarData[0]})");
@@ -511,8 +568,8 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
 			foreach (var labelInfo in imageInfo.LabelInfos)
 			{
-				// Unclassified labels (class -1) are not drawn as masks.
-				if (labelInfo.Class == -1)
+				// Unclassified labels (class -1) and hidden labels are not drawn as masks.
+				if (labelInfo.Class == -1 || !labelInfo.View)
 					continue;
 				var maskNode = labelInfo.LabelNode;
 				var colors = ClassInfoList.i2Color[labelInfo.Class];
@@ -766,9 +823,10 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		}
 
 		/// <summary>
-		/// Two digits typed one after the other select classes 10 and above. For example, "1" then
-		/// "2" tries class 12 first and falls back to class 2 when 12 exceeds the class count. The
-		/// count check is inclusive, so the key value can equal ClassCount.
+		/// Two digits typed one after the other select keys 10 and above. For example, "1" then
+		/// "2" tries key 12 first and falls back to key 2 when there is no class for 12. Key n
+		/// applies class id n-1; ids run up to ClassCount-2, so the key must stay below
+		/// ClassCount.
 		/// </summary>
 		private void ClassChangeAction(KeyEventArgs args)
 		{
@@ -782,7 +840,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				var comboNum = KeyHelper.ToNumber(BeforeInputKey);
 				var comboInputNum = comboNum * 10 + num;
 
-				if (clsCount >= comboInputNum)
+				if (clsCount > comboInputNum)
 				{
 					if (LabelClassChangeShortcutKeyAction.TryGetValue(comboInputNum, out var action))
 					{
@@ -790,19 +848,19 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 						// Storing the current key as the previous one means that a third digit
 						// combines with the second.
 						BeforeInputKey = args.Key;
-						ProjectInfo.LastSelectedClass = comboInputNum;
+						ProjectInfo.LastSelectedClass = comboInputNum - 1;
 						return;
 					}
 				}
 			}
 
-			if (ProjectInfo.ClassCount >= num)
+			if (ProjectInfo.ClassCount > num)
 			{
 				if (LabelClassChangeShortcutKeyAction.TryGetValue(num, out var action))
 				{
 					action();
 					BeforeInputKey = args.Key;
-					ProjectInfo.LastSelectedClass = num;
+					ProjectInfo.LastSelectedClass = num - 1;
 				}
 			}
 		}
@@ -890,9 +948,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
 		private void ProjectInfo_ProjectLoaded()
 		{
-			// Train projects lock labels entirely (no selecting or transforming), while Segment
-			// projects allow full editing.
-			if (ProjectInfo.EDeepType == DeepType.Train)
+			// Classification projects lock labels entirely (no selecting or transforming), while
+			// Segmentation projects allow full editing.
+			if (ProjectInfo.EDeepType == DeepType.Classification)
 			{
 				var controlProperty = ControlPropertyMap.GetDefault(typeof(LabelNode));
 				controlProperty.CanResizing = false;
@@ -902,7 +960,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				controlProperty.Selectable = false;
 				controlProperty.IsRestrictedByParentBound = false;
 			}
-			else if (ProjectInfo.EDeepType == DeepType.Segment)
+			else if (ProjectInfo.EDeepType == DeepType.Segmentation)
 			{
 				var controlProperty = ControlPropertyMap.GetDefault(typeof(LabelNode));
 				controlProperty.CanResizing = true;

@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
 using SolviTra.Avalonia.Infrastructure.Common;
-using SolviTra.Avalonia.Infrastructure.Services;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.NN.Infomation;
@@ -43,6 +42,31 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
         public System.Windows.Input.ICommand SelectionChangedCommand { get; }
         ImageInfo CurrentImageInfo { get; set; }
+
+        public DataSetLabelInfomationViewModel(ShellMessenger shellMessenger,
+                                               DataSetManagerMessenger dataSetManagerMessenger,
+                                               ProjectInfo projectInfo)
+        {
+            ShellMessenger = shellMessenger;
+            DataSetManagerMessenger = dataSetManagerMessenger;
+            ProjectInfo = projectInfo;
+
+            DataSetLabelInfomationListViewModels = new ObservableCollection<DataSetLabelInfomationListViewModel>();
+            DataSetLabelInfomationListViewModelMap = new Dictionary<LabelInfo, DataSetLabelInfomationListViewModel>();
+            SelectedDataSetLabelInfomationListViewModels = new List<DataSetLabelInfomationListViewModel>();
+            SelectionChangedCommand = ReactiveCommand.Create<DataSetLabelInfomationListViewModel>(SelectionChangedCommandAction);
+
+            ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
+            DataSetManagerMessenger.DataSetPageListChanged += DataSetManagerMessenger_DataSetPageListChanged;
+            DataSetManagerMessenger.DataSetPageImageClassChanged += DataSetManagerMessenger_DataSetPageImageClassChanged;
+            ProjectInfo.ClassesInfoList.ClassNameChanged += ProjectInfo_ClassesInfoList_ClassNameChanged;
+            ProjectInfo.ClassesInfoList.ClassColorChanged += ProjectInfo_ClassesInfoList_ClassColorChanged;
+            ProjectInfo.ImageInfoList.AddedLabel += ProjectInfo_ImageInfoList_AddedLabel;
+            ProjectInfo.ImageInfoList.RemovingLabel += ProjectInfo_ImageInfoList_RemovingLabel;
+            DataSetManagerMessenger.DataSetImageViewLabelClassChanged += DataSetManagerMessenger_DataSetImageViewLabelClassChanged;
+            DataSetManagerMessenger.DataSetImageViewLabelSelected += DataSetManagerMessenger_DataSetImageViewLabelSelected;
+            ProjectInfo.ProjectLoaded += ProjectInfo_ProjectLoaded;
+        }
 
 
         /// <summary>
@@ -229,15 +253,15 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             SelectedDataSetLabelInfomationListViewModels = selectedViewModels;
         }
         /// <summary>
-        /// Sets the list height from the project type; any type other than classification or
-        /// detection throws.
+        /// Sets the list height from the project type; any type other than classification,
+        /// detection or segmentation throws.
         /// </summary>
         private void ProjectInfo_ProjectLoaded()
         {
             LabelsHeight = ProjectInfo.EDeepType switch
             {
                 DeepType.Classification => 65,
-                DeepType.Detection => 200,
+                DeepType.Detection or DeepType.Segmentation => 200,
                 _ => throw new NotImplementedException("구현 필요"),
             };
         }

@@ -2,15 +2,11 @@ using Avalonia.Media.Imaging;
 using SolviTra.Avalonia.Authorization;
 using SolviTra.Avalonia.Common;
 using SolviTra.Avalonia.Infrastructure.Common;
-using SolviTra.Avalonia.Infrastructure.Services;
-using SolviTra.Avalonia.VisualTree.VisualTreeNodes;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Structure.VisualTreeStructures;
-using SolviTra.Core.VisualTree.Interfaces;
-using static SolviTra.Core.NN.Infomation.ImageFiles;
 
 namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 {

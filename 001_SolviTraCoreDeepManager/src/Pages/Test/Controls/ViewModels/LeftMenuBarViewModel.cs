@@ -2,31 +2,20 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Emgu.CV;
-using SolviTra.Avalonia.Common.Extensions;
 using SolviTra.Avalonia.Infrastructure.Common;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs.Services;
-using SolviTra.Avalonia.Infrastructure.Controls.Plots;
 using SolviTra.Core.DeepManager.Core.Infomation;
-using SolviTra.Core.DeepManager.Core.Rendering;
-using SolviTra.Core.DeepManager.Pages.Recipe.Editor.Controls.ViewModels;
-using SolviTra.Core.DeepManager.Pages.Test.Controls.Behaviors.PlotGraph;
 using SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels;
 using SolviTra.Core.DeepManager.Service;
-using SolviTra.Core.DeepManager.Service.Common;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.DeepManager.Shell.Controls.ViewModels;
-using SolviTra.Core.Image.Commons.Extensions;
 using SolviTra.Core.NN.Data;
-using SolviTra.Core.NN.Hardware.Com;
-using SolviTra.Core.NN.Hardware.Com.Common;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Services;
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using ScottPlot;
-using ScottPlot.Avalonia;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
-using SolviTra.Core.NN.Mathematics;
 using static SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels.TestClassesViewModel;
 
 namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
@@ -42,11 +31,30 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
         private StatusLeftBarViewModel StatusBarViewModel;
         #endregion
         #region 생성자
-        public LeftMenuBarViewModel(ShellMessenger shellMessenger, TestManagerMessenger testManagerMessenger)
+        public LeftMenuBarViewModel(ShellMessenger shellMessenger,
+            StatusLeftBarViewModel statusBarViewModel,
+            TestManagerMessenger testManagerMessenger,
+            IDialogService dialogService,
+            TestingService testingService,
+            ModelPackService modelPackService,
+            ProjectInfo projectInfo,
+            BackupData backupData)
         {
             ShellMessenger = shellMessenger;
-            StatusBarViewModel = ShellMessenger.StatusBarViewModel;
+            StatusBarViewModel = statusBarViewModel;
             TestManagerMessenger = testManagerMessenger;
+            DialogService = dialogService;
+            TestingService = testingService;
+            ModelPackService = modelPackService;
+            ProjectInfo = projectInfo;
+            BackupData = backupData;
+
+            TestModelAddCommand = ReactiveCommand.Create(TestModelAddCommandAction);
+            TestStartOrPauseCommand = ReactiveCommand.Create(TestStartOrPauseCommandAction);
+            TestStopCommand = ReactiveCommand.Create(TestStopCommandAction);
+            TestExportCommand = ReactiveCommand.Create(TestExportCommandAction);
+            TestComStartOrPauseCommand = ReactiveCommand.Create(TestComStartOrPauseCommandAction);
+            TestComStopCommand = ReactiveCommand.Create(TestComStopCommandAction);
             // The running flags below follow the test state raised here, so the menu reflects
             // tests started from elsewhere too.
             TestManagerMessenger.TestStateChanged += TestManagerMessenger_TestStateChanged;
@@ -86,8 +94,9 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
             if (result is null || result.Length == 0) return;
 
             // Only the first selected file is loaded. The folder is remembered only when loading
-            // succeeds, so the next dialog opens where the last good model was.
-            if (TestingService.ModelLoad(result.First()))
+            // succeeds (IsModelLoaded; ModelLoad itself returns true either way), so the next
+            // dialog opens where the last good model was.
+            if (TestingService.ModelLoad(result.First()) && TestingService.IsModelLoaded)
             {
                 BackupData.LastLoadModelPath = Path.GetDirectoryName(result.First());
                 BackupData.Save();
@@ -125,11 +134,11 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
         }
 
         /// <summary>
-        /// Returns false and starts nothing while a task is already held.
+        /// Returns false and starts nothing while an earlier export is still running.
         /// </summary>
         private bool ExportStart()
         {
-            if (ExportTask is null)
+            if (ExportTask is null || ExportTask.IsCompleted)
             {
                 ExportTask = new Task(ExportTaskAction);
                 // Flags are reset before starting so the loop does not see an earlier stop.
@@ -169,7 +178,7 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
                     // The result is appended to the name and ".png" is always used, e.g. "a.bmp"
                     // with "OK(0.98)" becomes "aOK(0.98).png".
                     string fileName = Path.GetFileNameWithoutExtension(imageinfo.FullPath)+ imageinfo.Detected + ".png" ;
-                    string destPath = classPath + '\\' + fileName;
+                    string destPath = Path.Combine(classPath, fileName);
                     // An existing file with the same name is overwritten.
                     File.Copy(imageinfo.FullPath, destPath, true);
 

@@ -4,8 +4,6 @@ using System.Collections.ObjectModel;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs.Services;
 using SolviTra.Avalonia.Infrastructure.Common;
 using SolviTra.Core.DeepManager.Core.Infomation;
-using SolviTra.Core.DeepManager.Core.Rendering;
-using SolviTra.Core.DeepManager.Pages.Recipe.Editor.Controls.ViewModels;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.NN.Infomation;
 using System.Collections.Generic;

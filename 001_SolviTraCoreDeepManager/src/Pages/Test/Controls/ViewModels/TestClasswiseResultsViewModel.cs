@@ -39,6 +39,10 @@ public class TestClasswiseResultsViewModel : ViewModelBase
         public static int _classIndex;
         public TestClasswiseResultViewModel(ClassInfo classInfo)
         {
+            // Rows are numbered from 1 and show their class before any result arrives.
+            Index = $"{_classIndex += 1}";
+            Name = classInfo.Name;
+            Color = classInfo.Color;
             ClassInfo = classInfo;
         }
 
@@ -107,9 +111,8 @@ public class TestClasswiseResultsViewModel : ViewModelBase
 
     void projectInfo_ClassesInfoList_ResultUpdated(ClassInfo classInfo)
     {
-        // The row is found by the position that ClassInfoList.s2i gives for the class name. That
-        // works only if that position matches the row order built in ShellMessenger_ModelChanged,
-        // which leaves out classes named "-".
+        // The row is found by the class id that ClassInfoList.s2i gives for the class name. The
+        // rows built in ShellMessenger_ModelChanged leave out "-" (id -1), so row i holds id i.
         var model = TestClasswiseResultListViewModels[ClassInfoList.s2i[classInfo.Name]];
         model.TestClasswiseResultUpdate(classInfo);
     }

@@ -1,3 +1,4 @@
+using Avalonia.Platform.Storage;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
@@ -32,10 +33,15 @@ public class TestImageListViewModel : ViewModelBase
     [Reactive] public ObservableCollection<TestListViewModel> TestListViewModels { get; set; } = new();
     Dictionary<string/*fullPath*/, TestListViewModel> TestListViewModelMap { get; set; } = new();
 
-    private ICommand SelectionChangedCommand { get; }
-    private ICommand ImageOpenCommand { get; }
-    private ICommand FolderOpenCommand { get; }
-    private ICommand DeleteCommand { get; }
+    public ICommand SelectionChangedCommand { get; }
+    public ICommand ImageOpenCommand { get; }
+    public ICommand FolderOpenCommand { get; }
+    public ICommand DeleteCommand { get; }
+
+    /// <summary>
+    /// The row last selected in the list; Delete removes it.
+    /// </summary>
+    private TestListViewModel? SelectedTestListViewModel { get; set; }
 
     /// <summary>
     /// Selects an image in the project and announces the selection. A project entry whose FullPath
@@ -44,6 +50,7 @@ public class TestImageListViewModel : ViewModelBase
     /// </summary>
     private void SelectionChangedCommandAction(TestListViewModel dataSetListViewModel)
     {
+        SelectedTestListViewModel = dataSetListViewModel;
         // A null row arrives when the selection is cleared; nothing is selected then.
         if (dataSetListViewModel == null || ProjectInfo == null) return;
         if(ProjectInfo.ImageInfoList.Count > 0)
@@ -73,6 +80,8 @@ public class TestImageListViewModel : ViewModelBase
 
         public TestListViewModel(ImageInfo imageInfo)
         {
+            // Rows are numbered from 1 in creation order since the last ClearIndex.
+            Index = $"{_index += 1}";
             ImageInfo = imageInfo;
         }
 
@@ -131,6 +140,8 @@ public class TestImageListViewModel : ViewModelBase
         TestManagerMessenger.TestPageListChanged += TestManagerMessenger_TestPageListChanged;
 
         FolderOpenCommand = ReactiveCommand.Create(FolderOpenCommandAction);
+        ImageOpenCommand = ReactiveCommand.Create(ImageOpenCommandAction);
+        DeleteCommand = ReactiveCommand.Create(DeleteCommandAction);
 
         SelectionChangedCommand = ReactiveCommand.Create<TestListViewModel>(SelectionChangedCommandAction);
     }
@@ -149,6 +160,8 @@ public class TestImageListViewModel : ViewModelBase
         // A later image with the same FullPath overwrites the earlier one, so each path gets
         // exactly one row.
         ProjectInfo.ImageInfoList.ReadOnlyInfos.ToList().ForEach(info => TestListViewModelMap[info.FullPath] = new(info));
+        // The project's images are the test set until test images are loaded.
+        ProjectInfo.TestImageInfos = ProjectInfo.ImageInfoList.ReadOnlyInfos.ToList();
         TestListViewModelsUpdate();
     }
 
@@ -167,8 +180,16 @@ public class TestImageListViewModel : ViewModelBase
     {
     }
 
+    /// <summary>
+    /// Takes the selected image out of the test images and the list; the file stays.
+    /// </summary>
     private void DeleteCommandAction()
     {
+        if (SelectedTestListViewModel is not { } row) return;
+
+        ProjectInfo.TestImageInfos.RemoveAll(info => info.FullPath == row.ImageInfo.FullPath);
+        TestListViewModels.Remove(row);
+        SelectedTestListViewModel = null;
     }
 
     /// <summary>
@@ -211,16 +232,39 @@ public class TestImageListViewModel : ViewModelBase
                     LabelInfos = new() { new LabelInfo { Class = -1 } },
                     TrainGroup = "None",
                 };
-                ProjectInfo.TestImageInfos.Add(imageInfo);
-                // Rows are added without calling TestListViewModelUpdate, so Name and the other
-                // display fields stay empty until a result arrives.
-                TestListViewModels.Add(new(imageInfo));
+                AddTestImage(imageInfo);
             }
         });
     }
 
-    private void ImageOpenCommandAction()
+    /// <summary>
+    /// Adds the chosen BMP or PNG files to the test images, after those already loaded.
+    /// </summary>
+    private async void ImageOpenCommandAction()
     {
+        var fileTypes = new List<FilePickerFileType>() { new FilePickerFileType("Image File (.bmp, .png)") { Patterns = new List<string> { "*.bmp", "*.png" } } };
+        var selectedPaths = await DialogService.ShowOpenFileDialog("", BackupData.LastLoadingTestPolderPath, "", fileTypes, true);
+        if (selectedPaths is null || selectedPaths.Length == 0)
+            return;
+
+        foreach (var path in selectedPaths)
+        {
+            // Like a folder load: one placeholder label of class -1 and the group "None".
+            AddTestImage(new ImageInfo
+            {
+                FullPath = path,
+                LabelInfos = new() { new LabelInfo { Class = -1 } },
+                TrainGroup = "None",
+            });
+        }
+    }
+
+    private void AddTestImage(ImageInfo imageInfo)
+    {
+        ProjectInfo.TestImageInfos.Add(imageInfo);
+        var row = new TestListViewModel(imageInfo);
+        row.TestListViewModelUpdate(imageInfo);
+        TestListViewModels.Add(row);
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public class TestImageTopViewModel : ViewModelBase
         if (e.PropertyName == nameof(OnTestedLabel))
         {
             // When the label overlay turns on, the message is sent only if the value before the
-            // hotkey toggle was off. Turning it off always sends the message.
+            // change was off. Turning it off always sends the message.
             if (OnTestedLabel && !_beforeTestedLabel)
             {
                 TestManagerMessenger.OnTestImageTopBarTestedLabelClicked(OnTestedLabel);
@@ -52,6 +52,8 @@ public class TestImageTopViewModel : ViewModelBase
             {
                 TestManagerMessenger.OnTestImageTopBarTestedLabelClicked(OnTestedLabel);
             }
+            // Kept for button changes too, so a hotkey change followed by a button change is sent.
+            _beforeTestedLabel = OnTestedLabel;
         }
     }
 

@@ -56,6 +56,9 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
             TestManagerMessenger.TestStopCommandClicked += TestManagerMessenger_TestStopCommandClicked;
             TestManagerMessenger.TestComStartOrPauseCommandClicked += TestManagerMessenger_TestComStartOrPauseCommandClicked;
             TestManagerMessenger.TestComStopCommandClicked += TestManagerMessenger_TestComStopCommandClicked;
+            // The service's state reaches the page's view models (the Start/Pause buttons) through
+            // the messenger.
+            TestingService.TestingStateChanged += TestManagerMessenger.OnTestStateChanged;
         }
 
 

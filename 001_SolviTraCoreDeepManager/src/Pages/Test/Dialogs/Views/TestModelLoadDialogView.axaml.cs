@@ -3,10 +3,10 @@ using Avalonia.Controls;
 namespace SolviTra.Core.DeepManager.Pages.Test.Dialogs.Views;
 
 /// <summary>
-/// Has no base control and an empty constructor, so nothing is displayed.
+/// The view the locator maps to TestModelLoadDialogViewModel; it has no content yet.
 /// </summary>
-internal class TestModelLoadDialogView {
+public partial class TestModelLoadDialogView : UserControl {
     public TestModelLoadDialogView() {
-        
+        InitializeComponent();
     }
 }

@@ -1,4 +1,3 @@
-using SolviTra.Core.DeepManager.Core.Event;
 using SolviTra.Core.Infrastructure.DataStructures;
 using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.NN.Structure.VisualTreeStructures;

@@ -1,0 +1,53 @@
+using SolviTra.Core.NN.Infomation;
+using SolviTra.Core.NN.Nets;
+using SolviTra.Core.NN.Nets.Models;
+using SolviTra.Core.NN.Nets.Modules.Optimizer;
+using SolviTra.Core.NN.Services;
+using Xunit;
+using static TorchSharp.torch;
+
+namespace SolviTra.Tests.NN;
+
+[Collection(nameof(NNCollection))]
+public class ModelPackServiceTests : IDisposable
+{
+    private readonly NNTestData _data = new();
+
+    public void Dispose() => _data.Dispose();
+
+    [Fact]
+    public void PackSave_ThenUnPackLoad_RebuildsTheSameNet()
+    {
+        var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
+        project.ModelType = "ResNet";
+        project.DivideFactor = 1;
+        project.RoiInfoList.Add(new RoiInfo { Name = "Roi1", LabelNode = NNTestData.Rect(16, 16, NNTestData.Size) });
+
+        manual_seed(0);
+        var module = new ResNet(ResNet.LayerType.R018, NNTestData.Size, NNTestData.Size, 1, project.ClassCount);
+        var optimizer = new AdamWOptimizer(module.parameters());
+        var input = rand(2, 1, NNTestData.Size, NNTestData.Size);
+        optimizer.zero_grad();
+        module.forward(input).sum().backward();
+        optimizer.step();
+
+        var path = Path.Combine(_data.Dir, "model.pt");
+        var service = new ModelPackService(project);
+        service.PackSave(module, optimizer, path);
+        service.UnPackLoad(out var loaded, out var loadedOptimizer, path, out var infos, "CPU");
+
+        Assert.IsType<ResNet>(loaded);
+        Assert.Equal("R018", loaded.GetName());
+        Assert.IsType<AdamWOptimizer>(loadedOptimizer);
+        Assert.Equal(["-,#000000", "C0,#FF0000", "C1,#00FF00"], infos["ModelClassNameColor"]);
+        Assert.Equal("32", infos["ModelDividWidth"].Single());
+
+        module.eval();
+        loaded.eval();
+        using var _ = no_grad();
+        var expected = module.forward(input);
+        var actual = loaded.forward(input);
+        Assert.Equal(expected.shape, actual.shape);
+        Assert.True(expected.allclose(actual), "the rebuilt net gives another output");
+    }
+}
