@@ -73,11 +73,11 @@ namespace SolviTra.Core.DeepManager
             // log.
             LogHelper.Setup(Container.Resolve<PathConfig>().LogPath, null, null);
 
-            // 언어 파일 폴더가 없으면 기본 언어 파일 생성
+            // 언어 파일이 없으면 기본 언어 파일 생성
             var pathConfig = Container.Resolve<PathConfig>();
-            // This only checks whether the folder exists, so an existing but empty folder gets no
-            // default language file.
-            if (!Directory.Exists(pathConfig.LocalizationPath))
+            // PathConfig.Initialize has just created the folder, so it is the files in it that
+            // tell whether the defaults were ever written.
+            if (!Directory.Exists(pathConfig.LocalizationPath) || !Directory.EnumerateFiles(pathConfig.LocalizationPath).Any())
             {
                 Directory.CreateDirectory(pathConfig.LocalizationPath);
                 var localizationService = Container.Resolve<LocalizationService>();

@@ -2,19 +2,16 @@ using Autofac;
 using DeepManager.Structure;
 using Serilog;
 using TorchSharp;
-using SolviTra.Core.DeepManager.Core.Constants;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Models;
 using SolviTra.Core.DeepManager.Shell.Controls.ViewModels;
 using SolviTra.Core.Image;
-using SolviTra.Core.Image.EmguImplements;
 using SolviTra.Core.Infrastructure;
 using SolviTra.Core.Infrastructure.DataStructures;
 using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.NN.Services;
 using SolviTra.Core.NN.Trainer;
 using SolviTra.Core.TorchSharp.Module;
-using SolviTra.Core.TorchSharp.Training;
 
 namespace SolviTra.Core.DeepManager.Service
 {

@@ -511,6 +511,8 @@ public static class MatHelper
                 // outputImage and matConverted stays null.
                 case BayerType.None:
                     return MatToByteArray(PreallocatedMat, outputImage,taskCount:4);
+                // OpenCV names a Bayer code after the second row's second and third pixels, so
+                // each pattern takes the shifted code, as in the colour branch below.
                 case BayerType.GB:
                     CvInvoke.CvtColor(PreallocatedMat, PreallocatedMatConverted, ColorConversion.BayerGr2Gray);
                     break;

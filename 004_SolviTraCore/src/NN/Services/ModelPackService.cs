@@ -24,9 +24,9 @@ namespace SolviTra.Core.NN.Services
         private ProjectInfo ProjectInfo { get; }
 
         /// <summary>
-        /// File layout, in order: the project header, the net's name, then a length-prefixed model state block,
-        /// then the optimizer state running to end of file. UnPackLoad reads the same order, so any
-        /// field added here must be read at the same spot there.
+        /// File layout, in order: the project header, the net's name, then a length-prefixed
+        /// model state block, then the optimizer state running to end of file. UnPackLoad reads
+        /// the same order, so any field added here must be read at the same spot there.
         /// </summary>
         public void PackSave(ModuleTensor module, Optimizer optimizer, string filePath)
         {

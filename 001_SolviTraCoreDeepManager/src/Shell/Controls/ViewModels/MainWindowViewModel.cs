@@ -10,10 +10,6 @@ using System.Windows.Input;
 using System.Windows;
 using ReactiveUI;
 using SolviTra.Avalonia.Infrastructure.Common.Services;
-using SolviTra.Avalonia.Infrastructure.Common.TitleBarButtons.Helpers;
-using SolviTra.Avalonia.Infrastructure.Common.TitleBarButtons.ViewModels;
-using SolviTra.Avalonia.Infrastructure.Common.Shells.Models;
-using SolviTra.Avalonia.Infrastructure.Common.Utils;
 using Avalonia.Controls.ApplicationLifetimes;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.NN.Data;
@@ -23,6 +19,7 @@ using SolviTra.Core.DeepManager.Pages.Train.Controls.ViewModels;
 using SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels;
+using SolviTra.Avalonia.Infrastructure.Common.Inputs;
 
 namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
 {
@@ -77,6 +74,7 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
             ShowTrainPageCommand = ReactiveCommand.Create(ShowTrainPageCommandAction);
             ShowTestPageCommand = ReactiveCommand.Create(ShowTestPageCommandAction);
             ShowSettingPageCommand = ReactiveCommand.Create(ShowSettingPageCommandAction);
+            KeyDownCommand = ReactiveCommand.Create<KeyEventArgs>(KeyDownCommandAction);
 
             // Subscribed for the lifetime of this view model and never removed, so the messenger
             // keeps it alive.
@@ -89,6 +87,10 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
         public ICommand ShowTrainPageCommand { get; }
         public ICommand ShowTestPageCommand { get; }
         public ICommand ShowSettingPageCommand { get; }
+        /// <summary>
+        /// Bound to the view's KeyDown (through AvaloniaInputEventArgsConverter).
+        /// </summary>
+        public ICommand KeyDownCommand { get; }
 
         public DataSetPageViewModel DataSetPageViewModel { get; }
         public TrainPageViewModel TrainPageViewModel { get; }
@@ -129,6 +131,14 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
             IsDataSetPageSelected = false;
             IsTrainPageSelected = false;
             IsTestPageSelected = false;
+        }
+
+        /// <summary>
+        /// Does nothing: the hotkeys reach the pages through the shell window's key bindings
+        /// (ShellViewModel), and the pages bind their own KeyDown.
+        /// </summary>
+        private void KeyDownCommandAction(KeyEventArgs e)
+        {
         }
 
         private void ShellMessenger_ModelChanged(ProjectInfo model)

@@ -12,21 +12,17 @@ using SolviTra.Avalonia.Infrastructure.Common.Shells.ViewModels;
 using System.Windows.Input;
 using System.Windows;
 using ReactiveUI;
-using SolviTra.Avalonia.Infrastructure.Common.TitleBarButtons.Helpers;
-using SolviTra.Avalonia.Infrastructure.Common.TitleBarButtons.ViewModels;
-using SolviTra.Avalonia.Infrastructure.Common.Shells.Models;
-using SolviTra.Avalonia.Infrastructure.Common.Utils;
 using Avalonia.Controls.ApplicationLifetimes;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.DeepManager.Service;
-using SolviTra.Avalonia.Infrastructure.Common.DataConverters;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs.ViewModels;
 using SolviTra.Avalonia.Infrastructure.Common.Services;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels;
 using SolviTra.Core.NN.Nets;
+using SolviTra.Core.Infrastructure.Logging;
 
 namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
 {
@@ -121,8 +117,9 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
         public event ClosingRequestedEventHandler ClosingRequested;
 
         /// <summary>
-        /// async void: an exception after the await cannot be caught by the caller. The splash
-        /// properties are set from the worker thread inside Task.Run.
+        /// async void, so a failed warm-up is caught and logged here instead of ending the
+        /// process; the loading and the home page follow either way. The splash properties are
+        /// set from the worker thread inside Task.Run.
         /// </summary>
         private async void OpenedCommandAction()
         {
@@ -136,7 +133,14 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
                 SplashViewModel.DetailString = "Model Warming Up";
                 // Built only for its constructor side effects; the instance is not kept
                 // afterwards.
-                WarmingUpService warmingUpService = new WarmingUpService(SplashViewModel, "CUDA");
+                try
+                {
+                    WarmingUpService warmingUpService = new WarmingUpService(SplashViewModel, "CUDA");
+                }
+                catch (Exception ex)
+                {
+                    LogHelper.Error("Model warming up failed", ex);
+                }
 
                 SplashViewModel.CurrentTaskString = "Config Loading";
 

@@ -1,9 +1,6 @@
 using System.Reactive.Disposables;
 using SolviTra.Avalonia.Infrastructure.Common;
 using SolviTra.Avalonia.Infrastructure.Common.Services;
-using SolviTra.Avalonia.Infrastructure.Common.Utils;
-using SolviTra.Avalonia.Infrastructure.Common.TitleBarButtons.ViewModels;
-using SolviTra.Avalonia.Infrastructure.Common.TitleBarButtons.Helpers;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs.Services;

@@ -119,19 +119,22 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
                 return;
 
             // A maximized window is put back to Normal on the first move so that it can be
-            // repositioned; IsWindowMaximizing and ToolTipText are not updated here.
+            // repositioned; the button then offers Maximize again, as after a double tap.
             if (_window.WindowState == WindowState.Maximized)
             {
+                this.IsWindowMaximizing = true;
+                this.ToolTipText = "Maximize";
                 _window.WindowState = WindowState.Normal;
             }
 
             var currentPoint
                      = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
-            // _startPoitn is never reset while dragging, so each move adds the full distance from
-            // the press point again; a press at (100,50) and moves to (110,50) then (120,50) shift
-            // the window by 10 and then 20, 30 in total.
+            // _startPoitn is re-based to each move, so each move adds only its own distance; a
+            // press at (100,50) and moves to (110,50) then (120,50) shift the window by 10 and
+            // then 10, 20 in total.
             var diff = currentPoint - _startPoitn;
             _window.Position += new PixelPoint((int)diff.X, (int)diff.Y);
+            _startPoitn = currentPoint;
         }
 
         private void PointerReleasedCommandAction(PointerReleasedEventArgs e)

@@ -45,6 +45,9 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.Views
 			// Ÿ ȣ, ̺Ʈ 
 			viewModel.ClosingRequested -= ShellViewModel_ClosingRequested;
 
+			// Only a close that really happens ends the log; a cancelled one leaves it writing.
+			Log.CloseAndFlush();
+
 			base.OnClosed(e);
 		}
 		#endregion ʱȭ, 
@@ -54,8 +57,6 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.Views
 			// Any close that the view model did not ask for is cancelled, so the window stays
 			// open.
 			if (this.ClosingRequested == false) e.Cancel = true;
-
-			Log.CloseAndFlush();
 
 			base.OnClosing(e);
 		}

@@ -368,7 +368,8 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
 		/// <summary>
 		/// Shows or hides one label polygon in MaskPolygons. The polygon is matched by exact
-		/// point-sequence equality, so a label moved since it was added is no longer found.
+		/// point-sequence equality, so a label moved since it was added is no longer found there;
+		/// the mask nodes are rebuilt from the labels' View either way.
 		/// </summary>
 		private void DataSetManagerMessenger_DataSetPageLabelViewChanged(LabelInfo labelInfo)
 		{
@@ -382,14 +383,13 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			{
 				SelectedLabel.MaskPolygons.RemoveAt(index);
 				SelectedLabel.MaskColors.RemoveAt(index);
-				InitializeMaskNodes();
 			}
 			if (labelInfo.View && index == -1)
 			{
 				SelectedLabel.MaskPolygons.Add(viewChangedLabelInfo);
 				SelectedLabel.MaskColors.Add(ClassInfoList.i2Color[labelInfo.Class]);
-				InitializeMaskNodes();
 			}
+			InitializeMaskNodes();
 		}
 
 		private void AttachedToLogicalTreeCommandAction()

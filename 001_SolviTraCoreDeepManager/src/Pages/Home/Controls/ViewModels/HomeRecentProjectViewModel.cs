@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Input;
 using ReactiveUI.Fody.Helpers;
 using SolviTra.Avalonia.Infrastructure.Common;
-using SolviTra.Avalonia.Infrastructure.Common.ExtensionMethod.Generic;
 using SolviTra.Avalonia.Infrastructure.Common.Inputs;
 using SolviTra.Avalonia.Infrastructure.Common.ViewModelEventArgs;
 using SolviTra.Core.DeepManager.Core.Infomation;
@@ -79,10 +78,8 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
                 .ToList()
                 .ForEach(info => HomeRecentProjectViewModelMap[info.LoadedProjectPath].HomeRecentProjectItemViewUpdate(info));
 
-            // Replaces the collection instance instead of filling the cleared one; bindings only
-            // see the new instance if the property change reaches them.
-            HomeRecentProjectViewModels = new ObservableCollection<HomeRecentProjectItemViewModel>(
-                HomeRecentProjectViewModelMap.Values.ToList());
+            // Refills the bound collection (cleared above) in place, so the view sees the new rows.
+            HomeRecentProjectViewModelMap.Values.ToList().ForEach(HomeRecentProjectViewModels.Add);
         }
         private void DoubleTappedCommandAction(DoubleTappedEventArgs _) {
             // Opens only on a single selection; zero or several selected rows do nothing.

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using ReactiveUI.Fody.Helpers;
 using SolviTra.Avalonia.Infrastructure.Common;
-using SolviTra.Core.DeepManager.ExtensionMethods;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Infomation;
 

@@ -10,7 +10,7 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
     {
         private Point _startPoitn;
         /// <summary>
-        /// Placeholder window that the constructor replaces when one is found. If none is found,
+        /// Placeholder window that each press replaces when one is found. If none is found,
         /// moving and closing act on this never-shown window.
         /// </summary>
         private Window _window = new Window();
@@ -20,22 +20,29 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
             PointerPressedCommand = ReactiveUI.ReactiveCommand.Create<PointerPressedEventArgs>(PointerPressedCommandAction);
             PointerMovedCommand = ReactiveUI.ReactiveCommand.Create<PointerEventArgs>(PointerMovedCommandAction);
             PointerReleasedCommand = ReactiveUI.ReactiveCommand.Create<PointerReleasedEventArgs>(PointerReleasedCommandAction);
+        }
 
+        /// <summary>
+        /// Runs at each press, not at construction: this view model is built before its dialog
+        /// opens, when the active window is still the shell.
+        /// </summary>
+        private void FindWindow()
+        {
             // ✅ 안전하게 IClassicDesktopStyleApplicationLifetime으로 캐스팅
             var lifetime = global::Avalonia.Application.Current?.ApplicationLifetime
                            as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
 
-            // Constructing this view model outside a classic desktop lifetime, such as a
-            // single-view or browser host, throws.
+            // A press outside a classic desktop lifetime, such as a single-view or browser host,
+            // throws.
             if (lifetime is null)
                 throw new NotImplementedException();
 
             // ✅ 활성화된 창 또는 메인 윈도우 가져오기
-            var window = lifetime.Windows.FirstOrDefault(w => w.IsActive && w.ShowInTaskbar)
+            var window = lifetime.Windows.FirstOrDefault(w => w.IsActive)
                          ?? lifetime.MainWindow;
 
-            // The active taskbar window is preferred, then MainWindow. If both are null, the
-            // placeholder window is kept.
+            // The active window (the modal dialog, which is not in the taskbar) is preferred,
+            // then MainWindow. If both are null, the placeholder window is kept.
             if (window != null)
             {
                 _window = window;
@@ -56,6 +63,7 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
                 return;
             }
 
+            FindWindow();
             // The global position is truncated to whole pixels because window positions are
             // integer PixelPoints.
             _startPoitn = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
@@ -77,6 +85,8 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
             // PixelPoint only accepts integers, so the offset is cast before it is added to the
             // window position.
             _window.Position = _window.Position + new PixelPoint((int)vectorLen.X, (int)vectorLen.Y);
+            // Re-based so that the next move adds only its own distance.
+            _startPoitn = endPoint;
         }
 
         private void PointerReleasedCommandAction(PointerReleasedEventArgs? e)

@@ -29,7 +29,13 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Dialogs.ViewModels
             // registered per dependency.
             SettingGeneralViewModel = settingGeneralViewModelFactory();
             SettingTrainDataViewModel = settingTrainDataViewModelFactory();
+            CloseCommand = ReactiveCommand.Create(OnDialogClosed);
         }
+
+        /// <summary>
+        /// The title bar's close button: raises CloseRequested through OnDialogClosed.
+        /// </summary>
+        public System.Windows.Input.ICommand CloseCommand { get; }
 
         public SettingTrainDataViewModel SettingTrainDataViewModel { get; set; }
 
@@ -48,7 +54,7 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Dialogs.ViewModels
         {
             // Close always reports OK and never Cancel, so callers cannot tell how the dialog was
             // dismissed.
-            CloseRequested?.Invoke(new DialogResult { Type = IDialogResult.ResultType.Ok });
+            CloseRequested?.Invoke(new DialogResult { Type = IDialogResult.ResultType.OK });
         }
     }
 }

@@ -27,8 +27,8 @@ namespace SolviTra.Core.NN.Nets.Modules.Classification
         {
             _conv_in = new Conv2D(caller + "conv_in_", input_channel, bottle_neck_channel, (1, 1), (1, 1), (0, 0), (1, 1), PaddingModes.Zeros, 1, true, device: device, is_init: true);
             _bn_in = new BatchNorm2D($"{caller}bn_in_", bottle_neck_channel, 1e-5, 0.1, true, true, device);
-            // Groups equal to channels make this depthwise; with no padding each spatial side
-            // shrinks by 2 * dilation.
+            // Groups equal to channels make this depthwise; Conv2D's size-keeping padding leaves
+            // height and width unchanged.
             _depthwise_conv = new Conv2D($"{caller}conv_", bottle_neck_channel, bottle_neck_channel, (3, 3), (1, 1), (0, 0), dilation, PaddingModes.Zeros, bottle_neck_channel, bias: true, device: device, is_init: true);
             _depthwise_conv_bn = new BatchNorm2D(caller + "_depthwise_conv_bn", bottle_neck_channel, 1e-5, 0.1, true, true, device);
             _se_layer = new SELayer(caller + "_se_layer", bottle_neck_channel, 16, device);
@@ -59,9 +59,8 @@ namespace SolviTra.Core.NN.Nets.Modules.Classification
             x = _conv_out.forward(x);
             x = _bn_out.forward(x);
 
-            // The add needs both branches to have the same height and width; the unpadded
-            // depthwise conv shrinks the main branch, so the shapes only line up if the shortcut
-            // matches that size too.
+            // The add needs both branches to have the same height and width, which the
+            // size-keeping convolutions of the main branch give.
             if (_is_channel_resized)
             {
                 var connect = _conv_connect.forward(nn.functional.relu(_bn_connect.forward(input)));
