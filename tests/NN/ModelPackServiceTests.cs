@@ -15,13 +15,20 @@ public class ModelPackServiceTests : IDisposable
 
     public void Dispose() => _data.Dispose();
 
-    [Fact]
-    public void PackSave_ThenUnPackLoad_RebuildsTheSameNet()
+    /// <summary>
+    /// With an ROI the package holds the ROI's divided size; without one (a new project) the
+    /// project's input size, and packing adds no ROI to the project.
+    /// </summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void PackSave_ThenUnPackLoad_RebuildsTheSameNet(bool withRoi)
     {
         var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
         project.ModelType = "ResNet";
         project.DivideFactor = 1;
-        project.RoiInfoList.Add(new RoiInfo { Name = "Roi1", LabelNode = NNTestData.Rect(16, 16, NNTestData.Size) });
+        if (withRoi)
+            project.RoiInfoList.Add(new RoiInfo { Name = "Roi1", LabelNode = NNTestData.Rect(16, 16, NNTestData.Size) });
 
         manual_seed(0);
         var module = new ResNet(ResNet.LayerType.R018, NNTestData.Size, NNTestData.Size, 1, project.ClassCount);
@@ -41,6 +48,7 @@ public class ModelPackServiceTests : IDisposable
         Assert.IsType<AdamWOptimizer>(loadedOptimizer);
         Assert.Equal(["-,#000000", "C0,#FF0000", "C1,#00FF00"], infos["ModelClassNameColor"]);
         Assert.Equal("32", infos["ModelDividWidth"].Single());
+        Assert.Equal(withRoi ? 1 : 0, project.RoiInfoList.Count);
 
         module.eval();
         loaded.eval();

@@ -107,6 +107,8 @@ public class TrainingTests : IDisposable
         manual_seed(0);
         var net = new TestNet(project, new MobileNetV1("MobileNetV1", NNTestData.Size, NNTestData.Size, 1, project.ClassCount));
         net.Build();
+        // The images the user loaded into the Test page: the last four, ids 0, 1, 0, 0.
+        project.TestImageInfos = project.ImageInfoList.ReadOnlyInfos.Skip(2).ToList();
         return (project, net, NNTestData.SetupFeeder(project, FeederType.TestSet, false));
     }
 
@@ -129,10 +131,10 @@ public class TrainingTests : IDisposable
         Assert.True(tester.Start());
         Assert.True(finished.Wait(TimeSpan.FromMinutes(1)), "test did not finish");
 
-        // The test set holds every image of the project: ids 1, 0, 0, 1, 0, 0.
-        Assert.Equal(6, tester.TestedImageIndex);
-        Assert.Equal(6, project.TestImageInfos.Count);
-        Assert.Equal([4, 2, 0], Enumerable.Range(0, 3).Select(l => Enumerable.Range(0, 3).Sum(p => matrix[l, p])));
+        // Only the loaded test images are tested, and the list is left as it was.
+        Assert.Equal(4, tester.TestedImageIndex);
+        Assert.Equal(4, project.TestImageInfos.Count);
+        Assert.Equal([3, 1, 0], Enumerable.Range(0, 3).Select(l => Enumerable.Range(0, 3).Sum(p => matrix[l, p])));
     }
 
     [Fact]
@@ -150,5 +152,21 @@ public class TrainingTests : IDisposable
 
         Assert.Equal(1, tester.TestedImageIndex);
         Assert.False(finished);
+    }
+
+    [Fact]
+    public void Tester_Stop_EndsATestWaitingForItsFeeder()
+    {
+        var (project, net, feeder) = TestSetup();
+        using var _ = feeder;
+        // Four test images never fill a minibatch of ten, so the tester waits on the feeder.
+        using var tester = new TesterBase(net, feeder, project) { MinibatchSize = 10 };
+
+        Assert.True(tester.Start());
+        Thread.Sleep(500);
+        Assert.True(tester.Stop());
+
+        Assert.True(tester.TestingTask.Wait(TimeSpan.FromSeconds(10)), "stopped test kept waiting");
+        Assert.Equal(0, tester.TestedImageIndex);
     }
 }

@@ -99,17 +99,21 @@ namespace SolviTra.Core.NN.Services
             writer.Write(OptimizerBytes);
 
             // The fixed Int32 fields must keep this order: channel, width, height, divide factor,
-            // divided width, divided height, then ROI x, y, width, height.
+            // divided width, divided height, then ROI x, y, width, height. Without an ROI the net
+            // takes the whole image at the input size (as the nets and the feeder do) and the ROI
+            // is empty; reading Roi would add a placeholder ROI to the project.
+            var hasRoi = ProjectInfo.RoiInfoList.Count > 0;
+            var roi = hasRoi ? ProjectInfo.RoiInfoList.Roi : System.Drawing.Rectangle.Empty;
             writer.Write(ProjectInfo.ImageChannel);
             writer.Write(ProjectInfo.InputWidth);
             writer.Write(ProjectInfo.InputHeight);
             writer.Write(ProjectInfo.DivideFactor);
-            writer.Write(ProjectInfo.RoiInfoList.DividedWidth);
-            writer.Write(ProjectInfo.RoiInfoList.DividedHeight);
-            writer.Write(ProjectInfo.RoiInfoList.Roi.X);
-            writer.Write(ProjectInfo.RoiInfoList.Roi.Y);
-            writer.Write(ProjectInfo.RoiInfoList.Roi.Width);
-            writer.Write(ProjectInfo.RoiInfoList.Roi.Height);
+            writer.Write(hasRoi ? ProjectInfo.RoiInfoList.DividedWidth : ProjectInfo.InputWidth);
+            writer.Write(hasRoi ? ProjectInfo.RoiInfoList.DividedHeight : ProjectInfo.InputHeight);
+            writer.Write(roi.X);
+            writer.Write(roi.Y);
+            writer.Write(roi.Width);
+            writer.Write(roi.Height);
 
             // Both deep types store one more than the number of listed classes. Only the listed
             // classes' name and colour pairs follow.

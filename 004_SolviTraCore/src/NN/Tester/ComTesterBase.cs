@@ -48,6 +48,8 @@ namespace SolviTra.Core.NN.Tester
                             case ComFeeder comFeeder:
 
                                 var minibatch = comFeeder.NextMinibatch();
+                                // Stopped while waiting: the empty list gets no answer.
+                                if (IsStopped) break;
                                 var networkOutputs = new Dictionary<string, IList<float[]>>();
                                 List<float[]> ResultList;
                                 // Test and Write share one lock, so each result list is written

@@ -86,10 +86,13 @@ namespace SolviTra.Core.NN.Tester
 
         /// <summary>
         /// Stop and Pause take effect before the next minibatch; a stopped test does not restart.
+        /// Stop also stops the feeder, so a test waiting for a minibatch ends too.
         /// </summary>
         public bool Stop()
         {
             IsStopped = true;
+            (TestFeeder as Feeder)?.Stop();
+            (TestFeeder as ComFeeder)?.Stop();
             return true;
         }
 
@@ -118,6 +121,8 @@ namespace SolviTra.Core.NN.Tester
                     {
 
                         var minibatch = TestFeeder.NextMinibatch(MinibatchSize);
+                        // Stopped while waiting: the feeder handed back nothing to test.
+                        if (IsStopped) break;
 
                         IDictionary<string, IList<float[]>> networkOutputs = new Dictionary<string, IList<float[]>>();
 

@@ -30,9 +30,10 @@ namespace SolviTra.Core.NN.Trainer
 
         /// <summary>
         /// Client end of a pipe on this machine ("."), used both to read image messages and to
-        /// write results; the connection is started in the constructor.
+        /// write results; the connection is started in the constructor, and a new stream connects
+        /// for each later session.
         /// </summary>
-        public NamedPipeClientStream Client { get; } = new NamedPipeClientStream(
+        public NamedPipeClientStream Client { get; private set; } = new NamedPipeClientStream(
                                                                                  ".",
                                                                                  "ClassificationPipe",
                                                                                  PipeDirection.InOut,
@@ -71,6 +72,8 @@ namespace SolviTra.Core.NN.Trainer
                 {
                     if (this.IsConnected == true)
                     {
+                        // A pipe stream connects only once, so the next session takes a new one.
+                        Client = new NamedPipeClientStream(".", "ClassificationPipe", PipeDirection.InOut, PipeOptions.Asynchronous);
                         await Client.ConnectAsync();
                         this.IsConnected= false;
                     }
@@ -83,11 +86,12 @@ namespace SolviTra.Core.NN.Trainer
                     byte[] recvBuf = new byte[Size256KB];
                     var nRead = await this.Client.ReadAsync(recvBuf);
                     #region Connection Check
-                    // A zero-byte read means the other end closed the pipe, so it is marked as
-                    // disconnected.
+                    // A zero-byte read means the other end closed the pipe. The stream is closed
+                    // (it may still report itself connected) and IsConnected stays set, so the
+                    // loop connects again for the next session.
                     if (nRead == 0)
                     {
-                        IsConnected = false;
+                        Client.Dispose();
                     }
                     else if (nRead == 4)
                     {
@@ -171,10 +175,8 @@ namespace SolviTra.Core.NN.Trainer
 
         public void Setup(IEnumerable<DataSetDescription> dataSetDescriptions, int bufferSize, bool randomBatchMode = true, bool classBallanceMode = true)
         {
-            // Drops queued batches and the project's test image list, then resumes loading.
+            // Drops queued batches, then resumes loading.
             this.Stop();
-
-            this.ProjectInfo.TestImageInfos.Clear();
 
             this.IsRunLoadingTask = true;
         }
@@ -187,7 +189,8 @@ namespace SolviTra.Core.NN.Trainer
         }
 
         /// <summary>
-        /// Returns the oldest queued batch, polling every 1 ms with no timeout until one arrives.
+        /// Returns the oldest queued batch, polling every 1 ms until one arrives; once loading has
+        /// stopped it returns an empty list instead of waiting.
         /// </summary>
         public List<Mat> NextMinibatch()
         {
@@ -204,6 +207,9 @@ namespace SolviTra.Core.NN.Trainer
                         break;
                     }
                 }
+
+                if (!this.IsRunLoadingTask)
+                    break;
 
                 Thread.Sleep(1);
             }

@@ -222,8 +222,8 @@ namespace SolviTra.Core.NN.Trainer
         }
 
         /// <summary>
-        /// Returns empty when stopped. Otherwise polls every 5 ms until minibatchCount samples are
-        /// dequeued, each taking one item from every tensor queue.
+        /// Returns empty when stopped, also when stopped while waiting. Otherwise polls every 5 ms
+        /// until minibatchCount samples are dequeued, each taking one item from every tensor queue.
         /// </summary>
         public IDictionary<string, IList<IData>> NextMinibatch(int minibatchCount)
         {
@@ -240,6 +240,10 @@ namespace SolviTra.Core.NN.Trainer
             var cnt = 0;
             while (true)
             {
+                // Loading stopped while waiting: nothing more comes, so it returns empty as well.
+                if (!IsRunLoadingTask)
+                    return new Dictionary<string, IList<IData>>();
+
                 lock (Buffer)
                 {
                     if (Buffer.First().Value.Count > 0)
@@ -338,9 +342,9 @@ namespace SolviTra.Core.NN.Trainer
 
 
         /// <summary>
-        /// Takes the images whose TrainGroup equals the feeder type name. The test key takes all
-        /// images and copies them into TestImageInfos. Logs and returns false when no descriptor is
-        /// a label set or the label set has no images.
+        /// Takes the images whose TrainGroup equals the feeder type name. The test key takes
+        /// TestImageInfos as they stand. Logs and returns false when no descriptor is a label set
+        /// or the label set has no images.
         /// </summary>
         private bool GenerateBatchSequence()
         {
@@ -360,8 +364,7 @@ namespace SolviTra.Core.NN.Trainer
 
                 if (FeederType == ProjectInfo.TestKey)
                 {
-                   infomations  = ProjectInfo.ImageInfoList.ReadOnlyInfos;
-                    ProjectInfo.TestImageInfos = ProjectInfo.ImageInfoList.ReadOnlyInfos.ToList();
+                   infomations  = ProjectInfo.TestImageInfos;
 
                 }
                 else if (FeederType == ProjectInfo.ComTestKey) 

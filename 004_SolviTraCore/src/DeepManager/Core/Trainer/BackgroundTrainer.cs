@@ -96,13 +96,21 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
         }
 
         /// <summary>
-        /// Resume leaves IsPaused set and returns false, so a paused run ends only through Stop.
+        /// Resume clears IsPaused, so the loop takes its next step within 500 ms.
         /// </summary>
-        public bool Resume() => false;
+        public bool Resume()
+        {
+            IsPaused = false;
+            return true;
+        }
 
+        // Saves the network between steps, under the same lock as training.
         public void Save(string fileName)
         {
-
+            lock (Network)
+            {
+                Network.Save(fileName);
+            }
         }
 
         private void TrainingTaskAction()

@@ -90,8 +90,22 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
             ShellMessenger.OnModelChange(ProjectInfo);
 
         }
+        /// <summary>
+        /// Like the segmentation start: an in-memory detection project (ProjectInfo.Load reads
+        /// back only classification and segmentation projects). No detection network exists, so
+        /// the model type is left empty.
+        /// </summary>
         private void ObjectDetectionStartCommandAction() {
-            
+            ProjectInfo.LoadedProjectPath = @"D:\new_detection.json";
+            ProjectInfo.ModelName = "Test Model";
+            ProjectInfo.ModelType = string.Empty;
+            ProjectInfo.DeepType = "Detection";
+            ProjectInfo.ClassesInfoList.Clear();
+            ProjectInfo.ImageInfoList.Clear();
+            ProjectInfo.InitMap();
+            ProjectInfo.EDeepType = DeepType.Detection;
+
+            ShellMessenger.OnModelChange(ProjectInfo);
         }
         /// <summary>
         /// Unlike the classification start, this neither saves nor reloads; it calls InitMap and
