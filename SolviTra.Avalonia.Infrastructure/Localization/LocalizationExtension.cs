@@ -4,6 +4,9 @@ using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using SolviTra.Core.Infrastructure.Localization;
 
+// Views may also write {Localization Key} without a prefix.
+[assembly: global::Avalonia.Metadata.XmlnsDefinition("https://github.com/avaloniaui", "SolviTra.Avalonia.Infrastructure.Localization")]
+
 namespace SolviTra.Avalonia.Infrastructure.Localization;
 
 /// <summary>
