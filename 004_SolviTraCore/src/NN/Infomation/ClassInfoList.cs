@@ -84,8 +84,13 @@ namespace SolviTra.Core.NN.Infomation
         }
         public bool Remove(ClassInfo classInfo)
         {
+            // Label Class values are ids (position minus one), so the ids above the removed class
+            // move down by one in the labels, and its own labels go to "-".
+            int removedId = ClassInfos.FindIndex(info => info.Name == classInfo.Name) - 1;
             ClassInfos.Remove(classInfo);
             ClassesInfoMapUpdate();
+            ImageInfoList?.ClassRemove(removedId);
+            ImageInfoList?.ImageInfoMapUpdate();
             Removed?.Invoke(classInfo);
             return true;
         }

@@ -284,6 +284,15 @@ namespace SolviTra.Core.NN.Infomation
             }
            );
         }
+        // When a class is removed from the class list
+        public void ClassRemove(int classId)
+        {
+            ImageInfos.ForEach(info => info.LabelInfos.ForEach(i =>
+            {
+                if (i.Class == classId) i.Class = -1;
+                else if (i.Class > classId) i.Class--;
+            }));
+        }
         /// <summary>
         /// Saves masks in parallel only for images whose LabelUpdated flag is false; each task
         /// works on its own image.

@@ -343,8 +343,8 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
         }
 
         /// <summary>
-        /// Reloads from ProjectInfo.LoadedProjectPath. Any OK result counts as confirmed, without
-        /// checking which button was chosen.
+        /// Reloads from ProjectInfo.LoadedProjectPath. Only the "Open" choice confirms; Cancel,
+        /// or a result that is not OK, leaves the project as it is.
         /// </summary>
         private async void HotKeyLastProjectLoadCommandAction()
         {
@@ -365,7 +365,8 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
                                             }
                         }
                     });
-                    if(selectionBoxRes.Type == IDialogResult.ResultType.OK)
+                    if(selectionBoxRes.Type == IDialogResult.ResultType.OK
+                       && selectionBoxRes.OutputMap["Selected"] as string == "Open")
                     {
                         // When Load returns false nothing else runs: the maps, the backup and the
                         // model-change notice are left as they were.

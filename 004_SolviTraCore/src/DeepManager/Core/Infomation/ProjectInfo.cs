@@ -165,16 +165,13 @@ namespace SolviTra.Core.DeepManager.Core.Infomation
                     _ => throw new NotImplementedException()
                 };
 
-                if(EDeepType == SolviTra.Core.NN.Nets.DeepType.Segmentation)
+                // Every deep type needs the "-" class (id -1) at index 0: segmentation's
+                // background, and the class of an unclassified image or label. It is inserted
+                // first when absent.
+                if (!ClassesInfos.Any(info => info.Name == "-"))
                 {
-                    // Segmentation needs a background class named "-" at index 0, so it is
-                    // inserted first when absent.
-                    if (!ClassesInfos.Any(info => info.Name == "-"))
-                    {
-                        var bgInfo = new ClassInfo() { Name = "-", Color = "#000000" };
-                        ClassesInfos.Insert(0, bgInfo);
-                    }
-                    
+                    var bgInfo = new ClassInfo() { Name = "-", Color = "#000000" };
+                    ClassesInfos.Insert(0, bgInfo);
                 }
 
                 // Classes are initialized before images, since ImageInfoList.Init takes the
