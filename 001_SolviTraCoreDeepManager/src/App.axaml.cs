@@ -45,7 +45,9 @@ namespace SolviTra.Core.DeepManager
         : Application
     {
         #region 속성
-        private IContainer Container { get; }
+        // Internal for the headless tests (InternalsVisibleTo SolviTra.Tests), which reach the
+        // single instances the App joined.
+        internal IContainer Container { get; }
         #endregion
 
         #region 생성자

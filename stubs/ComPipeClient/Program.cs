@@ -5,7 +5,7 @@
 // program is the server end. All integers are Int32 in BitConverter (little-endian) order.
 //   request, sent in one write that ComFeeder takes in one read of at most 256 KB:
 //     image count, then for each image its byte length and its encoded bytes (PNG or BMP; the app
-//     decodes them as grayscale)
+//     decodes them with its project's image channels)
 //   answer: result count, then one class index (arg max of the net's outputs) per image
 // Each image named on the command line goes as a request of its own, in order.
 // Run: dotnet run --project stubs/ComPipeClient -- a.png b.png

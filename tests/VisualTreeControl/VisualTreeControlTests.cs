@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
@@ -17,18 +16,7 @@ using SolviTra.Tests.VisualTree;
 using Xunit;
 using Canvas = SolviTra.Avalonia.VisualTree.Controls.VisualTreeControl;
 
-[assembly: AvaloniaTestApplication(typeof(SolviTra.Tests.VisualTreeControl.TestApp))]
-
 namespace SolviTra.Tests.VisualTreeControl;
-
-public class TestApp : Application
-{
-    public override void Initialize() => Styles.Add(new FluentTheme());
-
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
-        .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
-}
 
 internal class LabelTestNode : TestNode
 {

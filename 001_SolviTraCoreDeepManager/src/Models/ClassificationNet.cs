@@ -389,14 +389,18 @@ namespace SolviTra.Core.DeepManager.Models
             globalAccuracy = _last_global_accuracy;
 
             // NaN or infinite IoUs, such as those of classes absent from the batch, are skipped.
-            // The result is their sum, not divided by the class count.
+            // The result is the mean IoU of the other classes, a fraction like the segmentation
+            // net's (the backup file name shows it as a percentage).
+            var count = 0;
             foreach (var iou in _last_ious)
             {
                 if (!float.IsNaN(iou) && !float.IsInfinity(iou))
                 {
                     intersectionOverUnions += iou;
+                    count++;
                 }
             }
+            if (count > 0) intersectionOverUnions /= count;
         }
 
         public void Inference(IDictionary<string, IList<IData>> minibatch, out IDictionary<string, IList<float[]>> inferenceOutputs)

@@ -141,8 +141,8 @@ namespace SolviTra.Core.DeepManager.Service
             if (Network == null)
                 return;
 
-            // Stopped or Paused both start a new trainer; the previous trainer is replaced without
-            // its handlers being detached.
+            // Stopped or Paused both start a new trainer with the network just loaded; a paused
+            // trainer is stopped first, so its loop ends and its events no longer come.
             if (CurrentBackModelState != BackModelState.Running)
             {
                 try
@@ -151,6 +151,7 @@ namespace SolviTra.Core.DeepManager.Service
                     // feeder.
                     BackgroundFeeder.GroupClassificationTaskRun();
 
+                    BackgroundTrainer?.Stop();
                     BackgroundTrainer = new BackgroundTrainer(Network, BackgroundFeeder);
                     BackgroundTrainer.Trained += BackgroundTrainer_Trained;
                     BackgroundTrainer.Validated += BackgroundTrainer_Validated;

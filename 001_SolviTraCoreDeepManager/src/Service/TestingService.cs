@@ -151,8 +151,9 @@ public class TestingService
             // Without a built network and a successful load, the call does nothing and the state
             // stays as it was.
             if (!(Network is not null && IsModelLoaded)) { return; }
-            // A paused test goes on where it was.
-            if (Tester is { IsPaused: true, IsStopped: false })
+            // A paused test goes on where it was, as does one still running whose state the pipe
+            // test took over: a second tester would share its feeder.
+            if (Tester is { IsStopped: false })
             {
                 Tester.Resume();
                 CurrentTastingState = TestingState.Running;
@@ -161,8 +162,11 @@ public class TestingService
             // Each run gets a new feeder over the test images: a test set feeder reads them once
             // and does not start over.
             (Feeder as IDisposable)?.Dispose();
-            Feeder = new Feeder(ProjectInfo, ProjectInfo.TestKey);
+            var feeder = new Feeder(ProjectInfo, ProjectInfo.TestKey);
+            Feeder = feeder;
             SetupFeeder(Feeder, ProjectInfo.TrainImagePath);
+            // Without test images the feeder is not ready: there is nothing to test.
+            
             Feeder.Run();
 
             // A minibatch size of 1 is what lets the handlers read only First() of each list as
@@ -214,7 +218,8 @@ public class TestingService
         if (CurrentTastingState != TestingState.ComRunning)
         {
             if (!(Network is not null && IsModelLoaded)) { return; }
-            // A paused pipe test goes on where it was.
+            // A paused pipe test goes on where it was, as does one still running whose state the
+            // plain test took over: a second tester would share its feeder.
             if (ComTester is { IsPaused: true, IsStopped: false })
             {
                 ComTester.Resume();

@@ -201,6 +201,9 @@ namespace SolviTra.Core.DeepManager.Service
                 {             
                     SetupFeeder(TrainFeeder, ProjectInfo.TrainImagePath);
                     SetupFeeder(ValidFeeder, ProjectInfo.ValidationImagePath);
+                    // A group without images leaves its feeder not ready; training needs both.
+                    if (!TrainFeeder.IsReady || !ValidFeeder.IsReady)
+                        throw new Exception("TrainSet and ValidSet both need labelled images.");
                     // If setup or start fails, both feeders are stopped before rethrowing, so no
                     // feeder stays running without a trainer. Each feeder's loading task is
                     // started once; later setups reuse it.
@@ -245,6 +248,14 @@ namespace SolviTra.Core.DeepManager.Service
                 // already been told "start" on the line above.
                 if (Trainer.Start() is false) return;
                 CurrentTrainingState = TrainingState.Running;
+                // A step that throws ends the trainer's task: the error is logged and, unless a
+                // newer trainer has started meanwhile, the state goes to Stopped.
+                var trainer = Trainer;
+                trainer.TrainingTask?.ContinueWith(task =>
+                {
+                    LogHelper.Error($"TrainingService: training stopped. {task.Exception?.InnerException?.Message}");
+                    if (Trainer == trainer) Stop();
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             else
             {
@@ -462,20 +473,21 @@ namespace SolviTra.Core.DeepManager.Service
                     Network = new ClassificationNet(ProjectInfo, ModelPackService, "CUDA");
                     break;
                 default:
-                    // Any deep type other than the two listed throws; SetAugmentableForFeeders
-                    // above has already thrown for it too.
-                    throw new NotImplementedException();
+                    // Another deep type (Detection) has no net to train: the project opens, and
+                    // StartOrPause does nothing without a network.
+                    Network = null;
+                    break;
             }
 
         }
         private void SetAugmentableForFeeders(string deepType)
         {
-            // Both feeders share one augmentor instance.
+            // Both feeders share one augmentor instance; another deep type gets none.
             IAugmentable augmentable = deepType switch
             {
                 "Segmentation" => new SegmentationAugmentor(),
                 "Classification" => new ClassificationAugmentor(),
-                _ => throw new NotImplementedException()
+                _ => null
             };
 
             TrainFeeder.Augmentable = augmentable;

@@ -28,7 +28,7 @@ namespace DeepManager.Trainer
         private INeural Network  { get; }
         private Feeder TrainFeeder { get; }
         private Feeder ValidFeeder { get; }
-        private Task? TrainingTask { get; set; }
+        public Task? TrainingTask { get; private set; }
 
         // Setting
         public bool   IsPaused        { get; private set; } = false;

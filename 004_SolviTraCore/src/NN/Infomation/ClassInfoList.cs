@@ -102,8 +102,9 @@ namespace SolviTra.Core.NN.Infomation
         }
 
         /// <summary>
-        /// Classes are matched by Name, not by reference; returns false for the first class, an
-        /// unknown name, or when no image list is set.
+        /// Classes are matched by Name, not by reference; returns false for the first class, one
+        /// right below "-" (which stays at position 0), an unknown name, or when no image list is
+        /// set.
         /// </summary>
         public bool ClassUp(ClassInfo classInfo)
         {
@@ -111,7 +112,7 @@ namespace SolviTra.Core.NN.Infomation
             {
                 if (ClassInfos[i].Name == classInfo.Name)
                 {
-                    if (i == 0)
+                    if (i == 0 || ClassInfos[i - 1].Name == "-")
                     {
                         return false;
                     }

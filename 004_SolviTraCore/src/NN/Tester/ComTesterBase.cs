@@ -48,6 +48,8 @@ namespace SolviTra.Core.NN.Tester
                             case ComFeeder comFeeder:
 
                                 var minibatch = comFeeder.NextMinibatch();
+                                // Paused while waiting: the message is answered once resumed.
+                                while (IsPaused && !IsStopped) Thread.Sleep(10);
                                 // Stopped while waiting: the empty list gets no answer.
                                 if (IsStopped) break;
                                 var networkOutputs = new Dictionary<string, IList<float[]>>();
@@ -60,13 +62,10 @@ namespace SolviTra.Core.NN.Tester
                                     Network.Test(minibatch, out ResultList);
                                     comFeeder.Write(ResultList);
                                 }
-                                // Advances once per minibatch, yet is compared with the number of
-                                // test images.
+                                // Counts the answered messages; the pipe test answers until it is
+                                // stopped, whatever the loaded test images.
                                 TestedImageIndex++;
-                                if (TestFeeder.ProjectInfo.TestImageInfos.Count == TestedImageIndex)
-                                {
-                                    IsStopped = true;
-                                }
+                                OnTestStatusChanged($"Com Testing... ({TestedImageIndex})");
                                 break;
                         }
                     }

@@ -96,6 +96,8 @@ namespace SolviTra.Core.NN.Tester
             return true;
         }
 
+        protected void OnTestStatusChanged(string msg) => TestStatusChanged?.Invoke(msg);
+
         public bool Pause()
         {
             IsPaused = true;

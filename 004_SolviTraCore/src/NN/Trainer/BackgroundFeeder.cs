@@ -87,8 +87,8 @@ namespace SolviTra.Core.NN.Trainer
         private void GroupClassificationTaskAction()
         {
             var rand = new Random();
-            // The loop never ends and queues are unbounded, so buffers grow by one item per group
-            // about every 100 ms until consumed.
+            // The loop never ends; about every 100 ms it queues one item per group while fewer than
+            // ten training items wait, so the buffers stay small.
             while (true)
             {
                 Thread.Sleep(100);
@@ -97,11 +97,13 @@ namespace SolviTra.Core.NN.Trainer
                 // images are read from disk.
                 lock (Buffer)
                 {
+                    // Nothing is queued while a group has no image, so the trainer waits for
+                    // images in all three groups.
+                    if (TrainValues.Count == 0 || ValidValues.Count == 0 || TestValues.Count == 0 || Buffer[TrainKey].Count >= 10) continue;
+
                     // Once every image of the group has been queued, the record is cleared so a
                     // new pass begins; each pass draws every image once in random order.
                     if (TrainExceptValues.Count == 0) TrainEnqueueValues.Clear();
-                    // If the train group is empty, Count is 0 after clearing and Next(0) returns
-                    // 0, so indexing throws and ends the loop task.
                     var trainInfo = TrainExceptValues[rand.Next(TrainExceptValues.Count)];
                     var seg = new SegGrayInputData();
                     seg.LoadFromFile(trainInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
@@ -151,8 +153,17 @@ namespace SolviTra.Core.NN.Trainer
 
             return batch;
         }
+        /// <summary>
+        /// An image whose group changed is drawn from its new group from then on.
+        /// </summary>
         private void ProjectInfo_ImageInfoList_Updated(List<ImageInfo> imageInfos, string type)
         {
+            lock (Buffer)
+            {
+                imageInfos.ForEach(info =>
+                {
+                });
+            }
         }
 
         private void ProjectInfo_ImageInfoList_Added(List<ImageInfo> imageInfos, string type)

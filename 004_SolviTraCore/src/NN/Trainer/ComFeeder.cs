@@ -84,7 +84,9 @@ namespace SolviTra.Core.NN.Trainer
                     IsConnected = true;
                     // Only what a single read returns, at most 256KB, is parsed as one message.
                     byte[] recvBuf = new byte[Size256KB];
-                    var nRead = await this.Client.ReadAsync(recvBuf);
+                    int nRead;
+                    // A pipe reset by the other end ends the session as a closed one does.
+                    try { nRead = await this.Client.ReadAsync(recvBuf); } catch (IOException) { nRead = 0; }
                     #region Connection Check
                     // A zero-byte read means the other end closed the pipe. The stream is closed
                     // (it may still report itself connected) and IsConnected stays set, so the
@@ -144,8 +146,8 @@ namespace SolviTra.Core.NN.Trainer
                             using (var buffer = new VectorOfByte(imageBytes))
                             {
                                 var mat = new Mat();
-                                // Images are always decoded as single-channel grayscale.
-                                Emgu.CV.CvInvoke.Imdecode(imageBytes, ImreadModes.Grayscale, mat);
+                                // Decoded with the project's channels, as the feeders load files.
+                                Emgu.CV.CvInvoke.Imdecode(imageBytes, ProjectInfo.ImageChannel == 3 ? ImreadModes.Color : ImreadModes.Grayscale, mat);
                                 matList.Add(mat);
                             }
                         }

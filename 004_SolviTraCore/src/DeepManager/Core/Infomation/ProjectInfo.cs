@@ -128,6 +128,12 @@ namespace SolviTra.Core.DeepManager.Core.Infomation
             ProjectSaving?.Invoke();
             ClassesInfoList.ClassesInfoMapUpdate();
             ModifiedDate = DateTime.Now;
+            // Until Load hands these lists to ClassesInfoList, ImageInfoList and RoiInfoList, the
+            // wrappers keep lists of their own (a project started in memory), so the file is
+            // written from the wrappers.
+            ClassesInfos = ClassesInfoList.ReadOnlyInfos.ToList();
+            ImageInfos = ImageInfoList.ReadOnlyInfos.ToList();
+            RoiInfos = RoiInfoList.ReadOnlyInfos.ToList();
             string filePath = LoadedProjectPath;
             // The project file is written before label data; ModifiedDate is set just before so
             // the file carries the save time.
@@ -148,11 +154,12 @@ namespace SolviTra.Core.DeepManager.Core.Infomation
             if (JsonConvertHelper.LoadToExistingTarget(path, this))
             {
                 // The switch reads the DeepType string just loaded, and any value other than the
-                // two listed throws.
+                // three listed throws.
                 EDeepType = DeepType switch
                 {
                     "Segmentation" => SolviTra.Core.NN.Nets.DeepType.Segmentation,
                     "Classification" => SolviTra.Core.NN.Nets.DeepType.Classification,
+                    "Detection" => SolviTra.Core.NN.Nets.DeepType.Detection,
                     _ => throw new NotImplementedException()
                 };
 

@@ -194,6 +194,10 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		/// </summary>
 		private void HotKeyLabelToTestedLabelCommandAction()
 		{
+			// Nothing is shown before the first image is selected.
+			if (CurrentImageInfo == null)
+				return;
+
 			if (TestedLabelImage == null && CurrentImageInfo.LabeldImageLoad(out var labeledImage))
 			{
 				TestedLabelImage = ImageOperationService.Create(labeledImage.Width, labeledImage.Height, labeledImage.NumberOfChannels, labeledImage.DataPointer);
@@ -287,6 +291,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 					DrawingPropertyMap.TryGetValue(node, DrawingPropertyMap.UseDefault, out var drawingProperty);
 					var color = ClassInfoList.i2Color[number];
 					drawingProperty.LineColor = color;
+					drawingProperty.FillColor = Color.FromArgb(64, color);
 				}
 			}
 
@@ -447,7 +452,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
 		private void PointerMoveCommandAction(PointerEventArgs pointerEventArgs)
 		{
-			if (pointerEventArgs == null)
+			if (pointerEventArgs == null || CurrentImage == null)
 				return;
 
 			// The cursor is converted to world coordinates, which are image pixel coordinates; a
@@ -462,8 +467,10 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
 			var currentImage = GetCurrentImage();
 
-			// Check Channel Count; GetValue takes the row (Y) first, then the column (X).
+			// Check Channel Count; GetValue takes the row (Y) first, then the column (X). The
+			// readout names that pixel, so the position is cut to whole pixels, not rounded.
 			var scalarData = currentImage.Mat.GetValue((int)pixelPos.Y, (int)pixelPos.X);
+			pixelPos = new Vector2d((int)pixelPos.X, (int)pixelPos.Y);
 			if (scalarData.Length == 3)
 			{
 				StatusRightBarViewModel.KeyMessage("마우스 이동", $"X={pixelPos.X:0}, Y={pixelPos.Y:0}, (R, G, B)=({scalarData[2]}, {scalarData[1]}, {scalarData[0]})");
@@ -630,6 +637,8 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		private void DataSetManagerMessenger_DataSetImageTopBarHisEqualizationClicked(bool onOff)
 		{
 			CurrentHistOn = onOff;
+			// Without an image the toggle only takes effect when one is selected.
+			if (CurrentImage == null) return;
 			var currentImage = CurrentImage.Mat;
 			if (currentImage.GetData() == null) return;
 			SetProcessingImage();
@@ -645,6 +654,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		{
 			CurrentHsvOn = onOff;
 			_onZoomFit = false;
+			if (CurrentImage == null) return;
 			var currentImage = CurrentImage.Mat;
 			if (currentImage.GetData() == null) return;
 			SetProcessingImage();
@@ -660,6 +670,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		{
 			_onTestedLabel = onOff;
 			_onZoomFit = false;
+			if (CurrentImage == null) return;
 			SelectedLabel = new Core.Structure.VisualTreeStructures.Label(GetCurrentImage())
 			{
 				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList()).ToList(),
@@ -669,6 +680,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
 		private void DataSetManagerMessenger_DataSetImageColorChanged(ChannelType channelType)
 		{
+			if (CurrentImage == null) return;
 			if (GetCurrentImage().Mat.GetData() == null) return;
 			if (GetCurrentImage().Mat.NumberOfChannels != 3) return;
 			// The channel choice is remembered only when the image has three channels, and it is
@@ -723,13 +735,16 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		{
 			_onRoiSettingMode = onOff;
 
-			var maskNode = ProjectInfo.RoiInfoList.FirstRoiInfo().LabelNode;
-			if (ControlPropertyMap.TryGetValue(maskNode, false, out var controlProperty))
+			// Only an ROI that exists is looked up; the ROI itself is made when its rectangle is
+			// drawn (ControlInteractor_NodeCreated).
+			var maskNode = ProjectInfo.RoiInfoList.Count != 0 ? ProjectInfo.RoiInfoList.FirstRoiInfo().LabelNode : null;
+			if (maskNode != null && ControlPropertyMap.TryGetValue(maskNode, false, out var controlProperty))
 			{
 				controlProperty.CanEditable = onOff;
 			}
 
-			var foundDrawingProperty = DrawingPropertyMap.TryGetValue(maskNode, false, out var drawingProperty);
+			DrawingProperty drawingProperty = null;
+			var foundDrawingProperty = maskNode != null && DrawingPropertyMap.TryGetValue(maskNode, false, out drawingProperty);
 			if (onOff)
 			{
 				if (foundDrawingProperty)

@@ -71,11 +71,12 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
         /// <summary>
         /// Only the last image in the updated list becomes current; an empty list makes Last()
-        /// throw.
+        /// throw. Its rows are built again from the start, so they number from 1.
         /// </summary>
         private void ProjectInfo_ImageInfoList_Updated(List<ImageInfo> imageInfos, string type)
         {
             CurrentImageInfo = imageInfos.Last();
+            DataSetLabelInfomationListViewModelMap.Clear();
             DataSetLabelInfomationListViewModelMapInit(CurrentImageInfo.LabelInfos);
             DataSetLabelInfomationListViewModelsInit();
         }
@@ -94,12 +95,13 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         }
         /// <summary>
         /// Adds rows to the map without clearing it, so a repeated LabelInfo replaces its row. The
-        /// counter is first moved to the last row's Index so new rows keep numbering on from it.
+        /// counter is first moved to the last row's Index so new rows keep numbering on from it,
+        /// or from 1 when the map is empty.
         /// </summary>
         public void DataSetLabelInfomationListViewModelMapInit(List<LabelInfo> labelInfos)
         {
-            if (DataSetLabelInfomationListViewModelMap.Count != 0)
-                DataSetLabelInfomationListViewModel._index = long.Parse(DataSetLabelInfomationListViewModelMap.Last().Value.Index);
+            DataSetLabelInfomationListViewModel._index = DataSetLabelInfomationListViewModelMap.Count != 0
+                ? long.Parse(DataSetLabelInfomationListViewModelMap.Last().Value.Index) : 0;
             foreach (var labelInfo in labelInfos)
             {
                 // Labels with Class -1 get no row.

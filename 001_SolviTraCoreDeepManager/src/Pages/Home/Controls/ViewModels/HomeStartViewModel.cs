@@ -8,6 +8,7 @@ using SolviTra.Avalonia.Infrastructure.Common.Dialogs.Services;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.NN.Data;
+using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
 
 namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
@@ -91,17 +92,19 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
 
         }
         /// <summary>
-        /// Like the segmentation start: an in-memory detection project (ProjectInfo.Load reads
-        /// back only classification and segmentation projects). No detection network exists, so
-        /// the model type is left empty.
+        /// Like the segmentation start: an in-memory detection project, which Ctrl+S saves and
+        /// ProjectInfo.Load reads back. No detection network exists, so the model type is left
+        /// empty.
         /// </summary>
         private void ObjectDetectionStartCommandAction() {
             ProjectInfo.LoadedProjectPath = @"D:\new_detection.json";
             ProjectInfo.ModelName = "Test Model";
             ProjectInfo.ModelType = string.Empty;
             ProjectInfo.DeepType = "Detection";
-            ProjectInfo.ClassesInfoList.Clear();
-            ProjectInfo.ImageInfoList.Clear();
+            // As Load does: the class list starts with "-" and is joined with the image list
+            // (classes first), so added classes get ids 0, 1... and the count maps fit them.
+            ProjectInfo.ClassesInfoList.Init(ProjectInfo.ImageInfoList, [new ClassInfo { Name = "-", Color = "#000000" }]);
+            ProjectInfo.ImageInfoList.Init([], ProjectInfo.ClassesInfoList);
             ProjectInfo.InitMap();
             ProjectInfo.EDeepType = DeepType.Detection;
 
@@ -117,8 +120,10 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
             ProjectInfo.ModelName = "Test Model (ResUNet)";
             ProjectInfo.ModelType = "ResUNet";
             ProjectInfo.DeepType = "Segmentation";
-            ProjectInfo.ClassesInfoList.Clear();
-            ProjectInfo.ImageInfoList.Clear();
+            // As Load does: the class list starts with "-" and is joined with the image list
+            // (classes first), so added classes get ids 0, 1... and the count maps fit them.
+            ProjectInfo.ClassesInfoList.Init(ProjectInfo.ImageInfoList, [new ClassInfo { Name = "-", Color = "#000000" }]);
+            ProjectInfo.ImageInfoList.Init([], ProjectInfo.ClassesInfoList);
             ProjectInfo.InitMap();
             ProjectInfo.EDeepType = DeepType.Segmentation;
 

@@ -39,10 +39,13 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
 
             // ✅ 활성화된 창 또는 메인 윈도우 가져오기
             var window = lifetime.Windows.FirstOrDefault(w => w.IsActive)
+                         ?? lifetime.Windows.LastOrDefault()
                          ?? lifetime.MainWindow;
 
-            // The active window (the modal dialog, which is not in the taskbar) is preferred,
-            // then MainWindow. If both are null, the placeholder window is kept.
+            // The active window (the modal dialog, which is not in the taskbar) is preferred.
+            // Without a window manager no window is active: the window opened last is then the
+            // modal dialog, the only one that takes the press. Then MainWindow; if all are null,
+            // the placeholder window is kept.
             if (window != null)
             {
                 _window = window;

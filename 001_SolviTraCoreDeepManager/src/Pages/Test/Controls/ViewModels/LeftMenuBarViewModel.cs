@@ -9,6 +9,7 @@ using SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels;
 using SolviTra.Core.DeepManager.Service;
 using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.DeepManager.Shell.Controls.ViewModels;
+using SolviTra.Core.Infrastructure.Logging;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Services;
@@ -94,9 +95,18 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
             if (result is null || result.Length == 0) return;
 
             // Only the first selected file is loaded. The folder is remembered only when loading
-            // succeeds (IsModelLoaded; ModelLoad itself returns true either way), so the next
-            // dialog opens where the last good model was.
-            if (TestingService.ModelLoad(result.First()) && TestingService.IsModelLoaded)
+            // succeeds (IsModelLoaded; ModelLoad itself returns true or throws), so the next
+            // dialog opens where the last good model was. A file that is no model package of this
+            // project throws: it is reported, and the program goes on.
+            bool loaded;
+            try { loaded = TestingService.ModelLoad(result.First()) && TestingService.IsModelLoaded; }
+            catch (Exception ex)
+            {
+                LogHelper.Error($"LeftMenuBarViewModel.TestModelAddCommandAction(): {result.First()}", ex);
+                loaded = false;
+            }
+            StatusBarViewModel.StatusBarMessage = loaded ? $"Model loaded: {Path.GetFileName(result.First())}" : $"Model not loaded: {Path.GetFileName(result.First())}";
+            if (loaded)
             {
                 BackupData.LastLoadModelPath = Path.GetDirectoryName(result.First());
                 BackupData.Save();

@@ -229,6 +229,8 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
         void TestManagerMessenger_TestImageTopBarTestedLabelClicked(bool onOff)
         {
             _onTestedLabel = onOff;
+            // Before a row is selected there is no image to switch; the choice holds for the first.
+            if (SelectedLabel == null) return;
             // Switching between the original and the labeled image keeps the current camera, so
             // the same region can be compared.
             _onZoomFit = false;
@@ -341,12 +343,13 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
 
         /// <summary>
         /// Loads lazily and caches. Without the labeled toggle it returns the original image; with
-        /// the toggle it returns the labeled image, falling back to the original and then to an
-        /// empty CVImage when a file is missing or cannot be loaded.
+        /// the toggle it returns the labeled image, or the original when the image has none (it
+        /// was not tested, or the test was a classification one, which writes none), and an empty
+        /// CVImage when a file is missing or cannot be loaded.
         /// </summary>
         private SolviTra.Core.Image.IImage GetCurrentImage()
         {
-            if (_onTestedLabel == false)
+            if (_onTestedLabel == false || TestedLabelImage == null && !_currentImageInfo.LabeldImageLoad(out _))
             {
                 if (OriginalImage == null)
                 {
@@ -379,8 +382,6 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
                     }
                 }
 
-                // When no labeled image is available, the original is shown if it is cached. It is
-                // not loaded here.
                 return TestedLabelImage ?? (OriginalImage ?? new CVImage());
             }
         }

@@ -29,7 +29,8 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
         }
 
         /// <summary>
-        /// A run that finished or was stopped shows its counts; labels of class -1 are not counted.
+        /// A run that finished or was stopped shows its counts; labels of class -1 are not counted,
+        /// so a run over unlabelled images leaves the panel empty.
         /// </summary>
         void TestManagerMessenger_TestStateChanged(TestingService.TestingState testingState)
         {
@@ -37,6 +38,7 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
 
             var matrix = TestingService.ConfuseMatrix;
             int total = matrix.Sum(row => row.Sum());
+            OverallAccuracy = ConfusionMatrix = string.Empty;
             if (total == 0) return;
 
             int right = Enumerable.Range(0, matrix.Count).Sum(i => matrix[i][i]);

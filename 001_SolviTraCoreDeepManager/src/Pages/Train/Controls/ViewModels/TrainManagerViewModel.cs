@@ -75,7 +75,9 @@ namespace SolviTra.Core.DeepManager.Pages.Train.Controls.ViewModels
             catch (Exception ex)
             {
                 LogHelper.Error($"TrainManagerViewModel: StartOrPause: {ex.Message}");
-                StatusLeftBarViewModel.StatusBarMessage = $"Train start failed: {ex.Message}";
+                // The service puts the inner error's text, stack included, into its message; the
+                // status bar shows its first line.
+                StatusLeftBarViewModel.StatusBarMessage = $"Train start failed: {ex.Message.Split('\n')[0]}";
             }
         }
 

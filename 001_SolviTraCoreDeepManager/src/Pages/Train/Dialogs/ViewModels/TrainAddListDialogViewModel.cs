@@ -19,12 +19,16 @@ namespace SolviTra.Core.DeepManager.Pages.Train.Dialogs.ViewModels
     public class TrainAddListDialogViewModel : ViewModelBase, IDialogViewModel
     {
         /// <summary>
-        /// The model names ClassificationNet and SegmentationNet build, by the project's DeepType.
+        /// The model names ClassificationNet and SegmentationNet build and train, by the project's
+        /// DeepType. Their other names are left out: SampleNet reads a fixed sample file when
+        /// built, DeepLabV3Plus gives a per-pixel output that a classification label does not fit,
+        /// and the classifiers give one score per class where segmentation needs one per pixel.
+        /// PSPNet takes 128x128 inputs only.
         /// </summary>
         private static readonly Dictionary<string, List<string>> ModelTypeMap = new Dictionary<string, List<string>>
         {
-            ["Classification"] = new List<string> { "SampleNet", "MobileNetV1", "MobileNetV2", "MobileNetV3", "ResNet", "AlexNet", "DeepLabV3Plus" },
-            ["Segmentation"] = new List<string> { "PSPNet", "ResUNet", "ResNet", "MobileNetV1", "MobileNetV2", "MobileNetV3", "AlexNet", "DeepLabV3Plus" },
+            ["Classification"] = new List<string> { "MobileNetV1", "MobileNetV2", "MobileNetV3", "ResNet", "AlexNet" },
+            ["Segmentation"] = new List<string> { "PSPNet", "ResUNet", "DeepLabV3Plus" },
         };
 
         public TrainAddListDialogViewModel(ProjectInfo projectInfo)
