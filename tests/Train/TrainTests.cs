@@ -81,6 +81,8 @@ public class TrainTests
     public void Classification_DialogChoosesNetAndOptimizer_TrainingPublishesLossAndImages_PauseResumeKeepsTheWeights()
     {
         var project = MakeProject("Classification", "TrainSet", "TrainSet", "TrainSet", "TrainSet", "TrainSet", "TrainSet", "ValidSet", "ValidSet");
+        // The images the DataSet page added, per class and group.
+        Assert.Equal([("a", 4, 3, 1), ("b", 4, 3, 1)], Vm<TrainDataListView, TrainDataListViewModel>().TrainDataListItems.Select(r => (r.Name, r.Count, r.TrainSet, r.ValidSet)));
         Press("Add");
         var dialog = Dialog();
         var boxes = dialog.GetVisualDescendants().OfType<ComboBox>().ToList();
@@ -98,7 +100,6 @@ public class TrainTests
         Press("Start");
         Assert.Equal("MobileNetV1", Module(service).GetName());
         Assert.IsType<AdamOptimizer>(service.Network.GetType().GetField("_optimizer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service.Network));
-        Assert.Equal([("a", 4, 3, 1), ("b", 4, 3, 1)], Vm<TrainDataListView, TrainDataListViewModel>().TrainDataListItems.Select(r => (r.Name, r.Count, r.TrainSet, r.ValidSet)));
         // Validation runs every 100 steps.
         WaitFor(() => images.ValidationOutputImage != null, 120000);
         Assert.Equal("Running", progress.TrainingState);

@@ -166,7 +166,7 @@ public class TestingService
             Feeder = feeder;
             SetupFeeder(Feeder, ProjectInfo.TrainImagePath);
             // Without test images the feeder is not ready: there is nothing to test.
-            
+            if (!feeder.IsReady) { return; }
             Feeder.Run();
 
             // A minibatch size of 1 is what lets the handlers read only First() of each list as
@@ -220,7 +220,7 @@ public class TestingService
             if (!(Network is not null && IsModelLoaded)) { return; }
             // A paused pipe test goes on where it was, as does one still running whose state the
             // plain test took over: a second tester would share its feeder.
-            if (ComTester is { IsPaused: true, IsStopped: false })
+            if (ComTester is { IsStopped: false })
             {
                 ComTester.Resume();
                 CurrentTastingState = TestingState.ComRunning;

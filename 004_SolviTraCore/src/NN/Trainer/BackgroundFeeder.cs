@@ -162,6 +162,9 @@ namespace SolviTra.Core.NN.Trainer
             {
                 imageInfos.ForEach(info =>
                 {
+                    foreach (var group in ClassifiedMap.Values)
+                        group.Remove(info.FullPath);
+                    ClassifiedMap[info.TrainGroup][info.FullPath] = info;
                 });
             }
         }

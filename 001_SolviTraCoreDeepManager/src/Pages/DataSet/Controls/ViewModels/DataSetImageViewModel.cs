@@ -150,6 +150,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			DataSetManagerMessenger.DataSetImageTopBarEllipseClicked += DataSetManagerMessenger_DataSetImageTopBarEllipseClicked;
 
 			ProjectInfo.ProjectLoaded += ProjectInfo_ProjectLoaded;
+			// A project started in memory is not loaded, so its label lock follows every model
+			// change as well.
+			ShellMessenger.ModelChanged += _ => ProjectInfo_ProjectLoaded();
 			ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
 		}
 

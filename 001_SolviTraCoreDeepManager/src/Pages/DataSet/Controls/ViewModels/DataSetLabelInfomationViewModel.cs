@@ -66,6 +66,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             DataSetManagerMessenger.DataSetImageViewLabelClassChanged += DataSetManagerMessenger_DataSetImageViewLabelClassChanged;
             DataSetManagerMessenger.DataSetImageViewLabelSelected += DataSetManagerMessenger_DataSetImageViewLabelSelected;
             ProjectInfo.ProjectLoaded += ProjectInfo_ProjectLoaded;
+            // A project started in memory (Home's segmentation and detection starts) is not
+            // loaded, so the list height follows every model change as well.
+            ShellMessenger.ModelChanged += _ => ProjectInfo_ProjectLoaded();
         }
 
 

@@ -11,16 +11,21 @@ namespace SolviTra.Core.DeepManager.Pages.Train.Controls.ViewModels
     /// </summary>
     public class TrainDataListViewModel : ViewModelBase
     {
-        public TrainDataListViewModel(ShellMessenger shellMessenger, TrainManagerMessenger trainManagerMessenger)
+        public TrainDataListViewModel(ProjectInfo projectInfo, ShellMessenger shellMessenger, TrainManagerMessenger trainManagerMessenger)
         {
             ShellMessenger = shellMessenger;
             TrainManagerMessenger = trainManagerMessenger;
 
             Refresh();
             ShellMessenger.ModelChanged += ShellMessenger_ModelChanged;
-            // The data set is edited on the DataSet page after the project opened, so the counts
-            // are read again when training starts, pauses or stops too.
-            TrainManagerMessenger.TrainStateChanged += Refresh;
+            // The data set is edited on the DataSet page after the project opened (images, their
+            // groups and classes), so the counts are read again on each of those changes.
+            projectInfo.ImageInfoList.Added += (_, _) => Refresh();
+            projectInfo.ImageInfoList.Removed += _ => Refresh();
+            projectInfo.ImageInfoList.Updated += (_, _) => Refresh();
+            projectInfo.ImageInfoList.Initialized += Refresh;
+            projectInfo.ClassesInfoList.Removed += _ => Refresh();
+            projectInfo.ClassesInfoList.Updated += Refresh;
         }
 
         private ShellMessenger ShellMessenger { get; }
