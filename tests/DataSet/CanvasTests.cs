@@ -5,6 +5,8 @@ using Avalonia.Input;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
+using SolviTra.Avalonia.CustomControl;
+using SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels;
 using SolviTra.Core.DeepManager.Pages.DataSet.Controls.Views;
 using SolviTra.Core.Image.Helpers;
 using SolviTra.Core.NN.Infomation;
@@ -83,6 +85,17 @@ public class CanvasTests
         row.View = false;
         row.ViewChangedCommand.Execute(false);
         Assert.DoesNotContain(rect.LabelNode, page.Shown);
+    }
+
+    [AvaloniaFact]
+    public void ASegmentationStartedAfterAClassificationProject_ListsItsLabels()
+    {
+        Start();
+        Click(Button<DialogButton>("Classification"));
+        Assert.Equal(65, Vm<DataSetLabelInfomationView, DataSetLabelInfomationViewModel>().LabelsHeight);
+        Click(Button<MediumIconButton>("Home"));
+        Click(Button<DialogButton>("Segmentation"));
+        Assert.Equal(200, Vm<DataSetLabelInfomationView, DataSetLabelInfomationViewModel>().LabelsHeight);
     }
 
     [AvaloniaFact]

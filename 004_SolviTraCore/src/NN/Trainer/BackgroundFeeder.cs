@@ -97,8 +97,8 @@ namespace SolviTra.Core.NN.Trainer
                 // images are read from disk.
                 lock (Buffer)
                 {
-                    // Nothing is queued while a group has no image, so the trainer waits for
-                    // images in all three groups.
+                    // Nothing is queued while a group has no image (the trainer then waits for
+                    // images in all three groups) or while ten training items still wait.
                     if (TrainValues.Count == 0 || ValidValues.Count == 0 || TestValues.Count == 0 || Buffer[TrainKey].Count >= 10) continue;
 
                     // Once every image of the group has been queued, the record is cleared so a

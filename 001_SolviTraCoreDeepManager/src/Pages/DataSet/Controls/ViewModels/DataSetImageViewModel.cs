@@ -150,9 +150,6 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			DataSetManagerMessenger.DataSetImageTopBarEllipseClicked += DataSetManagerMessenger_DataSetImageTopBarEllipseClicked;
 
 			ProjectInfo.ProjectLoaded += ProjectInfo_ProjectLoaded;
-			// A project started in memory is not loaded, so its label lock follows every model
-			// change as well.
-			ShellMessenger.ModelChanged += _ => ProjectInfo_ProjectLoaded();
 			ProjectInfo.ImageInfoList.Updated += ProjectInfo_ImageInfoList_Updated;
 		}
 
@@ -280,9 +277,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		}
 
 		/// <summary>
-		/// number is a zero-based class index. The outline colour is recoloured only when the class
-		/// is known to ClassInfoList, but the image info is updated and the change is announced
-		/// even when it is not.
+		/// number is a zero-based class index. The outline and fill are recoloured only when the
+		/// class is known to ClassInfoList, but the image info is updated and the change is
+		/// announced even when it is not.
 		/// </summary>
 		private void CommandAction(int number)
 		{
