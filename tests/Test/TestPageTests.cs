@@ -248,7 +248,7 @@ public class TestPageTests
         view.KeyDownCommand.Execute(new SolviTra.Avalonia.Infrastructure.Common.Inputs.KeyEventArgs { Key = SolviTra.Avalonia.Infrastructure.Common.Inputs.Key.Escape });
     }
 
-    [AvaloniaFact(Skip = "Flaky while other processes use the pipe ClassificationPipe at the same time; re-enable once the Test page check is finished")]
+    [AvaloniaFact]
     public void ComTest_AnswersTheOutsideProgramWithTheClassesTheTestDetects_StopStops()
     {
         OpenStripesOnTestPage();

@@ -28,10 +28,15 @@ namespace SolviTra.Core.NN.Trainer
 
         public Queue<List<Mat>> Buffer { get; set; } = new Queue<List<Mat>>();
 
+        // The pipe each queued message came in on, and that of the one last handed out: its answer
+        // goes back there, not to a session connected since.
+        private Queue<NamedPipeClientStream> Senders { get; } = new Queue<NamedPipeClientStream>();
+        private NamedPipeClientStream Sender { get; set; }
+
         /// <summary>
-        /// Client end of a pipe on this machine ("."), used both to read image messages and to
-        /// write results; the connection is started in the constructor, and a new stream connects
-        /// for each later session.
+        /// Client end of a pipe on this machine ("."), used to read image messages (each result
+        /// goes back on the stream its message came in on); the connection is started in the
+        /// constructor, and a new stream connects for each later session.
         /// </summary>
         public NamedPipeClientStream Client { get; private set; } = new NamedPipeClientStream(
                                                                                  ".",
@@ -169,6 +174,7 @@ namespace SolviTra.Core.NN.Trainer
                         lock (this.Buffer)
                         {
                             this.Buffer.Enqueue(matList);
+                            this.Senders.Enqueue(Client);
                         }
                     }
                 }
@@ -188,6 +194,7 @@ namespace SolviTra.Core.NN.Trainer
             this.IsRunLoadingTask = false;
 
             Buffer.Clear();
+            Senders.Clear();
         }
 
         /// <summary>
@@ -206,6 +213,7 @@ namespace SolviTra.Core.NN.Trainer
                     if (this.Buffer.Count != 0)
                     {
                         matList = this.Buffer.Dequeue();
+                        Sender = Senders.Dequeue();
                         break;
                     }
                 }
@@ -220,7 +228,8 @@ namespace SolviTra.Core.NN.Trainer
         }
 
         /// <summary>
-        /// Reply: a 4-byte count, then one 4-byte class index per input row, in input order.
+        /// Reply: a 4-byte count, then one 4-byte class index per input row, in input order, to the
+        /// pipe the message came in on. A sender that has gone gets no reply.
         /// </summary>
         public void Write(IList<float[]> floatsList)
         {
@@ -235,8 +244,12 @@ namespace SolviTra.Core.NN.Trainer
             }
 
             var sendData = ms.ToArray();
-            Client.Write(sendData, 0, sendData.Length);
-            Client.Flush();
+            try
+            {
+                Sender.Write(sendData, 0, sendData.Length);
+                Sender.Flush();
+            }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException) { }
         }
 
         /// <summary>
