@@ -88,6 +88,29 @@ public class CanvasTests
     }
 
     [AvaloniaFact]
+    public void AShapeDrawnBeforeAnyClassIsDropped_AnUndoneLabelLeavesTheDataAndARedoReturnsIt()
+    {
+        var page = Open(DeepType.Segmentation, count: 1, edit: project => project["ClassesInfos"] = new Newtonsoft.Json.Linq.JArray());
+        page.Select("a.png");
+        Press(Key.R);
+        page.Drag(2, 2, 12, 10);
+        Assert.Empty(Drawn(page));
+        Assert.Empty(page.Shown);
+
+        Click(Button<MediumIconButton>("Class Add"));
+        Press(Key.R);
+        page.Drag(2, 2, 12, 10);
+        var label = Assert.Single(Drawn(page));
+        Assert.Equal("1", page.Row("a.png").Labels);
+        page.KeyOnCanvas(Key.Z, RawInputModifiers.Control);
+        Assert.Empty(Drawn(page));
+        Assert.Equal(("0", "0"), (page.Classes.DataSetClassesListViewModels[0].Labels, page.Row("a.png").Labels));
+        page.KeyOnCanvas(Key.Y, RawInputModifiers.Control);
+        Assert.Same(label, Assert.Single(Drawn(page)));
+        Assert.Equal("1", page.Classes.DataSetClassesListViewModels[0].Labels);
+    }
+
+    [AvaloniaFact]
     public void ASegmentationStartedAfterAClassificationProject_ListsItsLabels()
     {
         Start();
@@ -175,10 +198,12 @@ public class CanvasTests
         page.TopBar.OnRoiSetting = false;
         Assert.Equal(0, page.Project.RoiInfoList.Count);
         page.TopBar.OnRoiSetting = true;
+        page.Drag(2, 2, 12, 12);
         page.Drag(1, 1, 41, 31);
         page.TopBar.OnRoiSetting = false;
         Assert.Equal(new System.Drawing.Rectangle(1, 1, 40, 30), page.Project.RoiInfoList.Roi);
         Assert.Single(Drawn(page));
+        Assert.Equal(2, page.Shown.Count);
 
         Press(Key.F);
         var fitted = page.Image.ViewRect.ZoomFactor;

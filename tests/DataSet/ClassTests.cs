@@ -1,4 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using SolviTra.Core.DeepManager.Pages.DataSet.Controls.Views;
 using Avalonia.Media;
 using SolviTra.Avalonia.CustomControl;
 using SolviTra.Core.NN.Infomation;
@@ -69,5 +74,32 @@ public class ClassTests
         page.KeyOnList(global::Avalonia.Input.Key.D1);
         Assert.Equal("#FFA500", ClassInfoList.i2ColorS[0]);
         Assert.Equal("2", row.Labels);
+    }
+
+    [AvaloniaFact]
+    public void TypingANameInTheClassCell_KeepsTheShortcutLettersForTheCell()
+    {
+        var page = Open(DeepType.Segmentation, count: 1);
+        var grid = Grid<DataSetClassesView>();
+        grid.SelectedItem = page.Classes.DataSetClassesListViewModels.Single(r => r.Name == "A");
+        grid.CurrentColumn = grid.Columns[1];
+        grid.BeginEdit();
+        WaitFor(() => true);
+        var cell = View<TextBox>(t => t.FindAncestorOfType<DataGrid>() == grid);
+        cell.Focus();
+        cell.Text = "";
+        foreach (var (key, text) in new[] { (Key.P, "P"), (Key.E, "e"), (Key.R, "r"), (Key.T, "t") })
+        {
+            Shell.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, text);
+            Shell.KeyTextInput(text);
+            Shell.KeyRelease(key, RawInputModifiers.None, PhysicalKey.None, text);
+        }
+        Assert.False(page.TopBar.OnAddPolygon || page.TopBar.OnAddRect || page.TopBar.OnAddEllipse || page.TopBar.OnTestedLabel);
+        Press(Key.Enter);
+        Assert.Equal(["-", "Pert", "B", "C"], ClassNames(page));
+
+        // Out of the cell the letters are shortcuts again.
+        Press(Key.R);
+        Assert.True(page.TopBar.OnAddRect);
     }
 }

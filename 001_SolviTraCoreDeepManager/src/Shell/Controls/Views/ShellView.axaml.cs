@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -26,6 +28,29 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.Views
 		{
 			this.InitializeComponent();
 			this.AttachDevTools();
+			AddHandler(GotFocusEvent, OnAnyGotFocus);
+		}
+
+		private readonly List<KeyBinding> _plainKeyBindings = new();
+
+		/// <summary>
+		/// Key bindings run before the focused control sees the key, so the shortcuts without a
+		/// modifier (F, P, R, E, T, backtick, ...) step aside while a text box has the focus and
+		/// the typed letters reach it.
+		/// </summary>
+		private void OnAnyGotFocus(object? sender, GotFocusEventArgs e)
+		{
+			if (e.Source is TextBox)
+			{
+				_plainKeyBindings.AddRange(KeyBindings.Where(binding => binding.Gesture?.KeyModifiers == KeyModifiers.None));
+				foreach (var binding in _plainKeyBindings)
+					KeyBindings.Remove(binding);
+			}
+			else
+			{
+				KeyBindings.AddRange(_plainKeyBindings);
+				_plainKeyBindings.Clear();
+			}
 		}
 
 		#region 

@@ -831,8 +831,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         #region ImageInfo Event
         private void ProjectInfo_ImageInfoList_AddedLabel(List<LabelInfo> labelInfos)
         {
-            // This handler expects at least one selected row, since Last throws on an empty list.
-            SelectedDataSetListViewModels.Last().DataSetListViewUpdated(SelectedDataSetListViewModels.Last().ImageInfo);
+            ProjectInfo_ImageInfoList_RemovedLabel();
         }
 
         private void ProjectInfo_ImageInfoList_RemovedLabel()
@@ -840,8 +839,10 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             if (ProjectInfo == null)
                 return;
 
+            // The row of the shown image: adding a class rebuilds the rows and empties the list's
+            // selection, while the image stays shown and takes labels.
             var info = ProjectInfo.ImageInfoList.SelectedImageInfo;
-            SelectedDataSetListViewModels.Last().DataSetListViewUpdated(info);
+            DataSetListViewModelMap[info.FullPath].DataSetListViewUpdated(info);
         }
 
         private void ProjectInfo_ProjectLoaded()

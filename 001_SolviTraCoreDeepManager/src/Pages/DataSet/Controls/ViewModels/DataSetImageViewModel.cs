@@ -498,13 +498,38 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		private void UndoCommandAction()
 		{
 			HistoryService.Undo();
+			SyncLabelsWithCanvas();
 			ControlInteractor.Render();
 		}
 
 		private void RedoCommandAction()
 		{
 			HistoryService.Redo();
+			SyncLabelsWithCanvas();
 			ControlInteractor.Render();
+		}
+
+		private readonly Dictionary<LabelNode, LabelInfo> _undoneLabels = new();
+
+		/// <summary>
+		/// Undo and redo change only the canvas: a shown label whose node left the canvas (an
+		/// undone creation) leaves the image's labels, and comes back when a redo returns the node.
+		/// </summary>
+		private void SyncLabelsWithCanvas()
+		{
+			if (CurrentImageInfo == null)
+				return;
+			var onCanvas = DecoratorWorld.ReadOnlyMaskNodes;
+			var gone = CurrentImageInfo.LabelInfos.Where(info => info.View && info.Class != -1 && !onCanvas.Contains(info.LabelNode)).ToList();
+			gone.ForEach(info => _undoneLabels[info.LabelNode] = info);
+			if (gone.Count > 0)
+				ProjectInfo.ImageInfoList.RemoveLabel(gone.Select(info => info.LabelNode).ToList());
+			foreach (var node in onCanvas.Where(_undoneLabels.ContainsKey).ToList())
+			{
+				ProjectInfo.ImageInfoList.AddLabel(_undoneLabels[node]);
+				_undoneLabels.Remove(node);
+			}
+			CurrentImageInfo.LabelUpdated = false;
 		}
 
 		private void HistoryService_UndoableChanged(bool undoable)
@@ -891,13 +916,21 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				if (_onRoiSettingMode)
 				{
 					var roiInfo = ProjectInfo.RoiInfoList.FirstRoiInfo();
+					// The rectangle tool stays on in ROI mode: a new rectangle replaces the ROI, and
+					// the old one leaves the canvas.
+					DecoratorWorld.Remove(roiInfo.LabelNode);
 					var drawingProperty = new DrawingProperty { FillColor = Color.FromArgb(0, roiInfo.Color), LineColor = roiInfo.Color, LineThickness = 2 };
 					DrawingPropertyMap.Add(node, drawingProperty);
 					ProjectInfo.RoiInfoList.AddLabel(labelNode);
 				}
+				else if (!ClassInfoList.i2Color.TryGetValue(ProjectInfo.LastSelectedClass, out var colors))
+				{
+					// There is no class yet to give the label: the drawn shape is dropped.
+					DecoratorWorld.Remove(node);
+					StatusLeftBarViewModel.KeyMessage("", "Add a class before drawing labels");
+				}
 				else
 				{
-					var colors = ClassInfoList.i2Color[ProjectInfo.LastSelectedClass];
 					var drawingProperty = new DrawingProperty { FillColor = Color.FromArgb(64, colors), LineColor = colors, LineThickness = 2 };
 					DrawingPropertyMap.Add(node, drawingProperty);
 
