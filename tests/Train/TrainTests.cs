@@ -27,9 +27,10 @@ namespace SolviTra.Tests.Train;
 public class TrainTests
 {
     /// <summary>
-    /// A project started on the home page, as the DataSet page fills it: two classes and 32x32
-    /// gray images (classification: horizontal or vertical stripes; segmentation: a square of
-    /// class 0 on a dark ground), in the given groups, saved with Ctrl+S (which writes the masks).
+    /// A project started on the home page, as the DataSet page fills it (3 channels, the default):
+    /// two classes and 32x32 gray images (classification: horizontal or vertical stripes;
+    /// segmentation: a square of class 0 on a dark ground), in the given groups, saved with
+    /// Ctrl+S (which writes the masks).
     /// Then the Train page is shown.
     /// </summary>
     private static ProjectInfo MakeProject(string start, params string[] groups)
@@ -39,7 +40,6 @@ public class TrainTests
         var project = Resolve<ProjectInfo>();
         project.LoadedProjectPath = Path.GetFullPath("p.json");
         project.BackupModelPath = Directory.GetCurrentDirectory();
-        project.ImageChannel = 1;
         project.InputWidth = project.InputHeight = 32;
         project.ClassesInfoList.Add(new ClassInfo { Name = "a", Color = "#FF0000" });
         project.ClassesInfoList.Add(new ClassInfo { Name = "b", Color = "#00FF00" });
@@ -151,7 +151,17 @@ public class TrainTests
         typeof(TrainingService).GetMethod("Trainer_BackupSaving", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null);
         var backup = Assert.Single(Directory.GetFiles(project.BackupModelPath, "backup_*_iou(*).pt"));
         var testing = Resolve<TestingService>();
-        Assert.True(testing.ModelLoad(backup));
-        Assert.True(testing.IsModelLoaded);
+        // Opened as a user does, the project's 3-channel images are tested with the backup, and
+        // their probability maps are written beside them.
+        Click(Button<MediumIconButton>("Home"));
+        Picks.Enqueue([project.LoadedProjectPath]);
+        Click(Button<DialogButton>("Project Open"));
+        WaitFor(() => ShellVm.CurrentViewModel is MainWindowViewModel);
+        Click(Button<MainMenuButton>("Test"));
+        Picks.Enqueue([backup]);
+        Click(Button<LeftMenuIconButton>("Load Model"));
+        WaitFor(() => testing.IsModelLoaded);
+        Press("Start");
+        WaitFor(() => File.Exists(Path.GetFullPath("5_tested(ProbabilityMap).png")), 60000);
     }
 }

@@ -504,9 +504,9 @@ namespace SolviTra.Core.DeepManager.Models
                     // label's class.
                     var color = ClassInfoList.i2Color[specificData.ImageInfo.LabelInfos.First().Class];
 
-                    // Gray2Bgr expects a single-channel ResizedImage and produces the
-                    // three-channel buffer that SetTo fills.
-                    CvInvoke.CvtColor(specificData.ResizedImage, image, ColorConversion.Gray2Bgr);
+                    // A three-channel buffer of the resized image's size, whatever its channel
+                    // count, that SetTo fills.
+                    image = new Mat(specificData.ResizedImage.Size, DepthType.Cv8U, 3);
                     // Emgu Mats store pixels in BGR order, so the colour is passed as B, G, R.
                     image.SetTo(new MCvScalar(color.B, color.G, color.R));
                     image.ConvertTo(image, DepthType.Cv8U);

@@ -348,7 +348,8 @@ public class TestingService
                     {
                         // 실제 vaildation이미지 resized해서 저장
                         var inputNewMat = new Mat();
-                        CvInvoke.CvtColor(imageData.OriginImage, inputNewMat, ColorConversion.Gray2Bgr);
+                        if (imageData.OriginImage.NumberOfChannels == 1) CvInvoke.CvtColor(imageData.OriginImage, inputNewMat, ColorConversion.Gray2Bgr);
+                        else inputNewMat = imageData.OriginImage.Clone();
                         var newMat = MatHelper.RoiResize(inputNewMat, openmap, roi, true);
                         // The map is written beside the source image, e.g. "a.png" in a folder
                         // gives "a_tested(ProbabilityMap).png" there, overwriting any earlier
