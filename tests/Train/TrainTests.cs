@@ -1,6 +1,10 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
@@ -75,7 +79,15 @@ public class TrainTests
 
     private static double WeightSum(ModuleTensor module) => module.parameters().Sum(p => p.abs().sum().item<float>());
 
-    private static void Press(string button) => Click(Button<LeftMenuIconButton>(button));
+    /// <summary>Clicks a left-menu button with the pointer near its edge, beside its icon and text.</summary>
+    private static void Press(string button)
+    {
+        var target = Button<LeftMenuIconButton>(button);
+        var at = target.TranslatePoint(new Point(4, target.Bounds.Height / 2), Shell)!.Value;
+        Shell.MouseDown(at, MouseButton.Left);
+        Shell.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
 
     [AvaloniaFact]
     public void Classification_DialogChoosesNetAndOptimizer_TrainingPublishesLossAndImages_PauseResumeKeepsTheWeights()
