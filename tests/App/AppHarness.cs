@@ -16,6 +16,7 @@ using Emgu.CV.Structure;
 using SolviTra.Avalonia.CustomControl;
 using SolviTra.Core.DeepManager.Core.Infomation;
 using SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels;
+using SolviTra.Core.DeepManager.Service;
 using SolviTra.Core.DeepManager.Shell.Controls.ViewModels;
 using SolviTra.Core.DeepManager.Shell.Controls.Views;
 using SolviTra.Core.Infrastructure.Spatials;
@@ -174,6 +175,25 @@ public static class AppHarness
         project.ImageInfoList.Add(images, "Image Open");
         SaveWithCtrlS();
         return project.LoadedProjectPath;
+    }
+
+    /// <summary>Opens the project file through Home's Project Open, as a user does.</summary>
+    public static void OpenProject(string path)
+    {
+        Click(Button<MediumIconButton>("Home"));
+        Picks.Enqueue([path]);
+        Click(Button<DialogButton>("Project Open"));
+        WaitFor(() => ShellVm.CurrentViewModel is MainWindowViewModel);
+    }
+
+    /// <summary>Opens the project, goes to the Test page and loads the model package with the picker.</summary>
+    public static void OpenForTesting(string projectPath, string model)
+    {
+        OpenProject(projectPath);
+        Click(Button<MainMenuButton>("Test"));
+        Picks.Enqueue([model]);
+        Click(Button<LeftMenuIconButton>("Load Model"));
+        WaitFor(() => Resolve<TestingService>().IsModelLoaded);
     }
 
     /// <summary>Presses Ctrl+S and waits until the project says it is saved.</summary>

@@ -89,10 +89,7 @@ internal sealed class DataSetPage
     /// <summary>Opens the project file again through Home's Project Open.</summary>
     public static DataSetPage Reopen()
     {
-        AppHarness.Click(Button<MediumIconButton>("Home"));
-        Picks.Enqueue([ProjectPath]);
-        AppHarness.Click(Button<DialogButton>("Project Open"));
-        WaitFor(() => ShellVm.CurrentViewModel is MainWindowViewModel);
+        OpenProject(ProjectPath);
         View<DataSetPageView>();
         return new DataSetPage();
     }

@@ -80,14 +80,7 @@ public class TestPageTests
         var model = Path.GetFullPath("stripes.pt");
         net.Save(model);
 
-        Click(Button<MediumIconButton>("Home"));
-        Picks.Enqueue([project.LoadedProjectPath]);
-        Click(Button<DialogButton>("Project Open"));
-        WaitFor(() => ShellVm.CurrentViewModel is MainWindowViewModel);
-        Click(Button<MainMenuButton>("Test"));
-        Picks.Enqueue([model]);
-        Click(Button<LeftMenuIconButton>("Load Model"));
-        WaitFor(() => Service.IsModelLoaded);
+        OpenForTesting(project.LoadedProjectPath, model);
         return model;
     }
 

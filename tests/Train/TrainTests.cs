@@ -162,17 +162,9 @@ public class TrainTests
         // The backup every 5000 steps, run at once: into the project's BackupModelPath.
         typeof(TrainingService).GetMethod("Trainer_BackupSaving", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null);
         var backup = Assert.Single(Directory.GetFiles(project.BackupModelPath, "backup_*_iou(*).pt"));
-        var testing = Resolve<TestingService>();
         // Opened as a user does, the project's 3-channel images are tested with the backup, and
         // their probability maps are written beside them.
-        Click(Button<MediumIconButton>("Home"));
-        Picks.Enqueue([project.LoadedProjectPath]);
-        Click(Button<DialogButton>("Project Open"));
-        WaitFor(() => ShellVm.CurrentViewModel is MainWindowViewModel);
-        Click(Button<MainMenuButton>("Test"));
-        Picks.Enqueue([backup]);
-        Click(Button<LeftMenuIconButton>("Load Model"));
-        WaitFor(() => testing.IsModelLoaded);
+        OpenForTesting(project.LoadedProjectPath, backup);
         Press("Start");
         WaitFor(() => File.Exists(Path.GetFullPath("5_tested(ProbabilityMap).png")), 60000);
     }
