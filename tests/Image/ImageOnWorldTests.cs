@@ -52,6 +52,53 @@ public class ImageOnWorldTests
         }
     }
 
+    [Fact]
+    public void LargeImage_FailsToReadRowsBeyondATruncatedFile()
+    {
+        using var large = new LargeImage { Path = ImageTestData.TempFile(".li") };
+        try
+        {
+            Assert.True(large.Initialize(new DoubleRect(100, 200, 120, 80), 10, 1, ImageTestData.Gradient(12, 8)));
+            Assert.True(large.LoadHeader());
+            // The header and four of the eight rows.
+            using (var fs = new FileStream(large.Path, FileMode.Open))
+                fs.SetLength(60 + 4 * 12);
+
+            Assert.False(large.ReadRoiImage(_service, new DoubleRect(120, 210, 40, 60), out _));
+            Assert.False(large.ReadRoiImage(_service, new DoubleRotatedRect(120, 210, 160, 270, 0), out _));
+        }
+        finally
+        {
+            File.Delete(large.Path);
+        }
+    }
+
+    /// <summary>Each call fails while another handle holds the file, and leaves the lock free for the next call on another thread.</summary>
+    [Fact]
+    public void LargeImage_ReleasesItsLockWhenTheFileCannotBeOpened()
+    {
+        using var large = new LargeImage { Path = ImageTestData.TempFile(".li") };
+        try
+        {
+            Assert.True(large.Initialize(new DoubleRect(0, 0, 40, 40), 10, 1));
+            Assert.True(large.LoadHeader());
+            using IImage patch = _service.CreateZeros(2, 2, 1);
+            using (new FileStream(large.Path, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.ThrowsAny<IOException>(() => large.LoadHeader());
+                Assert.ThrowsAny<IOException>(() => large.ReadRoiImage(_service, new DoubleRect(0, 0, 20, 20), out _));
+                Assert.ThrowsAny<IOException>(() => large.ReadRoiImage(_service, new DoubleRotatedRect(0, 0, 20, 20, 0), out _));
+                Assert.ThrowsAny<IOException>(() => large.WriteRoiImage(new DoubleRect(0, 0, 20, 20), patch));
+            }
+
+            Assert.True(Task.Run(large.LoadHeader).Wait(TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            File.Delete(large.Path);
+        }
+    }
+
     /// <summary>The read is resampled for display, so each value is checked to within a pixel's step.</summary>
     [Fact]
     public void LocalImage_ReadsARegionOfItsImage()

@@ -102,7 +102,16 @@ namespace SolviTra.Core.Image.ImageManagements
             }
 
             Monitor.Enter(Lock);
-            FileStream fs = new FileStream(Path, FileMode.Open);
+            FileStream fs;
+            try
+            {
+                fs = new FileStream(Path, FileMode.Open);
+            }
+            catch
+            {
+                Monitor.Exit(Lock);
+                throw;
+            }
             using (BinaryReader reader = new BinaryReader(fs))
             {
                 try
@@ -161,7 +170,16 @@ namespace SolviTra.Core.Image.ImageManagements
                 out int padLeft, out int padTop, out int padRight, out int padBottom, out int padWidth, out int padHeight, out bool isIntegerRect);
 
             Monitor.Enter(Lock);
-            FileStream fs = new FileStream(Path, FileMode.Open);
+            FileStream fs;
+            try
+            {
+                fs = new FileStream(Path, FileMode.Open);
+            }
+            catch
+            {
+                Monitor.Exit(Lock);
+                throw;
+            }
             using (BinaryReader reader = new BinaryReader(fs))
             {
                 Mat? roiMat = null;
@@ -239,6 +257,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 catch (Exception ex)
                 {
                     LogHelper.Error($"{nameof(LargeImage)}.{nameof(ReadRoiImage)}: 파일 읽기 중 예외 발생", ex);
+                    return false;
                 }
                 finally
                 {
@@ -284,7 +303,16 @@ namespace SolviTra.Core.Image.ImageManagements
                 out int padLeft, out int padTop, out int padRight, out int padBottom, out int padWidth, out int padHeight, out bool isIntegerRect);
 
             Monitor.Enter(Lock);
-            FileStream fs = new FileStream(Path, FileMode.Open);
+            FileStream fs;
+            try
+            {
+                fs = new FileStream(Path, FileMode.Open);
+            }
+            catch
+            {
+                Monitor.Exit(Lock);
+                throw;
+            }
             using (BinaryReader reader = new BinaryReader(fs))
             {
                 Mat? roiMat = null;
@@ -355,6 +383,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 catch (Exception ex)
                 {
                     LogHelper.Error($"{nameof(LargeImage)}.{nameof(ReadRoiImage)}: 파일 읽기 중 예외 발생", ex);
+                    return false;
                 }
                 finally
                 {
@@ -390,7 +419,6 @@ namespace SolviTra.Core.Image.ImageManagements
                 return false;
             }
 
-            Monitor.Enter(Lock);
             Vector2d roiOffsetPixel = new Vector2d((roiBoundOnWorld.X - BoundOnWorld.X) / MicrometerPerPixel.Width, (roiBoundOnWorld.Y - BoundOnWorld.Y) / MicrometerPerPixel.Height);
             DoubleSize roiSizePixel = new DoubleSize(roiBoundOnWorld.Width / MicrometerPerPixel.Width, roiBoundOnWorld.Height / MicrometerPerPixel.Height);
 
@@ -414,7 +442,21 @@ namespace SolviTra.Core.Image.ImageManagements
                 out int padLeft, out int padTop, out int padRight, out int padBottom, out int padWidth, out int padHeight, out bool isIntegerRect);
             // FileMode.Open overwrites bytes in place. The file must already exist, and its length
             // does not change.
-            FileStream fs = new FileStream(Path, FileMode.Open);
+            Monitor.Enter(Lock);
+            FileStream fs;
+            try
+            {
+                fs = new FileStream(Path, FileMode.Open);
+            }
+            catch
+            {
+                if (hasTempMat)
+                {
+                    imageMat.Dispose();
+                }
+                Monitor.Exit(Lock);
+                throw;
+            }
             using (BinaryWriter writer = new BinaryWriter(fs))
             {
                 Mat? roiMat = null;
@@ -469,6 +511,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 catch (Exception ex)
                 {
                     LogHelper.Error($"{nameof(LargeImage)}.{nameof(WriteRoiImage)}: 파일 쓰기 중 예외 발생", ex);
+                    return false;
                 }
                 finally
                 {

@@ -83,6 +83,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 catch (Exception ex)
                 {
                     LogHelper.Error($"{nameof(LocalImage)}.{nameof(WriteRoiImage)}: 정수 Roi 이미지 쓰기 중 예외 발생", ex);
+                    return false;
                 }
                 return true;
             }
@@ -149,6 +150,7 @@ namespace SolviTra.Core.Image.ImageManagements
             catch (Exception ex)
             {
                 LogHelper.Error($"{nameof(LocalImage)}.{nameof(WriteRoiImage)}: 소수점 Roi 이미지 쓰기 중 예외 발생", ex);
+                return false;
             }
             finally
             {
