@@ -108,9 +108,9 @@ namespace Emgu.CV
             dst.Written();
         }
 
-        public static void Normalize(IInputArray src, IOutputArray dst, double alpha, double beta, NormType normType)
+        public static void Normalize(IInputArray src, IOutputArray dst, double alpha, double beta, NormType normType, DepthType dType)
         {
-            OCV.Cv2.Normalize(src.Cv, dst.Cv, alpha, beta, (OCV.NormTypes)normType);
+            OCV.Cv2.Normalize(src.Cv, dst.Cv, alpha, beta, (OCV.NormTypes)normType, (int)dType);
             dst.Written();
         }
 

@@ -69,6 +69,16 @@ public class CVImageTests
     }
 
     [Fact]
+    public void ToBase64String_TakesEveryByteOf16BitPixels()
+    {
+        var mat = new Mat(1, 2, DepthType.Cv16U, 1);
+        mat.SetTo(new Emgu.CV.Structure.MCvScalar(258));
+        using var image = new CVImage(mat);
+
+        Assert.Equal(Convert.ToBase64String(new byte[] { 2, 1, 2, 1 }), image.ToBase64String());
+    }
+
+    [Fact]
     public void ConvertColor_ChangesTheChannelCount()
     {
         using var image = new CVImage(ImageTestData.Filled(3, 2, 3, 0, 0, 255));

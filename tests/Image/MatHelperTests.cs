@@ -100,6 +100,63 @@ public class MatHelperTests
         Assert.Equal(new byte[] { 52, 53, 54, 55, 42, 43, 44, 45 }, turned.MatToByteArray());
     }
 
+    /// <summary>A four-channel polygon crop keeps every channel, alpha included, inside the polygon.</summary>
+    [Fact]
+    public void CropRoi_PolygonKeepsAllFourChannels()
+    {
+        using var mat = new Mat(6, 6, DepthType.Cv8U, 4);
+        mat.SetTo(new MCvScalar(10, 20, 30, 40));
+
+        using var cropped = MatHelper.CropRoi(mat, new List<Point> { new(1, 1), new(4, 1), new(4, 4), new(1, 4) });
+
+        Assert.Equal(new byte[] { 10, 20, 30, 40 }, cropped.GetValue(1, 1));
+    }
+
+    /// <summary>image2 shows the scene shifted by (3, 1), so its block at (8, 6) lands at (5, 5) of image1.</summary>
+    [Fact]
+    public void PerspectiveTransform_MapsImage2OntoImage1()
+    {
+        using var image1 = ImageTestData.Filled(20, 20, 1, 0);
+        using var image2 = ImageTestData.Filled(20, 20, 1, 0);
+        CvInvoke.Rectangle(image2, new Rectangle(8, 6, 2, 2), new MCvScalar(255), -1);
+        PointF[] points1 = [new(2, 2), new(12, 2), new(12, 12), new(2, 12)];
+        PointF[] points2 = points1.Select(p => new PointF(p.X + 3, p.Y + 1)).ToArray();
+
+        using var warped = MatHelper.PerspectiveTransform(image1, image2, points1, points2);
+
+        Assert.Equal(255, warped.GetValue(5, 5)[0]);
+    }
+
+    [Fact]
+    public void NormalizeAndEqualizeHist_GiveTheRequested8BitOutputForFloatImages()
+    {
+        using var ramp = MatHelper.FloatArrayToMat([0f, 1f, 2f, 4f], 2, 2, 1);
+        using var flat = MatHelper.FloatArrayToMat([3f, 3f, 3f, 3f], 2, 2, 1);
+
+        using var normalized = MatHelper.Normalize(ramp);
+        using var equalized = MatHelper.EqualizeHist(flat);
+
+        Assert.Equal(DepthType.Cv8U, normalized.Depth);
+        Assert.Equal(new byte[] { 0, 64, 128, 255 }, normalized.MatToByteArray());
+        Assert.Equal(new byte[4], equalized.MatToByteArray());
+    }
+
+    [Fact]
+    public void SetValue_WritesAValueOfTheMatDepth()
+    {
+        using var bytes = Mat.Zeros(2, 3, DepthType.Cv8U, 1);
+        using var words = Mat.Zeros(2, 3, DepthType.Cv16U, 1);
+        using var signed = Mat.Zeros(2, 3, DepthType.Cv8S, 1);
+
+        bytes.SetValue(1, 2, (byte)7);
+        words.SetValue(1, 2, (ushort)500);
+        signed.SetValue(1, 2, (sbyte)-3);
+
+        Assert.Equal(7, bytes.GetValue(1, 2)[0]);
+        Assert.Equal((ushort)500, ((ushort[,])words.GetData())[1, 2]);
+        Assert.Equal((sbyte)-3, ((sbyte[,])signed.GetData())[1, 2]);
+    }
+
     /// <summary>
     /// An RGGB mosaic of one colour (B 50, G 100, R 200): the gray branch must give the gray of
     /// the colour branch's result.

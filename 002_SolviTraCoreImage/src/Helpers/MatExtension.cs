@@ -37,15 +37,19 @@ namespace SolviTra.Core.Image.Helpers
         public static void SetValue(this Mat mat, int row, int col, object value)
         {
             dynamic element = CreateElement(mat.Depth, value);
+            // Marshal.Copy has no sbyte or ushort overload, so the element goes through its bytes.
+            byte[] bytes = new byte[Buffer.ByteLength(element)];
+            Buffer.BlockCopy(element, 0, bytes, 0, bytes.Length);
             // The offset uses Cols*ElementSize rather than Step, so the row stride is taken as
             // tightly packed.
-            Marshal.Copy(element, 0, mat.DataPointer + (row * mat.Cols + col) * mat.ElementSize, 1);
+            Marshal.Copy(bytes, 0, mat.DataPointer + (row * mat.Cols + col) * mat.ElementSize, bytes.Length);
         }
 
         private static dynamic CreateElement(DepthType depthType, object value)
         {
             var element = CreateElement(depthType);
-            element[0] = value;
+            // Cast to dynamic so the store binds with the value's run-time type.
+            element[0] = (dynamic)value;
             return element;
         }
 

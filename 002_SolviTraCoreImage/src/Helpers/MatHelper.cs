@@ -28,13 +28,13 @@ public static class MatHelper
     }
 
     /// <summary>
-    /// Copies data.Length floats starting at the new buffer, so data must hold at least width *
-    /// height * channel values.
+    /// Copies width * height * channel floats into the new buffer, so data must hold at least that
+    /// many values; any beyond them are ignored.
     /// </summary>
     public static Mat FloatArrayToMat(float[] data, int width, int height, int channel)
     {
         var result = new Mat(new Size(width, height), DepthType.Cv32F, channel);
-        Marshal.Copy(data, 0, result.DataPointer, data.Length);
+        Marshal.Copy(data, 0, result.DataPointer, width * height * channel);
         return result;
     }
 
@@ -151,7 +151,8 @@ public static class MatHelper
             throw new ArgumentException("Exactly 4 points must be provided for each image.");
         }
 
-        var matrix = CvInvoke.GetPerspectiveTransform(points1, points2);
+        // The matrix takes image2's points to image1's, as WarpPerspective moves each source point.
+        var matrix = CvInvoke.GetPerspectiveTransform(points2, points1);
         var mat = new Mat();
         CvInvoke.WarpPerspective(image2, mat, matrix, image1.Size, Inter.Linear);
         return mat;
@@ -173,7 +174,7 @@ public static class MatHelper
         // the caller's image.
         cropedMat = cropedMat.Clone();
         var maskMat = Mat.Zeros(cropedMat.Rows, cropedMat.Cols, cropedMat.Depth, cropedMat.NumberOfChannels);
-        CvInvoke.FillPoly(maskMat, points, new MCvScalar(255, 255, 255));
+        CvInvoke.FillPoly(maskMat, points, new MCvScalar(255, 255, 255, 255));
         CvInvoke.BitwiseAnd(cropedMat, maskMat, cropedMat);
 
         return cropedMat;
@@ -632,13 +633,13 @@ public static class MatHelper
             var channels = SplitChannels(mat);
             for (var i = 0; i < channels.Size; i++)
             {
-                CvInvoke.Normalize(channels[i], channels[i], alpha, beta, normType);
+                CvInvoke.Normalize(channels[i], channels[i], alpha, beta, normType, outputType);
                 CvInvoke.Merge(channels, output);
             }
         }
         else
         {
-            CvInvoke.Normalize(mat, output, alpha, beta, normType);
+            CvInvoke.Normalize(mat, output, alpha, beta, normType, outputType);
         }
 
         return output;
@@ -702,7 +703,8 @@ public static class MatHelper
                     var range = max - min;
                     for (int index = 0; index < len; index++)
                     {
-                        outData[index] = Convert.ToByte((normData[index] - min) / range * 255);
+                        // A flat image has no range and maps to 0, as OpenCV's min-max normalize does.
+                        outData[index] = range == 0 ? (byte)0 : Convert.ToByte((normData[index] - min) / range * 255);
                     }
 
                     output.SetTo(outData);

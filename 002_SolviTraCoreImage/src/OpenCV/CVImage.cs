@@ -186,9 +186,9 @@ namespace SolviTra.Core.Image.OpenCV
         {
             Debug.Assert(Mat != null);
 
-            // One byte per channel sample, so 640 x 480 x 3 gives 921,600 bytes and 1,228,800
-            // Base64 characters.
-            byte[] bytes = new byte[Width * Height * NumberOfChannels];
+            // ElementSize bytes per pixel, so 640 x 480 x 3 at 8 bits gives 921,600 bytes and
+            // 1,228,800 Base64 characters; a 16-bit image gives twice as many bytes.
+            byte[] bytes = new byte[Width * Height * Mat.ElementSize];
             Mat.CopyTo(bytes);
             return Convert.ToBase64String(bytes);
         }

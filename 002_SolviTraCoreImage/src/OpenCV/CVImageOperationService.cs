@@ -92,7 +92,7 @@ public class CVImageOperationService : IImageOperationService
         // 이미지 읽기 (unchanged channels)
         Emgu.CV.Mat imageMat = new Emgu.CV.Mat(imagePath, ImreadModes.Unchanged);
 
-        return new CVImage(imageMat, true);
+        return new CVImage(imageMat, false);
     }
 
     public void Save(string imagePath, IImage image)
