@@ -84,6 +84,10 @@ public class MatHelperTests
         Assert.Equal(17, cropped.GetValue(1, 3)[0]);
         Assert.Equal(0, cropped.GetValue(2, 3)[0]);
         Assert.False(MatHelper.CropRoi(mat, new Rectangle(0, 0, 0, 3), out _));
+        Assert.True(MatHelper.CropRoi(mat, new Rectangle(40, 40, 64, 64), out Mat outside));
+        Assert.True(MatHelper.CropRoi(mat, new RotatedRect(new PointF(80, 80), new SizeF(64, 64), 0), true, out Mat turnedOutside));
+        Assert.Equal(new byte[64 * 64], outside.MatToByteArray());
+        Assert.Equal(new byte[64 * 64], turnedOutside.MatToByteArray());
     }
 
     [Fact]
@@ -185,5 +189,18 @@ public class MatHelperTests
         int centre = 5 * w + 6;
         Assert.Equal(new byte[] { 50, 100, 200 }, bgr[(centre * 3)..(centre * 3 + 3)]);
         Assert.InRange(gray[centre], 122, 126);
+
+        // A second frame of the same size in another buffer is the one read.
+        var next = Enumerable.Repeat((byte)7, w * h).ToArray();
+        handle = GCHandle.Alloc(next, GCHandleType.Pinned);
+        try
+        {
+            Assert.True(MatHelper.BayerFilter(handle.AddrOfPinnedObject(), w, h, BayerType.None, 1, gray, out _));
+        }
+        finally
+        {
+            handle.Free();
+        }
+        Assert.Equal(next, gray);
     }
 }

@@ -216,11 +216,10 @@ public static class MatHelper
 
         var validRect = new Rectangle(0, 0, mat.Width, mat.Height);
         validRect.Intersect(cropRect);
-        // When the roi lies fully outside, a roi-sized Mat is returned whose contents are never
-        // set, so it is not guaranteed to be zero.
+        // When the roi lies fully outside, a zero roi-sized Mat is returned.
         if (validRect.Width == 0 || validRect.Height == 0)
         {
-            croppedMat = new Mat(roi.Height, roi.Width, mat.Depth, mat.NumberOfChannels);
+            croppedMat = Mat.Zeros(roi.Height, roi.Width, mat.Depth, mat.NumberOfChannels);
             return true;
         }
 
@@ -277,7 +276,7 @@ public static class MatHelper
         validRect.Intersect(cropRect);
         if (validRect.Width == 0 || validRect.Height == 0)
         {
-            croppedMat = new Mat((int)Math.Round(roi.Size.Height), (int)Math.Round(roi.Size.Width), mat.Depth, mat.NumberOfChannels);
+            croppedMat = Mat.Zeros((int)Math.Round(roi.Size.Height), (int)Math.Round(roi.Size.Width), mat.Depth, mat.NumberOfChannels);
             return true;
         }
 
@@ -487,9 +486,8 @@ public static class MatHelper
     private static Mat PreallocatedMatConverted { get; set; }
 
     /// <summary>
-    /// The raw buffer is wrapped, not copied; PreallocatedMat keeps pointing at rawImagePtr until
-    /// the width or height changes, so a new pointer with the same size is not picked up and the
-    /// caller must keep that buffer alive and at the same address.
+    /// The raw buffer is wrapped, not copied; PreallocatedMat is rebuilt when the width, height or
+    /// rawImagePtr changes, and the caller must keep that buffer alive during the call.
     /// </summary>
     public static bool BayerFilter(nint rawImagePtr, int width, int height, BayerType bayerType, int outputChannel, byte[] outputImage, out Mat matConverted)
     {
@@ -499,7 +497,7 @@ public static class MatHelper
         // overwritten by the next call and concurrent calls share it.
         PreallocatedMatConverted ??= new Mat(new Size(width, height), DepthType.Cv8U, outputChannel);
 
-        if (PreallocatedMat == null || PreallocatedMat.Width != width || PreallocatedMat.Height != height)
+        if (PreallocatedMat == null || PreallocatedMat.Width != width || PreallocatedMat.Height != height || PreallocatedMat.DataPointer != rawImagePtr)
         {
             PreallocatedMat = new Mat([height, width], DepthType.Cv8U, rawImagePtr);
         }
