@@ -32,7 +32,20 @@ public class ModuleTensorTests
         public override Tensor forward(Tensor input) => _conv.forward(input);
     }
 
-    private static Tensor Input(PixelNet net)
+    /// <summary>
+    /// Leaves forward to the base, which runs the model and then the classifier.
+    /// </summary>
+    private sealed class ModelAndClassifierNet : ModuleTensor
+    {
+        public ModelAndClassifierNet() : base(nameof(ModelAndClassifierNet), input_width: 3, input_height: 2, input_channel: 3, class_number: 2)
+        {
+            _model = nn.Conv2d(3, 2, 1);
+            _classifier = nn.Softmax(1);
+            RegisterComponents();
+        }
+    }
+
+    private static Tensor Input(ModuleTensor net)
     {
         var s = net.InputShape();
         return arange(s.Channel * s.Height * s.Width, dtype: float32).div(10).reshape(1, s.Channel, s.Height, s.Width);
@@ -60,6 +73,16 @@ public class ModuleTensorTests
             Assert.Equal(1 / (1 + MathF.Exp(class1 - class0)), prob[i], 4);
             Assert.Equal(1 - prob[i], prob[6 + i], 4);
         }
+    }
+
+    [Fact]
+    public void Forward_WithoutOverride_RunsModelThenClassifier()
+    {
+        using var net = new ModelAndClassifierNet();
+        using var output = net.forward(Input(net));
+
+        Assert.Equal(new long[] { 1, 2, 2, 3 }, output.shape);
+        Assert.All(output.sum(1).data<float>().ToArray(), total => Assert.Equal(1f, total, 4));
     }
 
     [Fact]

@@ -47,7 +47,7 @@ public class ModuleTensor : Module<Tensor, Tensor>, IModule
         // Cast to int; the count is stored as long.
         get { return (int)_output_dimensions[0]; }
     }
-    public override Tensor forward(Tensor input) => forward(input);
+    public override Tensor forward(Tensor input) => _classifier is null ? _model!.forward(input) : _classifier.forward(_model!.forward(input));
 
 
     /// <summary>
