@@ -27,7 +27,7 @@ namespace SolviTra.Core.Infrastructure
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(Name, IpAddress, Port);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace SolviTra.Core.Infrastructure.DataStructures
                 if (_comparisonWay == value)
                     return;
                 _comparisonWay = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("_comparisonWay"));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ComparisonWay)));
             }
             get => _comparisonWay; 
         }

@@ -29,8 +29,9 @@ namespace SolviTra.Core.Infrastructure.Etc
             }
 
             // Handlers run in subscription order on the caller's thread. An exception is logged
-            // and the remaining handlers still run.
-            foreach (var eventHandler in eventHandlers)
+            // and the remaining handlers still run. A copy is walked, so a handler may subscribe or
+            // unsubscribe while the message is delivered.
+            foreach (var eventHandler in eventHandlers.ToArray())
             {
                 try
                 {

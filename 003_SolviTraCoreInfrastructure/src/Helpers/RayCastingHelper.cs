@@ -144,11 +144,11 @@ namespace SolviTra.Core.Infrastructure.Helpers
             double stepY = Math.Sign(dy);
 
             // Fraction of a cell from the start to the first border in the direction of travel.
-            double tMaxX = rEndX > rStartX
-                ? (Math.Ceiling(rStartX) - rStartX)
+            double tMaxX = rEndX >= rStartX
+                ? (Math.Floor(rStartX) + 1 - rStartX)
                 : (rStartX - Math.Floor(rStartX));
-            double tMaxY = rEndY > rStartY
-                ? (Math.Ceiling(rStartY) - rStartY)
+            double tMaxY = rEndY >= rStartY
+                ? (Math.Floor(rStartY) + 1 - rStartY)
                 : (rStartY - Math.Floor(rStartY));
 
             // Y is negated here, so sinTheta has the opposite sign to dy. The totals and their

@@ -21,9 +21,9 @@ namespace SolviTra.Core.Infrastructure.Logging
             using (var writer = new StringWriter())
             {
                 Formatter.Format(logEvent, writer);
-                // Listeners receive the raw template text, with no placeholder values and none of
-                // the formatter output; the formatted writer is thrown away.
-                LogHelper.OnLogged(logEvent, logEvent.MessageTemplate.Text);
+                // Listeners receive the formatted text: timestamp, level, the message with its
+                // values filled in, and any exception.
+                LogHelper.OnLogged(logEvent, writer.ToString());
             }
         }
     }

@@ -72,6 +72,7 @@ public struct DoubleRotatedRect
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private DoublePoint _mCenter;
+    [JsonProperty]
     public DoublePoint Center
     {
         get => this._mCenter;
@@ -80,6 +81,7 @@ public struct DoubleRotatedRect
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private DoubleSize _mSize;
+    [JsonProperty]
     public DoubleSize Size
     {
         get => this._mSize;
@@ -88,6 +90,7 @@ public struct DoubleRotatedRect
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private double _mAngle;
+    [JsonProperty]
     public double Rotation
     {
         get => this._mAngle;
@@ -115,7 +118,7 @@ public struct DoubleRotatedRect
         {
             // The getter replaces the list instead of editing it, so struct copies that still hold
             // the old list are not affected.
-            if (this.Outdated)
+            if (this.Outdated || this._points == null)
             {
                 // Corners are laid out around the origin from half the size, then placed by a
                 // matrix built from Center and Rotation.
