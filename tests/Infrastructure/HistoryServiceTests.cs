@@ -1,6 +1,7 @@
 using SolviTra.Core.Infrastructure.History;
 using SolviTra.Core.Infrastructure.Spatials;
 using SolviTra.Core.VisualTree.HistoryCommands;
+using SolviTra.Core.VisualTree.Shapes;
 using SolviTra.Tests.VisualTree;
 using Xunit;
 
@@ -46,5 +47,20 @@ public class HistoryServiceTests
         history.Undo();
         history.Undo();
         Assert.Equal(new Vector2d(0, 0), a.Position);
+    }
+
+    [Fact]
+    public void ClearWithDispose_LeavesReshapedNodeLive()
+    {
+        var node = new TestNode { Shape = new RectShape(2, 2) };
+        var shapeChanges = 0;
+        node.ShapeChanged += _ => shapeChanges++;
+        var history = new HistoryService();
+
+        history.Do(new ReshapeVisualTreeNodeCommand(node, new RectShape(4, 4)));
+        history.Clear(true);
+        node.Shape = new RectShape(6, 6);
+
+        Assert.Equal(2, shapeChanges);
     }
 }

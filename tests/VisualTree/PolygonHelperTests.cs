@@ -41,4 +41,21 @@ public class PolygonHelperTests
         PolygonHelper.Union([a, new GlobalShape(new List<Vector2d>())], out GlobalShape union);
         Assert.Empty(union.ReadOnlyPoints);
     }
+
+    [Fact]
+    public void SelfCrossingShape_IsNotSimple_AndCountsBothLobes()
+    {
+        var bowTie = new GlobalShape(new List<Vector2d> { new(0, 0), new(4, 4), new(4, 0), new(0, 4) });
+
+        Assert.False(bowTie.IsSimple);
+        Assert.Equal(8, bowTie.Area, 6);
+    }
+
+    [Fact]
+    public void Subtract_KeepsOverlapOfShapesA()
+    {
+        PolygonHelper.Subtract([Square(0, 0, 10), Square(5, 0, 10)], [Square(100, 100, 1)], out var remain);
+
+        Assert.Equal(150, remain.Sum(shape => shape.Area), 6);
+    }
 }

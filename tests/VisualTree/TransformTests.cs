@@ -77,4 +77,24 @@ public class TransformTests
         Assert.Equal((50.5, -9.5), (world.Center.X, world.Center.Y));
         Assert.Equal((20.0, 20.0, 0.3), (world.Size.Width, world.Size.Height, world.Rotation));
     }
+
+    [Fact]
+    public void ChangePolyline_UnderRotatedParent_KeepsOtherPoints()
+    {
+        var shape = new PolygonShape();
+        shape.SetPoints([new(0, 0), new(10, 0), new(10, 10), new(0, 10)], out var center);
+        var parent = new TestNode { Rotation = Math.PI / 2 };
+        var node = new TestNode { Position = center, Shape = shape };
+        parent.Add(node);
+        var before = node.GlobalShape.ReadOnlyPoints.ToList();
+        var history = new HistoryService();
+
+        history.Do(new ChangePolylineCommand(node, 2, new Vector2d(5, 5)));
+        var after = node.GlobalShape.ReadOnlyPoints;
+        Near(before[0].X, before[0].Y, after[0]);
+        Near(before[2].X + 5, before[2].Y + 5, after[2]);
+
+        history.Undo();
+        Near(before[2].X, before[2].Y, node.GlobalShape.ReadOnlyPoints[2]);
+    }
 }

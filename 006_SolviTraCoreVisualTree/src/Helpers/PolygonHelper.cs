@@ -153,10 +153,10 @@ public static class PolygonHelper
                 }
             }
 
-            // Both sets are made positive, but the difference uses EvenOdd, so areas where two A
-            // shapes overlap count as outside A and are not in the result. The final 4 is the
-            // decimal precision passed to the clipper.
-            remainPaths = Clipper.Difference(pathA, pathB, FillRule.EvenOdd, 4);
+            // Both sets are made positive and the difference uses Positive, so areas where two A
+            // (or two B) shapes overlap still count as inside. The final 4 is the decimal
+            // precision passed to the clipper.
+            remainPaths = Clipper.Difference(pathA, pathB, FillRule.Positive, 4);
         }
         catch (Exception ex)
         {
@@ -176,10 +176,9 @@ public static class PolygonHelper
             return false;
         }
 
-        // A shape counts as simple when simplifying it with a 0.0001 tolerance still leaves
-        // exactly one path; a self-crossing ring breaks into several paths, and a degenerate one
-        // into none.
-        var result = Clipper.SimplifyPaths(new PathsD() { pathA }, 0.0001, false);
+        // A shape counts as simple when its EvenOdd union is exactly one path; a self-crossing
+        // ring breaks into several paths, and a degenerate one into none.
+        var result = Clipper.Union(new PathsD() { pathA }, FillRule.EvenOdd);
         return result.Count == 1;
     }
 
@@ -587,7 +586,7 @@ public static class PolygonHelper
         }
         else
         {
-            var simple = Clipper.SimplifyPaths(new PathsD() { path }, 0.0001, false);
+            var simple = Clipper.Union(new PathsD() { path }, FillRule.EvenOdd);
             area = simple.Sum(p => Math.Abs(Clipper.Area(p)));
         }
 

@@ -24,14 +24,14 @@ namespace SolviTra.Core.VisualTree.Helpers
             if (deltas.Count < 2)
                 return;
             List<HistoryCommand> commandls = new List<HistoryCommand>();
-            // Deltas are paired with nodes by index, so this assumes one delta per node. A node
-            // skipped for having a null Parent adds no delta, which makes the two lists differ in
-            // length.
-            for (int i = 0; i < targetNodes.Count(); i++)
+            // Deltas are paired by index with the nodes that got one: a null node or one with a
+            // null Parent is skipped there and adds no delta, so it is left out here too.
+            List<VisualTreeNode> movedNodes = targetNodes.Where(node => node != null && node.Parent != null).ToList();
+            for (int i = 0; i < movedNodes.Count(); i++)
             {
                 // Each delta is already in the parent's local axes, so it can be added straight to
                 // the node's position.
-                commandls.Add(new AddPositionVisualTreeNodeCommand(targetNodes.ElementAt(i), deltas.ElementAt(i), false));
+                commandls.Add(new AddPositionVisualTreeNodeCommand(movedNodes.ElementAt(i), deltas.ElementAt(i), false));
             }
             HistoryCommandGroup cmd = new HistoryCommandGroup(commandls);
             if (historyService == null)
@@ -47,8 +47,8 @@ namespace SolviTra.Core.VisualTree.Helpers
         public static void ResizeNodes(List<VisualTreeNode> targetNodes, ResizeItemMode resizeMode, HistoryService historyService)
         {
             List<Vector2d> deltas = GetResizeDeltaSizes(targetNodes, resizeMode);
-            // No resize happens for fewer than two nodes, when any node is rotated (the delta list
-            // comes back empty), or when zero sizes filter the list down.
+            // No resize happens for fewer than two nodes, when any node is rotated or the reference
+            // size is zero (the delta list comes back empty).
             if (deltas.Count < 2)
                 return;
             List<HistoryCommand> commandls = new List<HistoryCommand>();
@@ -108,10 +108,16 @@ namespace SolviTra.Core.VisualTree.Helpers
                         break;
                     foreach (VisualTreeNode node in targetNodes)
                     {
-                        // Zero widths are skipped to avoid dividing by zero. The skipped node then
-                        // has no delta, which shifts the index pairing used in ResizeNodes.
-                        if (refNodWidth == 0 || node.GlobalBound.Width == 0)
+                        // A zero reference width gives no deltas at all. A node of zero width can't
+                        // be scaled, so it keeps scale (1, 1) and the deltas stay paired with the
+                        // nodes by index in ResizeNodes.
+                        if (refNodWidth == 0)
+                            break;
+                        if (node.GlobalBound.Width == 0)
+                        {
+                            deltas.Add(new Vector2d(1, 1));
                             continue;
+                        }
                         double scaleX = 1, scaleY = 1;
 
                         if (refNodWidth != node.GlobalBound.Width)
@@ -126,8 +132,13 @@ namespace SolviTra.Core.VisualTree.Helpers
                         break;
                     foreach (VisualTreeNode node in targetNodes)
                     {
-                        if (refNodHeight == 0 || node.GlobalBound.Height == 0)
+                        if (refNodHeight == 0)
+                            break;
+                        if (node.GlobalBound.Height == 0)
+                        {
+                            deltas.Add(new Vector2d(1, 1));
                             continue;
+                        }
                         double scaleX = 1, scaleY = 1;
 
                         if (refNodHeight != node.GlobalBound.Height)
@@ -142,18 +153,21 @@ namespace SolviTra.Core.VisualTree.Helpers
                         break;
                     foreach (VisualTreeNode node in targetNodes)
                     {
-                        if (refNodWidth == 0 || node.GlobalBound.Width == 0 || refNodHeight == 0 || node.GlobalBound.Height == 0)
+                        if (refNodWidth == 0 || refNodHeight == 0)
+                            break;
+                        if (node.GlobalBound.Width == 0 || node.GlobalBound.Height == 0)
+                        {
+                            deltas.Add(new Vector2d(1, 1));
                             continue;
+                        }
                         double scaleX = 1, scaleY = 1;
 
-                        // Both factors are only computed when the widths differ, so a node of
-                        // equal width but different height keeps scale (1, 1).
+                        // Each factor is computed when its own side differs. Example: reference
+                        // 200x100 against a 100x25 node gives (2, 4).
                         if (refNodWidth != node.GlobalBound.Width)
-                        {
                             scaleX = refNodWidth / node.GlobalBound.Width;
-                            // Example: reference 200x100 against a 100x25 node gives (2, 4).
+                        if (refNodHeight != node.GlobalBound.Height)
                             scaleY = refNodHeight / node.GlobalBound.Height;
-                        }
 
                         deltas.Add(new Vector2d(scaleX, scaleY));
                     }

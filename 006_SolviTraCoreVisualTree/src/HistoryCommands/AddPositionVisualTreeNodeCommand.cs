@@ -33,11 +33,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    Source?.Dispose();
-                }
-
                 disposedValue = true;
                 base.Dispose(disposing);
             }

@@ -25,7 +25,7 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         )
         {
             // The sources are copied to a list so that a lazy sequence is not enumerated again on
-            // every redo, undo or dispose.
+            // every redo or undo.
             Sources = sources.ToList();
             DeltaPosition = deltaPosition;
             IsGlobal = isGlobal;
@@ -37,15 +37,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    foreach (var source in Sources)
-                    {
-                        // Disposing the command also disposes every node it holds.
-                        source?.Dispose();
-                    }
-                }
-
                 disposedValue = true;
                 base.Dispose(disposing);
             }

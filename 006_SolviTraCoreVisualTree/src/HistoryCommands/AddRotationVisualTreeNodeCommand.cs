@@ -32,12 +32,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    // Disposing the command also disposes the node it holds.
-                    Source?.Dispose();
-                }
-
                 disposedValue = true;
                 base.Dispose(disposing);
             }

@@ -36,14 +36,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    foreach (var source in Sources)
-                    {
-                        source?.Dispose();
-                    }
-                }
-
                 disposedValue = true;
                 base.Dispose(disposing);
             }

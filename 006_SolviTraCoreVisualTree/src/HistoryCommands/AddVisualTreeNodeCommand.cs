@@ -34,8 +34,8 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
             {
                 if (disposing)
                 {
-                    Source?.Dispose();
-                    // Disposing the command also disposes both the parent and the child.
+                    // Disposing the command also disposes the child, but not the parent, which
+                    // stays in the tree.
                     NewChild?.Dispose();
                 }
 

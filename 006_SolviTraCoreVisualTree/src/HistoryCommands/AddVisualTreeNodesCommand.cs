@@ -44,7 +44,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
             {
                 if (disposing)
                 {
-                    Source?.Dispose();
                     foreach (var newChild in NewChilds)
                     {
                         newChild?.Dispose();

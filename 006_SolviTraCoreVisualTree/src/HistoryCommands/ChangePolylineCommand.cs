@@ -70,9 +70,10 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
 
                 // SetPoints reports a recentring offset through delta, in local axes.
                 newShape.SetPoints(points, out var delta);
-                // The offset is rotated back to the parent-aligned frame so the node's position
-                // compensates. This keeps the drawn points where they were placed.
-                var unaliginedDelta = alignMatrix.Inverse().Transform(delta);
+                // The offset is rotated by the node's own rotation into the parent's frame, where
+                // Position lives, so the node's position compensates. This keeps the drawn points
+                // where they were placed.
+                var unaliginedDelta = new TransformMatrix(0, 0, Source.Rotation).Transform(delta);
 
                 // A new shape instance replaces the old one rather than editing points in place.
                 Source.Shape = newShape;
@@ -116,7 +117,7 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
                 }
 
                 newShape.SetPoints(points, out var delta);
-                var unaliginedDelta = alignMatrix.Inverse().Transform(delta);
+                var unaliginedDelta = new TransformMatrix(0, 0, Source.Rotation).Transform(delta);
 
                 Source.Shape = newShape;
                 Source.Position += unaliginedDelta;
@@ -129,11 +130,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    Source?.Dispose();
-                }
-
                 disposedValue = true;
                 base.Dispose(disposing);
             }

@@ -31,7 +31,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
             {
                 if (disposing)
                 {
-                    Source?.Dispose();
                     // Disposing the command also disposes the removed child.
                     RemovedChild?.Dispose();
                 }

@@ -33,7 +33,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
             {
                 if (disposing)
                 {
-                    Source?.Dispose();
                     foreach (var removedChild in RemovedChilds)
                     {
                         // Disposing the command also disposes every removed child.

@@ -65,11 +65,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    Source?.Dispose();
-                }
-
                 disposedValue = true;
                 base.Dispose(disposing);
             }

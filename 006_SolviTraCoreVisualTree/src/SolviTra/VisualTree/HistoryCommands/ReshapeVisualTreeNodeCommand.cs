@@ -24,11 +24,6 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
         {
             if (!disposedValue)
             {
-                if (disposing)
-                {
-                    // Disposing the command also disposes the node it reshapes.
-                    Source?.Dispose();
-                }
                 disposedValue = true;
                 base.Dispose(disposing);
             }
