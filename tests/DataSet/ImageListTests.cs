@@ -3,7 +3,10 @@ using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
+using Emgu.CV;
+using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
+using Newtonsoft.Json.Linq;
 using SolviTra.Avalonia.CustomControl;
 using SolviTra.Core.DeepManager.Pages.DataSet.Controls.Views;
 using SolviTra.Core.NN.Infomation;
@@ -141,5 +144,23 @@ public class ImageListTests
         WaitFor(() => page.Project.ClassesInfoList.Count == 4);
         Assert.Equal(Path.Combine(collected, "B/-/e.jpg"), page.Row("e.jpg").FullPath);
         Assert.Equal("-", page.Row("e.jpg").Group);
+    }
+
+    [AvaloniaFact]
+    public void CollectKeepsTwoImagesOfOneNameFromTwoFolders()
+    {
+        var other = Path.Combine(Dir, "other", "a.png");
+        var page = Open(DeepType.Classification, count: 1, classes: [0], groups: ["TrainSet"], edit: project =>
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(other)!);
+            WriteImage(other, 10, 10, default);
+            ((JArray)project["ImageInfos"]!).Add(new JObject { ["FullPath"] = other, ["TrainGroup"] = "TrainSet", ["LabelInfos"] = new JArray(new JObject { ["Class"] = 0 }) });
+        });
+
+        Click(Button<MediumIconButton>("Collect Image"));
+        WaitFor(() => File.ReadAllText(ProjectPath).Contains("project_DataSet"));
+        var paths = page.Project.ImageInfoList.ReadOnlyInfos.Select(i => i.FullPath).ToArray();
+        Assert.Equal(2, paths.Distinct().Count());
+        Assert.Equal([10, 40], paths.Select(path => { using var mat = new Mat(path, ImreadModes.Unchanged); return mat.Width; }).Order());
     }
 }

@@ -768,11 +768,12 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                 if (beforePath == newPath)
                     return;
 
-                // An existing file at the target is replaced, because CreateNew below fails if the
-                // file exists.
-                if (File.Exists(newPath))
+                // An existing file at the target is another image's (one of the same name from
+                // another folder), so this one takes the next free name; CreateNew below fails if
+                // the file exists.
+                for (int i = 1; File.Exists(newPath); i++)
                 {
-                    File.Delete(newPath);
+                    newPath = Path.Combine(newFolderPath, $"{Path.GetFileNameWithoutExtension(fileName)}_{i}{Path.GetExtension(fileName)}");
                 }
 
                 using (FileStream sourceStream = new FileStream(beforePath, FileMode.Open))
