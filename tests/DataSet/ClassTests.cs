@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
+using Newtonsoft.Json.Linq;
 using SolviTra.Core.DeepManager.Pages.DataSet.Controls.Views;
 using Avalonia.Media;
 using SolviTra.Avalonia.CustomControl;
@@ -101,5 +102,30 @@ public class ClassTests
         // Out of the cell the letters are shortcuts again.
         Press(Key.R);
         Assert.True(page.TopBar.OnAddRect);
+    }
+
+    [AvaloniaFact]
+    public void LabelRowsAfterARename_LeaveOutTheDashLabel_KeepItHidden_AndDroppedRowsLetGo()
+    {
+        var page = Open(DeepType.Segmentation, count: 2, classes: [0, 2],
+            edit: project => ((JArray)project["ImageInfos"]![0]!["LabelInfos"]!).Add(new JObject { ["Class"] = -1 }));
+        page.Select("a.png");
+        var old = Assert.Single(page.Labels.DataSetLabelInfomationListViewModels);
+        var label = old.LabelInfo;
+        old.View = false;
+        old.ViewChangedCommand.Execute(false);
+
+        var row = page.Classes.DataSetClassesListViewModels.Single(r => r.Name == "A");
+        row.GetType().GetProperty("Name")!.SetValue(row, "Apple");
+        var renamed = Assert.Single(page.Labels.DataSetLabelInfomationListViewModels);
+        Assert.Equal(("Apple", false), (renamed.Name, renamed.View));
+
+        // Only the shown row follows its label: not the one the rename dropped, nor this one once
+        // another image is shown.
+        label.View = true;
+        Assert.Equal((true, false), (renamed.View, old.View));
+        page.Select("b.png");
+        label.View = false;
+        Assert.True(renamed.View);
     }
 }

@@ -79,6 +79,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         private void ProjectInfo_ImageInfoList_Updated(List<ImageInfo> imageInfos, string type)
         {
             CurrentImageInfo = imageInfos.Last();
+            ClearEvents();
             DataSetLabelInfomationListViewModelMap.Clear();
             DataSetLabelInfomationListViewModelMapInit(CurrentImageInfo.LabelInfos);
             DataSetLabelInfomationListViewModelsInit();
@@ -97,9 +98,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             DataSetLabelInfomationListViewModels = new ObservableCollection<DataSetLabelInfomationListViewModel>(DataSetLabelInfomationListViewModelMap.Values.ToList());
         }
         /// <summary>
-        /// Adds rows to the map without clearing it, so a repeated LabelInfo replaces its row. The
-        /// counter is first moved to the last row's Index so new rows keep numbering on from it,
-        /// or from 1 when the map is empty.
+        /// Adds rows to the map without clearing it, so a repeated LabelInfo replaces its row, which
+        /// is unsubscribed from the label first. The counter is first moved to the last row's Index
+        /// so new rows keep numbering on from it, or from 1 when the map is empty.
         /// </summary>
         public void DataSetLabelInfomationListViewModelMapInit(List<LabelInfo> labelInfos)
         {
@@ -110,14 +111,18 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                 // Labels with Class -1 get no row.
                 if (labelInfo.Class == -1)
                     continue;
+                if (DataSetLabelInfomationListViewModelMap.TryGetValue(labelInfo, out var replaced))
+                    replaced.ClearEvents();
                 DataSetLabelInfomationListViewModelMap[labelInfo] = new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo);
             }
         }
         /// <summary>
-        /// Switching pages drops all rows before loading the new image's labels.
+        /// Switching pages drops all rows, unsubscribed from their labels, before loading the new
+        /// image's labels.
         /// </summary>
         public void DataSetManagerMessenger_DataSetPageListChanged(ImageInfo imageInfo)
         {
+            ClearEvents();
             DataSetLabelInfomationListViewModelMap.Clear();
             CurrentImageInfo = imageInfo;
             DataSetLabelInfomationListViewModelMapInit(imageInfo.LabelInfos);
@@ -160,19 +165,22 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             }
         }
         /// <summary>
-        /// Rebuilds rows straight into the bound collection from the current image and bypasses the
-        /// map, so Class -1 labels are not filtered here, and old rows keep their ViewChanged
-        /// handlers.
+        /// Rebuilds the rows of the current image into the bound collection and the map, so later
+        /// rebuilds from the map show the new names and colours. As in the map, Class -1 labels
+        /// get no row, and the old rows are unsubscribed from their labels.
         /// </summary>
         private void ProjectInfo_ClassesInfoList_ClassNameChanged(ClassInfo classInfo, string newClassName)
         {
             if (CurrentImageInfo == null)
                 return;
+            ClearEvents();
             DataSetLabelInfomationListViewModels.Clear();
             DataSetLabelInfomationListViewModel.ClearIndex();
             foreach (LabelInfo labelInfo in CurrentImageInfo.LabelInfos)
             {
-                DataSetLabelInfomationListViewModels.Add(new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo));
+                if (labelInfo.Class == -1)
+                    continue;
+                DataSetLabelInfomationListViewModels.Add(DataSetLabelInfomationListViewModelMap[labelInfo] = new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo));
             }
         }
 
@@ -180,11 +188,14 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         {
             if (CurrentImageInfo == null)
                 return;
+            ClearEvents();
             DataSetLabelInfomationListViewModels.Clear();
             DataSetLabelInfomationListViewModel.ClearIndex();
             foreach (LabelInfo labelInfo in CurrentImageInfo.LabelInfos)
             {
-                DataSetLabelInfomationListViewModels.Add(new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo));
+                if (labelInfo.Class == -1)
+                    continue;
+                DataSetLabelInfomationListViewModels.Add(DataSetLabelInfomationListViewModelMap[labelInfo] = new DataSetLabelInfomationListViewModel(DataSetManagerMessenger, labelInfo));
             }
         }
         /// <summary>
@@ -334,8 +345,8 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             {
                 this.Name = ClassInfoList.i2s[labelInfo.Class];
                 this.Color = ClassInfoList.i2ColorS[labelInfo.Class];
-                // Any refresh from the class lists shows the row as visible again.
-                this.View = true;
+                // The row shows the label's own visibility, hidden labels included.
+                this.View = labelInfo.View;
             }
             /// <summary>
             /// A null check-box state is ignored. Otherwise the row's bound View value, not the
