@@ -50,6 +50,14 @@ public class HomeTests
         Assert.True(project.Load(project.LoadedProjectPath));
         Assert.Equal(deepType, ProjectInfo.EDeepType);
         Assert.Equal(["-", "cat"], project.ClassesInfoList.ReadOnlyInfos.Select(c => c.Name));
+
+        // Another start and its save leave the project saved before as it was.
+        var saved = project.LoadedProjectPath;
+        Click(Button<MediumIconButton>("Home"));
+        Click(Button<DialogButton>(start));
+        SaveWithCtrlS();
+        Assert.NotEqual(saved, project.LoadedProjectPath);
+        Assert.Contains("\"cat\"", File.ReadAllText(saved));
     }
 
     [AvaloniaFact]
