@@ -1,5 +1,4 @@
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using System.Diagnostics.CodeAnalysis;
 using SolviTra.Avalonia.Infrastructure.Common;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs;
@@ -41,7 +40,6 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Dialogs.ViewModels
 
         public SettingGeneralViewModel SettingGeneralViewModel { get; set; }
 
-        [Reactive]
         public string Title { get => _Title; set => this.RaiseAndSetIfChanged(ref _Title, value); }
 
         public event IDialogViewModel.CloseRequestedEventHandler? CloseRequested;
