@@ -94,7 +94,7 @@ public class ShellTests
 
         var (shellAt, dialogAt) = (Shell.Position, dialog.Position);
         var from = trainData.TranslatePoint(new Point(40, 40), dialog)!.Value;
-        Drag(dialog, from, from + new Point(30, 20));
+        Drag(dialog, from, from + new Point(15, 10), from + new Point(30, 20));
         Assert.Equal(dialogAt + new PixelPoint(30, 20), dialog.Position);
         Assert.Equal(shellAt, Shell.Position);
 

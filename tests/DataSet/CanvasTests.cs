@@ -191,6 +191,10 @@ public class CanvasTests
         page.Click(30, 20);
         page.KeyOnCanvas(Key.D1, RawInputModifiers.Control);
         Assert.Equal((25d, 15d, 9d, 9d), Bound(Assert.Single(Drawn(page)).LabelNode));
+        // Another image shows itself, not the tested label of the one before.
+        page.Select("b.png");
+        Assert.Equal((50, 20), (Displayed().Width, Displayed().Height));
+        page.Select("e.jpg");
 
         // The ROI is the rectangle drawn while the ROI button is on; turning it on and off alone
         // makes none.
