@@ -2,6 +2,7 @@ using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Nets.Models;
 using SolviTra.Core.NN.Nets.Modules.Optimizer;
+using SolviTra.Core.NN.Nets.Modules.Sgmentation;
 using SolviTra.Core.NN.Services;
 using Xunit;
 using static TorchSharp.torch;
@@ -57,5 +58,25 @@ public class ModelPackServiceTests : IDisposable
         var actual = loaded.forward(input);
         Assert.Equal(expected.shape, actual.shape);
         Assert.True(expected.allclose(actual), "the rebuilt net gives another output");
+    }
+
+    [Fact]
+    public void PackSave_ThenUnPackLoad_RebuildsAPSPNet()
+    {
+        var project = NNTestData.Project(DeepType.Segmentation, "#FF0000");
+        project.ModelType = "PSPNet";
+        manual_seed(0);
+        var module = new PSPNet("PSPNet", NNTestData.Size, NNTestData.Size, 1, project.ClassCount);
+        var path = Path.Combine(_data.Dir, "psp.pt");
+        var service = new ModelPackService(project);
+        service.PackSave(module, new AdamWOptimizer(module.parameters()), path);
+        service.UnPackLoad(out var loaded, out _, path, out _, "CPU");
+
+        Assert.IsType<PSPNet>(loaded);
+        module.eval();
+        loaded.eval();
+        using var noGrad = no_grad();
+        var input = rand(1, 1, NNTestData.Size, NNTestData.Size);
+        Assert.True(module.forward(input).allclose(loaded.forward(input)), "the rebuilt net gives another output");
     }
 }

@@ -252,6 +252,7 @@ namespace SolviTra.Core.NN.Services
                     outputChannel,
                     device),
                 "AlexNet" => new AlexNet("AlexNet", imagewidth, imageHeight, imageChannel, outputChannel, device: device),
+                "PSPNet" => new PSPNet("PSPNet", imagewidth, imageHeight, imageChannel, outputChannel, device),
                 // Rebuilt under its saved name, which its layer names include.
                 "DeepLabV3Plus" => new Modeling(netName, imagewidth, imageHeight, imageChannel,
                     "ResNet101", outputChannel, 16, device: device),

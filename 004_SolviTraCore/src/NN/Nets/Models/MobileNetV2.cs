@@ -49,7 +49,8 @@ namespace SolviTra.Core.NN.Nets.Models
             // This checks only the first row for four entries.
             if (inverted_residual_setting.Length == 0 || inverted_residual_setting[0].Length != 4)
                 throw new ArgumentException($"inverted_residual_setting should be non-empty or a 4-element list, got {inverted_residual_setting}");
-            long current_channel = MathHelper.MakeDivisible(input_channel * width_mult, round_nearest);
+            // The stem takes the image's channels to 32, scaled by width_mult like every block.
+            long current_channel = MathHelper.MakeDivisible(32 * width_mult, round_nearest);
             // Math.Max keeps the final width from being scaled down when width_mult is below 1,
             // while a width_mult above 1 widens it.
             this._last_channel = MathHelper.MakeDivisible(last_channel * Math.Max(1, width_mult), round_nearest);

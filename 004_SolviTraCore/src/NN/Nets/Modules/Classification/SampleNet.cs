@@ -196,18 +196,22 @@ public class SampleNet : ModuleTensor
         RegisterComponents();
 
         // Grayscale read gives one byte per pixel. view(1, 1, 2, 2) below only succeeds if the
-        // image has exactly four pixels.
+        // image has exactly four pixels, so without such a file the trial pass is skipped.
         var img = new Mat(@"D:\Train\1234.png", ImreadModes.Grayscale);
         var data = img.GetRawData();
         var list = data.Select(dt => (float)dt).ToArray();
-        // Trial pass through a single test block, with one input channel widened to two.
-        var caller = new MBConv2DTest("bb", 1L, 2L, 2L, (2, 2), (1, 1), device_cpu);
-        var result1 = torch.tensor(list, dtype: torch.float32, device: device_cpu, requires_grad: true);
-        result1 = result1.view(1, 1, 2, 2);
-        var result = caller.forward(result1);
+        if (list.Length == 4)
+        {
+            // Trial pass through a single test block, with one input channel widened to two.
+            var caller = new MBConv2DTest("bb", 1L, 2L, 2L, (2, 2), (1, 1), device_cpu);
+            var result1 = torch.tensor(list, dtype: torch.float32, device: device_cpu, requires_grad: true);
+            result1 = result1.view(1, 1, 2, 2);
+            var result = caller.forward(result1);
+        }
 
-        // Layers were created on the CPU, so the whole module is moved once, after registration.
-        if (device_cpu != device)
+        // Layers were created on the CPU, so the whole module is moved once, after registration,
+        // when another device was asked for.
+        if (device != null && device_cpu != device)
             this.to(device);
     }
 

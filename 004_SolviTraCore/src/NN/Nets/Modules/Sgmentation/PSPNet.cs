@@ -93,7 +93,7 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
             RegisterComponents();
 
             // Moves everything registered above, so no layer needs its own device.
-            if (_real_device != device)
+            if (device != null && _real_device != device)
                 this.to(device);
         }
 
@@ -129,12 +129,12 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
             var upconv_output2 = _conv_up2.forward(upconv_output);
 
             // A window over the whole map gives a 1x1 grid. The next three calls give 2x2, 4x4 and
-            // 8x8 grids when width and height divide by 8.
-            var pool01 = nn.functional.avg_pool2d(upconv_output2, (input_width, input_height), (input_width, input_height));
+            // 8x8 grids when width and height divide by 8. Windows are (height, width).
+            var pool01 = nn.functional.avg_pool2d(upconv_output2, (input_height, input_width), (input_height, input_width));
 
-            var adaptive_avg_pool2d2 = nn.functional.avg_pool2d(upconv_output2, (input_width / 2, input_height / 2), (input_width / 2, input_height / 2));
-            var adaptive_avg_pool2d3 = nn.functional.avg_pool2d(upconv_output2, (input_width / 4, input_height / 4), (input_width / 4, input_height / 4));
-            var adaptive_avg_pool2d4 = nn.functional.avg_pool2d(upconv_output2, (input_width / 8, input_height / 8), (input_width / 8, input_height / 8));
+            var adaptive_avg_pool2d2 = nn.functional.avg_pool2d(upconv_output2, (input_height / 2, input_width / 2), (input_height / 2, input_width / 2));
+            var adaptive_avg_pool2d3 = nn.functional.avg_pool2d(upconv_output2, (input_height / 4, input_width / 4), (input_height / 4, input_width / 4));
+            var adaptive_avg_pool2d4 = nn.functional.avg_pool2d(upconv_output2, (input_height / 8, input_width / 8), (input_height / 8, input_width / 8));
 
             // The 1x1 convolutions keep 128 channels, so the four branches and the backbone can be
             // concatenated to 640.
@@ -166,15 +166,16 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
             return concat_out;
         }
         /// <summary>
-        /// The second argument is a grid size, not a channel count. It gives log2(output_channel /
-        /// that value) stride-2 layers. For example, 128 / 4 = 32 gives 5 layers, each doubling the
-        /// size. A ratio of 1 gives an empty Sequential.
+        /// The second argument is a grid size, not a channel count. It gives log2(input width /
+        /// that value) stride-2 layers of output_channel channels, bringing the grid back to the
+        /// input's size. For example, a width of 128 and a grid of 4 give 5 layers, each doubling
+        /// the size. A ratio of 1 gives an empty Sequential.
         /// </summary>
         private Sequential UpsampleSequential(string caller, long input_channel, long output_channel, Torch.Device device)
         {
             var layers = new List<ConvTranspose2D>();
 
-            for (var index = 0; index < (int)Math.Log2(output_channel / input_channel); index++)
+            for (var index = 0; index < (int)Math.Log2(_input_dimensions[1] / input_channel); index++)
             {
                 layers.Add(new ConvTranspose2D($"{caller}convT{index + 1}", output_channel, output_channel, 4, 2, 1, 0, 1, real_device: device));
             }

@@ -175,7 +175,8 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation.DeepLabV3Plus
             private readonly Sequential _module = nn.Sequential();
 
             /// <summary>
-            /// The layers passed to the base are a separate copy; forward runs only _module.
+            /// The layers passed to the base are the registered ones, which forward runs; _module is
+            /// an unregistered copy that nothing runs.
             /// </summary>
             public ASPPPooling(string caller, long in_channels, long out_channels, Device device = default) : base(
             ($"{caller}_adAvgPool", nn.AdaptiveAvgPool2d(1)),
@@ -201,7 +202,7 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation.DeepLabV3Plus
             /// </summary>
             public override Tensor forward(Tensor tensor)
             {
-                var output = _module.forward(tensor);
+                var output = base.forward(tensor);
 
                 long[] input_shape = [tensor.shape[2], tensor.shape[3]];
 
