@@ -46,4 +46,13 @@ public class InspModelFileServiceTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(_root, "M2")));
         Assert.False(service.Delete(service.RootNode));
     }
+
+    [Fact]
+    public void NewDirectory_TakesNoEmptyName_NorOneWithASeparator()
+    {
+        var service = new InspModelFileService(new ProjectInfo(), new ConfigSet(new ProjectPathConfig { Model = _root }));
+        Assert.False(service.NewDirectory(service.RootNode, ""));
+        Assert.False(service.NewDirectory(service.RootNode, "Line1/M1"));
+        Assert.Empty(Directory.GetDirectories(_root));
+    }
 }

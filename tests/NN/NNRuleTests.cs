@@ -8,6 +8,7 @@ using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Nets.Models;
 using SolviTra.Core.NN.Nets.Modules.Sgmentation.DeepLabV3Plus;
+using SolviTra.Core.NN.Tester;
 using SolviTra.Core.NN.Trainer;
 using SolviTra.Core.TorchSharp.Module;
 using Xunit;
@@ -73,21 +74,33 @@ public class NNRuleTests : IDisposable
         Assert.Equal(("Segmentation", path), (backup.RecentProjectSimpleInfos.Single().DeepType, backup.RecentProjectSimpleInfos.Single().LoadedProjectPath));
     }
 
-    [Fact]
-    public void SegmentationAugmentor_KeepsRotationWithoutCrop_OnInputAndLabelAlike()
+    /// <summary>Either augmentor, and whichever of the two entries the map gives first.</summary>
+    [Theory]
+    [InlineData(false, false)]
+    [InlineData(false, true)]
+    [InlineData(true, true)]
+    public void SegmentationAugmentor_KeepsRotationWithoutCrop_OnInputAndLabelAlike(bool classification, bool labelFirst)
     {
         var square = NNTestData.Square(8, 8, 8, new Random(6));
         var input = new SegGrayInputData();
         input.LoadFromMat(MatHelper.ByteArrayToMat(square, NNTestData.Size, NNTestData.Size, 1));
         var label = new SegGrayLabelData();
         label.LoadFromMat(MatHelper.ByteArrayToMat(square.Select(x => (byte)(x > 128 ? 255 : 0)).ToArray(), NNTestData.Size, NNTestData.Size, 1));
-        var augmentor = new SegmentationAugmentor
-        {
-            MinRotationAngle = 180, MaxRotationAngle = 180, UseRandomCrop = false,
-            MinBrightness = 0, MaxBrightness = 0, MinContrast = 0, MaxContrast = 0,
-        };
+        IAugmentable augmentor = classification
+            ? new ClassificationAugmentor
+            {
+                MinRotationAngle = 180, MaxRotationAngle = 180, UseRandomCrop = false, UseFlip = false,
+                MinBrightness = 0, MaxBrightness = 0, MinContrast = 0, MaxContrast = 0,
+            }
+            : new SegmentationAugmentor
+            {
+                MinRotationAngle = 180, MaxRotationAngle = 180, UseRandomCrop = false,
+                MinBrightness = 0, MaxBrightness = 0, MinContrast = 0, MaxContrast = 0,
+            };
 
-        augmentor.Run(new Dictionary<string, SolviTra.Core.NN.Nets.Common.IData> { ["input"] = input, ["label"] = label });
+        augmentor.Run(labelFirst
+            ? new Dictionary<string, SolviTra.Core.NN.Nets.Common.IData> { ["label"] = label, ["input"] = input }
+            : new Dictionary<string, SolviTra.Core.NN.Nets.Common.IData> { ["input"] = input, ["label"] = label });
 
         // The square at the top left is turned to the bottom right in both images.
         var inputPixels = MatHelper.MatToByteArray(input.OriginImage);
@@ -95,6 +108,29 @@ public class NNRuleTests : IDisposable
         int topLeft = 8 * NNTestData.Size + 8, bottomRight = 23 * NNTestData.Size + 23;
         Assert.True(inputPixels[topLeft] < 128 && inputPixels[bottomRight] > 128);
         Assert.Equal((0, 255), (labelPixels[topLeft], labelPixels[bottomRight]));
+    }
+
+    [Fact]
+    public void Tester_CountsEveryImageOfAMinibatch_AndFinishesAfterTheLast()
+    {
+        var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
+        var random = new Random(3);
+        for (int i = 0; i < 4; i++)
+            _data.AddImage(project, "TestSet", i % 2, NNTestData.Stripes(i % 2, random));
+        project.TestImageInfos = project.ImageInfoList.ReadOnlyInfos.ToList();
+        manual_seed(0);
+        var net = new TestNet(project, new MobileNetV1("MobileNetV1", NNTestData.Size, NNTestData.Size, 1, project.ClassCount));
+        net.Build();
+        using var feeder = NNTestData.SetupFeeder(project, FeederType.TestSet, false);
+        using var finished = new ManualResetEventSlim();
+        var tested = 0;
+        using var tester = new TesterBase(net, feeder, project) { MinibatchSize = 2 };
+        tester.MinibatchTested += (minibatch, _) => tested += minibatch["input"].Count;
+        tester.TestFinished += finished.Set;
+
+        Assert.True(tester.Start());
+        Assert.True(finished.Wait(TimeSpan.FromSeconds(30)), "test did not finish");
+        Assert.Equal((4, 4), (tester.TestedImageIndex, tested));
     }
 
     [Fact]

@@ -170,13 +170,14 @@ namespace SolviTra.Core.NN.Services
 
         public bool IsValidName(string inspModelName)
         {
-            if (inspModelName == null)
+            // An empty name, or one holding a path separator or another character a file name
+            // may not hold, is invalid.
+            if (string.IsNullOrWhiteSpace(inspModelName) || inspModelName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                 return false;
 
             try
             {
-                // Only exceptions thrown by GetFileName are treated as invalid; an empty name
-                // passes.
+                // Exceptions thrown by GetFileName are treated as invalid too.
                 Path.GetFileName(inspModelName); 
             }
             catch(Exception ex)

@@ -36,7 +36,7 @@ namespace SolviTra.Core.NN.Tester
         public bool IsStopped { get; set; } = false;
 
         /// <summary>
-        /// Passed to NextMinibatch; TestedImageIndex still rises by one per minibatch.
+        /// Passed to NextMinibatch; TestedImageIndex rises by this many images per minibatch.
         /// </summary>
         public int MinibatchSize { get; set; } = 1;
 
@@ -141,7 +141,7 @@ namespace SolviTra.Core.NN.Tester
                             minibatch,
                             networkOutputs);
 
-                        TestedImageIndex++;
+                        TestedImageIndex += MinibatchSize;
                         int i = TestedImageIndex;
                         int all = TestFeeder.ProjectInfo.TestImageInfos.Count;
                         // Casting before dividing avoids integer division: i=3, all=8 gives 37.5,

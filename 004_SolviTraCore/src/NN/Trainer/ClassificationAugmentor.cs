@@ -68,9 +68,8 @@ namespace SolviTra.Core.NN.Trainer
             if (imageDataList.Count() != 2) throw new Exception("Segmentation 문제는 Input, Label 한 쌍이 필요함");
             var imageLabelDataList = imageDataList.Where(x => x is IImageLabel);
             if (imageLabelDataList.Count() != 1) throw new Exception("Segmentation 문제는 Input, Label 한 쌍이 필요함");
-            // First() is taken over all image entries, so which entry becomes imageData depends on
-            // the map's enumeration order.
-            var imageData = imageDataList.First();
+            // The input is the image entry that is not the label, whichever order the map gives.
+            var imageData = imageDataList.First(x => x is not IImageLabel);
             var imageLabelData = imageLabelDataList.First();
             var newInputMat = imageData.OriginImage;
             var newLabelMat = imageLabelData.OriginImage;
@@ -685,8 +684,9 @@ namespace SolviTra.Core.NN.Trainer
                         // Eroding once shrinks the mask by about a pixel to remove a hard rim.
                         CvInvoke.Erode(patchAlphaMat, patchAlphaMat, null, new Point(-1, -1), 1, BorderType.Reflect101, new MCvScalar(0));
                     }
-                    // Lowering the alpha by 0.25 caps the opacity of a fully opaque pixel at 0.75.
-                    patchAlphaMat -= 0.25;
+                    // Scaling the alpha by 0.75 caps the opacity of a fully opaque pixel at 0.75 and
+                    // keeps it zero outside the patch, where the image stays as it is.
+                    patchAlphaMat = 0.75 * patchAlphaMat;
 
                     using (var reverseAlpha = 1 - patchAlphaMat)
                     {

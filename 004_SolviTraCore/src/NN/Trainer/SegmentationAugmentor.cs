@@ -149,7 +149,7 @@ namespace SolviTra.Core.NN.Trainer
             if (labelList.Count() != 1) throw new Exception("Segmentation 문제는 Input, Label 한 쌍이 필요함");
 
             // Target들 꺼낸다
-            var inputData = imageList.First();
+            var inputData = imageList.First(x => x is not IImageLabel);
             var labelData = labelList.First();
 
             // These are the stored Mats themselves. The in-place flip below changes OriginImage
@@ -896,9 +896,9 @@ namespace SolviTra.Core.NN.Trainer
                         CvInvoke.Erode(alphaMask, alphaMask, null, new Point(-1, -1), 1, BorderType.Reflect101, new MCvScalar(0));
                     }
 
-                    // Subtracting 0.25 lowers the patch weight everywhere. Alpha 1 gives 0.75, and
-                    // alpha below 0.25 gives a negative weight.
-                    alphaMask -= 0.25;
+                    // Scaling by 0.75 lowers the patch weight: alpha 1 gives 0.75, and alpha 0
+                    // outside the patch stays 0, so the image there is kept as it is.
+                    alphaMask = 0.75 * alphaMask;
 
                     using (var converted = 1d - alphaMask)
                     {
