@@ -20,10 +20,10 @@ namespace SolviTra.Core.DeepManager.Pages.Train.Dialogs.ViewModels
     {
         /// <summary>
         /// The model names ClassificationNet and SegmentationNet build and train, by the project's
-        /// DeepType. Their other names are left out: SampleNet reads a fixed sample file when
-        /// built, DeepLabV3Plus gives a per-pixel output that a classification label does not fit,
+        /// DeepType. Their other names are left out: a SampleNet package is not rebuilt on load,
+        /// DeepLabV3Plus gives a per-pixel output that a classification label does not fit,
         /// and the classifiers give one score per class where segmentation needs one per pixel.
-        /// PSPNet takes 128x128 inputs only.
+        /// PSPNet takes square inputs whose side is 8 times a power of two, such as 128x128.
         /// </summary>
         private static readonly Dictionary<string, List<string>> ModelTypeMap = new Dictionary<string, List<string>>
         {
