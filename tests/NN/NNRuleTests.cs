@@ -79,7 +79,7 @@ public class NNRuleTests : IDisposable
     [InlineData(false, false)]
     [InlineData(false, true)]
     [InlineData(true, true)]
-    public void SegmentationAugmentor_KeepsRotationWithoutCrop_OnInputAndLabelAlike(bool classification, bool labelFirst)
+    public void Augmentors_KeepRotationWithoutCrop_OnInputAndLabelAlike(bool classification, bool labelFirst)
     {
         var square = NNTestData.Square(8, 8, 8, new Random(6));
         var input = new SegGrayInputData();
