@@ -1,5 +1,7 @@
 using System.IO.Pipes;
+using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using SolviTra.Avalonia.CustomControl;
@@ -13,8 +15,10 @@ using SolviTra.Core.Image.Helpers;
 using SolviTra.Core.Infrastructure.Spatials;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Infomation;
+using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Services;
 using SolviTra.Core.NN.Structure.VisualTreeStructures;
+using SolviTra.Core.TorchSharp.Module;
 using SolviTra.Core.VisualTree.Shapes;
 using SolviTra.Tests.NN;
 using Xunit;
@@ -129,14 +133,16 @@ public class TestPageTests
         Click(Button<LeftMenuIconButton>("Load Model"));
         WaitFor(() => Service.IsModelLoaded);
 
-        // The project's labelled images are the test set.
+        // The project's labelled images are the test set; before any result, the per-class rows
+        // show each class's number, name and colour.
         Assert.Equal(10, Rows.Count);
+        var results = Vm<TestClasswiseResultsView, TestClasswiseResultsViewModel>().TestClasswiseResultListViewModels;
+        Assert.Equal([("1", "H", "#FF0000"), ("2", "V", "#00FF00")], results.Select(r => (r.Index, r.Name, r.Color)));
         RunToTheEnd();
         Assert.StartsWith("Test Finish! (10/10)", Status);
         Assert.All(Rows, r => Assert.Matches(@"^[HV]\(\d+%\)$", r.Detected));
 
         // Per class: the share of its images detected as it, and of other images detected as it.
-        var results = Vm<TestClasswiseResultsView, TestClasswiseResultsViewModel>().TestClasswiseResultListViewModels;
         Assert.Equal(["H", "V"], results.Select(r => r.Name));
         foreach (var result in results)
         {
@@ -209,6 +215,11 @@ public class TestPageTests
                 Assert.Matches($@"^D:\\{folder}\\\d{{8}}_\d{{6}}\\{detected[image][0]}$", Path.GetFileName(Path.GetDirectoryName(copy)));
             }
         }
+
+        // A copy that fails (its image is gone) ends the export and says so.
+        File.Delete(images[0]);
+        Click(Button<LeftMenuIconButton>("Export"));
+        WaitFor(() => Status.StartsWith("Export failed: "));
     }
 
     [AvaloniaFact]
@@ -232,13 +243,32 @@ public class TestPageTests
         Assert.Equal(System.Drawing.Color.FromArgb(64, 0, 255, 0), drawing.FillColor);
 
         Press(Key.T);
-        Assert.False(Vm<TestImageTopView, TestImageTopViewModel>().OnTestedLabel);
+        var top = Vm<TestImageTopView, TestImageTopViewModel>();
+        Assert.False(top.OnTestedLabel);
         Assert.Single(view.DecoratorWorld.ReadOnlyImageNodes);
+        // The toggle button turns the tested label on again after the hotkey turned it off.
+        bool? sent = null;
+        top.TestManagerMessenger.TestImageTopBarTestedLabelClicked += onOff => sent = onOff;
+        View<ToggleButton>(b => ToolTip.GetTip(b) as string == "TestedLabel (HotKey:T)").IsChecked = true;
+        Assert.True(sent);
         var fitted = view.ViewRect.ZoomFactor;
         view.ViewRect.ZoomAt(new global::Avalonia.Point(0, 0), 0.5);
         Click(Button<MediumIconButton>("Fit Image (HotKey:F)"));
         Assert.Equal(fitted, view.ViewRect.ZoomFactor);
         view.KeyDownCommand.Execute(new SolviTra.Avalonia.Infrastructure.Common.Inputs.KeyEventArgs { Key = SolviTra.Avalonia.Infrastructure.Common.Inputs.Key.Escape });
+    }
+
+    [Fact]
+    public void ClassificationNet_DisposeReleasesItsNetwork()
+    {
+        var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
+        project.ModelType = "MobileNetV1";
+        var net = new ClassificationNet(project, new ModelPackService(project), "CPU");
+        net.Build();
+        var module = (ModuleTensor)typeof(ClassificationNet).GetField("_module", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(net)!;
+        var parameters = module.parameters().ToList();
+        net.Dispose();
+        Assert.All(parameters, p => Assert.True(p.IsInvalid));
     }
 
     [AvaloniaFact]

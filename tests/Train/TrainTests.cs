@@ -138,6 +138,14 @@ public class TrainTests
         ProjectInfo.EOptimizerType = OptimizerType.AdamW;
     }
 
+    [Fact]
+    public void WarmingUpModule_ForwardHandsTheInputBack()
+    {
+        using var module = new WarmingUpService("CPU");
+        using var input = global::TorchSharp.torch.ones(1, 1, 3, 3);
+        Assert.Same(input, module.forward(input));
+    }
+
     [AvaloniaFact]
     public void Segmentation_NeedsAValidSet_ThenTrainsResUNet_AndItsBackupOpensForTesting()
     {

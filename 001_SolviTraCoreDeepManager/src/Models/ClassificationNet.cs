@@ -568,8 +568,9 @@ namespace SolviTra.Core.DeepManager.Models
             {
                 if (disposing)
                 {
-                    // Only the optimizer is released here.
+                    // The optimizer and the network module with its tensors are released here.
                     _optimizer?.Dispose();
+                    _module?.Dispose();
                 }
 
                 DisposedValue = true;

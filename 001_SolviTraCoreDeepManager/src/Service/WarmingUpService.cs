@@ -132,6 +132,7 @@ namespace SolviTra.Core.DeepManager.Service
             warmupOptimizer.step();
         }
 
-        public override torch.Tensor forward(torch.Tensor input) => forward(input);
+        // The warm-up module holds no layers of its own, so its forward hands the input back.
+        public override torch.Tensor forward(torch.Tensor input) => input;
     }
 }

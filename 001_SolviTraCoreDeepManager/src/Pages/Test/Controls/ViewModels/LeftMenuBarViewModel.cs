@@ -206,7 +206,11 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
                 }                                                 
                 catch (Exception ex)
                 {
-                    throw new NotImplementedException($"LeftMenuBarViewModel.ExportTaskAction(), {ex}");
+                    // Nothing awaits this task, so a failed copy, or an empty test list, ends the
+                    // export here and is shown instead of being thrown.
+                    LogHelper.Error("LeftMenuBarViewModel.ExportTaskAction()", ex);
+                    StatusBarViewModel.StatusBarMessage = $"Export failed: {ex.Message}";
+                    IsStopped = true;
                 }
 
 
