@@ -135,6 +135,14 @@ public class TrainTests
         Assert.NotEqual(weights, WeightSum(module));
         Press("Stop");
         Assert.Equal("Stopped", progress.TrainingState);
+
+        // Started again, the net is built anew, and the new module is the one that learns.
+        Press("Start");
+        (trainer, module) = (service.Trainer, Module(service));
+        (epoch, weights) = (trainer.CurrentEpoch, WeightSum(module));
+        WaitFor(() => trainer.CurrentEpoch > epoch + 2);
+        Assert.NotEqual(weights, WeightSum(module));
+        Press("Stop");
         ProjectInfo.EOptimizerType = OptimizerType.AdamW;
     }
 
