@@ -3,7 +3,7 @@
 // It speaks the protocol as ComFeeder (004_SolviTraCore/src/NN/Trainer/ComFeeder.cs) reads and
 // writes it. ComFeeder is the client end of the local named pipe "ClassificationPipe", so this
 // program is the server end. All integers are Int32 in BitConverter (little-endian) order.
-//   request, sent in one write that ComFeeder takes in one read of at most 256 KB:
+//   request, sent in one write (ComFeeder reads it by its lengths, of any size):
 //     image count, then for each image its byte length and its encoded bytes (PNG or BMP; the app
 //     decodes them with its project's image channels)
 //   answer: result count, then one class index (arg max of the net's outputs) per image
@@ -30,12 +30,6 @@ foreach (var path in args)
     BitConverter.GetBytes(1).CopyTo(request, 0);
     BitConverter.GetBytes(image.Length).CopyTo(request, 4);
     image.CopyTo(request, 8);
-    // ComFeeder drops a longer message without answering.
-    if (request.Length > 262144)
-    {
-        Console.Error.WriteLine($"{path}: larger than the 256 KB a message may hold, not sent");
-        continue;
-    }
     pipe.Write(request);
     pipe.Flush();
 

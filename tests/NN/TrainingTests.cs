@@ -1,5 +1,6 @@
 using DeepManager.Trainer;
 using SolviTra.Core.DeepManager.Core.Infomation;
+using SolviTra.Core.DeepManager.Core.Trainer;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Nets.Models;
@@ -97,6 +98,52 @@ public class TrainingTests : IDisposable
         AssertLossFalls(losses);
     }
 
+    [Fact]
+    public void Trainer_ValidatesAndBacksUpEveryGivenNumberOfEpochs()
+    {
+        var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
+        var random = new Random(5);
+        for (int i = 0; i < 8; i++)
+            _data.AddImage(project, "TrainSet", i % 2, NNTestData.Stripes(i % 2, random));
+        var net = new TestNet(project, new MobileNetV1("MobileNetV1", NNTestData.Size, NNTestData.Size, 1, project.ClassCount));
+        net.Build();
+        using var feeder = NNTestData.SetupFeeder(project, FeederType.TrainSet, true);
+        var steps = new List<string>();
+        using var reached = new ManualResetEventSlim();
+        // Half an epoch per step.
+        var trainer = new TrainerBase(net, feeder, feeder) { MinibatchSize = 4, ValidationPerBatch = 1.0, BackupPerBatch = 1.5, TargetEpoch = 2.5 };
+        trainer.MinibatchTrained += (_, _, _, epoch) => steps.Add($"{epoch}");
+        trainer.MinibatchValidated += (_, _) => steps.Add("validated");
+        trainer.BackupSaving += () => steps.Add("backup");
+        trainer.TargetEpochReached += reached.Set;
+
+        Assert.True(trainer.Start());
+        Assert.True(reached.Wait(TimeSpan.FromMinutes(1)), "training did not reach its target epoch");
+        Assert.Equal(["0.5", "1", "validated", "1.5", "backup", "2", "validated", "2.5", "3", "validated", "backup"], steps);
+    }
+
+    /// <summary>AI labelling's trainer validates after each step, whatever its loss.</summary>
+    [Fact]
+    public void BackgroundTrainer_ValidatesAfterAStepOfOrdinaryLoss()
+    {
+        var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
+        var random = new Random(6);
+        foreach (var group in new[] { "TrainSet", "TrainSet", "ValidSet", "TestSet" })
+            _data.AddImage(project, group, 0, NNTestData.Stripes(0, random));
+        var net = new TestNet(project, new MobileNetV1("MobileNetV1", NNTestData.Size, NNTestData.Size, 1, project.ClassCount));
+        net.Build();
+        var feeder = new BackgroundFeeder(project);
+        feeder.Setup([], 0);
+        feeder.Run();
+        var trainer = new BackgroundTrainer(net, feeder);
+        using var validated = new ManualResetEventSlim();
+        trainer.Validated += (_, _) => validated.Set();
+
+        Assert.True(trainer.Start());
+        Assert.True(validated.Wait(TimeSpan.FromMinutes(1)), "nothing was validated");
+        trainer.Stop();
+    }
+
     private (ProjectInfo, TestNet, Feeder) TestSetup()
     {
         var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
@@ -159,12 +206,15 @@ public class TrainingTests : IDisposable
     {
         var (project, net, feeder) = TestSetup();
         using var _ = feeder;
-        // Four test images never fill a minibatch of ten, so the tester waits on the feeder.
-        using var tester = new TesterBase(net, feeder, project) { MinibatchSize = 10 };
+        // The queues are held, so the tester waits on the feeder.
+        using var tester = new TesterBase(net, feeder, project) { MinibatchSize = 1 };
 
-        Assert.True(tester.Start());
-        Thread.Sleep(500);
-        Assert.True(tester.Stop());
+        lock (feeder.Buffer)
+        {
+            Assert.True(tester.Start());
+            Thread.Sleep(500);
+            Assert.True(tester.Stop());
+        }
 
         Assert.True(tester.TestingTask.Wait(TimeSpan.FromSeconds(10)), "stopped test kept waiting");
         Assert.Equal(0, tester.TestedImageIndex);

@@ -195,12 +195,12 @@ namespace DeepManager.Trainer
                         
                         MinibatchTrained?.Invoke(minibatch, loss, _trainCount, CurrentEpoch);
                         // The step is counted after the event, so the first report carries
-                        // iteration 0, and the checks below fire on the 100th, 200th and later
-                        // steps.
+                        // iteration 0. The checks below fire on the first step that reaches the next
+                        // multiple of ValidationPerBatch or BackupPerBatch epochs.
                         _trainCount++;
 
                         // Validation Dataset으로 검증
-                        if (_trainCount % 100 == 0)
+                        if (CurrentEpoch >= (nextValidIndex + 1) * ValidationPerBatch)
                         {
                             var minibatchValidation = ValidFeeder.NextMinibatch(MinibatchSize);
                             IDictionary<string, IList<float[]>> outputDataDebug = new Dictionary<string, IList<float[]>>();
@@ -217,7 +217,7 @@ namespace DeepManager.Trainer
                         }
                         
                         // Weight 백업 저장 event 전달
-                        if (_trainCount % 5000 == 0)
+                        if (CurrentEpoch >= (nextBackupIndex + 1) * BackupPerBatch)
                         {
                             // Handlers run inside the lock, so no step changes the network
                             // mid-save; a handler must not wait on a thread that needs the Network

@@ -54,23 +54,27 @@ namespace SolviTra.Core.NN.Trainer
 
         public void ClassifiedMapInit()
         {
-            ClassifiedMap.Clear();
-            ClassifiedMap[TrainKey] = new Dictionary<string, ImageInfo>();
-            ClassifiedMap[ValidKey] = new Dictionary<string, ImageInfo>();
-            ClassifiedMap[TestKey] = new Dictionary<string, ImageInfo>();
-            // Images with group "-" are kept here but never fed.
-            ClassifiedMap["-"] = new Dictionary<string, ImageInfo>();
-
-            // Buffers are replaced, so a re-split drops any images already queued.
-            Buffer[TrainKey] = new Queue<IData>();
-            Buffer[ValidKey] = new Queue<IData>();
-            Buffer[TestKey] = new Queue<IData>();
-
-            foreach (var info in ProjectInfo.ImageInfoList.ReadOnlyInfos)
+            // Under the Buffer lock, so the loader never sees the maps or buffers half rebuilt.
+            lock (Buffer)
             {
-                // TrainGroup must be one of the four keys created above or the indexer throws; "-"
-                // holds images assigned to no group.
-                ClassifiedMap[info.TrainGroup][info.FullPath] = info;
+                ClassifiedMap.Clear();
+                ClassifiedMap[TrainKey] = new Dictionary<string, ImageInfo>();
+                ClassifiedMap[ValidKey] = new Dictionary<string, ImageInfo>();
+                ClassifiedMap[TestKey] = new Dictionary<string, ImageInfo>();
+                // Images with group "-" are kept here but never fed.
+                ClassifiedMap["-"] = new Dictionary<string, ImageInfo>();
+
+                // Buffers are replaced, so a re-split drops any images already queued.
+                Buffer[TrainKey] = new Queue<IData>();
+                Buffer[ValidKey] = new Queue<IData>();
+                Buffer[TestKey] = new Queue<IData>();
+
+                foreach (var info in ProjectInfo.ImageInfoList.ReadOnlyInfos)
+                {
+                    // TrainGroup must be one of the four keys created above or the indexer throws; "-"
+                    // holds images assigned to no group.
+                    ClassifiedMap[info.TrainGroup][info.FullPath] = info;
+                }
             }
         }
 
@@ -135,8 +139,8 @@ namespace SolviTra.Core.NN.Trainer
             IDictionary<string, IList<IData>> batch = new Dictionary<string, IList<IData>>();
             batch.Add(InputKey, new List<IData>());
 
-            // Blocks, polling every 5 ms, until the group has an item; returns one item whatever
-            // minibatchCount is, and loops forever if no image is queued for groupKey.
+            // Blocks, polling every 5 ms, until minibatchCount items (at least one) of the group are
+            // taken, and loops forever if no image is queued for groupKey.
             while (true)
             {
                 lock (Buffer)
@@ -145,7 +149,8 @@ namespace SolviTra.Core.NN.Trainer
                     if (Buffer[groupKey].Count > 0)
                     {
                         batch[InputKey].Add(Buffer[groupKey].Dequeue());
-                        break;
+                        if (batch[InputKey].Count >= minibatchCount)
+                            break;
                     }
                 }
                 Thread.Sleep(5);
@@ -171,28 +176,34 @@ namespace SolviTra.Core.NN.Trainer
 
         private void ProjectInfo_ImageInfoList_Added(List<ImageInfo> imageInfos, string type)
         {
-            imageInfos.ForEach(info =>
+            lock (Buffer)
             {
-                // Added images go to their group without touching queues, so they enter draws on
-                // the next pass check.
-                if (!ClassifiedMap[info.TrainGroup].ContainsKey(info.FullPath))
+                imageInfos.ForEach(info =>
                 {
-                    ClassifiedMap[info.TrainGroup][info.FullPath] = info;
-                }
-            });
+                    // Added images go to their group without touching queues, so they enter draws on
+                    // the next pass check.
+                    if (!ClassifiedMap[info.TrainGroup].ContainsKey(info.FullPath))
+                    {
+                        ClassifiedMap[info.TrainGroup][info.FullPath] = info;
+                    }
+                });
+            }
         }
 
         private void ProjectInfo_ImageInfoList_Removed(List<ImageInfo> imageInfos)
         {
-            imageInfos.ForEach(info =>
+            lock (Buffer)
             {
-                // Removal does not touch the enqueue records or buffers, so an already queued
-                // removed image can still be returned.
-                if (ClassifiedMap[info.TrainGroup].ContainsKey(info.FullPath))
+                imageInfos.ForEach(info =>
                 {
-                    ClassifiedMap[info.TrainGroup].Remove(info.FullPath);
-                }
-            });
+                    // Removal does not touch the enqueue records or buffers, so an already queued
+                    // removed image can still be returned.
+                    if (ClassifiedMap[info.TrainGroup].ContainsKey(info.FullPath))
+                    {
+                        ClassifiedMap[info.TrainGroup].Remove(info.FullPath);
+                    }
+                });
+            }
         }
         private void ProjectInfo_ImageInfoList_GroupAutoSplitted()
         {

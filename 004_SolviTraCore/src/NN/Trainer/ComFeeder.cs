@@ -59,11 +59,11 @@ namespace SolviTra.Core.NN.Trainer
         public Task LoadingTask { get; set; }
 
         /// <summary>
-        /// Background loop. One read is one message: a 4-byte image count, then for each image a
-        /// 4-byte length and that many encoded bytes. E.g. 2 images of 100 and 50 bytes: 4 + 4 +
-        /// 100 + 4 + 50 = 162 bytes.
+        /// Background loop. A message is a 4-byte image count, then for each image a 4-byte length
+        /// and that many encoded bytes. E.g. 2 images of 100 and 50 bytes: 4 + 4 + 100 + 4 + 50 =
+        /// 162 bytes.
         /// </summary>
-        private async void LoadingTaskAction()
+        private async Task LoadingTaskAction()
         {
             while (!this.IsDisposeLoadingTask)
             {
@@ -87,11 +87,13 @@ namespace SolviTra.Core.NN.Trainer
                 {
                     Thread.Sleep(1);
                     IsConnected = true;
-                    // Only what a single read returns, at most 256KB, is parsed as one message.
-                    byte[] recvBuf = new byte[Size256KB];
+                    // One whole message is read, however the pipe splits or joins the writes.
+                    byte[] recvBuf;
                     int nRead;
-                    // A pipe reset by the other end ends the session as a closed one does.
-                    try { nRead = await this.Client.ReadAsync(recvBuf); } catch (IOException) { nRead = 0; }
+                    // A pipe reset by the other end, or closed by Dispose, ends the session as a
+                    // closed one does.
+                    try { recvBuf = await ReadMessageAsync(); } catch (Exception ex) when (ex is IOException or ObjectDisposedException) { recvBuf = []; }
+                    nRead = recvBuf.Length;
                     #region Connection Check
                     // A zero-byte read means the other end closed the pipe. The stream is closed
                     // (it may still report itself connected) and IsConnected stays set, so the
@@ -181,6 +183,44 @@ namespace SolviTra.Core.NN.Trainer
             }
         }
 
+        /// <summary>
+        /// Reads the count, then each image's length and bytes, as the message frames them. A
+        /// "PING" in place of the count comes back alone. A pipe closed mid-message gives what was
+        /// read, and one closed before a whole count gives nothing.
+        /// </summary>
+        private async Task<byte[]> ReadMessageAsync()
+        {
+            using var message = new MemoryStream();
+            var field = new byte[4];
+
+            if (await this.Client.ReadAtLeastAsync(field, 4, false) < 4)
+                return message.ToArray();
+            message.Write(field);
+
+            if (Encoding.UTF8.GetString(field) == "PING")
+                return message.ToArray();
+
+            int count = BitConverter.ToInt32(field);
+            for (int i = 0; i < count; i++)
+            {
+                int nField = await this.Client.ReadAtLeastAsync(field, 4, false);
+                message.Write(field, 0, nField);
+
+                int length = BitConverter.ToInt32(field);
+                if (nField < 4 || length < 0)
+                    break;
+
+                byte[] imageBytes = new byte[length];
+                int nImage = await this.Client.ReadAtLeastAsync(imageBytes, length, false);
+                message.Write(imageBytes, 0, nImage);
+
+                if (nImage < length)
+                    break;
+            }
+
+            return message.ToArray();
+        }
+
         public void Setup(IEnumerable<DataSetDescription> dataSetDescriptions, int bufferSize, bool randomBatchMode = true, bool classBallanceMode = true)
         {
             // Drops queued batches, then resumes loading.
@@ -193,8 +233,11 @@ namespace SolviTra.Core.NN.Trainer
         {
             this.IsRunLoadingTask = false;
 
-            Buffer.Clear();
-            Senders.Clear();
+            lock (this.Buffer)
+            {
+                Buffer.Clear();
+                Senders.Clear();
+            }
         }
 
         /// <summary>
@@ -308,7 +351,8 @@ namespace SolviTra.Core.NN.Trainer
         private bool disposedValue = false;  
         
         /// <summary>
-        /// Sets the loop's exit flag, then waits for the loading task to end before disposing it.
+        /// Sets the loop's exit flag and closes the pipe, then waits for the loading task to end
+        /// before disposing it.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -318,6 +362,8 @@ namespace SolviTra.Core.NN.Trainer
                 {
                     this.IsDisposeLoadingTask = true;
 
+                    // Closing the pipe ends a read that is waiting for the other end.
+                    this.Client.Dispose();
                     this.LoadingTask.Wait();
                     this.LoadingTask.Dispose();
                 }

@@ -28,6 +28,7 @@ namespace SolviTra.Core.NN.Trainer
         public bool TestModeFinished { get; set; } = false;
         public int RandomSeed { get; set; } = 0;
         public int AccumulatedCount { get; private set; } = 0;
+        private int TestCount { get; set; } = 0; // Test samples read since ResetBufferIndex
         private int BufferSize { get; set; } = 0; // Batch를 여러개 만들어놓음 == Feeding 속도가 빨라짐
 
 
@@ -87,7 +88,10 @@ namespace SolviTra.Core.NN.Trainer
 
             ResetBufferIndex();
 
-            Buffer.Clear();
+            lock (Buffer)
+            {
+                Buffer.Clear();
+            }
         }
 
         public void ResetBufferIndex()
@@ -101,6 +105,8 @@ namespace SolviTra.Core.NN.Trainer
 
                 this.BatchIndex = 0;
                 this.AccumulatedCount = 0;
+                this.TestCount = 0;
+                this.TestModeFinished = false;
             }
         }
 
@@ -111,7 +117,6 @@ namespace SolviTra.Core.NN.Trainer
         /// </summary>
         private void LoadingTaskAction()
         {
-            int cnt = 0;
             while (!this.IsDisposeLoadingTask)
             {
                 Thread.Sleep(100);
@@ -129,6 +134,11 @@ namespace SolviTra.Core.NN.Trainer
             
                 lock (Buffer)
                 {
+                    // Stop or Setup may have run since the checks above; they change the queues
+                    // under this lock.
+                    if (!this.IsRunLoadingTask || Buffer.Count == 0)
+                        continue;
+
                     // The first queue's count stands for all queues because they are filled in
                     // step.
                     while (Buffer.First().Value.Count < BufferSize)
@@ -199,9 +209,9 @@ namespace SolviTra.Core.NN.Trainer
 
                             if (FeederType == FeederType.TestSet)
                             {
-                                // cnt lives as long as the task, so it counts test samples across
-                                // all refills.
-                                if (++cnt == ProjectInfo.TestImageInfos.Count)
+                                // TestCount counts test samples across all refills until
+                                // ResetBufferIndex starts the pass again.
+                                if (++TestCount == ProjectInfo.TestImageInfos.Count)
                                 {
                                     TestModeFinished = true;
                                     break;
@@ -223,7 +233,8 @@ namespace SolviTra.Core.NN.Trainer
 
         /// <summary>
         /// Returns empty when stopped, also when stopped while waiting. Otherwise polls every 5 ms
-        /// until minibatchCount samples are dequeued, each taking one item from every tensor queue.
+        /// until minibatchCount samples are dequeued, each taking one item from every tensor queue;
+        /// a test feeder whose pass has finished returns the fewer samples that were left.
         /// </summary>
         public IDictionary<string, IList<IData>> NextMinibatch(int minibatchCount)
         {
@@ -246,7 +257,8 @@ namespace SolviTra.Core.NN.Trainer
 
                 lock (Buffer)
                 {
-                    if (Buffer.First().Value.Count > 0)
+                    // Stop clears the queues under this lock; the check above then returns empty.
+                    if (Buffer.Count > 0 && Buffer.First().Value.Count > 0)
                     {
                         foreach (var descriptor in DataSetDescriptionMap)
                         {
@@ -256,6 +268,10 @@ namespace SolviTra.Core.NN.Trainer
 
                         cnt++;
                     }
+                    // A finished test pass queues nothing more, so the samples taken are all
+                    // that remain.
+                    else if (FeederType == FeederType.TestSet && TestModeFinished)
+                        break;
                 }
 
                 if (cnt == minibatchCount)
@@ -266,7 +282,7 @@ namespace SolviTra.Core.NN.Trainer
 
 
             // Counts samples served since the last ResetBufferIndex.
-            AccumulatedCount += minibatchCount;
+            AccumulatedCount += cnt;
 
 
 

@@ -14,7 +14,7 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
 
     /// <summary>
     /// Trains on a background task from one keyed feeder, running a validation and a test minibatch
-    /// after qualifying training steps.
+    /// after each training step.
     /// </summary>
     public class BackgroundTrainer : ITrainer
     {
@@ -139,8 +139,9 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
                             Network.Train(minibatch, out lossValue);
                         }
 
-                        // Trained, validation and test run only for steps whose loss is at most
-                        // 1e-10; other steps only train.
+                        // Trained reports only steps whose loss is at most 1e-10, since its
+                        // handler gives each image its own label; validation and test, which
+                        // compare the outputs with the labels, follow every step.
                         if (lossValue <= 0.0000000001)
                         {
                             // The second argument receives the step count before the increment, so
@@ -150,40 +151,37 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
 
                         _trainCount++;
 
-                        if (lossValue <= 0.0000000001)
+                        var minibatchValidation = BackgroundFeeder.NextMinibatch(MinibatchSize, ValidKey);
+                        IDictionary<string, IList<float[]>> outputDataValidateion = new Dictionary<string, IList<float[]>>();
+
+                        // A missing validation minibatch skips the test pass as well; the
+                        // training step is already counted.
+                        if (minibatchValidation == null)
+                            continue;
+
+                        lock (Network)
                         {
-                            var minibatchValidation = BackgroundFeeder.NextMinibatch(MinibatchSize, ValidKey);
-                            IDictionary<string, IList<float[]>> outputDataValidateion = new Dictionary<string, IList<float[]>>();
-
-                            // A missing validation minibatch skips the test pass as well; the
-                            // training step is already counted.
-                            if (minibatchValidation == null)
-                                continue;
-
-                            lock (Network)
-                            {
-                                Network.Validation(minibatchValidation, DebugTensorNames, out outputDataValidateion);
-                            }
-
-                            // 디버깅용 event 전달
-                            Validated?.Invoke(minibatchValidation, outputDataValidateion);
-                            _valdiCount++;
-
-                            Network.GetLastValidationScore(out var lastValidationLossValue, out var lastValidationMetricValue);
-
-                            // Test Key 데이터를 분석하여 결과 출력
-                            var minibatchTest = BackgroundFeeder.NextMinibatch(MinibatchSize, TestKey);
-                            IDictionary<string, IList<float[]>> outputDataTest = new Dictionary<string, IList<float[]>>();
-
-                            lock (Network)
-                            {
-                                Network.Validation(minibatchTest, DebugTensorNames, out outputDataTest);
-                            }
-
-                            // 디버깅용 event 전달
-                            Tested?.Invoke(minibatchTest, outputDataTest);
-                            _testCount++;
+                            Network.Validation(minibatchValidation, DebugTensorNames, out outputDataValidateion);
                         }
+
+                        // 디버깅용 event 전달
+                        Validated?.Invoke(minibatchValidation, outputDataValidateion);
+                        _valdiCount++;
+
+                        Network.GetLastValidationScore(out var lastValidationLossValue, out var lastValidationMetricValue);
+
+                        // Test Key 데이터를 분석하여 결과 출력
+                        var minibatchTest = BackgroundFeeder.NextMinibatch(MinibatchSize, TestKey);
+                        IDictionary<string, IList<float[]>> outputDataTest = new Dictionary<string, IList<float[]>>();
+
+                        lock (Network)
+                        {
+                            Network.Validation(minibatchTest, DebugTensorNames, out outputDataTest);
+                        }
+
+                        // 디버깅용 event 전달
+                        Tested?.Invoke(minibatchTest, outputDataTest);
+                        _testCount++;
                     }
                     catch (Exception ex)
                     {

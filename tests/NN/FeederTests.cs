@@ -1,0 +1,146 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using SolviTra.Core.DeepManager.Core.Infomation;
+using SolviTra.Core.Image.Helpers;
+using SolviTra.Core.NN.Data;
+using SolviTra.Core.NN.Nets;
+using SolviTra.Core.NN.Nets.Common;
+using SolviTra.Core.NN.Trainer;
+using Xunit;
+
+namespace SolviTra.Tests.NN;
+
+[Collection(nameof(NNCollection))]
+public class FeederTests : IDisposable
+{
+    private readonly NNTestData _data = new();
+
+    // A background feeder's loader holds a pool thread for good, so the pool keeps threads to
+    // spare for the pipe's reads.
+    static FeederTests() => ThreadPool.SetMinThreads(16, 16);
+
+    public void Dispose() => _data.Dispose();
+
+    private static readonly DataSetDescription[] Descriptions =
+    [
+        new() { Extension = ".png", DataType = typeof(SegGrayInputData), TensorName = "input" },
+        new() { Extension = ".png", DataType = typeof(SegGrayLabelData), TensorName = "label", IsLabel = true },
+    ];
+
+    /// <summary>How many samples the next minibatch holds; fails if none comes within 10 s.</summary>
+    private static int Taken(Func<IDictionary<string, IList<IData>>> nextMinibatch)
+    {
+        var next = Task.Run(nextMinibatch);
+        Assert.True(next.Wait(TimeSpan.FromSeconds(10)), "the minibatch never came");
+        return next.Result.Values.First().Count;
+    }
+
+    private ProjectInfo Project(params string[] groups)
+    {
+        var project = NNTestData.Project(DeepType.Classification, "#FF0000");
+        var random = new Random(4);
+        foreach (var group in groups)
+            _data.AddImage(project, group, 0, NNTestData.Stripes(0, random));
+        return project;
+    }
+
+    [Fact]
+    public void Feeder_StoppedWhileItsLoaderWaitsForTheQueues_LoadsAgainAfterSetup()
+    {
+        using var feeder = NNTestData.SetupFeeder(Project("TrainSet", "TrainSet"), FeederType.TrainSet, false);
+        Assert.Equal(2, Taken(() => feeder.NextMinibatch(2)));
+
+        // The loader passes its checks every 100 ms and then waits here for the queues.
+        lock (feeder.Buffer)
+        {
+            Thread.Sleep(300);
+            feeder.Stop();
+        }
+
+        Assert.False(feeder.LoadingTask.Wait(300), "loading ended");
+        feeder.Setup(Descriptions, 0, false, false);
+        Assert.Equal(2, Taken(() => feeder.NextMinibatch(2)));
+    }
+
+    [Fact]
+    public void TestFeeder_HandsOutWhatIsLeftOfThePass_AndAPassAgainAfterSetup()
+    {
+        var project = Project("TestSet", "TestSet", "TestSet");
+        project.TestImageInfos = project.ImageInfoList.ReadOnlyInfos.ToList();
+        using var feeder = NNTestData.SetupFeeder(project, FeederType.TestSet, false);
+
+        Assert.Equal(2, Taken(() => feeder.NextMinibatch(2)));
+        Assert.Equal(1, Taken(() => feeder.NextMinibatch(2)));
+
+        feeder.Setup(Descriptions, 0, false, false);
+        Assert.Equal(3, Taken(() => feeder.NextMinibatch(3)));
+    }
+
+    [Fact]
+    public void BackgroundFeeder_WaitsForAnEmptyGroup_HandsOutTheMinibatchSizeAsked_AndGoesOnWhenRegrouped()
+    {
+        var project = Project("TrainSet", "TrainSet", "TestSet");
+        var feeder = new BackgroundFeeder(project);
+        feeder.Setup(Descriptions, 0);
+        feeder.Run();
+        Thread.Sleep(300);
+
+        _data.AddImage(project, "ValidSet", 0, NNTestData.Stripes(0, new Random(5)));
+        Assert.Equal(2, Taken(() => feeder.NextMinibatch(2, "TrainSet")));
+
+        for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 1000;)
+            feeder.ClassifiedMapInit();
+        Assert.Equal(1, Taken(() => feeder.NextMinibatch(1, "TrainSet")));
+    }
+
+    /// <summary>
+    /// The outside program's end of the pipe: a message split over two writes, two messages in
+    /// one write and an image of more than 256 KB each come as their batches; once the feeder is
+    /// disposed, nothing more is read.
+    /// </summary>
+    [Fact]
+    public void ComFeeder_ReadsMessagesByTheirLengths_AndStopsReadingWhenDisposed()
+    {
+        var project = NNTestData.Project(DeepType.Classification, "#FF0000");
+        var small = Png(NNTestData.Size, NNTestData.Size);
+        var large = Png(600, 600);
+        Assert.True(large.Length > 262144);
+        static byte[] Message(params byte[][] images)
+            => [.. BitConverter.GetBytes(images.Length), .. images.SelectMany(i => BitConverter.GetBytes(i.Length).Concat(i))];
+
+        using var server = new NamedPipeServerStream("ClassificationPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var connected = server.WaitForConnectionAsync();
+        var feeder = new ComFeeder(project, FeederType.ComTestSet);
+        Assert.True(connected.Wait(10000));
+
+        var split = Message(small, small);
+        server.Write(split, 0, 20);
+        server.Flush();
+        Thread.Sleep(300);
+        server.Write(split, 20, split.Length - 20);
+        server.Write([.. Message(small), .. Message(large)]);
+        server.Flush();
+        foreach (var (count, width) in new[] { (2, NNTestData.Size), (1, NNTestData.Size), (1, 600) })
+        {
+            var next = Task.Run(feeder.NextMinibatch);
+            Assert.True(next.Wait(10000), "the batch never came");
+            Assert.Equal(count, next.Result.Count);
+            Assert.Equal(width, next.Result[0].Width);
+        }
+
+        Assert.True(Task.Run(feeder.Dispose).Wait(10000), "dispose waited");
+        try { server.Write(Message(small)); } catch (IOException) { }
+        Thread.Sleep(300);
+        Assert.Empty(feeder.Buffer);
+    }
+
+    private byte[] Png(int width, int height)
+    {
+        var random = new Random(6);
+        var pixels = new byte[width * height];
+        random.NextBytes(pixels);
+        var path = Path.Combine(_data.Dir, $"noise{width}.png");
+        MatHelper.ByteArrayToMat(pixels, width, height, 1).Save(path);
+        return File.ReadAllBytes(path);
+    }
+}
