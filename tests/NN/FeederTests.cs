@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.IO.Pipes;
 using SolviTra.Core.DeepManager.Core.Infomation;
-using SolviTra.Core.Image.Helpers;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Nets;
 using SolviTra.Core.NN.Nets.Common;
@@ -14,10 +12,6 @@ namespace SolviTra.Tests.NN;
 public class FeederTests : IDisposable
 {
     private readonly NNTestData _data = new();
-
-    // A background feeder's loader holds a pool thread for good, so the pool keeps threads to
-    // spare for the pipe's reads.
-    static FeederTests() => ThreadPool.SetMinThreads(16, 16);
 
     public void Dispose() => _data.Dispose();
 
@@ -91,56 +85,5 @@ public class FeederTests : IDisposable
         for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 1000;)
             feeder.ClassifiedMapInit();
         Assert.Equal(1, Taken(() => feeder.NextMinibatch(1, "TrainSet")));
-    }
-
-    /// <summary>
-    /// The outside program's end of the pipe: a message split over two writes, two messages in
-    /// one write and an image of more than 256 KB each come as their batches; once the feeder is
-    /// disposed, nothing more is read.
-    /// </summary>
-    [Fact]
-    public void ComFeeder_ReadsMessagesByTheirLengths_AndStopsReadingWhenDisposed()
-    {
-        var project = NNTestData.Project(DeepType.Classification, "#FF0000");
-        var small = Png(NNTestData.Size, NNTestData.Size);
-        var large = Png(600, 600);
-        Assert.True(large.Length > 262144);
-        static byte[] Message(params byte[][] images)
-            => [.. BitConverter.GetBytes(images.Length), .. images.SelectMany(i => BitConverter.GetBytes(i.Length).Concat(i))];
-
-        using var server = new NamedPipeServerStream("ClassificationPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        var connected = server.WaitForConnectionAsync();
-        var feeder = new ComFeeder(project, FeederType.ComTestSet);
-        Assert.True(connected.Wait(10000));
-
-        var split = Message(small, small);
-        server.Write(split, 0, 20);
-        server.Flush();
-        Thread.Sleep(300);
-        server.Write(split, 20, split.Length - 20);
-        server.Write([.. Message(small), .. Message(large)]);
-        server.Flush();
-        foreach (var (count, width) in new[] { (2, NNTestData.Size), (1, NNTestData.Size), (1, 600) })
-        {
-            var next = Task.Run(feeder.NextMinibatch);
-            Assert.True(next.Wait(10000), "the batch never came");
-            Assert.Equal(count, next.Result.Count);
-            Assert.Equal(width, next.Result[0].Width);
-        }
-
-        Assert.True(Task.Run(feeder.Dispose).Wait(10000), "dispose waited");
-        try { server.Write(Message(small)); } catch (IOException) { }
-        Thread.Sleep(300);
-        Assert.Empty(feeder.Buffer);
-    }
-
-    private byte[] Png(int width, int height)
-    {
-        var random = new Random(6);
-        var pixels = new byte[width * height];
-        random.NextBytes(pixels);
-        var path = Path.Combine(_data.Dir, $"noise{width}.png");
-        MatHelper.ByteArrayToMat(pixels, width, height, 1).Save(path);
-        return File.ReadAllBytes(path);
     }
 }

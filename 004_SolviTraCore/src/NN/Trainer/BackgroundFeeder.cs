@@ -71,8 +71,8 @@ namespace SolviTra.Core.NN.Trainer
 
                 foreach (var info in ProjectInfo.ImageInfoList.ReadOnlyInfos)
                 {
-                    // TrainGroup must be one of the four keys created above or the indexer throws; "-"
-                    // holds images assigned to no group.
+                    // TrainGroup must be one of the four keys created above or the indexer throws;
+                    // "-" holds images assigned to no group.
                     ClassifiedMap[info.TrainGroup][info.FullPath] = info;
                 }
             }
@@ -80,10 +80,11 @@ namespace SolviTra.Core.NN.Trainer
 
         public void GroupClassificationTaskRun()
         {
-            // Starts the loader at most once per feeder; later calls do nothing.
+            // Starts the loader at most once per feeder; later calls do nothing. The loader never
+            // ends, so it takes a thread of its own rather than one of the pool's.
             if (GroupClassificationTask == null)
             {
-                GroupClassificationTask = Task.Run(() => GroupClassificationTaskAction());
+                GroupClassificationTask = Task.Factory.StartNew(() => GroupClassificationTaskAction(), TaskCreationOptions.LongRunning);
             }
 
         }
@@ -139,8 +140,8 @@ namespace SolviTra.Core.NN.Trainer
             IDictionary<string, IList<IData>> batch = new Dictionary<string, IList<IData>>();
             batch.Add(InputKey, new List<IData>());
 
-            // Blocks, polling every 5 ms, until minibatchCount items (at least one) of the group are
-            // taken, and loops forever if no image is queued for groupKey.
+            // Blocks, polling every 5 ms, until minibatchCount items (at least one) of the group
+            // are taken, and loops forever if no image is queued for groupKey.
             while (true)
             {
                 lock (Buffer)
@@ -180,8 +181,8 @@ namespace SolviTra.Core.NN.Trainer
             {
                 imageInfos.ForEach(info =>
                 {
-                    // Added images go to their group without touching queues, so they enter draws on
-                    // the next pass check.
+                    // Added images go to their group without touching queues, so they enter draws
+                    // on the next pass check.
                     if (!ClassifiedMap[info.TrainGroup].ContainsKey(info.FullPath))
                     {
                         ClassifiedMap[info.TrainGroup][info.FullPath] = info;
