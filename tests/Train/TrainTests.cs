@@ -112,7 +112,7 @@ public class TrainTests
         Press("Start");
         Assert.Equal("MobileNetV1", Module(service).GetName());
         Assert.IsType<AdamOptimizer>(service.Network.GetType().GetField("_optimizer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service.Network));
-        // Validation runs every 100 steps.
+        // Validation runs every epoch (the service sets ValidationPerBatch to 1).
         WaitFor(() => images.ValidationOutputImage != null, 120000);
         Assert.Equal("Running", progress.TrainingState);
         Assert.True(progress.Loss > 0 && progress.Epoch > 0);
@@ -175,7 +175,7 @@ public class TrainTests
         Assert.InRange(progress.IoU, 0, 1);
         Press("Stop");
 
-        // The backup every 5000 steps, run at once: into the project's BackupModelPath.
+        // The backup (every 10 epochs), run at once: into the project's BackupModelPath.
         typeof(TrainingService).GetMethod("Trainer_BackupSaving", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null);
         var backup = Assert.Single(Directory.GetFiles(project.BackupModelPath, "backup_*_iou(*).pt"));
         // Opened as a user does, the project's 3-channel images are tested with the backup, and
