@@ -101,17 +101,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 return false;
             }
 
-            Monitor.Enter(Lock);
-            FileStream fs;
-            try
-            {
-                fs = new FileStream(Path, FileMode.Open);
-            }
-            catch
-            {
-                Monitor.Exit(Lock);
-                throw;
-            }
+            FileStream fs = OpenLocked();
             using (BinaryReader reader = new BinaryReader(fs))
             {
                 try
@@ -169,17 +159,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 roiOffsetPixel.X, roiOffsetPixel.Y, roiSizePixel.Width, roiSizePixel.Height, padSize,
                 out int padLeft, out int padTop, out int padRight, out int padBottom, out int padWidth, out int padHeight, out bool isIntegerRect);
 
-            Monitor.Enter(Lock);
-            FileStream fs;
-            try
-            {
-                fs = new FileStream(Path, FileMode.Open);
-            }
-            catch
-            {
-                Monitor.Exit(Lock);
-                throw;
-            }
+            FileStream fs = OpenLocked();
             using (BinaryReader reader = new BinaryReader(fs))
             {
                 Mat? roiMat = null;
@@ -302,17 +282,7 @@ namespace SolviTra.Core.Image.ImageManagements
                 roiOffsetPixel.X, roiOffsetPixel.Y, roiBoundSizePixel.Width, roiBoundSizePixel.Height, padSize,
                 out int padLeft, out int padTop, out int padRight, out int padBottom, out int padWidth, out int padHeight, out bool isIntegerRect);
 
-            Monitor.Enter(Lock);
-            FileStream fs;
-            try
-            {
-                fs = new FileStream(Path, FileMode.Open);
-            }
-            catch
-            {
-                Monitor.Exit(Lock);
-                throw;
-            }
+            FileStream fs = OpenLocked();
             using (BinaryReader reader = new BinaryReader(fs))
             {
                 Mat? roiMat = null;
@@ -442,11 +412,10 @@ namespace SolviTra.Core.Image.ImageManagements
                 out int padLeft, out int padTop, out int padRight, out int padBottom, out int padWidth, out int padHeight, out bool isIntegerRect);
             // FileMode.Open overwrites bytes in place. The file must already exist, and its length
             // does not change.
-            Monitor.Enter(Lock);
             FileStream fs;
             try
             {
-                fs = new FileStream(Path, FileMode.Open);
+                fs = OpenLocked();
             }
             catch
             {
@@ -454,7 +423,6 @@ namespace SolviTra.Core.Image.ImageManagements
                 {
                     imageMat.Dispose();
                 }
-                Monitor.Exit(Lock);
                 throw;
             }
             using (BinaryWriter writer = new BinaryWriter(fs))
@@ -555,6 +523,24 @@ namespace SolviTra.Core.Image.ImageManagements
         /// as rows of Width×Channel bytes with no row padding, so this value must change together
         /// with Initialize and LoadHeader.
         /// </summary>
+        /// <summary>
+        /// Takes the lock and opens the file; the lock is released again if the file cannot be
+        /// opened, so a missing or locked file does not block later calls.
+        /// </summary>
+        private FileStream OpenLocked()
+        {
+            Monitor.Enter(Lock);
+            try
+            {
+                return new FileStream(Path, FileMode.Open);
+            }
+            catch
+            {
+                Monitor.Exit(Lock);
+                throw;
+            }
+        }
+
         private static long BodyOffset { get; } = 60;
 
         /// <summary>
