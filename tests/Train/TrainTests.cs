@@ -168,6 +168,14 @@ public class TrainTests
 
         var valid = project.ImageInfoList.ReadOnlyInfos.Take(2).Select(i => new ImageInfo { FullPath = i.FullPath, LabelInfos = i.LabelInfos, TrainGroup = "ValidSet" }).ToList();
         project.ImageInfoList.Update(valid, "GroupChange");
+        // Started while the masks can't be read, the loading fails; once they are back, a new
+        // start trains.
+        var masks = Directory.GetFiles(".", "*.label.png");
+        foreach (var mask in masks) File.Move(mask, mask + ".away");
+        Press("Start");
+        Thread.Sleep(1000);
+        Press("Stop");
+        foreach (var mask in masks) File.Move(mask + ".away", mask);
         Press("Start");
         Assert.Equal("ResUNet", Module(service).GetName());
         WaitFor(() => images.ValidationOutputImage != null, 120000);

@@ -206,9 +206,10 @@ namespace SolviTra.Core.DeepManager.Service
                         throw new Exception("TrainSet and ValidSet both need labelled images.");
                     // If setup or start fails, both feeders are stopped before rethrowing, so no
                     // feeder stays running without a trainer. Each feeder's loading task is
-                    // started once; later setups reuse it.
-                    if (TrainFeeder.LoadingTask is null) TrainFeeder.Run();
-                    if (ValidFeeder.LoadingTask is null) ValidFeeder.Run();
+                    // started once and later setups reuse it, unless it has ended on a failure
+                    // (an image or mask that could not be read): then it is started again.
+                    if (TrainFeeder.LoadingTask is null || TrainFeeder.LoadingTask.IsCompleted) TrainFeeder.Run();
+                    if (ValidFeeder.LoadingTask is null || ValidFeeder.LoadingTask.IsCompleted) ValidFeeder.Run();
                 }
                 catch (Exception err)
                 {
