@@ -50,17 +50,26 @@ public class HistoryServiceTests
     }
 
     [Fact]
-    public void ClearWithDispose_LeavesReshapedNodeLive()
+    public void ClearWithDispose_LeavesNodesInTheTreeLive()
     {
         var node = new TestNode { Shape = new RectShape(2, 2) };
+        TestNode parent = new(), added = new(), removed = new();
+        parent.Add(removed);
         var shapeChanges = 0;
         node.ShapeChanged += _ => shapeChanges++;
+        added.ShapeChanged += _ => shapeChanges++;
+        removed.ShapeChanged += _ => shapeChanges++;
         var history = new HistoryService();
 
         history.Do(new ReshapeVisualTreeNodeCommand(node, new RectShape(4, 4)));
+        history.Do(new AddVisualTreeNodeCommand(parent, added, false));
+        history.Do(new RemoveVisualTreeNodeCommand(parent, removed, false));
+        history.Undo();
         history.Clear(true);
         node.Shape = new RectShape(6, 6);
+        added.Shape = new RectShape(6, 6);
+        removed.Shape = new RectShape(6, 6);
 
-        Assert.Equal(2, shapeChanges);
+        Assert.Equal(4, shapeChanges);
     }
 }

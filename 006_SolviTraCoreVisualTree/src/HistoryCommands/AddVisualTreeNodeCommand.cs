@@ -35,8 +35,9 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
                 if (disposing)
                 {
                     // Disposing the command also disposes the child, but not the parent, which
-                    // stays in the tree.
-                    NewChild?.Dispose();
+                    // stays in the tree; a child still in the tree is left alive too.
+                    if (NewChild?.Parent is null)
+                        NewChild?.Dispose();
                 }
 
                 disposedValue = true;

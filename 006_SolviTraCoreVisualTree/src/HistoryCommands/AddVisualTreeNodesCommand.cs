@@ -46,7 +46,9 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
                 {
                     foreach (var newChild in NewChilds)
                     {
-                        newChild?.Dispose();
+                        // A child still in the tree is left alive.
+                        if (newChild?.Parent is null)
+                            newChild?.Dispose();
                     }
                 }
 

@@ -31,8 +31,10 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
             {
                 if (disposing)
                 {
-                    // Disposing the command also disposes the removed child.
-                    RemovedChild?.Dispose();
+                    // Disposing the command also disposes the removed child, unless an undo has
+                    // put it back in the tree.
+                    if (RemovedChild?.Parent is null)
+                        RemovedChild?.Dispose();
                 }
 
                 disposedValue = true;

@@ -35,8 +35,10 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
                 {
                     foreach (var removedChild in RemovedChilds)
                     {
-                        // Disposing the command also disposes every removed child.
-                        removedChild?.Dispose();
+                        // Disposing the command also disposes every removed child, unless an
+                        // undo has put it back in the tree.
+                        if (removedChild?.Parent is null)
+                            removedChild?.Dispose();
                     }
                 }
 
