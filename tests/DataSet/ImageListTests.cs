@@ -162,5 +162,11 @@ public class ImageListTests
         var paths = page.Project.ImageInfoList.ReadOnlyInfos.Select(i => i.FullPath).ToArray();
         Assert.Equal(2, paths.Distinct().Count());
         Assert.Equal([10, 40], paths.Select(path => { using var mat = new Mat(path, ImreadModes.Unchanged); return mat.Width; }).Order());
+
+        // Collected again, both images stay where they are.
+        var saved = File.GetLastWriteTimeUtc(ProjectPath);
+        Click(Button<MediumIconButton>("Collect Image"));
+        WaitFor(() => File.GetLastWriteTimeUtc(ProjectPath) != saved);
+        Assert.Equal(paths, page.Project.ImageInfoList.ReadOnlyInfos.Select(i => i.FullPath));
     }
 }

@@ -10,6 +10,19 @@ namespace SolviTra.Core.Infrastructure.Helpers
         private static object Lock { get; set; } = new object();
 
         /// <summary>
+        /// The path itself when no file is there, or when the file there is <paramref name="own"/>;
+        /// else the first name with _1, _2, ... before the extension that no file has, e.g.
+        /// a.png, a_1.png, a_2.png.
+        /// </summary>
+        public static string FreePath(string path, string? own = null)
+        {
+            string free = path;
+            for (int i = 1; File.Exists(free) && free != own; i++)
+                free = Path.Combine(Path.GetDirectoryName(path) ?? string.Empty, $"{Path.GetFileNameWithoutExtension(path)}_{i}{Path.GetExtension(path)}");
+            return free;
+        }
+
+        /// <summary>
         /// Order matters: the old backup is deleted, dest becomes the backup, and only then does
         /// src move into place. A failure partway may leave dest missing while bak and src remain.
         /// </summary>

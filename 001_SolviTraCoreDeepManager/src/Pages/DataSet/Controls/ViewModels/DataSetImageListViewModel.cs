@@ -10,6 +10,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using SolviTra.Core.Infrastructure.Helpers;
 using Avalonia.Threading;
 using SolviTra.Avalonia.Infrastructure.Common;
 using SolviTra.Avalonia.Infrastructure.Common.Dialogs.Services;
@@ -763,18 +764,15 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             {
                 Directory.CreateDirectory(newFolderPath);
 
+                // An existing file at the target is another image's (one of the same name from
+                // another folder), so this one takes the next free name, its own file counting as
+                // free; CreateNew below fails if the file exists.
+                newPath = FileHelper.FreePath(newPath, beforePath);
+
                 // An image that is already in its target folder is left alone; checking after
                 // CreateDirectory keeps the folder present even then.
                 if (beforePath == newPath)
                     return;
-
-                // An existing file at the target is another image's (one of the same name from
-                // another folder), so this one takes the next free name; CreateNew below fails if
-                // the file exists.
-                for (int i = 1; File.Exists(newPath); i++)
-                {
-                    newPath = Path.Combine(newFolderPath, $"{Path.GetFileNameWithoutExtension(fileName)}_{i}{Path.GetExtension(fileName)}");
-                }
 
                 using (FileStream sourceStream = new FileStream(beforePath, FileMode.Open))
                 {

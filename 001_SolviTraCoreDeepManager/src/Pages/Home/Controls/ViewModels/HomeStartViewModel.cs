@@ -10,6 +10,7 @@ using SolviTra.Core.DeepManager.Shell.Controls;
 using SolviTra.Core.NN.Data;
 using SolviTra.Core.NN.Infomation;
 using SolviTra.Core.NN.Nets;
+using SolviTra.Core.Infrastructure.Helpers;
 
 namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
     /// <summary>
@@ -79,8 +80,7 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
 	        // 실제 폼 오픈 과정 이전에 미리 프로젝트 정보를 만들어두어 Hdr화면에서 바로 사용할 수 있도록
             ProjectInfo.LoadedProjectPath = @"D:\new_Classification.json";
             // A project saved there before is kept: the new one takes the next free name.
-            for (int i = 1; File.Exists(ProjectInfo.LoadedProjectPath); i++)
-                ProjectInfo.LoadedProjectPath = $@"D:\new_Classification_{i}.json";
+            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(ProjectInfo.LoadedProjectPath);
             ProjectInfo.ModelName = "Test Model (AlexNet)";
             ProjectInfo.ModelType = "AlexNet";
             ProjectInfo.DeepType = "Classification";
@@ -102,8 +102,7 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
         private void ObjectDetectionStartCommandAction() {
             ProjectInfo.LoadedProjectPath = @"D:\new_detection.json";
             // A project saved there before is kept: the new one takes the next free name.
-            for (int i = 1; File.Exists(ProjectInfo.LoadedProjectPath); i++)
-                ProjectInfo.LoadedProjectPath = $@"D:\new_detection_{i}.json";
+            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(ProjectInfo.LoadedProjectPath);
             ProjectInfo.ModelName = "Test Model";
             ProjectInfo.ModelType = string.Empty;
             ProjectInfo.DeepType = "Detection";
@@ -124,8 +123,7 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
             // 실제 폼 오픈 과정 이전에 미리 프로젝트 정보를 만들어두어 Hdr화면에서 바로 사용할 수 있도록
             ProjectInfo.LoadedProjectPath = @"D:\new_segmentation.json";
             // A project saved there before is kept: the new one takes the next free name.
-            for (int i = 1; File.Exists(ProjectInfo.LoadedProjectPath); i++)
-                ProjectInfo.LoadedProjectPath = $@"D:\new_segmentation_{i}.json";
+            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(ProjectInfo.LoadedProjectPath);
             ProjectInfo.ModelName = "Test Model (ResUNet)";
             ProjectInfo.ModelType = "ResUNet";
             ProjectInfo.DeepType = "Segmentation";
