@@ -147,21 +147,26 @@ public class ImageListTests
     }
 
     [AvaloniaFact]
-    public void CollectKeepsTwoImagesOfOneNameFromTwoFolders()
+    public void CollectKeepsImagesOfOneNameFromSeveralFolders()
     {
-        var other = Path.Combine(Dir, "other", "a.png");
+        // Nine images of one name, moved at once, each into a name of its own.
         var page = Open(DeepType.Classification, count: 1, classes: [0], groups: ["TrainSet"], edit: project =>
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(other)!);
-            WriteImage(other, 10, 10, default);
-            ((JArray)project["ImageInfos"]!).Add(new JObject { ["FullPath"] = other, ["TrainGroup"] = "TrainSet", ["LabelInfos"] = new JArray(new JObject { ["Class"] = 0 }) });
+            foreach (var width in Enumerable.Range(10, 8))
+            {
+                var other = Path.Combine(Dir, $"other{width}", "a.png");
+                Directory.CreateDirectory(Path.GetDirectoryName(other)!);
+                WriteImage(other, width, 10, default);
+                ((JArray)project["ImageInfos"]!).Add(new JObject { ["FullPath"] = other, ["TrainGroup"] = "TrainSet", ["LabelInfos"] = new JArray(new JObject { ["Class"] = 0 }) });
+            }
         });
 
         Click(Button<MediumIconButton>("Collect Image"));
         WaitFor(() => File.ReadAllText(ProjectPath).Contains("project_DataSet"));
         var paths = page.Project.ImageInfoList.ReadOnlyInfos.Select(i => i.FullPath).ToArray();
-        Assert.Equal(2, paths.Distinct().Count());
-        Assert.Equal([10, 40], paths.Select(path => { using var mat = new Mat(path, ImreadModes.Unchanged); return mat.Width; }).Order());
+        Assert.All(paths, path => Assert.Contains("project_DataSet", path));
+        Assert.Equal(9, paths.Distinct().Count());
+        Assert.Equal([.. Enumerable.Range(10, 8), 40], paths.Select(path => { using var mat = new Mat(path, ImreadModes.Unchanged); return mat.Width; }).Order());
 
         // Collected again, both images stay where they are.
         var saved = File.GetLastWriteTimeUtc(ProjectPath);

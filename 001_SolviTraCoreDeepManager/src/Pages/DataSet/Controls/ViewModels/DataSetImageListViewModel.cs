@@ -739,6 +739,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             ProjectInfo.ImageInfoList.Init(ProjectInfo.ClassesInfoList);
             ProjectInfo.Save();
         }
+        private static readonly object CollectLock = new object();
         private async Task ImageLoadTask(ImageInfo info)
         {
             if(ProjectInfo == null || info.FullPath == null)
@@ -764,19 +765,26 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             {
                 Directory.CreateDirectory(newFolderPath);
 
-                // An existing file at the target is another image's (one of the same name from
-                // another folder), so this one takes the next free name, its own file counting as
-                // free; CreateNew below fails if the file exists.
-                newPath = FileHelper.FreePath(newPath, beforePath);
-
-                // An image that is already in its target folder is left alone; checking after
-                // CreateDirectory keeps the folder present even then.
-                if (beforePath == newPath)
-                    return;
-
                 using (FileStream sourceStream = new FileStream(beforePath, FileMode.Open))
                 {
-                    using (FileStream destinationStream = new FileStream(newPath, FileMode.CreateNew))
+                    FileStream destinationStream;
+                    // The images are moved at once, so a free name is picked and its file made
+                    // under one lock; two images of one name then never pick the same name.
+                    lock (CollectLock)
+                    {
+                        // An existing file at the target is another image's (one of the same name
+                        // from another folder), so this one takes the next free name, its own file
+                        // counting as free.
+                        newPath = FileHelper.FreePath(newPath, beforePath);
+
+                        // An image that is already in its target folder is left alone; checking
+                        // after CreateDirectory keeps the folder present even then.
+                        if (beforePath == newPath)
+                            return;
+
+                        destinationStream = new FileStream(newPath, FileMode.CreateNew);
+                    }
+                    using (destinationStream)
                     {
                         await sourceStream.CopyToAsync(destinationStream);
                     }
