@@ -115,7 +115,7 @@ public class NNRuleTests : IDisposable
     {
         var project = NNTestData.Project(DeepType.Classification, "#FF0000", "#00FF00");
         var random = new Random(3);
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < 5; i++)
             _data.AddImage(project, "TestSet", i % 2, NNTestData.Stripes(i % 2, random));
         project.TestImageInfos = project.ImageInfoList.ReadOnlyInfos.ToList();
         manual_seed(0);
@@ -130,7 +130,8 @@ public class NNRuleTests : IDisposable
 
         Assert.True(tester.Start());
         Assert.True(finished.Wait(TimeSpan.FromSeconds(30)), "test did not finish");
-        Assert.Equal((4, 4), (tester.TestedImageIndex, tested));
+        // Five images in minibatches of two: the last one holds a single image.
+        Assert.Equal((5, 5), (tester.TestedImageIndex, tested));
     }
 
     [Fact]

@@ -12,7 +12,8 @@ public class NetTests
 {
     /// <summary>
     /// Built with the default device and no sample file, SampleNet gives one score per class
-    /// for its 128-pixel input, and PSPNet one map per class at the size it was built for.
+    /// for its 128-pixel input, and PSPNet one map per class at the size it was built for, square
+    /// or not.
     /// </summary>
     [Fact]
     public void SampleNetAndPSPNet_BuildWithTheDefaultDevice_AndKeepTheirSizes()
@@ -23,9 +24,13 @@ public class NetTests
         sample.eval();
         Assert.Equal(new long[] { 1, 2, 1, 1 }, sample.forward(rand(1, 1, 128, 128)).shape);
 
-        using var psp = new PSPNet("PSPNet", 32, 32, 1, 3);
-        psp.eval();
-        Assert.Equal(new long[] { 1, 3, 32, 32 }, psp.forward(rand(1, 1, 32, 32)).shape);
+        // Sizes whose ratio to the pyramid grids is no power of two, and a non-square one.
+        foreach (var (width, height) in new[] { (32L, 32L), (224L, 224L), (64L, 32L) })
+        {
+            using var psp = new PSPNet("PSPNet", width, height, 1, 3);
+            psp.eval();
+            Assert.Equal(new long[] { 1, 3, height, width }, psp.forward(rand(1, 1, height, width)).shape);
+        }
     }
 
     [Fact]

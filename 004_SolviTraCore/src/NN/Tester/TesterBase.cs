@@ -36,7 +36,7 @@ namespace SolviTra.Core.NN.Tester
         public bool IsStopped { get; set; } = false;
 
         /// <summary>
-        /// Passed to NextMinibatch; TestedImageIndex rises by this many images per minibatch.
+        /// Passed to NextMinibatch; TestedImageIndex rises by the images each minibatch holds.
         /// </summary>
         public int MinibatchSize { get; set; } = 1;
 
@@ -141,7 +141,8 @@ namespace SolviTra.Core.NN.Tester
                             minibatch,
                             networkOutputs);
 
-                        TestedImageIndex += MinibatchSize;
+                        // The last minibatch of a pass may hold fewer images than MinibatchSize.
+                        TestedImageIndex += minibatch.Values.FirstOrDefault()?.Count ?? 0;
                         int i = TestedImageIndex;
                         int all = TestFeeder.ProjectInfo.TestImageInfos.Count;
                         // Casting before dividing avoids integer division: i=3, all=8 gives 37.5,

@@ -23,7 +23,7 @@ namespace SolviTra.Core.DeepManager.Pages.Train.Dialogs.ViewModels
         /// DeepType. Their other names are left out: a SampleNet package is not rebuilt on load,
         /// DeepLabV3Plus gives a per-pixel output that a classification label does not fit,
         /// and the classifiers give one score per class where segmentation needs one per pixel.
-        /// PSPNet takes square inputs whose side is 8 times a power of two, such as 128x128.
+        /// PSPNet takes inputs whose sides are multiples of 4, from 8 up, such as 224x224.
         /// </summary>
         private static readonly Dictionary<string, List<string>> ModelTypeMap = new Dictionary<string, List<string>>
         {

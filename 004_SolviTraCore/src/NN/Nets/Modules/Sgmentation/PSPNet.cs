@@ -144,14 +144,17 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
             var conv_g_output4 = _conv_g4.forward(adaptive_avg_pool2d4);
 
 
+            // The doublings reach the backbone map's size only for a square power-of-two ratio,
+            // so each branch is then resized to that map.
+            var backbone_size = upconv_output2.shape[2..];
             // up1
-            var conv_g_output_up = _conv_up_seq1.forward(conv_g_output);
+            var conv_g_output_up = nn.functional.interpolate(_conv_up_seq1.forward(conv_g_output), backbone_size, mode: Torch.InterpolationMode.Bilinear, align_corners: false);
             // up2
-            var conv_g_output_up2 = _conv_up_seq2.forward(conv_g_output2);
+            var conv_g_output_up2 = nn.functional.interpolate(_conv_up_seq2.forward(conv_g_output2), backbone_size, mode: Torch.InterpolationMode.Bilinear, align_corners: false);
             // up3
-            var conv_g_output_up3 = _conv_up_seq3.forward(conv_g_output3);
+            var conv_g_output_up3 = nn.functional.interpolate(_conv_up_seq3.forward(conv_g_output3), backbone_size, mode: Torch.InterpolationMode.Bilinear, align_corners: false);
             // up4
-            var conv_g_output_up4 = _conv_up_seq4.forward(conv_g_output4);
+            var conv_g_output_up4 = nn.functional.interpolate(_conv_up_seq4.forward(conv_g_output4), backbone_size, mode: Torch.InterpolationMode.Bilinear, align_corners: false);
 
             // Concatenation on dim 1 (channels): four pooled branches plus the backbone give 128 *
             // 5 = 640, which matches _bn_head and _conv_head.
@@ -167,9 +170,9 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
         }
         /// <summary>
         /// The second argument is a grid size, not a channel count. It gives log2(input width /
-        /// that value) stride-2 layers of output_channel channels, bringing the grid back to the
-        /// input's size. For example, a width of 128 and a grid of 4 give 5 layers, each doubling
-        /// the size. A ratio of 1 gives an empty Sequential.
+        /// that value), rounded down, stride-2 layers of output_channel channels, bringing the grid
+        /// near the input's size. For example, a width of 128 and a grid of 4 give 5 layers, each
+        /// doubling the size. A ratio of 1 gives an empty Sequential.
         /// </summary>
         private Sequential UpsampleSequential(string caller, long input_channel, long output_channel, Torch.Device device)
         {
