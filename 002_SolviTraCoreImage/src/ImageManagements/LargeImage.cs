@@ -518,12 +518,6 @@ namespace SolviTra.Core.Image.ImageManagements
         }
 
         /// <summary>
-        /// The header is three Int32 values (width, height, channel) followed by six doubles (bound
-        /// X, Y, width, height, µm/px X, µm/px Y). That is 3×4 + 6×8 = 60 bytes. Pixel data follows
-        /// as rows of Width×Channel bytes with no row padding, so this value must change together
-        /// with Initialize and LoadHeader.
-        /// </summary>
-        /// <summary>
         /// Takes the lock and opens the file; the lock is released again if the file cannot be
         /// opened, so a missing or locked file does not block later calls.
         /// </summary>
@@ -541,6 +535,12 @@ namespace SolviTra.Core.Image.ImageManagements
             }
         }
 
+        /// <summary>
+        /// The header is three Int32 values (width, height, channel) followed by six doubles (bound
+        /// X, Y, width, height, µm/px X, µm/px Y). That is 3×4 + 6×8 = 60 bytes. Pixel data follows
+        /// as rows of Width×Channel bytes with no row padding, so this value must change together
+        /// with Initialize and LoadHeader.
+        /// </summary>
         private static long BodyOffset { get; } = 60;
 
         /// <summary>

@@ -78,9 +78,8 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
         /// </summary>
         private void ClassificationStartCommandAction() {
 	        // 실제 폼 오픈 과정 이전에 미리 프로젝트 정보를 만들어두어 Hdr화면에서 바로 사용할 수 있도록
-            ProjectInfo.LoadedProjectPath = @"D:\new_Classification.json";
             // A project saved there before is kept: the new one takes the next free name.
-            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(ProjectInfo.LoadedProjectPath);
+            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(@"D:\new_Classification.json");
             ProjectInfo.ModelName = "Test Model (AlexNet)";
             ProjectInfo.ModelType = "AlexNet";
             ProjectInfo.DeepType = "Classification";
@@ -100,9 +99,8 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
         /// empty.
         /// </summary>
         private void ObjectDetectionStartCommandAction() {
-            ProjectInfo.LoadedProjectPath = @"D:\new_detection.json";
             // A project saved there before is kept: the new one takes the next free name.
-            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(ProjectInfo.LoadedProjectPath);
+            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(@"D:\new_detection.json");
             ProjectInfo.ModelName = "Test Model";
             ProjectInfo.ModelType = string.Empty;
             ProjectInfo.DeepType = "Detection";
@@ -121,9 +119,8 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
         /// </summary>
         private void SegmentationStartCommandAction() {
             // 실제 폼 오픈 과정 이전에 미리 프로젝트 정보를 만들어두어 Hdr화면에서 바로 사용할 수 있도록
-            ProjectInfo.LoadedProjectPath = @"D:\new_segmentation.json";
             // A project saved there before is kept: the new one takes the next free name.
-            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(ProjectInfo.LoadedProjectPath);
+            ProjectInfo.LoadedProjectPath = FileHelper.FreePath(@"D:\new_segmentation.json");
             ProjectInfo.ModelName = "Test Model (ResUNet)";
             ProjectInfo.ModelType = "ResUNet";
             ProjectInfo.DeepType = "Segmentation";
