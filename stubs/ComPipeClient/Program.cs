@@ -1,6 +1,6 @@
 // Stand-in for the outside program of the Test page's pipe ("Com") test, which is not part of this
 // repository: it sends images to the app and prints the class index the app answers for each.
-// It speaks the protocol as ComFeeder (004_SolviTraCore/src/NN/Trainer/ComFeeder.cs) reads and
+// It speaks the protocol as ComFeeder (SolviTra.Core/src/NN/Trainer/ComFeeder.cs) reads and
 // writes it. ComFeeder is the client end of the local named pipe "ClassificationPipe", so this
 // program is the server end. All integers are Int32 in BitConverter (little-endian) order.
 //   request, sent in one write (ComFeeder reads it by its lengths, of any size):
