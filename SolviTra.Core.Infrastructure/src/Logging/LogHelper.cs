@@ -44,7 +44,6 @@ namespace SolviTra.Core.Infrastructure.Logging
             // named by its date, such as "20240105.clef". Files are capped at 128 MiB (128 << 20
             // bytes) and are kept for 365 days.
             var path = Path.Combine(dir, ".clef");
-            var dbPath = Path.Combine(dir, "Logs.db");
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()
                 .WriteTo.Sink(SimpleTextLogEventSink, ViewLogLevel)

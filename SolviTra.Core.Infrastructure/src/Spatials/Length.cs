@@ -37,6 +37,6 @@ public struct Length
     /// <returns>Value. </returns>
     public double ToWorld()
     {
-        return (double)Value;
+        return Value;
     }
 }
