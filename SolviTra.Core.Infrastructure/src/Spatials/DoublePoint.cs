@@ -98,9 +98,9 @@ public struct DoublePoint
             return point;
         double radian = SolviTra.Core.Infrastructure.Helpers.MathHelper.DegToRad(angleDegree);
         TransformMatrix transformMatrix = new TransformMatrix(centerPt.X, centerPt.Y, radian);
-        Vector2d tmpV2d = new Vector2d(point.X - centerPt.X, point.Y - centerPt.Y);
-        tmpV2d = transformMatrix.Transform(tmpV2d);
-        return new DoublePoint(tmpV2d);
+        Vector2d vector = new Vector2d(point.X - centerPt.X, point.Y - centerPt.Y);
+        vector = transformMatrix.Transform(vector);
+        return new DoublePoint(vector);
     }
 
     public DoubleSize ToSize()
