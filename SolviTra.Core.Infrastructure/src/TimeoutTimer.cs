@@ -76,9 +76,9 @@ public class TimeoutTimer
         this.Timer.Stop();
     }
 
-    public static void Wait(int timeoutMilliSeconds, ManualResetEvent eventHandler)
+    public static void Wait(int timeoutMilliSeconds, ManualResetEvent resetEvent)
     {
-        if (eventHandler.WaitOne(timeoutMilliSeconds) == false)
+        if (resetEvent.WaitOne(timeoutMilliSeconds) == false)
         {
             throw new TimeoutException();
         }
