@@ -20,9 +20,9 @@ namespace SolviTra.Core.Infrastructure
             {
                 return false;
             }
-            TcpIpInfo objCmp = (TcpIpInfo)obj;
+            TcpIpInfo other = (TcpIpInfo)obj;
             // Name and address compare ordinally and case-sensitively.
-            return Name == objCmp.Name && IpAddress == objCmp.IpAddress && Port == objCmp.Port;
+            return Name == other.Name && IpAddress == other.IpAddress && Port == other.Port;
         }
 
         public override int GetHashCode()
