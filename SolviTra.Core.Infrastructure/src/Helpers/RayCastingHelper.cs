@@ -64,18 +64,18 @@ namespace SolviTra.Core.Infrastructure.Helpers
             // Both chains run from leftMost to rightMost, so their cells come in non-decreasing Y.
             // The first chain passes the smallest-X corner and gives each row's minX. The second
             // passes the largest-X corner and gives maxX.
-            var intersection1 = leftLine.Concat(topLine).ToList();    
-            var intersections = bottomLine.Concat(rightLine).ToList();
+            var minXCells = leftLine.Concat(topLine).ToList();    
+            var maxXCells = bottomLine.Concat(rightLine).ToList();
 
-            var first = intersection1.First();
-            var last = intersection1.Last();
-            var intersectionPointer1 = 0;
-            var intersectionPointer2 = 0;
+            var first = minXCells.First();
+            var last = minXCells.Last();
+            var minXIndex = 0;
+            var maxXIndex = 0;
             for (int y = first.Y; y <= last.Y; y++)
             {
                 var minX = int.MaxValue;
                 var maxX = int.MinValue;
-                var p = intersection1[intersectionPointer1];
+                var p = minXCells[minXIndex];
                 // The pointers only move forward, so rows must be visited in increasing Y. A row
                 // with no cell in a chain keeps minX at int.MaxValue or maxX at int.MinValue, and
                 // that row adds nothing.
@@ -86,16 +86,16 @@ namespace SolviTra.Core.Infrastructure.Helpers
                         minX = p.X;
                     }
 
-                    intersectionPointer1++;
-                    if (intersectionPointer1 >= intersection1.Count)
+                    minXIndex++;
+                    if (minXIndex >= minXCells.Count)
                     {
                         break;
                     }
 
-                    p = intersection1[intersectionPointer1];
+                    p = minXCells[minXIndex];
                 }
 
-                p = intersections[intersectionPointer2];
+                p = maxXCells[maxXIndex];
                 while (y == p.Y)
                 {
                     if (p.X > maxX)
@@ -103,13 +103,13 @@ namespace SolviTra.Core.Infrastructure.Helpers
                         maxX = p.X;
                     }
 
-                    intersectionPointer2++;
-                    if (intersectionPointer2 >= intersections.Count)
+                    maxXIndex++;
+                    if (maxXIndex >= maxXCells.Count)
                     {
                         break;
                     }
 
-                    p = intersections[intersectionPointer2];
+                    p = maxXCells[maxXIndex];
                 }
 
                 for (int x = minX; x <= maxX; x++)
