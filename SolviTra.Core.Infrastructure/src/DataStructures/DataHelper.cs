@@ -73,24 +73,24 @@ namespace SolviTra.Core.Infrastructure.DataStructures
         /// </summary>
         public static float Median(List<int> list)
         {
-            List<int> lines = new List<int>(list);
+            List<int> sorted = new List<int>(list);
 
-            lines.Sort();
+            sorted.Sort();
 
-            if (lines.Count % 2 == 1)
+            if (sorted.Count % 2 == 1)
             {
-                int mid_index = lines.Count / 2;
+                int mid_index = sorted.Count / 2;
 
-                int median = lines[mid_index];
+                int median = sorted[mid_index];
 
                 return median;
             }
             else
             {
                 // Even count averages the two middle values, e.g. [1,3,5,8] gives (3+5)/2 = 4.
-                int mid_index = lines.Count / 2 - 1;
+                int mid_index = sorted.Count / 2 - 1;
 
-                List<int> medianPart = lines.GetRange(mid_index, 2);
+                List<int> medianPart = sorted.GetRange(mid_index, 2);
 
                 return (float)medianPart.Average();
             }
