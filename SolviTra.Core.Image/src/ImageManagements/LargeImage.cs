@@ -557,42 +557,42 @@ namespace SolviTra.Core.Image.ImageManagements
             double realRight = realLeft + realWidth;
             double realBottom = realTop + realHeight;
 
-            // These are nearest integers, not floors. They serve as on-grid candidates and as the
+            // These are nearest integers. They serve as on-grid candidates and as the
             // reference for isIntegerRect.
-            int floorLeft = (int)Math.Round(realLeft);
-            int floorTop = (int)Math.Round(realTop);
-            int floorRight = (int)Math.Round(realRight);
-            int floorBottom = (int)Math.Round(realBottom);
-            int floorWidth = (int)Math.Round(realWidth);
-            int floorHeight = (int)Math.Round(realHeight);
+            int roundedLeft = (int)Math.Round(realLeft);
+            int roundedTop = (int)Math.Round(realTop);
+            int roundedRight = (int)Math.Round(realRight);
+            int roundedBottom = (int)Math.Round(realBottom);
+            int roundedWidth = (int)Math.Round(realWidth);
+            int roundedHeight = (int)Math.Round(realHeight);
 
-            padLeft = Math.Abs(realLeft - floorLeft) < 1e-5 ? floorLeft : (int)Math.Ceiling(realLeft);
-            padTop = Math.Abs(realTop - floorTop) < 1e-5 ? floorTop : (int)Math.Ceiling(realTop);
+            padLeft = Math.Abs(realLeft - roundedLeft) < 1e-5 ? roundedLeft : (int)Math.Ceiling(realLeft);
+            padTop = Math.Abs(realTop - roundedTop) < 1e-5 ? roundedTop : (int)Math.Ceiling(realTop);
 
             // When the size is a whole number, the span keeps exactly that width from padLeft even
             // if the right edge is off the grid. Left 10.3 with width 5 gives 11..16 before
             // padding.
-            if (Math.Abs(realWidth - floorWidth) < 1e-5)
+            if (Math.Abs(realWidth - roundedWidth) < 1e-5)
             {
-                padRight = padLeft + floorWidth;
+                padRight = padLeft + roundedWidth;
             }
             else
             {
-                padRight = Math.Abs(realRight - floorRight) < 1e-5 ? floorRight : (int)Math.Floor(realRight);
+                padRight = Math.Abs(realRight - roundedRight) < 1e-5 ? roundedRight : (int)Math.Floor(realRight);
             }
 
-            if (Math.Abs(realHeight - floorHeight) < 1e-5)
+            if (Math.Abs(realHeight - roundedHeight) < 1e-5)
             {
-                padBottom = padTop + floorHeight;
+                padBottom = padTop + roundedHeight;
             }
             else
             {
-                padBottom = Math.Abs(realBottom - floorBottom) < 1e-5 ? floorBottom : (int)Math.Floor(realBottom);
+                padBottom = Math.Abs(realBottom - roundedBottom) < 1e-5 ? roundedBottom : (int)Math.Floor(realBottom);
             }
 
             // True only when all four edges land on their nearest integers. Callers then copy
             // pixels directly instead of resampling, and no pad is added.
-            isIntegerRect = (padLeft == floorLeft && padTop == floorTop && padRight == floorRight && padBottom == floorBottom);
+            isIntegerRect = (padLeft == roundedLeft && padTop == roundedTop && padRight == roundedRight && padBottom == roundedBottom);
             if (!isIntegerRect)
             {
                 padLeft -= pad;
