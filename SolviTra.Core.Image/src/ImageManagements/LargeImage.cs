@@ -192,11 +192,11 @@ namespace SolviTra.Core.Image.ImageManagements
                     {
                         // Byte offset in the file of the first in-image pixel of row r. r is long,
                         // so the product is computed in 64 bits.
-                        long p = BodyOffset + (r * Width + clippedPadLeft) * Channel;
+                        long filePosition = BodyOffset + (r * Width + clippedPadLeft) * Channel;
                         long byteSize = relaventWidth * Channel;
                         int pro = Math.Max(0, clippedPadLeft - padLeft);
                         long oDataOffset = (ro * padWidth + pro) * Channel;
-                        reader.BaseStream.Position = p;
+                        reader.BaseStream.Position = filePosition;
                         byte[] rowData = reader.ReadBytes((int)byteSize);
                         Array.Copy(rowData, 0, roiRectImageArr, oDataOffset, byteSize);
                     }
@@ -225,9 +225,9 @@ namespace SolviTra.Core.Image.ImageManagements
 
                         // Pixels are copied out because roiMat is disposed in the finally below,
                         // and the returned image must not share its memory.
-                        byte[] pureVec = new byte[roiMat.Width * roiMat.Height * roiMat.NumberOfChannels];
-                        roiMat.CopyTo(pureVec);
-                        roiImage = imageOperationService.Create(roiMat.Width, roiMat.Height, roiMat.NumberOfChannels, pureVec, true);
+                        byte[] roiBytes = new byte[roiMat.Width * roiMat.Height * roiMat.NumberOfChannels];
+                        roiMat.CopyTo(roiBytes);
+                        roiImage = imageOperationService.Create(roiMat.Width, roiMat.Height, roiMat.NumberOfChannels, roiBytes, true);
                     }
                     finally
                     {
@@ -307,11 +307,11 @@ namespace SolviTra.Core.Image.ImageManagements
 
                     for (long r = clippedPadTop, ro = Math.Max(0, clippedPadTop - padTop); r < clippedPadBottom; r++, ro++)
                     {
-                        long p = BodyOffset + (r * Width + clippedPadLeft) * Channel;
+                        long filePosition = BodyOffset + (r * Width + clippedPadLeft) * Channel;
                         long byteSize = relaventWidth * Channel;
                         int pro = Math.Max(0, clippedPadLeft - padLeft);
                         long oDataOffset = (ro * padWidth + pro) * Channel;
-                        reader.BaseStream.Position = p;
+                        reader.BaseStream.Position = filePosition;
                         byte[] rowData = reader.ReadBytes((int)byteSize);
                         Array.Copy(rowData, 0, roiRectImageArr, oDataOffset, byteSize);
                     }
@@ -341,9 +341,9 @@ namespace SolviTra.Core.Image.ImageManagements
                             }
                         }
 
-                        byte[] pureVec = new byte[roiMat.Width * roiMat.Height * roiMat.NumberOfChannels];
-                        roiMat.CopyTo(pureVec);
-                        roiImage = imageOperationService.Create(roiMat.Width, roiMat.Height, roiMat.NumberOfChannels, pureVec, true);
+                        byte[] roiBytes = new byte[roiMat.Width * roiMat.Height * roiMat.NumberOfChannels];
+                        roiMat.CopyTo(roiBytes);
+                        roiImage = imageOperationService.Create(roiMat.Width, roiMat.Height, roiMat.NumberOfChannels, roiBytes, true);
                     }
                     finally
                     {
@@ -465,12 +465,12 @@ namespace SolviTra.Core.Image.ImageManagements
 
                     for (long r = clippedPadTop, ro = Math.Max(0, clippedPadTop - padTop); r < clippedPadBottom; r++, ro++)
                     {
-                        long p = BodyOffset + (r * Width + clippedPadLeft) * Channel;
+                        long filePosition = BodyOffset + (r * Width + clippedPadLeft) * Channel;
                         long byteSize = relaventWidth * Channel;
                         int pro = Math.Max(0, clippedPadLeft - padLeft);
                         // Source offset in the resampled buffer, which is padWidth pixels wide.
                         long oDataOffset = (ro * padWidth + pro) * Channel;
-                        writer.BaseStream.Position = p;
+                        writer.BaseStream.Position = filePosition;
                         byte[] rowData = new byte[byteSize];
                         Array.Copy(roiRectByteArray, oDataOffset, rowData, 0, byteSize);
                         writer.Write(rowData);
