@@ -224,8 +224,8 @@ public static class MatHelper
         }
 
         var roiMat = new Mat();
-        var mask = new Mat(mat, cropRect);
-        mask.CopyTo(roiMat);
+        var cropView = new Mat(mat, cropRect);
+        cropView.CopyTo(roiMat);
 
         if (paddingLeft > 0 || paddingTop > 0 || paddingRight > 0 || paddingBottom > 0)
         {
@@ -370,11 +370,11 @@ public static class MatHelper
             return true;
         }
 
-        var paddingLeftUint = int.Max(0, paddingLeft);
-        var paddingTopUint = int.Max(0, paddingTop);
+        var roiLeft = int.Max(0, paddingLeft);
+        var roiTop = int.Max(0, paddingTop);
 
         var originPixel = new Mat(originMat, new Rectangle(copyRect.Left, copyRect.Top, copyRect.Width, copyRect.Height));
-        var roiPixel = new Mat(roiMat, new Rectangle(paddingLeftUint, paddingTopUint, copyRect.Width, copyRect.Height));
+        var roiPixel = new Mat(roiMat, new Rectangle(roiLeft, roiTop, copyRect.Width, copyRect.Height));
 
         roiPixel.CopyTo(originPixel);
         return true;
@@ -413,11 +413,11 @@ public static class MatHelper
             return true;
         }
 
-        var paddingLeftUint = int.Max(0, paddingLeft);
-        var paddingTopUint = int.Max(0, paddingTop);
+        var roiLeft = int.Max(0, paddingLeft);
+        var roiTop = int.Max(0, paddingTop);
 
         var originPixel = new Mat(originMat, new Rectangle(copyRect.Left, copyRect.Top, copyRect.Width, copyRect.Height));
-        var roiPixel = new Mat(roiMat, new Rectangle(paddingLeftUint, paddingTopUint, copyRect.Width, copyRect.Height));
+        var roiPixel = new Mat(roiMat, new Rectangle(roiLeft, roiTop, copyRect.Width, copyRect.Height));
 
         using var tempMat = new Mat();
         CvInvoke.AddWeighted(originPixel, originMatWeight, roiPixel, roiMatWeight, 0, tempMat);
