@@ -865,7 +865,7 @@ public static class MatHelper
             CvInvoke.CalcHist(new VectorOfMat(src), channels, null, hist, dims, ranges, uniform);
             var histFloatData = new float[hist.Width * hist.Height * hist.NumberOfChannels];
             hist.CopyTo(histFloatData);
-            return Itermodes(histFloatData);
+            return Intermodes(histFloatData);
         }
         else if (type == ThresholdType.Triangle)
         {
@@ -879,7 +879,7 @@ public static class MatHelper
         }
     }
 
-    private static int Itermodes(float[] hist)
+    private static int Intermodes(float[] hist)
     {
         int k = 0;
         int result = -1;
@@ -888,7 +888,7 @@ public static class MatHelper
 
         Array.Copy(hist, src, hist.Length);
         Array.Copy(hist, dst, hist.Length);
-        while (!ImodalTest(ref dst))
+        while (!BimodalTest(ref dst))
         {
             for (int i = 1; i < 255; i += 1)
             {
@@ -911,18 +911,18 @@ public static class MatHelper
             }
         }
 
-        var idx = 0;
+        var peakIndexSum = 0;
         for (int i = 1; i < 255; i += 1)
         {
             if (((dst[i - 1] < dst[i]) && (dst[i + 1] < dst[i])))
             {
-                idx += i;
+                peakIndexSum += i;
             }
         }
 
         // Sums the indices of the two peaks and halves the total. For example, peaks at 60 and 181
         // give 120.
-        result = (int)Math.Floor(idx / 2.0);
+        result = (int)Math.Floor(peakIndexSum / 2.0);
         return result;
     }
 
@@ -930,7 +930,7 @@ public static class MatHelper
     /// Returns true only when there are exactly two strict local maxima; a flat-topped peak is not
     /// counted.
     /// </summary>
-    private static bool ImodalTest(ref float[] hist)
+    private static bool BimodalTest(ref float[] hist)
     {
         int count = hist.Length;
         bool result = false;
