@@ -80,7 +80,7 @@ namespace SolviTra.Core.Image.Calibrations
             }
 
             // Returns a clone so callers cannot change the cached matrix.
-            return CameraMatrix.Clone(); ;
+            return CameraMatrix.Clone();
         }
     }
 }
