@@ -12,11 +12,11 @@ namespace SolviTra.Core.Image
     {
         // 가변 데이터
         int Width { get; }
+        int Height { get; }
+        int NumberOfChannels { get; }
         /// <summary>
         /// Pitch is the row stride in bytes and can exceed Width times the channel count.
         /// </summary>
-        int Height { get; }
-        int NumberOfChannels { get; }
         int Pitch { get; }
         /// <summary>
         /// Mat is the image data; DisplayMat is a view for display.
