@@ -144,9 +144,9 @@ public class CVImageOperationService : IImageOperationService
             return false;
         }
 
-        CVImage thisSource = (CVImage)source;
+        CVImage cvSource = (CVImage)source;
 
-        if (!MatHelper.CropRoi(thisSource.Mat, roi, out Emgu.CV.Mat matCroppedImage))
+        if (!MatHelper.CropRoi(cvSource.Mat, roi, out Emgu.CV.Mat matCroppedImage))
             return false;
         if (matCroppedImage is null)
             return false;
@@ -167,11 +167,11 @@ public class CVImageOperationService : IImageOperationService
             return false;
         }
 
-        CVImage thisSource = (CVImage)source;
+        CVImage cvSource = (CVImage)source;
         // The radian angle is converted to degrees before the helper receives it.
         Emgu.CV.Structure.RotatedRect rect = IImageOperationService.DoubleRotatedRectToRotatedRect(roi);
 
-        if (!MatHelper.CropRoi(thisSource.Mat, rect, interpolation, out Emgu.CV.Mat matCroppedImage))
+        if (!MatHelper.CropRoi(cvSource.Mat, rect, interpolation, out Emgu.CV.Mat matCroppedImage))
             return false;
         if (matCroppedImage is null)
             return false;
