@@ -1001,8 +1001,8 @@ public static class MatHelper
 
                 try
                 {
-                    var maskRoi = new Mat(mat, new Rectangle(left, top, roi.Width, roi.Height));
-                    roi.CopyTo(maskRoi);
+                    var targetView = new Mat(mat, new Rectangle(left, top, roi.Width, roi.Height));
+                    roi.CopyTo(targetView);
                 }
                 catch (Exception e)
                 {
