@@ -24,7 +24,7 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
         /// </summary>
         private Window _window = new Window();
         private bool _isDragging = false;
-        private Point _startPoitn;
+        private Point _startPoint;
 
         [Reactive] public bool IsWindowMaximizing { get; set; } = true;
         [Reactive] public string ToolTipText { get; set; } = "Maximize";
@@ -108,7 +108,7 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
                 return;
             // Stored as a global (screen) position so the offset stays correct while the window
             // itself moves under the pointer.
-            _startPoitn = new Point(
+            _startPoint = new Point(
                 (int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
             _isDragging = true;
         }
@@ -129,12 +129,12 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
 
             var currentPoint
                      = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
-            // _startPoitn is re-based to each move, so each move adds only its own distance; a
+            // _startPoint is re-based to each move, so each move adds only its own distance; a
             // press at (100,50) and moves to (110,50) then (120,50) shift the window by 10 and
             // then 10, 20 in total.
-            var diff = currentPoint - _startPoitn;
+            var diff = currentPoint - _startPoint;
             _window.Position += new PixelPoint((int)diff.X, (int)diff.Y);
-            _startPoitn = currentPoint;
+            _startPoint = currentPoint;
         }
 
         private void PointerReleasedCommandAction(PointerReleasedEventArgs e)

@@ -8,7 +8,7 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
 {
     public class SettingTrainDataViewModel : SolviTra.Avalonia.Infrastructure.Common.ViewModelBase
     {
-        private Point _startPoitn;
+        private Point _startPoint;
         /// <summary>
         /// Placeholder window that each press replaces when one is found. If none is found,
         /// moving and closing act on this never-shown window.
@@ -69,7 +69,7 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
             FindWindow();
             // The global position is truncated to whole pixels because window positions are
             // integer PixelPoints.
-            _startPoitn = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
+            _startPoint = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
             _isDragging = true;
         }
 
@@ -83,13 +83,13 @@ namespace SolviTra.Core.DeepManager.Pages.Setting.Controls.ViewModels
 
             Point endPoint = new Point((int)e.GlobalPosition.X, (int)e.GlobalPosition.Y);
 
-            Point vectorLen = endPoint - _startPoitn;
+            Point offset = endPoint - _startPoint;
 
             // PixelPoint only accepts integers, so the offset is cast before it is added to the
             // window position.
-            _window.Position = _window.Position + new PixelPoint((int)vectorLen.X, (int)vectorLen.Y);
+            _window.Position = _window.Position + new PixelPoint((int)offset.X, (int)offset.Y);
             // Re-based so that the next move adds only its own distance.
-            _startPoitn = endPoint;
+            _startPoint = endPoint;
         }
 
         private void PointerReleasedCommandAction(PointerReleasedEventArgs? e)
