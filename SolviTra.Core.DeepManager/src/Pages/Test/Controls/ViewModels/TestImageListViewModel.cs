@@ -48,29 +48,29 @@ public class TestImageListViewModel : ViewModelBase
     /// matches is preferred. If there is no match, or the project list is empty, the row's own
     /// ImageInfo is used.
     /// </summary>
-    private void SelectionChangedCommandAction(TestListViewModel dataSetListViewModel)
+    private void SelectionChangedCommandAction(TestListViewModel testListViewModel)
     {
-        SelectedTestListViewModel = dataSetListViewModel;
+        SelectedTestListViewModel = testListViewModel;
         // A null row arrives when the selection is cleared; nothing is selected then.
-        if (dataSetListViewModel == null || ProjectInfo == null) return;
+        if (testListViewModel == null || ProjectInfo == null) return;
         if(ProjectInfo.ImageInfoList.Count > 0)
         {
             foreach (var info in ProjectInfo.ImageInfoList.ReadOnlyInfos)
             {
-                if (info.FullPath == dataSetListViewModel.FullPath)
+                if (info.FullPath == testListViewModel.FullPath)
                 {
                     ProjectInfo.ImageInfoList.SelectedImageInfo = info;
                     TestManagerMessenger.OnTestListChanged(info);
                     return;
                 }
             }
-            ProjectInfo.ImageInfoList.SelectedImageInfo = dataSetListViewModel.ImageInfo;
-            TestManagerMessenger.OnTestListChanged(dataSetListViewModel.ImageInfo);
+            ProjectInfo.ImageInfoList.SelectedImageInfo = testListViewModel.ImageInfo;
+            TestManagerMessenger.OnTestListChanged(testListViewModel.ImageInfo);
         }
         else
         {
-            ProjectInfo.ImageInfoList.SelectedImageInfo = dataSetListViewModel.ImageInfo;
-            TestManagerMessenger.OnTestListChanged(dataSetListViewModel.ImageInfo);
+            ProjectInfo.ImageInfoList.SelectedImageInfo = testListViewModel.ImageInfo;
+            TestManagerMessenger.OnTestListChanged(testListViewModel.ImageInfo);
         }
     }
 
