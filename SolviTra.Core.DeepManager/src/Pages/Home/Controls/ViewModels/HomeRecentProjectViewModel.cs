@@ -97,14 +97,14 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
         /// Keeps SelectedHomeRecentProjectViewModels in sync from the added and removed deltas; a
         /// null argument resets the selection.
         /// </summary>
-        private void SelectionChangedCommandAction(SelectionChangedEventArgs viewModels) {
-            if (viewModels == null) {
+        private void SelectionChangedCommandAction(SelectionChangedEventArgs e) {
+            if (e == null) {
                 SelectedHomeRecentProjectViewModels.Clear();
                 return;
             }
 
-            var addedItems = viewModels.AddedItems.OfType<HomeRecentProjectItemViewModel>().ToList();
-            var removedSet = new HashSet<HomeRecentProjectItemViewModel>(viewModels.RemovedItems.OfType<HomeRecentProjectItemViewModel>());
+            var addedItems = e.AddedItems.OfType<HomeRecentProjectItemViewModel>().ToList();
+            var removedSet = new HashSet<HomeRecentProjectItemViewModel>(e.RemovedItems.OfType<HomeRecentProjectItemViewModel>());
             var selectedSet = new HashSet<HomeRecentProjectItemViewModel>(SelectedHomeRecentProjectViewModels);
 
             addedItems.ForEach(added => {
