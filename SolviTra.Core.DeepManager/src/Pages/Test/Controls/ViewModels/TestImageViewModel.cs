@@ -38,12 +38,12 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
         public TestImageViewModel(
             StatusLeftBarViewModel statusLeftBarViewModel,
             TestManagerMessenger testManagerMessenger,
-            IImageOperationService imageOerationService,
+            IImageOperationService imageOperationService,
             ProjectInfo projectInfo)
         {
             StatusLeftBarViewModel = statusLeftBarViewModel;
             TestManagerMessenger = testManagerMessenger;
-            ImageOperationService = imageOerationService;
+            ImageOperationService = imageOperationService;
             ProjectInfo = projectInfo;
 
             AttachedToLogicalTreeCommand = ReactiveCommand.Create(AttachedToLogicalTreeCommandAction);
@@ -238,7 +238,7 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
             SelectedLabel = new SolviTra.Core.DeepManager.Core.Structure.VisualTreeStructures.Label(GetCurrentImage())
             {
                 MaskPolygons = _currentImageInfo.LabelInfos
-                .Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList()).ToList(),
+                .Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(point => new DoublePoint(point.X, point.Y)).ToList()).ToList(),
                 MaskColors = _currentImageInfo.LabelInfos.Select(label => ClassInfoList.i2Color[label.Class]).ToList()
             };
         }
@@ -259,7 +259,7 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
             SelectedLabel = new SolviTra.Core.DeepManager.Core.Structure.VisualTreeStructures.Label(GetCurrentImage())
             {
                 MaskPolygons = imageInfo.LabelInfos
-                .Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList()).ToList(),
+                .Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(point => new DoublePoint(point.X, point.Y)).ToList()).ToList(),
                 MaskColors = imageInfo.LabelInfos.Select(label => ClassInfoList.i2Color[label.Class]).ToList()
             };
 
