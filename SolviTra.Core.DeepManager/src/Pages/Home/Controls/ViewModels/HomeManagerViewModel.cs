@@ -16,18 +16,18 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
 		/// </summary>
 		public delegate HomeManagerViewModel Factory(HomeManagerMessenger homeManagerMessenger);
 		public HomeManagerViewModel(
-			HomeRecentProjectViewModel.Factory homeRecentProjectViewModel,
-			HomeStartViewModel.Factory homeStartViewModel,
-			HomeSampleViewModel.Factory homeSampleViewModel
+			HomeRecentProjectViewModel.Factory homeRecentProjectViewModelFactory,
+			HomeStartViewModel.Factory homeStartViewModelFactory,
+			HomeSampleViewModel.Factory homeSampleViewModelFactory
 			) {
 			// Must be created before the child factories run, since each child takes this
 			// messenger at construction.
 			this.HomeManagerMessenger = new HomeManagerMessenger();
 
 			// common
-			this.HomeRecentProjectViewModel = homeRecentProjectViewModel.Invoke(this.HomeManagerMessenger);
-			this.HomeStartViewModel = homeStartViewModel.Invoke(this.HomeManagerMessenger);
-			this.HomeSampleViewModel = homeSampleViewModel.Invoke(this.HomeManagerMessenger);
+			this.HomeRecentProjectViewModel = homeRecentProjectViewModelFactory.Invoke(this.HomeManagerMessenger);
+			this.HomeStartViewModel = homeStartViewModelFactory.Invoke(this.HomeManagerMessenger);
+			this.HomeSampleViewModel = homeSampleViewModelFactory.Invoke(this.HomeManagerMessenger);
 		}
 	}
 }

@@ -25,13 +25,13 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
 
         public TestManagerViewModel(
             TestingService testingService,
-            LeftMenuBarViewModel.Factory leftMenuBarViewModel,
-            TestClassesViewModel.Factory testClassesViewModel,
-            TestClasswiseResultsViewModel.Factory testClasswiseResultsViewModel,
-            TestImageListViewModel.Factory testImageListViewViewModel,
-            TestOverallResultViewModel.Factory testOverallResultViewModel,
-            TestImageTopViewModel.Factory testImageTopViewModel,
-            TestImageViewModel.Factory testImageViewModel
+            LeftMenuBarViewModel.Factory leftMenuBarViewModelFactory,
+            TestClassesViewModel.Factory testClassesViewModelFactory,
+            TestClasswiseResultsViewModel.Factory testClasswiseResultsViewModelFactory,
+            TestImageListViewModel.Factory testImageListViewModelFactory,
+            TestOverallResultViewModel.Factory testOverallResultViewModelFactory,
+            TestImageTopViewModel.Factory testImageTopViewModelFactory,
+            TestImageViewModel.Factory testImageViewModelFactory
             )
         {
             TestingService = testingService;
@@ -40,16 +40,16 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
             // and events never cross between test pages.
             TestManagerMessenger = new TestManagerMessenger();
 
-            LeftMenuBarViewModel = leftMenuBarViewModel(TestManagerMessenger);
-            TestClassesViewModel = testClassesViewModel(TestManagerMessenger);
-            TestClasswiseResultsViewModel = testClasswiseResultsViewModel(TestManagerMessenger);
-            TestImageListViewModel = testImageListViewViewModel(TestManagerMessenger);
-            TestOverallResultViewModel = testOverallResultViewModel(TestManagerMessenger);
-            TestImageTopViewModel = testImageTopViewModel(TestManagerMessenger);
+            LeftMenuBarViewModel = leftMenuBarViewModelFactory(TestManagerMessenger);
+            TestClassesViewModel = testClassesViewModelFactory(TestManagerMessenger);
+            TestClasswiseResultsViewModel = testClasswiseResultsViewModelFactory(TestManagerMessenger);
+            TestImageListViewModel = testImageListViewModelFactory(TestManagerMessenger);
+            TestOverallResultViewModel = testOverallResultViewModelFactory(TestManagerMessenger);
+            TestImageTopViewModel = testImageTopViewModelFactory(TestManagerMessenger);
             // The child view models must be created before the handlers below are subscribed only
             // if they raise commands during construction; as written, no events fire until user
             // input.
-            TestImageViewModel = testImageViewModel(TestManagerMessenger);
+            TestImageViewModel = testImageViewModelFactory(TestManagerMessenger);
             // The Com variants call separate service entry points from the local start, pause and
             // stop commands.
             TestManagerMessenger.TestStartOrPauseCommandClicked += TestManagerMessenger_TestStartOrPauseCommandClicked;
