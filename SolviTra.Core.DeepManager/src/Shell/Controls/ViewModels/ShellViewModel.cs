@@ -229,8 +229,7 @@ namespace SolviTra.Core.DeepManager.Shell.Controls.ViewModels
 
                 // Assumes an OK result always carries a "Selected" entry; a missing key throws
                 // KeyNotFoundException.
-                object v = ((Dictionary<string, object>)selectionBoxRes.OutputMap)["Selected"];
-                string selected = v as string;
+                string selected = selectionBoxRes.OutputMap["Selected"] as string;
                 if (selected is not null && selected == "Exit")
                 {
                     // Replaces the confirming handler with the empty one before raising
