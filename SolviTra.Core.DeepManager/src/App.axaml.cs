@@ -208,8 +208,7 @@ namespace SolviTra.Core.DeepManager
 
             builder.RegisterType<ModelPackService>().SingleInstance();
 
-            var container = builder.Build();
-            return container;
+            return builder.Build();
         }
         #endregion
     }

@@ -195,7 +195,7 @@ namespace SolviTra.Core.DeepManager.Pages.Test.Controls.ViewModels
                     var allCount = ProjectInfo.TestImageInfos.Count;
                     var exportedCount = ExportedImageIndex;
                     // For example, 3 of 12 gives 25.0%.
-                    var progress = (float)exportedCount / (float)allCount * 100 ;
+                    var progress = (float)exportedCount / allCount * 100 ;
                     StatusBarViewModel.StatusBarMessage = $"Exporting...({exportedCount}/{allCount}) [{progress:0.0}%]";
                     // The loop ends once every image has been copied.
                     if (exportedCount == allCount)
