@@ -25,7 +25,7 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
 
 		}
 
-        private void BackupData_BackupDataOpend() {
+        private void BackupData_BackupDataOpened() {
         }
 
         
