@@ -56,7 +56,7 @@ public static class PolygonHelper
     }
 
     /// <summary>
-    /// <see cref="PolygonClipper.PathD"/> 형식 폴리곤을 <see cref="Vector2d"/> 형식으로 변환합니다.
+    /// <see cref="PathD"/> 형식 폴리곤을 <see cref="Vector2d"/> 형식으로 변환합니다.
     /// </summary>
     /// <param name="path">변환 대상 폴리곤</param>
     /// <param name="vectors">변환 결과</param>
@@ -343,19 +343,19 @@ public static class PolygonHelper
             pathsB.Add(path);
         }
 
-        conversion &= Subtract(pathsA, pathsB, out var remainPathsPaths);
+        conversion &= Subtract(pathsA, pathsB, out var remainPaths);
         if (!conversion)
         {
             return;
         }
         remainShapes = new List<GlobalShape>();
 
-        if (remainPathsPaths.Count == 0)
+        if (remainPaths.Count == 0)
         {
             return;
         }
 
-        foreach (var path in remainPathsPaths)
+        foreach (var path in remainPaths)
         {
             if (ToVectors(path, out var vectors))
             {
