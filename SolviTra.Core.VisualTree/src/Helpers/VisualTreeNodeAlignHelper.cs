@@ -23,7 +23,7 @@ namespace SolviTra.Core.VisualTree.Helpers
             // produced.
             if (deltas.Count < 2)
                 return;
-            List<HistoryCommand> commandls = new List<HistoryCommand>();
+            List<HistoryCommand> commands = new List<HistoryCommand>();
             // Deltas are paired by index with the nodes that got one: a null node or one with a
             // null Parent is skipped there and adds no delta, so it is left out here too.
             List<VisualTreeNode> movedNodes = targetNodes.Where(node => node != null && node.Parent != null).ToList();
@@ -31,9 +31,9 @@ namespace SolviTra.Core.VisualTree.Helpers
             {
                 // Each delta is already in the parent's local axes, so it can be added straight to
                 // the node's position.
-                commandls.Add(new AddPositionVisualTreeNodeCommand(movedNodes.ElementAt(i), deltas.ElementAt(i), false));
+                commands.Add(new AddPositionVisualTreeNodeCommand(movedNodes.ElementAt(i), deltas.ElementAt(i), false));
             }
-            HistoryCommandGroup cmd = new HistoryCommandGroup(commandls);
+            HistoryCommandGroup cmd = new HistoryCommandGroup(commands);
             if (historyService == null)
                 cmd.Execute();
             else
@@ -51,12 +51,12 @@ namespace SolviTra.Core.VisualTree.Helpers
             // size is zero (the delta list comes back empty).
             if (deltas.Count < 2)
                 return;
-            List<HistoryCommand> commandls = new List<HistoryCommand>();
+            List<HistoryCommand> commands = new List<HistoryCommand>();
             for (int i = 0; i < targetNodes.Count(); i++)
             {
-                commandls.Add(new ResizeTreeNodeCommand(targetNodes.ElementAt(i), deltas.ElementAt(i)));
+                commands.Add(new ResizeTreeNodeCommand(targetNodes.ElementAt(i), deltas.ElementAt(i)));
             }
-            historyService.Do(new HistoryCommandGroup(commandls));
+            historyService.Do(new HistoryCommandGroup(commands));
         }
 
         /// <summary>
@@ -90,7 +90,6 @@ namespace SolviTra.Core.VisualTree.Helpers
         public static List<Vector2d> GetResizeDeltaSizes(List<VisualTreeNode> targetNodes, ResizeItemMode resizeMode)
         {
             List<Vector2d> deltas = new List<Vector2d>();
-            Vector2d delta = new Vector2d();
             double dx = 0, dy = 0, refNodWidth = 0, refNodHeight = 0;
             if (targetNodes == null || targetNodes.Count == 0)
                 return deltas;
@@ -317,7 +316,6 @@ namespace SolviTra.Core.VisualTree.Helpers
                     {
                         if (node == null || node.Parent == null)
                             continue;
-                        double nodesHeigh = node.GlobalBound.Height;
 
                         dx = node.GlobalBound.X;
                         dy = refNodY;
@@ -369,7 +367,7 @@ namespace SolviTra.Core.VisualTree.Helpers
             if (targetNodes == null || targetNodes.Count == 0)
                 return;
 
-            double currentX = 0, currentY = 0, currentWidth = 0, currentHeight = 0;
+            double currentY = 0;
 
             double tempY = double.MaxValue;
             // refNodY holds MaxValue only until the first node is seen. Afterwards it holds that
@@ -398,7 +396,7 @@ namespace SolviTra.Core.VisualTree.Helpers
             if (targetNodes == null || targetNodes.Count == 0)
                 return;
 
-            double currentX = 0, currentY = 0, currentWidth = 0, currentHeight = 0;
+            double currentX = 0, currentY = 0;
 
             double tempX = 0, tempY = 0;
 
