@@ -287,10 +287,10 @@ namespace SolviTra.Core.VisualTree.Helpers
                             continue;
 
                         double deltaPosition = 0;
-                        double nodesHeigh = node.GlobalBound.Height;
-                        if (nodesHeigh != 0)
+                        double nodesHeight = node.GlobalBound.Height;
+                        if (nodesHeight != 0)
                         {
-                            deltaPosition = nodesHeigh / 2;
+                            deltaPosition = nodesHeight / 2;
                         }
                         dx = node.GlobalBound.X;
                         // Top edge is taken as the smallest GlobalBound.Y, and the centre is
