@@ -59,16 +59,16 @@ namespace SolviTra.Core.VisualTree.HistoryCommands
 
         protected override void Forward()
         {
-            foreach (var children in NewChilds)
+            foreach (var newChild in NewChilds)
             {
                 if (KeepChildGlobalTransform)
                 {
                     // The transform is adjusted before each child is added, while the child still
                     // reports its old parent.
-                    VisualTreeNodeHelper.KeepGlobalTransform(children, Source);
+                    VisualTreeNodeHelper.KeepGlobalTransform(newChild, Source);
                 }
 
-                Source.Add(children);
+                Source.Add(newChild);
             }
         }
 
