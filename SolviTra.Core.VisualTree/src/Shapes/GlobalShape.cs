@@ -211,8 +211,8 @@ namespace SolviTra.Core.VisualTree.Shapes
         /// </summary>
         public bool IsRect(double minimumDelta = 1)
         {
-            double n = Bound.Width * Bound.Height;
-            return Abs(Area - n) < minimumDelta;
+            double boundArea = Bound.Width * Bound.Height;
+            return Abs(Area - boundArea) < minimumDelta;
         }
     }
 }

@@ -31,9 +31,9 @@ namespace SolviTra.Core.VisualTree.Shapes
         /// </summary>
         private static List<Vector2d> LocalPoints(IEnumerable<Vector2d> points, out Vector2d center)
         {
-            List<Vector2d> LocalPoints = new();
+            List<Vector2d> localPoints = new();
             center = new();
-            if (!points.Any()) return LocalPoints;
+            if (!points.Any()) return localPoints;
 
             double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
 
@@ -55,9 +55,9 @@ namespace SolviTra.Core.VisualTree.Shapes
             center.Y = (minY + maxY) / 2;
 
             foreach (var p in points)
-                LocalPoints.Add(new Vector2d(p.X - center.X, p.Y - center.Y));
+                localPoints.Add(new Vector2d(p.X - center.X, p.Y - center.Y));
 
-            return LocalPoints;
+            return localPoints;
         }
         #endregion
 
