@@ -231,27 +231,27 @@ namespace SolviTra.Core.VisualTree.Shapes
             // Local x runs from the first point toward the second, so the head starts at length
             // minus arrowLength, just before the tip.
             var arrowLeftUp = transform.Transform(new Vector2d(length - arrowLength, -halfArrowLength));
-            var rightLeftUp = transform.Transform(new Vector2d(length - arrowLength, -halfRectThickness));
-            var rightCenter = transform.Transform(new Vector2d(0, -halfRectThickness));
+            var rectHeadUp = transform.Transform(new Vector2d(length - arrowLength, -halfRectThickness));
+            var rectTailUp = transform.Transform(new Vector2d(0, -halfRectThickness));
             var arrowLeftDown = transform.Transform(new Vector2d(length - arrowLength, halfArrowLength));
-            var rightLeftDown = transform.Transform(new Vector2d(length - arrowLength, halfRectThickness));
-            var rightCenter2 = transform.Transform(new Vector2d(0, halfRectThickness));
+            var rectHeadDown = transform.Transform(new Vector2d(length - arrowLength, halfRectThickness));
+            var rectTailDown = transform.Transform(new Vector2d(0, halfRectThickness));
 
-            PolylineShape s = new PolylineShape();
-            s.SetPoints(new List<Vector2d>()
+            PolylineShape shape = new PolylineShape();
+            shape.SetPoints(new List<Vector2d>()
             {
                 new Vector2d(secondPointOnWorld),
                 arrowLeftUp,
-                rightLeftUp,
-                rightCenter,
-                rightCenter2,
-                rightLeftDown,
+                rectHeadUp,
+                rectTailUp,
+                rectTailDown,
+                rectHeadDown,
                 arrowLeftDown,
                 new Vector2d(secondPointOnWorld)
             }, out var c);
 
             center = new(c);
-            return s;
+            return shape;
         }
 
         public static IEnumerable<Vector2d> CreateMeasureSegmentVectors(DoublePoint firstPointOnWorld, DoublePoint secondPointOnWorld, double roofLength, double thickness)
