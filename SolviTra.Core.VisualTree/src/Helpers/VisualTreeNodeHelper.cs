@@ -134,22 +134,22 @@ public static class VisualTreeNodeHelper
     /// <returns>The center vector.</returns>
     public static Vector2d Center(IEnumerable<VisualTreeNode> nodes)
     {
-        double unitX = 0.0;
-        double unitY = 0.0;
+        double centerX = 0.0;
+        double centerY = 0.0;
 
         foreach (var node in nodes)
         {
-            unitX += node.GlobalPositionX;
-            unitY += node.GlobalPositionY;
+            centerX += node.GlobalPositionX;
+            centerY += node.GlobalPositionY;
         }
 
         // Dividing by Count() gives the mean of the global positions. With an empty sequence both
         // sums are 0 and the count is 0, so the result is NaN. Count() and the foreach each
         // enumerate nodes, so a lazy sequence is evaluated more than once.
-        unitX /= nodes.Count();
-        unitY /= nodes.Count();
+        centerX /= nodes.Count();
+        centerY /= nodes.Count();
 
-        return new Vector2d(unitX, unitY);
+        return new Vector2d(centerX, centerY);
     }
 
     /// <summary>
