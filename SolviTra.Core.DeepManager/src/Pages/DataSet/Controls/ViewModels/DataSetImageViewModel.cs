@@ -113,7 +113,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			ControlPropertyMap = new ControlPropertyMap();
 			SelectedNodes = new List<LabelNode>();
 			LabelClassChangeShortcutKeyAction = new Dictionary<int, Action>();
-			ShortcutKyeInit();
+			ShortcutKeyInit();
 
 			AttachedToLogicalTreeCommand = ReactiveCommand.Create(AttachedToLogicalTreeCommandAction);
 			LoadedCommand = ReactiveCommand.Create(LoadedCommandAction);
@@ -264,14 +264,14 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		/// Maps keys 1..99 to class indices 0..98. Each closure captures its own commandIndex copy,
 		/// so every entry keeps its own value.
 		/// </summary>
-		private void ShortcutKyeInit()
+		private void ShortcutKeyInit()
 		{
 			foreach (var i in Enumerable.Range(1, 99))
 			{
 				var commandIndex = i - 1;
 				LabelClassChangeShortcutKeyAction[i] = () =>
 				{
-					CommandAction(commandIndex);
+					SelectedLabelsClassChangeAction(commandIndex);
 				};
 			}
 		}
@@ -281,7 +281,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 		/// class is known to ClassInfoList, but the image info is updated and the change is
 		/// announced even when it is not.
 		/// </summary>
-		private void CommandAction(int number)
+		private void SelectedLabelsClassChangeAction(int number)
 		{
 			ProjectInfo.ImageInfoList.SelectedImageInfo.LabelInfoMapUpdate();
 			foreach (var node in SelectedNodes)
@@ -381,8 +381,8 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			if (SelectedLabel == null)
 				return;
 
-			var viewChangedLabelInfo = labelInfo.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList();
-			var index = SelectedLabel.MaskPolygons.FindIndex(subList => subList.SequenceEqual(viewChangedLabelInfo));
+			var viewChangedPolygon = labelInfo.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList();
+			var index = SelectedLabel.MaskPolygons.FindIndex(subList => subList.SequenceEqual(viewChangedPolygon));
 
 			if (!labelInfo.View && index != -1)
 			{
@@ -391,7 +391,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			}
 			if (labelInfo.View && index == -1)
 			{
-				SelectedLabel.MaskPolygons.Add(viewChangedLabelInfo);
+				SelectedLabel.MaskPolygons.Add(viewChangedPolygon);
 				SelectedLabel.MaskColors.Add(ClassInfoList.i2Color[labelInfo.Class]);
 			}
 			InitializeMaskNodes();
@@ -604,12 +604,12 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				if (labelInfo.Class == -1 || !labelInfo.View)
 					continue;
 				var maskNode = labelInfo.LabelNode;
-				var colors = ClassInfoList.i2Color[labelInfo.Class];
+				var color = ClassInfoList.i2Color[labelInfo.Class];
 				DrawingPropertyMap.Add(maskNode,
 					new DrawingProperty
 					{
-						FillColor = Color.FromArgb(64, colors),
-						LineColor = colors,
+						FillColor = Color.FromArgb(64, color),
+						LineColor = color,
 						LineThickness = 2,
 						ImageDrawingMode = ImageDrawingMode.Invert
 					});
@@ -923,7 +923,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 					DrawingPropertyMap.Add(node, drawingProperty);
 					ProjectInfo.RoiInfoList.AddLabel(labelNode);
 				}
-				else if (!ClassInfoList.i2Color.TryGetValue(ProjectInfo.LastSelectedClass, out var colors))
+				else if (!ClassInfoList.i2Color.TryGetValue(ProjectInfo.LastSelectedClass, out var color))
 				{
 					// There is no class yet to give the label: the drawn shape is dropped.
 					DecoratorWorld.Remove(node);
@@ -931,7 +931,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 				}
 				else
 				{
-					var drawingProperty = new DrawingProperty { FillColor = Color.FromArgb(64, colors), LineColor = colors, LineThickness = 2 };
+					var drawingProperty = new DrawingProperty { FillColor = Color.FromArgb(64, color), LineColor = color, LineThickness = 2 };
 					DrawingPropertyMap.Add(node, drawingProperty);
 
 					var labelInfo = new LabelInfo { LabelNode = labelNode, Class = ProjectInfo.LastSelectedClass, View = true };
