@@ -301,18 +301,18 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                 // The index is copied into a local so that each closure keeps its own value and
                 // not the final value of the loop variable.
                 int commandIndex = i - 1;
-                ShortcutKeyAction[i] = new Action(() => CommandAction(commandIndex));
+                ShortcutKeyAction[i] = new Action(() => SelectedImagesClassChangeAction(commandIndex));
             }
         }
-        private void CommandAction(int number)
+        private void SelectedImagesClassChangeAction(int number)
         {
             if (ProjectInfo == null) 
                 return;
 
             // Keys with no matching class do nothing, so unused number keys cannot write an
             // unknown class index.
-            ClassInfoList.i2s.TryGetValue(number, out string? i2s);
-            if (i2s == null)
+            ClassInfoList.i2s.TryGetValue(number, out string? className);
+            if (className == null)
                 return;
 
             foreach (var viewModel in SelectedDataSetListViewModels)
@@ -346,26 +346,26 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             else
                 StatusLeftBarViewModel.KeyMessage("다중 삭제", $"{deleteImageInfoSet.Last().FileName}외 {deleteImageInfoSet.Count - 1}개 이미지");
         }
-        private void SelectionChangedCommandAction(SelectionChangedEventArgs? dataSetListViewModels)
+        private void SelectionChangedCommandAction(SelectionChangedEventArgs? args)
         {
-            if(ProjectInfo == null || dataSetListViewModels == null)
+            if(ProjectInfo == null || args == null)
             {
                 SelectedDataSetListViewModels.Clear();
             }
             else
             {
-                var added = dataSetListViewModels.AddedItems.OfType<DataSetListViewModel>().ToList();
-                var removed = new HashSet<DataSetListViewModel>(dataSetListViewModels.RemovedItems.OfType<DataSetListViewModel>());
+                var added = args.AddedItems.OfType<DataSetListViewModel>().ToList();
+                var removed = new HashSet<DataSetListViewModel>(args.RemovedItems.OfType<DataSetListViewModel>());
 
                 // The set gives fast duplicate checks, while the list keeps selection order so
                 // that Last is the most recently selected item.
                 var selectedSet = new HashSet<DataSetListViewModel>(SelectedDataSetListViewModels);
 
-                added.ForEach(added =>
+                added.ForEach(viewModel =>
                 {
-                    if (selectedSet.Add(added))
+                    if (selectedSet.Add(viewModel))
                     {
-                        SelectedDataSetListViewModels.Add(added);
+                        SelectedDataSetListViewModels.Add(viewModel);
                     }
                 });
 
@@ -379,19 +379,19 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
                 if (!SelectedDataSetListViewModels.Any())
                     return;
 
-                var firstSelectedViewModel = SelectedDataSetListViewModels.Last();
+                var lastSelectedViewModel = SelectedDataSetListViewModels.Last();
 
                 if (SelectedDataSetListViewModels.Count == 1)
-                    StatusLeftBarViewModel.KeyMessage("선택", firstSelectedViewModel.ImageInfo.FileName + " 이미지");
+                    StatusLeftBarViewModel.KeyMessage("선택", lastSelectedViewModel.ImageInfo.FileName + " 이미지");
                 else
-                    StatusLeftBarViewModel.KeyMessage("다중 선택", $"{firstSelectedViewModel.ImageInfo.FileName}외 {SelectedDataSetListViewModels.Count - 1}개 이미지");
+                    StatusLeftBarViewModel.KeyMessage("다중 선택", $"{lastSelectedViewModel.ImageInfo.FileName}외 {SelectedDataSetListViewModels.Count - 1}개 이미지");
 
                 // The current image changes only if the selected row still exists in the project
                 // list, which keeps deleted rows from becoming current.
-                if (ProjectInfo.ImageInfoList.ReadOnlyInfos.Any(info => info.FullPath == firstSelectedViewModel.FullPath))
+                if (ProjectInfo.ImageInfoList.ReadOnlyInfos.Any(info => info.FullPath == lastSelectedViewModel.FullPath))
                 {
-                    firstSelectedViewModel.ImageInfo.LabelUpdated = false;
-                    ProjectInfo.ImageInfoList.SelectedImageInfo = _currentImageInfo = firstSelectedViewModel.ImageInfo;
+                    lastSelectedViewModel.ImageInfo.LabelUpdated = false;
+                    ProjectInfo.ImageInfoList.SelectedImageInfo = _currentImageInfo = lastSelectedViewModel.ImageInfo;
                     DataSetManagerMessenger.OnDataSetPageListChanged(_currentImageInfo);
                 }
             }
@@ -445,13 +445,13 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             // Every updated path must already be a key in the map, or the lookup throws.
             imageInfos.ForEach(info => DataSetListViewModelMap[info.FullPath].ImageInfo = info);
 
-            var inspectionProjectInfo = ProjectInfo;
-            if (inspectionProjectInfo == null)
+            var projectInfo = ProjectInfo;
+            if (projectInfo == null)
                 return;
 
             // All rows are refreshed, not just the updated ones, so label and group text stay in
             // step with the project list.
-            inspectionProjectInfo.ImageInfoList.ReadOnlyInfos.ToList().ForEach(info => DataSetListViewModelMap[info.FullPath].DataSetListViewUpdated(info));
+            projectInfo.ImageInfoList.ReadOnlyInfos.ToList().ForEach(info => DataSetListViewModelMap[info.FullPath].DataSetListViewUpdated(info));
         }
 
         private void DragDropCommandAction(DragEventArgs args)
@@ -529,9 +529,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
         private void DataSetListViewModelsUpdate()
         {
-            var inspectionProjectInfo = ProjectInfo;
-            if (inspectionProjectInfo != null)
-                inspectionProjectInfo.ImageInfoList.ReadOnlyInfos.ToList().ForEach(info => DataSetListViewModelMap[info.FullPath].DataSetListViewUpdated(info));
+            var projectInfo = ProjectInfo;
+            if (projectInfo != null)
+                projectInfo.ImageInfoList.ReadOnlyInfos.ToList().ForEach(info => DataSetListViewModelMap[info.FullPath].DataSetListViewUpdated(info));
 
             // A new collection is assigned, not edited in place, so the view gets a single
             // property change; row order follows the map's enumeration order.
@@ -560,24 +560,24 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
             if (KeyHelper.IsNumber(args.Key))
             {
-                int beforeNumber = KeyHelper.ToNumber(args.Key);
+                int keyNumber = KeyHelper.ToNumber(args.Key);
                 if (KeyHelper.IsNumber(BeforeInputKey))
                 {
                     // Two digits typed in a row form one number, e.g. 1 then 2 gives 12, which
                     // runs the action for key 12 and so class index 11.
-                    int compoundNumber = KeyHelper.ToNumber(BeforeInputKey) * 10 + beforeNumber;
+                    int compoundNumber = KeyHelper.ToNumber(BeforeInputKey) * 10 + keyNumber;
 
                     // The action for key n sets class n-1, so the class looked up for a compound
                     // number is one below it.
-                    ClassInfoList.i2s.TryGetValue(compoundNumber - 1, out string? i2s);
+                    ClassInfoList.i2s.TryGetValue(compoundNumber - 1, out string? className);
                     // If no class exists for the compound number, the second digit is taken as a
                     // fresh single-digit key, e.g. 1 then 5 with no class 14 applies key 5 and
                     // keeps 5 as the previous key.
-                    if ((i2s == null) && (1 <= beforeNumber && beforeNumber <= 9))
+                    if ((className == null) && (1 <= keyNumber && keyNumber <= 9))
                     {
-                        if (ShortcutKeyAction!.TryGetValue(beforeNumber, out Action? beforeAction))
+                        if (ShortcutKeyAction!.TryGetValue(keyNumber, out Action? singleAction))
                         {
-                            beforeAction();
+                            singleAction();
                             BeforeInputKey = args.Key;
                             return;
                         }
@@ -599,7 +599,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
                 // With no usable previous digit, the key is applied on its own and remembered so
                 // that a following digit can form a compound number.
-                if (ShortcutKeyAction!.TryGetValue(beforeNumber, out Action? action))
+                if (ShortcutKeyAction!.TryGetValue(keyNumber, out Action? action))
                 {
                     action();
                     BeforeInputKey = args.Key;
@@ -813,11 +813,11 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         {
             imageInfos.ForEach(info => DataSetListViewModelMap[info.FullPath].ImageInfo = info);
 
-            var inspectionProjectInfo = ProjectInfo;
-            if (inspectionProjectInfo == null)
+            var projectInfo = ProjectInfo;
+            if (projectInfo == null)
                 return;
 
-            inspectionProjectInfo.ImageInfoList.ReadOnlyInfos.ToList().ForEach(info => DataSetListViewModelMap[info.FullPath].DataSetListViewUpdated(info));
+            projectInfo.ImageInfoList.ReadOnlyInfos.ToList().ForEach(info => DataSetListViewModelMap[info.FullPath].DataSetListViewUpdated(info));
         }
         #endregion
         #endregion
