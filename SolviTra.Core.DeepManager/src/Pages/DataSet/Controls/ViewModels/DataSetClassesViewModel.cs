@@ -41,7 +41,7 @@ public partial class DataSetClassesViewModel : ViewModelBase
         ClassUpCommand = ReactiveCommand.Create(ClassUpCommandAction);
         ClassDownCommand = ReactiveCommand.Create(ClassDownCommandAction);
 
-        ProjectInfo.ClassesInfoList.Added += ProjectInfo_ClassesInfosList_Added;
+        ProjectInfo.ClassesInfoList.Added += ProjectInfo_ClassesInfoList_Added;
         ProjectInfo.ClassesInfoList.Removed += ProjectInfo_ClassesInfoList_Removed;
         ProjectInfo.ClassesInfoList.Updated += ProjectInfo_ClassesInfoList_Updated;
         ProjectInfo.ClassesInfoList.ClassDowned += ProjectInfo_ClassesInfoList_ClassDowned;
@@ -118,7 +118,7 @@ public partial class DataSetClassesViewModel : ViewModelBase
         ProjectInfo.ClassesInfoList.Add(classInfo);
     }
 
-    private void ProjectInfo_ClassesInfosList_Added(ClassInfo classInfo)
+    private void ProjectInfo_ClassesInfoList_Added(ClassInfo classInfo)
     {
         DataSetClassesListViewModelInit();
     }
@@ -146,14 +146,14 @@ public partial class DataSetClassesViewModel : ViewModelBase
         // zero.
         DataSetClassesListViewModel.IndexClear();
 
-        foreach (var viewModel in ProjectInfo.ClassesInfoList.ReadOnlyInfos)
+        foreach (var classInfo in ProjectInfo.ClassesInfoList.ReadOnlyInfos)
         {
             // Only classes with an entry in ImageInfoCountMap get a row; a class missing from that
             // map is left out of the list.
-            if (ImageInfoList.ImageInfoCountMap.ContainsKey(ClassInfoList.s2i[viewModel.Name]))
+            if (ImageInfoList.ImageInfoCountMap.ContainsKey(ClassInfoList.s2i[classInfo.Name]))
             {
-                viewModel.LabelCount = ImageInfoList.ImageInfoCountMap[ClassInfoList.s2i[viewModel.Name]];
-                DataSetClassesListViewModelMap[viewModel.Name] = new DataSetClassesListViewModel(ProjectInfo, viewModel);
+                classInfo.LabelCount = ImageInfoList.ImageInfoCountMap[ClassInfoList.s2i[classInfo.Name]];
+                DataSetClassesListViewModelMap[classInfo.Name] = new DataSetClassesListViewModel(ProjectInfo, classInfo);
             }
         }
         
@@ -220,11 +220,11 @@ public partial class DataSetClassesViewModel : ViewModelBase
     }
     private void DataSetClassesListViewModelsUpdate()
     {
-        foreach (var viewModel in ProjectInfo.ClassesInfoList.ReadOnlyInfos)
+        foreach (var classInfo in ProjectInfo.ClassesInfoList.ReadOnlyInfos)
         {
-            if (DataSetClassesListViewModelMap.ContainsKey(viewModel.Name))
+            if (DataSetClassesListViewModelMap.ContainsKey(classInfo.Name))
             {
-                DataSetClassesListViewModelMap[viewModel.Name].DataSetClassesUpdate(viewModel);
+                DataSetClassesListViewModelMap[classInfo.Name].DataSetClassesUpdate(classInfo);
             }
 
         }
