@@ -167,25 +167,25 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             double validRatio = 0.1;
             double testRatio = 0.1;
 
-            foreach (var c in classSplit)
+            foreach (var classImages in classSplit)
             {
                 // Each class gets at least one validation and one test image whenever it has any
                 // images; 25 images gives 2, 2 and 21, and 1 image gives 1 and 1, so trainCount
                 // can go below zero.
-                int validCount = Math.Max((int)(c.Count * validRatio), 1);
-                int testCount = Math.Max((int)(c.Count * testRatio), 1);
-                int trainCount = c.Count - validCount - testCount;
+                int validCount = Math.Max((int)(classImages.Count * validRatio), 1);
+                int testCount = Math.Max((int)(classImages.Count * testRatio), 1);
+                int trainCount = classImages.Count - validCount - testCount;
 
                 // The list was shuffled above, so the first validCount items go to validation, the
                 // next testCount to test and the rest to training; this order keeps the three
                 // ranges from overlapping.
-                c.Take(validCount).ToList().ForEach(valid => valid.TrainGroup = ValidSetKey);
-                c.Skip(validCount).Take(testCount).ToList().ForEach(test => test.TrainGroup = TestSetKey);
-                c.Skip(validCount + testCount).ToList().ForEach(train => train.TrainGroup = TrainSetKey);
+                classImages.Take(validCount).ToList().ForEach(valid => valid.TrainGroup = ValidSetKey);
+                classImages.Skip(validCount).Take(testCount).ToList().ForEach(test => test.TrainGroup = TestSetKey);
+                classImages.Skip(validCount + testCount).ToList().ForEach(train => train.TrainGroup = TrainSetKey);
             }
             // The rows are refreshed before the messenger is told, so the figures are current when
             // other pages react.
-            DataSetGroupsListViewModelsReFlash();
+            DataSetGroupsListViewModelsRefresh();
             StatusBarViewModel.KeyMessage("Auto Split", "유형 자동 분류 완료");
             DataSetManagerMessenger.OnDataSetPageGroupChanged();
             ProjectInfo.ImageInfoList.GroupAutoSplit();
@@ -195,7 +195,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         /// This only updates rows that already exist, so a class missing from the map throws; class
         /// changes therefore go through the full rebuild instead.
         /// </summary>
-        private void DataSetGroupsListViewModelsReFlash()
+        private void DataSetGroupsListViewModelsRefresh()
         {
             ProjectInfo.ImageInfoList.ImageInfoMapUpdate();
             foreach (ClassInfo info in ProjectInfo.ClassesInfoList.ReadOnlyInfos)
@@ -218,12 +218,12 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         #region ImageInfo Check
         private void ProjectInfo_ImageInfoList_Updated(List<ImageInfo> imageInfos, string type)
         {
-            DataSetGroupsListViewModelsReFlash();
+            DataSetGroupsListViewModelsRefresh();
         }
 
         private void DataSetManagerMessenger_DataSetPageImageClassChanged(ClassInfo classInfo)
         {
-            DataSetGroupsListViewModelsReFlash();
+            DataSetGroupsListViewModelsRefresh();
         }
         #endregion
 
