@@ -43,6 +43,6 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         /// <summary>
         /// The messenger argument is not used by the constructor, which always creates its own.
         /// </summary>
-        public delegate DataSetManagerViewModel Factory(DataSetManagerMessenger testManagerMessenger);
+        public delegate DataSetManagerViewModel Factory(DataSetManagerMessenger dataSetManagerMessenger);
     }
 }
