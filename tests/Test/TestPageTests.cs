@@ -98,7 +98,7 @@ public class TestPageTests
     private static void RunToTheEnd()
     {
         Click(Button<LeftMenuIconButton>("Start"));
-        WaitFor(() => Service.CurrentTastingState == State.Stopped && Tested() == Rows.Count);
+        WaitFor(() => Service.CurrentTestingState == State.Stopped && Tested() == Rows.Count);
     }
 
     private static int Tested() => Rows.Count(r => !string.IsNullOrEmpty(r.Detected));
@@ -169,12 +169,12 @@ public class TestPageTests
         Click(Button<LeftMenuIconButton>("Start"));
         WaitFor(() => Tested() > 10);
         Click(Button<LeftMenuIconButton>("Pause"));
-        Assert.Equal(State.Paused, Service.CurrentTastingState);
+        Assert.Equal(State.Paused, Service.CurrentTestingState);
         var paused = Settled();
         Click(Button<LeftMenuIconButton>("Start"));
         WaitFor(() => Tested() > paused + 5);
         Click(Button<LeftMenuIconButton>("Stop"));
-        Assert.Equal(State.Stopped, Service.CurrentTastingState);
+        Assert.Equal(State.Stopped, Service.CurrentTestingState);
         Assert.InRange(Settled(), paused + 6, 299);
 
         // A new start tests the folder again from its first image, to the end.
@@ -186,7 +186,7 @@ public class TestPageTests
         Directory.CreateDirectory("empty");
         LoadFolder("empty", 0);
         Click(Button<LeftMenuIconButton>("Start"));
-        Assert.Equal(State.Stopped, Service.CurrentTastingState);
+        Assert.Equal(State.Stopped, Service.CurrentTestingState);
     }
 
     [AvaloniaFact]
@@ -299,7 +299,7 @@ public class TestPageTests
             var pipe = new NamedPipeServerStream("ClassificationPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             var connected = pipe.WaitForConnectionAsync();
             Click(Button<LeftMenuIconButton>("ComStart"));
-            Assert.Equal(State.ComRunning, Service.CurrentTastingState);
+            Assert.Equal(State.ComRunning, Service.CurrentTestingState);
             Assert.True(connected.Wait(10000));
             return pipe;
         }
@@ -319,7 +319,7 @@ public class TestPageTests
             Click(Button<LeftMenuIconButton>("Stop"));
             Click(Button<LeftMenuIconButton>("ComStart"));
             Click(Button<LeftMenuIconButton>("ComPause"));
-            Assert.Equal(State.ComStopped, Service.CurrentTastingState);
+            Assert.Equal(State.ComStopped, Service.CurrentTestingState);
             var waiting = Send(pipe, images[0]);
             Assert.False(waiting.Wait(1000));
             Click(Button<LeftMenuIconButton>("ComStart"));

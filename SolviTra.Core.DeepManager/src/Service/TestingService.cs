@@ -77,7 +77,7 @@ public class TestingService
         ModelPackService = modelPackService;
     }
 
-    public TestingState CurrentTastingState
+    public TestingState CurrentTestingState
     {
         get => _currentTestingState;
         private set
@@ -110,7 +110,7 @@ public class TestingService
 
     public event UpdatedImageInfoEventHandler UpdatedImageInfoChanged;
 
-    public bool ModelLoad(string ModelName)
+    public bool ModelLoad(string modelPath)
     {
         try
         {
@@ -125,11 +125,10 @@ public class TestingService
             if (Network is INeuralNet network)
             {
                 network.Build();
-                Dictionary<string, List<string>> columnsOrderMap;
                 // The result of Load is kept in IsModelLoaded; the method still returns true
                 // either way, so callers must check IsModelLoaded to know whether testing can
                 // start.
-                IsModelLoaded = network.Load(ModelName, out columnsOrderMap, true);
+                IsModelLoaded = network.Load(modelPath, out _, true);
                 for (int i = 0; i < ProjectInfo.ClassesInfoList.Count; i++)
                 {
                     network.ColorMap[ClassInfoList.i2Color[i - 1]] = i;
@@ -146,7 +145,7 @@ public class TestingService
 
     public void StartOrPause()
     {
-        if (CurrentTastingState != TestingState.Running)
+        if (CurrentTestingState != TestingState.Running)
         {
             // Without a built network and a successful load, the call does nothing and the state
             // stays as it was.
@@ -156,7 +155,7 @@ public class TestingService
             if (Tester is { IsStopped: false })
             {
                 Tester.Resume();
-                CurrentTastingState = TestingState.Running;
+                CurrentTestingState = TestingState.Running;
                 return;
             }
             // Each run gets a new feeder over the test images: a test set feeder reads them once
@@ -184,12 +183,12 @@ public class TestingService
             // If the tester refuses to start, the state is left unchanged and no Running event is
             // raised.
             if (!Tester.Start()) { return; }
-            CurrentTastingState = TestingState.Running;
+            CurrentTestingState = TestingState.Running;
         }
         else
         {
             Tester?.Pause();
-            CurrentTastingState = TestingState.Paused;
+            CurrentTestingState = TestingState.Paused;
         }
     }
 
@@ -202,7 +201,7 @@ public class TestingService
     {
         // The state is set before the null check, so listeners see Stopped even when no tester was
         // ever created.
-        CurrentTastingState = TestingState.Stopped;
+        CurrentTestingState = TestingState.Stopped;
         
         if (Tester is null) return;
         Tester.Stop();
@@ -215,7 +214,7 @@ public class TestingService
 
     public void ComStartOrPause()
     {
-        if (CurrentTastingState != TestingState.ComRunning)
+        if (CurrentTestingState != TestingState.ComRunning)
         {
             if (!(Network is not null && IsModelLoaded)) { return; }
             // A paused pipe test goes on where it was, as does one still running whose state the
@@ -223,7 +222,7 @@ public class TestingService
             if (ComTester is { IsStopped: false })
             {
                 ComTester.Resume();
-                CurrentTastingState = TestingState.ComRunning;
+                CurrentTestingState = TestingState.ComRunning;
                 return;
             }
             // The feeder connects to the pipe once and is set up again on every new start.
@@ -239,18 +238,18 @@ public class TestingService
             ComTester.TestStatusChanged += Tester_TestStatusChanged;
 
             if (!ComTester.Start()) { return; }
-            CurrentTastingState = TestingState.ComRunning;
+            CurrentTestingState = TestingState.ComRunning;
         }
         else
         {
             ComTester?.Pause();
-            CurrentTastingState = TestingState.ComStopped;
+            CurrentTestingState = TestingState.ComStopped;
         }
     }
     
     public void ComStop()
     {
-        CurrentTastingState = TestingState.ComStopped;
+        CurrentTestingState = TestingState.ComStopped;
 
         // The tester ends after its current message; the feeder takes no more messages until the
         // next start.
@@ -274,23 +273,22 @@ public class TestingService
             Network.GetLastValidationScore(out var trainScore, out var valScore);
             // Picks the highest-scoring output channel as the predicted class and scales its score
             // to a percentage, e.g. 0.873 becomes 87.3 and is shown as "87%".
-            var selectMin = outputs[OutputKey].First().ToList().Select((value, index) => new { Value = value * 100, Index = index })
+            var prediction = outputs[OutputKey].First().ToList().Select((value, index) => new { Value = value * 100, Index = index })
                                   .MaxBy(x => x.Value);
-            IData standardData = minibatch[InputKey].First();
 
-            if (selectMin is null) return;
+            if (prediction is null) return;
 
             if (minibatch[InputKey].First() is ImageData image)
             {
                 // Labels with class -1 are not counted in the matrix.
-                int col_idx = image.ImageInfo.LabelInfos.First().Class;
-                if (col_idx != -1)
+                int labelClass = image.ImageInfo.LabelInfos.First().Class;
+                if (labelClass != -1)
                 {
-                    int row_idx = selectMin.Index;
+                    int predictedClass = prediction.Index;
                     // The first index is the labelled class and the second the predicted class, so
                     // row sums are images per true class and column sums are predictions per
                     // class.
-                    ConfuseMatrix[col_idx][row_idx]++;
+                    ConfuseMatrix[labelClass][predictedClass]++;
                 }
             }
             else
@@ -303,7 +301,7 @@ public class TestingService
                 foreach (var value in keyValuePair.Value)
                 {
                     if (value is not ImageData data) continue;
-                    UpdatedImageInfo = new ImageInfo() { FullPath = data.FileFullName, LabelInfos = data.ImageInfo.LabelInfos, Detected = ClassInfoList.i2s[selectMin.Index] + $"({selectMin.Value:0}%)"};
+                    UpdatedImageInfo = new ImageInfo() { FullPath = data.FileFullName, LabelInfos = data.ImageInfo.LabelInfos, Detected = ClassInfoList.i2s[prediction.Index] + $"({prediction.Value:0}%)"};
                 }
             } 
         }
@@ -336,7 +334,7 @@ public class TestingService
                     if (data is not ImageData imageData) continue;
                     // Label images are also ImageData; skipping them means only input images get a
                     // probability map saved.
-                    if (data is SegGrayLabelData label_data) continue;
+                    if (data is SegGrayLabelData) continue;
                     
                     System.Drawing.Rectangle roi = imageData.Roi;
                     // An empty Roi falls back to the image's original region before the map is
