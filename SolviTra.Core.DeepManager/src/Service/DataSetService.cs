@@ -89,7 +89,7 @@ namespace SolviTra.Core.DeepManager.Service
 
         #region Method
 
-        public bool ModelLoad(string ModelName)
+        public bool ModelLoad(string modelPath)
         {
             try
             {
@@ -113,7 +113,7 @@ namespace SolviTra.Core.DeepManager.Service
                     inet.Build();
                     // A failed load only clears IsModelLoaded; the method still returns true, so
                     // callers should read IsModelLoaded.
-                    this.IsModelLoaded = inet.Load(ModelName, out _, true);
+                    this.IsModelLoaded = inet.Load(modelPath, out _, true);
 
                     // Class ids run from -1 ("-") to Count-2, so the loop stops one short of Count.
                     for (int i = 0; i < ProjectInfo.ClassesInfoList.Count - 1; i++)
@@ -222,7 +222,7 @@ namespace SolviTra.Core.DeepManager.Service
             }
         }
 
-        private void BackgroundTrainer_Trained(IDictionary<string, IList<IData>> minibatch, double currentPeoch)
+        private void BackgroundTrainer_Trained(IDictionary<string, IList<IData>> minibatch, double currentEpoch)
         {
             var inputs = minibatch[InputKey];
 
