@@ -40,9 +40,9 @@ namespace SolviTra.Core.DeepManager.Service
     public class TrainingService
     {
         public delegate void TrainingStateChangedEventHandler(TrainingState trainingState);
-        public delegate void ValidationImageUpdateEventHandler(List<Bitmap> bitmap);
-        public delegate void EvaluationMetricsValueUpdateEventHandler(Dictionary<string, double> doublePoints);
-        public delegate void StartOrPauseEventHandler(bool IsStart);
+        public delegate void ValidationImageUpdateEventHandler(List<Bitmap> bitmaps);
+        public delegate void EvaluationMetricsValueUpdateEventHandler(Dictionary<string, double> metrics);
+        public delegate void StartOrPauseEventHandler(bool isStart);
         public enum TrainingState
         {
             Running,
@@ -289,10 +289,10 @@ namespace SolviTra.Core.DeepManager.Service
         private void Trainer_MinibatchValidated(IDictionary<string, IList<IData>> minibatch, IDictionary<string, IList<float[]>> outputs)
         {
             if (Network==null) return;
-            Network.GetLastValidationScore(out float globalAcc, out float  iOverUList);
+            Network.GetLastValidationScore(out float globalAcc, out float  iou);
 
             GlobalAccuracySmoothed.Insert(globalAcc);
-            UpdateIouSmoothed(new List<float> { iOverUList });
+            UpdateIouSmoothed(new List<float> { iou });
             EvaluationMetricsValue = new Dictionary<string, double>
             {
                 [AccuracyKey] = GlobalAccuracySmoothed.Mean,
@@ -337,7 +337,6 @@ namespace SolviTra.Core.DeepManager.Service
             var outputImage = ConvertMatToBitmap(outputMat);
             var bitmapList = new[] { inputImage, labelImage, outputImage }
                 .Where(image => image != null)
-                .Cast<Bitmap>()
                 .ToList();
 
             if (bitmapList.Count == 3)
@@ -420,13 +419,13 @@ namespace SolviTra.Core.DeepManager.Service
                     
                     if (Network != null)
                     {
-                       Network.GetLastValidationScore(out var globalAccuracy, out var IouList);
+                       Network.GetLastValidationScore(out var globalAccuracy, out var iou);
 
                        // Accuracy and IoU are both weighted by the number of samples in the
                        // minibatch (minibatch.Count is the number of tensors).
                        var sampleCount = minibatch.Values.FirstOrDefault()?.Count ?? 0;
                        totalGlobalAccuracy += globalAccuracy * sampleCount;
-                       totalIou += IouList * sampleCount;
+                       totalIou += iou * sampleCount;
                        dataCounter += sampleCount;
                     }
 
