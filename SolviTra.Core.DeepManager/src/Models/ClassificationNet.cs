@@ -203,11 +203,11 @@ namespace SolviTra.Core.DeepManager.Models
                 for (int ch = 0; ch < actualShape.Channel; ch++)
                 {
                     // WxH
-                    for (int i2 = 0; i2 < height * width; i2++)
+                    for (int pixel = 0; pixel < height * width; pixel++)
                     {
                         // Same interleaved-to-planar reordering as ConvertMinibatches. With channel
                         // 1 this is a straight copy of each pixel.
-                        rawInputArray[ch * height * width + i2 + i * onePic] = rawInput[i2 * channel + ch];
+                        rawInputArray[ch * height * width + pixel + i * onePic] = rawInput[pixel * channel + ch];
                     }
                 }
             }
@@ -287,7 +287,7 @@ namespace SolviTra.Core.DeepManager.Models
                 {
                     if (iter.Value.Count != 1) throw new Exception("Value가 1개일 때만 작동");
 
-                    IList<float[]> temp = new List<float[]>();
+                    IList<float[]> samples = new List<float[]>();
 
                     // Splits each flat batch array into per-sample pieces. For example, 4 samples
                     // and 3 classes give 12 output floats and wh 3, while the 4 labels give wh 1.
@@ -296,10 +296,10 @@ namespace SolviTra.Core.DeepManager.Models
                     {
                         var oneOutput = new float[wh];
                         Array.Copy(iter.Value[0], wh * i, oneOutput, 0, wh);
-                        temp.Add(oneOutput);
+                        samples.Add(oneOutput);
                     }
 
-                    validOutputs[iter.Key] = temp;
+                    validOutputs[iter.Key] = samples;
                 }
             }
         }
@@ -344,7 +344,7 @@ namespace SolviTra.Core.DeepManager.Models
 
             // Images and labels are both read only from the first entry. Each item must be
             // SegGrayInputData, and its label is the class of its first LabelInfo.
-            var guidMiniBatch = minibatch.First();
+            var firstEntry = minibatch.First();
 
             var actualShape = ShapeMap[inputKey];
 
@@ -354,7 +354,7 @@ namespace SolviTra.Core.DeepManager.Models
 
             for (int i = 0; i < minibatchSize; i++)
             {
-                IData orignalData = guidMiniBatch.Value[i];
+                IData orignalData = firstEntry.Value[i];
 
                 if (orignalData is not SegGrayInputData specificData) throw new Exception();
 
@@ -366,12 +366,12 @@ namespace SolviTra.Core.DeepManager.Models
                 for (int ch = 0; ch < actualShape.Channel; ch++)
                 {
                     // WxH
-                    for (int i2 = 0; i2 < actualShape.Height * actualShape.Width; i2++)
+                    for (int pixel = 0; pixel < actualShape.Height * actualShape.Width; pixel++)
                     {
                         // Reorders interleaved HWC pixels into planar CHW per image. For example,
                         // with 3 channels, pixel 5 of channel 1 comes from rawInput[16] and goes
                         // to 1*H*W + 5 of that image's block.
-                        allPicArray[ch * actualShape.Height * actualShape.Width + i2 + i * onePic] = rawInput[i2 * actualShape.Channel + ch];
+                        allPicArray[ch * actualShape.Height * actualShape.Width + pixel + i * onePic] = rawInput[pixel * actualShape.Channel + ch];
                     }
                 }
             }
@@ -440,7 +440,7 @@ namespace SolviTra.Core.DeepManager.Models
 
             if (modelWarmingUp == true)
             {
-                var warmingUpService = new WarmingUpService(DeviceType);
+                new WarmingUpService(DeviceType);
             }
 
             modelClassInfo = loadedClassInfo;
