@@ -182,9 +182,9 @@ namespace SolviTra.Core.DeepManager.Models
                 var outputRawElementSize = outputRaw[0].Length / minibatchSize;
                 for (int i = 0; i < minibatchSize; i++)
                 {
-                    var test = new float[outputRawElementSize];
-                    Array.Copy(outputRaw[0], outputRawElementSize * i, test, 0, outputRawElementSize);
-                    outputVector.Add(test);
+                    var sample = new float[outputRawElementSize];
+                    Array.Copy(outputRaw[0], outputRawElementSize * i, sample, 0, outputRawElementSize);
+                    outputVector.Add(sample);
                 }
                 validOutputs[k] = outputVector;
             }
@@ -404,23 +404,23 @@ namespace SolviTra.Core.DeepManager.Models
             {
                 case NetType.ResUNet:
                     {
-                        return new ResUNet("ResUNet", InputWidth, InputHeight, ImageChannel, (long)ClassCount, _device);
+                        return new ResUNet("ResUNet", InputWidth, InputHeight, ImageChannel, ClassCount, _device);
                     }
                 case NetType.PSPNet:
                     {
-                        return new PSPNet("PSPNet", InputWidth, InputHeight, ImageChannel, (long)ClassCount, _device);
+                        return new PSPNet("PSPNet", InputWidth, InputHeight, ImageChannel, ClassCount, _device);
                     }
                 case NetType.MobileNetV1:
                     {
-                        return new MobileNetV1("MobileNetV1", InputWidth, InputHeight, ImageChannel, (long)ClassCount, _device);
+                        return new MobileNetV1("MobileNetV1", InputWidth, InputHeight, ImageChannel, ClassCount, _device);
                     }
                 case NetType.MobileNetV2:
                     {
-                        return new MobileNetV2("MobileNetV2", InputWidth, InputHeight, ImageChannel, (long)ClassCount, 1.0, null, 8, null, null, 0.2, _device);
+                        return new MobileNetV2("MobileNetV2", InputWidth, InputHeight, ImageChannel, ClassCount, 1.0, null, 8, null, null, 0.2, _device);
                     }
                 case NetType.MobileNetV3:
                     {
-                        return new MobileNetV3("MobileNetV3", InputWidth, InputHeight, ImageChannel, (long)ClassCount, MobileNetV3.NetType.Large, null, null, 0.2, _device);
+                        return new MobileNetV3("MobileNetV3", InputWidth, InputHeight, ImageChannel, ClassCount, MobileNetV3.NetType.Large, null, null, 0.2, _device);
                     }
                 case NetType.ResNet:
                     {
@@ -525,14 +525,11 @@ namespace SolviTra.Core.DeepManager.Models
             var channel = firstMat.NumberOfChannels;
             var width = firstMat.Width;
             var height = firstMat.Height;
-            var iWidth = width;
-            var iHeight = height;
-            var iChannel = channel;
             var testImageCount = testImage.Count;
             // Shape is taken from the first image. All images must match its size and channel
             // count.
-            Shape shape = new Shape(iChannel, iWidth, iHeight);
-            var elementCount = iChannel * iHeight * iWidth;
+            Shape shape = new Shape(channel, width, height);
+            var elementCount = channel * height * width;
             var rawData = new float[testImageCount * elementCount];
             for (int i = 0; i < testImageCount; i++)
             {
@@ -541,11 +538,11 @@ namespace SolviTra.Core.DeepManager.Models
                 var data = srcImage.GetRawData(shape);
                 for (int channelIndex = 0; channelIndex < shape.Channel; channelIndex++)
                 {
-                    for (int dataChannelIndex = 0; dataChannelIndex < iHeight * iWidth; dataChannelIndex++)
+                    for (int dataChannelIndex = 0; dataChannelIndex < height * width; dataChannelIndex++)
                     {
                         // Same interleaved-to-planar reordering as in ConvertMinibatches, so test
                         // input has the layout the network saw in training.
-                        rawData[channelIndex * iHeight * iWidth + dataChannelIndex + i * elementCount] = data[dataChannelIndex * iChannel + channelIndex];
+                        rawData[channelIndex * height * width + dataChannelIndex + i * elementCount] = data[dataChannelIndex * channel + channelIndex];
                     }
                 }
             }
@@ -561,13 +558,13 @@ namespace SolviTra.Core.DeepManager.Models
                 resultRaw = [TensorHelper.TensorToArray(output, true)];
                 d.DisposeEverything();
 
-                foreach (var rr in resultRaw)
+                foreach (var raw in resultRaw)
                 {
-                    var ftToMat = MatGenerationHelper.ProbabilityMapToMat(rr, ProjectInfo.ClassCount, (int)shape.Height, (int)shape.Width, ColorMap, out var classMap, out var colorMat);
+                    var outputMat = MatGenerationHelper.ProbabilityMapToMat(raw, ProjectInfo.ClassCount, (int)shape.Height, (int)shape.Width, ColorMap, out var classMap, out var colorMat);
                     // The mask is sized to the first original image, and the result is placed back
                     // inside the ROI.
                     Mat inferMask = new Mat(images.First().Size, DepthType.Cv8U, 1);
-                    var mask = MatHelper.RoiResize(inferMask, ftToMat, _testRoi, true);
+                    var mask = MatHelper.RoiResize(inferMask, outputMat, _testRoi, true);
                     outputImage.Add(mask);
                 }
 
