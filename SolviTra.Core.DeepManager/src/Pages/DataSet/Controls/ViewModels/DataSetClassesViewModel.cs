@@ -186,29 +186,29 @@ public partial class DataSetClassesViewModel : ViewModelBase
             {
                 // The shown class is taken from the image's first label, so First() throws if that
                 // image has no labels.
-                int Class = imageInfo.LabelInfos.First().Class;
+                int classId = imageInfo.LabelInfos.First().Class;
                 // The key shows a 1-based class number; index 0 is shown as "1".
-                StatusBarViewModel.KeyMessage($"{Class + 1}", imageInfo.FileName + " 이미지 클래스 변경 : " + ClassInfoList.i2s[Class]);
+                StatusBarViewModel.KeyMessage($"{classId + 1}", imageInfo.FileName + " 이미지 클래스 변경 : " + ClassInfoList.i2s[classId]);
             }
             else
             {
-                int Class = imageInfo.LabelInfos.First().Class;
+                int classId = imageInfo.LabelInfos.First().Class;
                 // For more than one image the message names the last image and how many others
                 // there are, e.g. 5 images gives "others 4".
-                StatusBarViewModel.KeyMessage($"{Class + 1}", $"{imageInfo.FileName}외 {imageInfos.Count - 1}개 이미지 클래스 변경 : {ClassInfoList.i2s[Class]}");
+                StatusBarViewModel.KeyMessage($"{classId + 1}", $"{imageInfo.FileName}외 {imageInfos.Count - 1}개 이미지 클래스 변경 : {ClassInfoList.i2s[classId]}");
             }
         }
         else if (type == "GroupChange")
         {
             if (imageInfos.Count == 1)
             {
-                int Class = imageInfo.LabelInfos.First().Class;
-                StatusBarViewModel.KeyMessage($"{Class + 1}", imageInfo.FileName + " 이미지 그룹 변경 : " + imageInfo.TrainGroup);
+                int classId = imageInfo.LabelInfos.First().Class;
+                StatusBarViewModel.KeyMessage($"{classId + 1}", imageInfo.FileName + " 이미지 그룹 변경 : " + imageInfo.TrainGroup);
             }
             else
             {
-                int Class = imageInfo.LabelInfos.First().Class;
-                StatusBarViewModel.KeyMessage($"{Class + 1}", $"{imageInfo.FileName}외 {imageInfos.Count - 1}개 이미지 그룹 변경 : {imageInfo.TrainGroup}");
+                int classId = imageInfo.LabelInfos.First().Class;
+                StatusBarViewModel.KeyMessage($"{classId + 1}", $"{imageInfo.FileName}외 {imageInfos.Count - 1}개 이미지 그룹 변경 : {imageInfo.TrainGroup}");
             }
         }
         else
@@ -288,8 +288,8 @@ public partial class DataSetClassesViewModel : ViewModelBase
             // Nodes with no entry in LabelInfoMap are skipped.
             if (ImageInfo.LabelInfoMap.ContainsKey(labelNode))
             {
-                int Class = ImageInfo.LabelInfoMap[labelNode].Class;
-                DataSetClassesListViewModelMap[ClassInfoList.i2s[Class]].Labels = $"{ImageInfoList.ImageInfoCountMap[Class]}";
+                int classId = ImageInfo.LabelInfoMap[labelNode].Class;
+                DataSetClassesListViewModelMap[ClassInfoList.i2s[classId]].Labels = $"{ImageInfoList.ImageInfoCountMap[classId]}";
             }
         }
     }
@@ -310,7 +310,7 @@ public partial class DataSetClassesViewModel : ViewModelBase
     public partial class DataSetClassesListViewModel : ViewModelBase
     {
         private static int _classIndex = 0;
-        public delegate void SelectedViewModelClassNameChanged(string classInfo);
+        public delegate void SelectedViewModelClassNameChanged(string className);
         public event SelectedViewModelClassNameChanged SelectedClassNameChanged;
         [Reactive] public string Name { get; private set; }
         [Reactive] public Color Color { get; private set; }
