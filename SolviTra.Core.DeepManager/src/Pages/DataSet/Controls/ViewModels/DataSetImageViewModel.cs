@@ -381,7 +381,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			if (SelectedLabel == null)
 				return;
 
-			var viewChangedPolygon = labelInfo.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList();
+			var viewChangedPolygon = labelInfo.LabelNode.GlobalShape.ReadOnlyPoints.Select(point => new DoublePoint(point.X, point.Y)).ToList();
 			var index = SelectedLabel.MaskPolygons.FindIndex(subList => subList.SequenceEqual(viewChangedPolygon));
 
 			if (!labelInfo.View && index != -1)
@@ -670,7 +670,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			IImage image = GetCurrentImage();
 			SelectedLabel = new Core.Structure.VisualTreeStructures.Label(image)
 			{
-				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList()).ToList(),
+				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(point => new DoublePoint(point.X, point.Y)).ToList()).ToList(),
 				MaskColors = CurrentImageInfo.LabelInfos.Select(label => ClassInfoList.i2Color[label.Class]).ToList()
 			};
 		}
@@ -686,7 +686,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			var image = GetCurrentImage();
 			SelectedLabel = new Core.Structure.VisualTreeStructures.Label(image)
 			{
-				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList()).ToList(),
+				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(point => new DoublePoint(point.X, point.Y)).ToList()).ToList(),
 				MaskColors = CurrentImageInfo.LabelInfos.Select(label => ClassInfoList.i2Color[label.Class]).ToList()
 			};
 		}
@@ -698,7 +698,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			if (CurrentImage == null) return;
 			SelectedLabel = new Core.Structure.VisualTreeStructures.Label(GetCurrentImage())
 			{
-				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList()).ToList(),
+				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(point => new DoublePoint(point.X, point.Y)).ToList()).ToList(),
 				MaskColors = CurrentImageInfo.LabelInfos.Select(label => ClassInfoList.i2Color[label.Class]).ToList()
 			};
 		}
@@ -723,7 +723,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 			_onZoomFit = false;
 			SelectedLabel = new Core.Structure.VisualTreeStructures.Label(image)
 			{
-				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(cont => new DoublePoint(cont.X, cont.Y)).ToList()).ToList(),
+				MaskPolygons = CurrentImageInfo.LabelInfos.Select(label => label.LabelNode.GlobalShape.ReadOnlyPoints.Select(point => new DoublePoint(point.X, point.Y)).ToList()).ToList(),
 				MaskColors = CurrentImageInfo.LabelInfos.Select(label => ClassInfoList.i2Color[label.Class]).ToList()
 			};
 			StatusLeftBarViewModel.KeyMessage("F1 ~ F3", $"Image View Change ({channelType})");
