@@ -352,9 +352,9 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             /// A null check-box state is ignored. Otherwise the row's bound View value, not the
             /// argument, is written to the label.
             /// </summary>
-            private void ViewChangedCommandAction(bool? args)
+            private void ViewChangedCommandAction(bool? isChecked)
             {
-                if (args == null)
+                if (isChecked == null)
                     return;
                 this.LabelInfo.View = this.View;
                 DataSetManagerMessenger.OnDataSetPageLabelViewChanged(LabelInfo);
