@@ -289,8 +289,8 @@ namespace SolviTra.Core.DeepManager.Models
                 // Every minibatch key must exist in ShapeMap, otherwise the lookup throws
                 // KeyNotFoundException.
                 var shape = ShapeMap[k];
-                var dataChannelCount = shape.Channel * shape.Height * shape.Width;
-                var data = new float[minibatchSize * dataChannelCount];
+                var elementCount = shape.Channel * shape.Height * shape.Width;
+                var data = new float[minibatchSize * elementCount];
                 for (int i = 0; i < minibatchSize; i++)
                 {
                     var d = v[i];
@@ -303,14 +303,14 @@ namespace SolviTra.Core.DeepManager.Models
                     var dataVector = d.GetRawData(shape);
                     for (int channelIndex = 0; channelIndex < shape.Channel; channelIndex++)
                     {
-                        for (int dataChannelIndex = 0; dataChannelIndex < shape.Height * shape.Width; dataChannelIndex++)
+                        for (int pixelIndex = 0; pixelIndex < shape.Height * shape.Width; pixelIndex++)
                         {
                             // Reorders interleaved pixel data (channels side by side per pixel)
                             // into planar layout (one full plane per channel, then the next
                             // sample). For example, with 3 channels, 2×2 pixels and sample i,
                             // channel 2 of pixel 1 is read at 1*3+2 = 5 and written at 2*4+1 +
                             // i*12 = 9 + 12i.
-                            data[channelIndex * shape.Height * shape.Width + dataChannelIndex + i * dataChannelCount] = dataVector[dataChannelIndex * shape.Channel + channelIndex];
+                            data[channelIndex * shape.Height * shape.Width + pixelIndex + i * elementCount] = dataVector[pixelIndex * shape.Channel + channelIndex];
                         }
                     }
                 }
@@ -538,11 +538,11 @@ namespace SolviTra.Core.DeepManager.Models
                 var data = srcImage.GetRawData(shape);
                 for (int channelIndex = 0; channelIndex < shape.Channel; channelIndex++)
                 {
-                    for (int dataChannelIndex = 0; dataChannelIndex < height * width; dataChannelIndex++)
+                    for (int pixelIndex = 0; pixelIndex < height * width; pixelIndex++)
                     {
                         // Same interleaved-to-planar reordering as in ConvertMinibatches, so test
                         // input has the layout the network saw in training.
-                        rawData[channelIndex * height * width + dataChannelIndex + i * elementCount] = data[dataChannelIndex * channel + channelIndex];
+                        rawData[channelIndex * height * width + pixelIndex + i * elementCount] = data[pixelIndex * channel + channelIndex];
                     }
                 }
             }
