@@ -729,7 +729,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             List<Task> tasks = new List<Task>();
             foreach (ImageInfo info in ProjectInfo.ImageInfoList.ReadOnlyInfos)
             {
-                tasks.Add(Task.Run(() => ImageLoadTask(info)));
+                tasks.Add(Task.Run(() => ImageCollectTask(info)));
             }
 
             await Task.WhenAll(tasks);
@@ -740,7 +740,7 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
             ProjectInfo.Save();
         }
         private static readonly object CollectLock = new object();
-        private async Task ImageLoadTask(ImageInfo info)
+        private async Task ImageCollectTask(ImageInfo info)
         {
             if(ProjectInfo == null || info.FullPath == null)
                 return;
