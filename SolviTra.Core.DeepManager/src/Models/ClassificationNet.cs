@@ -136,7 +136,7 @@ namespace SolviTra.Core.DeepManager.Models
                 return;
             }
 
-            // Used only when the module has no optimizer yet. Build creates AdamW instead.
+            // Used only when the module has no optimizer yet. Build creates the project's optimizer type instead.
             if (_optimizer == null)
                 _optimizer = new AdamOptimizer(_module.parameters());
 
