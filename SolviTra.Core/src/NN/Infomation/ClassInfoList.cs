@@ -201,15 +201,15 @@ namespace SolviTra.Core.NN.Infomation
             s2ColorS.Clear();
             for (int i = 0; i < ClassInfos.Count; i++)
             {
-                int num = i - 1;
+                int classId = i - 1;
                 if (ClassInfos[i].Name == "-")
                 {
-                    num = -1;
+                    classId = -1;
                 }
-                i2s.Add(num, ClassInfos[i].Name);
-                s2i.Add(ClassInfos[i].Name, num);
-                i2Color.Add(num, ColorTranslator.FromHtml(ClassInfos[i].Color));
-                i2ColorS.Add(num, ClassInfos[i].Color);
+                i2s.Add(classId, ClassInfos[i].Name);
+                s2i.Add(ClassInfos[i].Name, classId);
+                i2Color.Add(classId, ColorTranslator.FromHtml(ClassInfos[i].Color));
+                i2ColorS.Add(classId, ClassInfos[i].Color);
                 s2ColorS.Add(ClassInfos[i].Name, ClassInfos[i].Color);
                 s2Color.Add(ClassInfos[i].Name, ColorTranslator.FromHtml(ClassInfos[i].Color));
             }
