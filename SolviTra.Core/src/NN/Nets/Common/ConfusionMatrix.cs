@@ -24,8 +24,8 @@ namespace SolviTra.Core.NN.Nets.Common
                     // Each pair maps to pred * C + label, so rows are predictions and columns are
                     // labels. E.g. C = 3, pred 2, label 1 gives 7: row 2, column 1. Values must be
                     // integers in [0, C).
-                    var temp = _class_count * preds + labels;
-                    _tensor += bincount(temp, null, (long)Math.Pow(_class_count, 2)).reshape(_class_count, _class_count);
+                    var index = _class_count * preds + labels;
+                    _tensor += bincount(index, null, (long)Math.Pow(_class_count, 2)).reshape(_class_count, _class_count);
                 }
             }
         }
@@ -47,8 +47,8 @@ namespace SolviTra.Core.NN.Nets.Common
                     ious.Add(iou);
                 }
                 // Before the first Update the sum is zero and this gives NaN.
-                var temp = diag(_tensor, 0).sum() / _tensor.sum();
-                acc_global = temp.item<float>() * 100;
+                var accuracy = diag(_tensor, 0).sum() / _tensor.sum();
+                acc_global = accuracy.item<float>() * 100;
             }
         }
     }
