@@ -67,7 +67,7 @@ namespace SolviTra.Core.NN.Services
         /// </summary>
         public void Generate(List<PropertyInfo> properties)
         {
-            ProjectInfo temp = new ProjectInfo();
+            ProjectInfo defaultInfo = new ProjectInfo();
             
 
             // ToList takes a snapshot so the collection can be changed while looping.
@@ -89,7 +89,7 @@ namespace SolviTra.Core.NN.Services
 
                 // ModelName is used as a search pattern, so wildcard characters in it match many
                 // files.
-                var files = Directory.GetFiles(item, temp.ModelName, SearchOption.TopDirectoryOnly);
+                var files = Directory.GetFiles(item, defaultInfo.ModelName, SearchOption.TopDirectoryOnly);
 
                 // A folder without the model file is searched recursively; a folder with it
                 // becomes a leaf.
@@ -103,8 +103,8 @@ namespace SolviTra.Core.NN.Services
         public void GenerateDescription(List<PropertyInfo> properties)
         {
             HasInspModel = true;
-            ProjectInfo temp = new ProjectInfo();
-            var path = Path.Combine(FullPath, temp.ModelName);
+            ProjectInfo defaultInfo = new ProjectInfo();
+            var path = Path.Combine(FullPath, defaultInfo.ModelName);
             // Throws if the model file does not contain valid JSON.
             var json = JObject.Parse(File.ReadAllText(path));
             foreach (var prop in properties)
