@@ -24,11 +24,8 @@ namespace SolviTra.Core.NN.Nets.Modules
             // order, and the loop stops once every requested layer has been seen. Layers after the
             // last requested one, such as a classification head, are never kept or run. Each kept
             // layer is registered here so its parameters are trained, saved and moved.
-            foreach (var (key, value) in model.named_children())
+            foreach (var (layerName, module) in model.named_children())
             {
-                var layerName = key;   // key
-                var module = value; // value
-
                 _layers[layerName] = module;
                 register_module(layerName, module);
 
@@ -55,10 +52,8 @@ namespace SolviTra.Core.NN.Nets.Modules
             var output = new Dictionary<string, torch.Tensor>();
             torch.Tensor x = input;
 
-            foreach (var (key, value) in _layers)
+            foreach (var (layerName, module) in _layers)
             {
-                var layerName = key;
-                var module = value;
                 x = ((torch.nn.Module<torch.Tensor, torch.Tensor>)module).forward(x);
 
                 if (_returnLayers.ContainsKey(layerName))
