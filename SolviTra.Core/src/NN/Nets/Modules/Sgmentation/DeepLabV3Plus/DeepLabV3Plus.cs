@@ -55,7 +55,7 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation.DeepLabV3Plus
             InitWeight();
             if (device != null && device.type == DeviceType.CUDA)
             {
-                ((nn.Module)this).to(device);
+                this.to(device);
             }
         }
 
@@ -139,7 +139,7 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation.DeepLabV3Plus
                 RegisterComponents();
                 if (device != null && device.type == DeviceType.CUDA)
                 {
-                    ((nn.Module)this).to(device);
+                    this.to(device);
                 }
             }
 

@@ -48,7 +48,7 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation.DeepLabV3Plus
             RegisterComponents();
             if (device != null && device.type == DeviceType.CUDA)
             {
-                ((Module)this).to(device);
+                this.to(device);
             }
         }
 
