@@ -174,11 +174,11 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
         /// near the input's size. For example, a width of 128 and a grid of 4 give 5 layers, each
         /// doubling the size. A ratio of 1 gives an empty Sequential.
         /// </summary>
-        private Sequential UpsampleSequential(string caller, long input_channel, long output_channel, Torch.Device device)
+        private Sequential UpsampleSequential(string caller, long grid_size, long output_channel, Torch.Device device)
         {
             var layers = new List<ConvTranspose2D>();
 
-            for (var index = 0; index < (int)Math.Log2(_input_dimensions[1] / input_channel); index++)
+            for (var index = 0; index < (int)Math.Log2(_input_dimensions[1] / grid_size); index++)
             {
                 layers.Add(new ConvTranspose2D($"{caller}convT{index + 1}", output_channel, output_channel, 4, 2, 1, 0, 1, real_device: device));
             }
