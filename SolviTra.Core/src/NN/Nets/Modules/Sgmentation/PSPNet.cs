@@ -132,16 +132,16 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
             // 8x8 grids when width and height divide by 8. Windows are (height, width).
             var pool01 = nn.functional.avg_pool2d(upconv_output2, (input_height, input_width), (input_height, input_width));
 
-            var adaptive_avg_pool2d2 = nn.functional.avg_pool2d(upconv_output2, (input_height / 2, input_width / 2), (input_height / 2, input_width / 2));
-            var adaptive_avg_pool2d3 = nn.functional.avg_pool2d(upconv_output2, (input_height / 4, input_width / 4), (input_height / 4, input_width / 4));
-            var adaptive_avg_pool2d4 = nn.functional.avg_pool2d(upconv_output2, (input_height / 8, input_width / 8), (input_height / 8, input_width / 8));
+            var pool02 = nn.functional.avg_pool2d(upconv_output2, (input_height / 2, input_width / 2), (input_height / 2, input_width / 2));
+            var pool03 = nn.functional.avg_pool2d(upconv_output2, (input_height / 4, input_width / 4), (input_height / 4, input_width / 4));
+            var pool04 = nn.functional.avg_pool2d(upconv_output2, (input_height / 8, input_width / 8), (input_height / 8, input_width / 8));
 
             // The 1x1 convolutions keep 128 channels, so the four branches and the backbone can be
             // concatenated to 640.
             var conv_g_output = _conv_g1.forward(pool01);
-            var conv_g_output2 = _conv_g2.forward(adaptive_avg_pool2d2);
-            var conv_g_output3 = _conv_g3.forward(adaptive_avg_pool2d3);
-            var conv_g_output4 = _conv_g4.forward(adaptive_avg_pool2d4);
+            var conv_g_output2 = _conv_g2.forward(pool02);
+            var conv_g_output3 = _conv_g3.forward(pool03);
+            var conv_g_output4 = _conv_g4.forward(pool04);
 
 
             // The doublings reach the backbone map's size only for a square power-of-two ratio,
