@@ -123,12 +123,12 @@ namespace SolviTra.Core.NN.Infomation
             else
                 return false;
         }
-        public bool Add(List<ImageInfo> imageInfo, string type)
+        public bool Add(List<ImageInfo> imageInfos, string type)
         {
             var existingImageInfoPaths = new HashSet<string>(ImageInfosMap.Select(info => info.Value.FullPath));
             // Duplicates inside the incoming list are not filtered here; the later one overwrites
             // the earlier in the map.
-            var toAdd = imageInfo.Where(info => !existingImageInfoPaths.Contains(info.FullPath)).ToList();
+            var toAdd = imageInfos.Where(info => !existingImageInfoPaths.Contains(info.FullPath)).ToList();
             toAdd.ForEach(info => ImageInfosMap[info.FullPath] = info);
             if (toAdd.Any())
             {
@@ -187,9 +187,9 @@ namespace SolviTra.Core.NN.Infomation
             Removed?.Invoke(imageInfos);
             return true;
         }
-        public void RemoveAll(Predicate<ImageInfo> imageInfos)
+        public void RemoveAll(Predicate<ImageInfo> match)
         {
-            var removedList = ImageInfos.FindAll(imageInfos);
+            var removedList = ImageInfos.FindAll(match);
             foreach (var item in removedList)
             {
                 ImageInfosMap.Remove(item.FullPath);
@@ -270,15 +270,15 @@ namespace SolviTra.Core.NN.Infomation
         {
             ImageInfos.ForEach(info =>
             {
-                info.LabelInfos.ForEach(i =>
+                info.LabelInfos.ForEach(labelInfo =>
                 {
-                    if (i.Class == classA)
+                    if (labelInfo.Class == classA)
                     {
-                        i.Class = classB;
+                        labelInfo.Class = classB;
                     }
-                    else if (i.Class == classB)
+                    else if (labelInfo.Class == classB)
                     {
-                        i.Class = classA;
+                        labelInfo.Class = classA;
                     }
                 });
             }
@@ -287,10 +287,10 @@ namespace SolviTra.Core.NN.Infomation
         // When a class is removed from the class list
         public void ClassRemove(int classId)
         {
-            ImageInfos.ForEach(info => info.LabelInfos.ForEach(i =>
+            ImageInfos.ForEach(info => info.LabelInfos.ForEach(labelInfo =>
             {
-                if (i.Class == classId) i.Class = -1;
-                else if (i.Class > classId) i.Class--;
+                if (labelInfo.Class == classId) labelInfo.Class = -1;
+                else if (labelInfo.Class > classId) labelInfo.Class--;
             }));
         }
         /// <summary>
