@@ -340,8 +340,6 @@ namespace SolviTra.Core.NN.Infomation
                     var vector2Ds = label.GlobalShape.ReadOnlyPoints.ToList();
                     VectorOfPoint vectorOfPoint = new(vector2Ds
                             .Select(p => MathHelper.RountPoint(p.X, p.Y)).ToArray());
-                    VectorOfVectorOfPoint polyPoint = new();
-                    polyPoint.Push(vectorOfPoint);
                     CvInvoke.FillPoly(labelMat, vectorOfPoint, color);
                 }
                 // Ellipse Label을 Draw
@@ -362,7 +360,7 @@ namespace SolviTra.Core.NN.Infomation
             // The mask goes next to the source as "<name>.label.png", e.g. "a.bmp" gives
             // "a.label.png"; it overwrites any earlier mask.
             string labelFileName = Path.Combine(directory ?? string.Empty, $"{fileNameWithoutExtension}.label.png");
-            labelMat.Save($"{labelFileName}");
+            labelMat.Save(labelFileName);
             imageInfo.LabelUpdated = true;
 
             LabelImageSaved?.Invoke(labelFileName);
