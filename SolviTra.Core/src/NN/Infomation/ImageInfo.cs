@@ -35,15 +35,15 @@ namespace SolviTra.Core.NN.Infomation
         public bool LabeldImageLoad(out Mat testedLabelImage)
         {
             testedLabelImage = new Mat();
-            var Name = Path.GetFileNameWithoutExtension(FullPath);
+            var name = Path.GetFileNameWithoutExtension(FullPath);
             var fileName = Path.GetFileName(FullPath);
-            var labeledFileName = Name + "_tested(ProbabilityMap).png";
+            var labeledFileName = name + "_tested(ProbabilityMap).png";
             // The replace swaps every occurrence of the file name in the path, including any in a
             // directory name.
-            var ProbMapPath = FullPath.Replace(fileName, labeledFileName);
-            if (File.Exists(ProbMapPath))
+            var probMapPath = FullPath.Replace(fileName, labeledFileName);
+            if (File.Exists(probMapPath))
             {
-                LastTestedLabelFileFullPath = ProbMapPath;
+                LastTestedLabelFileFullPath = probMapPath;
                 testedLabelImage = new Mat(LastTestedLabelFileFullPath, ImreadModes.Grayscale);
                 return true;
             }
