@@ -110,26 +110,26 @@ namespace SolviTra.Core.NN.Trainer
                     // new pass begins; each pass draws every image once in random order.
                     if (TrainExceptValues.Count == 0) TrainEnqueueValues.Clear();
                     var trainInfo = TrainExceptValues[rand.Next(TrainExceptValues.Count)];
-                    var seg = new SegGrayInputData();
-                    seg.LoadFromFile(trainInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
-                    seg.SetData(trainInfo);
-                    Buffer[TrainKey].Enqueue(seg);
+                    var trainData = new SegGrayInputData();
+                    trainData.LoadFromFile(trainInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
+                    trainData.SetData(trainInfo);
+                    Buffer[TrainKey].Enqueue(trainData);
                     TrainEnqueueValues.Add(trainInfo);
 
                     if (ValidExceptValues.Count == 0) ValidEnqueueValues.Clear();
                     var validInfo = ValidExceptValues[rand.Next(ValidExceptValues.Count)];
-                    var seg2 = new SegGrayInputData();
-                    seg2.LoadFromFile(validInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
-                    seg2.SetData(validInfo);
-                    Buffer[ValidKey].Enqueue(seg2);
+                    var validData = new SegGrayInputData();
+                    validData.LoadFromFile(validInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
+                    validData.SetData(validInfo);
+                    Buffer[ValidKey].Enqueue(validData);
                     ValidEnqueueValues.Add(validInfo);
 
                     if (TestExceptValues.Count == 0) TestEnqueueValues.Clear();
                     var testInfo = TestExceptValues[rand.Next(TestExceptValues.Count)];
-                    var seg3 = new SegGrayInputData();
-                    seg3.LoadFromFile(testInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
-                    seg3.SetData(testInfo);
-                    Buffer[TestKey].Enqueue(seg3);
+                    var testData = new SegGrayInputData();
+                    testData.LoadFromFile(testInfo.FullPath, ProjectInfo.ImageChannel, new System.Drawing.Rectangle());
+                    testData.SetData(testInfo);
+                    Buffer[TestKey].Enqueue(testData);
                     TestEnqueueValues.Add(testInfo);
                 }
             }
