@@ -20,7 +20,7 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
     {
         private bool disposedValue;
         private long _trainCount = 0;
-        private long _valdiCount = 0;
+        private long _validCount = 0;
         private long _testCount = 0;
 
         // Setting
@@ -57,7 +57,7 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
         /// </summary>
         public delegate void EvaluateDelegate(IDictionary<string, IList<IData>> minibatch, IDictionary<string, IList<float[]>> outputs);
 
-        public delegate void TrainedEventHandler(IDictionary<string, IList<IData>> minibatch, double currentPeoch);
+        public delegate void TrainedEventHandler(IDictionary<string, IList<IData>> minibatch, double trainCount);
 
         public delegate void ValidatedEventHandler(IDictionary<string, IList<IData>> minibatch, IDictionary<string, IList<float[]>> outputs);
 
@@ -69,7 +69,7 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
         {
             if (TrainingTask == null)
             {
-                (_trainCount, _valdiCount, _testCount) = (0, 0, 0);
+                (_trainCount, _validCount, _testCount) = (0, 0, 0);
                 TrainingTask = new Task(TrainingTaskAction);
                 IsPaused = false;
                 IsStopped = false;
@@ -152,7 +152,7 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
                         _trainCount++;
 
                         var minibatchValidation = BackgroundFeeder.NextMinibatch(MinibatchSize, ValidKey);
-                        IDictionary<string, IList<float[]>> outputDataValidateion = new Dictionary<string, IList<float[]>>();
+                        IDictionary<string, IList<float[]>> outputDataValidation = new Dictionary<string, IList<float[]>>();
 
                         // A missing validation minibatch skips the test pass as well; the
                         // training step is already counted.
@@ -161,12 +161,12 @@ namespace SolviTra.Core.DeepManager.Core.Trainer
 
                         lock (Network)
                         {
-                            Network.Validation(minibatchValidation, DebugTensorNames, out outputDataValidateion);
+                            Network.Validation(minibatchValidation, DebugTensorNames, out outputDataValidation);
                         }
 
                         // 디버깅용 event 전달
-                        Validated?.Invoke(minibatchValidation, outputDataValidateion);
-                        _valdiCount++;
+                        Validated?.Invoke(minibatchValidation, outputDataValidation);
+                        _validCount++;
 
                         Network.GetLastValidationScore(out var lastValidationLossValue, out var lastValidationMetricValue);
 
