@@ -199,14 +199,14 @@ public class SampleNet : ModuleTensor
         // image has exactly four pixels, so without such a file the trial pass is skipped.
         var img = new Mat(@"D:\Train\1234.png", ImreadModes.Grayscale);
         var data = img.GetRawData();
-        var list = data.Select(dt => (float)dt).ToArray();
-        if (list.Length == 4)
+        var pixels = data.Select(dt => (float)dt).ToArray();
+        if (pixels.Length == 4)
         {
             // Trial pass through a single test block, with one input channel widened to two.
-            var caller = new MBConv2DTest("bb", 1L, 2L, 2L, (2, 2), (1, 1), device_cpu);
-            var result1 = torch.tensor(list, dtype: torch.float32, device: device_cpu, requires_grad: true);
-            result1 = result1.view(1, 1, 2, 2);
-            var result = caller.forward(result1);
+            var testBlock = new MBConv2DTest("bb", 1L, 2L, 2L, (2, 2), (1, 1), device_cpu);
+            var testInput = torch.tensor(pixels, dtype: torch.float32, device: device_cpu, requires_grad: true);
+            testInput = testInput.view(1, 1, 2, 2);
+            var result = testBlock.forward(testInput);
         }
 
         // Layers were created on the CPU, so the whole module is moved once, after registration,
