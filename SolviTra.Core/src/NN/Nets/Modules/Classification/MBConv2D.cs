@@ -23,7 +23,7 @@ namespace SolviTra.Core.NN.Nets.Modules.Classification
         private readonly Conv2D _conv_connect;
         private readonly SELayer _se_layer;
 
-        public MBConv2D(string caller, long input_channel, long output_channel, long bottle_neck_channel, (long w, long h) kernel, (long W, long h) dilation, Device device): base(caller)
+        public MBConv2D(string caller, long input_channel, long output_channel, long bottle_neck_channel, (long w, long h) kernel, (long w, long h) dilation, Device device): base(caller)
         {
             _conv_in = new Conv2D(caller + "conv_in_", input_channel, bottle_neck_channel, (1, 1), (1, 1), (0, 0), (1, 1), PaddingModes.Zeros, 1, true, device: device, is_init: true);
             _bn_in = new BatchNorm2D($"{caller}bn_in_", bottle_neck_channel, 1e-5, 0.1, true, true, device);

@@ -131,9 +131,9 @@ List<float> x_3 = x.data<float>().ToList();
             // projected before the add. An element-wise add needs equal shapes.
             if (_is_channel_resized)
             {
-                Tensor cc = nn.functional.relu(_bn_connect.forward(input));
-                cc = _conv_connect.forward(cc);
-                var final = cc.add(x);
+                Tensor connect = nn.functional.relu(_bn_connect.forward(input));
+                connect = _conv_connect.forward(connect);
+                var final = connect.add(x);
 
                 return final;
             }
