@@ -419,8 +419,8 @@ namespace SolviTra.Core.NN.Trainer
 
             // The +1 makes ErosionNumberMax itself reachable, because the upper bound of Next is
             // exclusive.
-            var ErosionNumber = UniformRandom.Next(ErosionNumberMin, ErosionNumberMax + 1);
-            for (int i = 0; i < ErosionNumber; i++)
+            var erosionNumber = UniformRandom.Next(ErosionNumberMin, ErosionNumberMax + 1);
+            for (int i = 0; i < erosionNumber; i++)
             {
                 Mat repositionedWallNoiseMask = new Mat();
                 Mat repositionedSmoothNoiseMask = new Mat();
@@ -702,14 +702,14 @@ namespace SolviTra.Core.NN.Trainer
             var dentMatList = new List<Tuple<Mat, Mat>>();
             // Dent patches are loaded before the label is examined. The count ranges from
             // DentNumberMin to DentNumberMax, both inclusive.
-            var dentNumberMin = UniformRandom.Next(DentNumberMin, DentNumberMax + 1);
-            for (int i = 0; i < dentNumberMin; i++)
+            var dentNumber = UniformRandom.Next(DentNumberMin, DentNumberMax + 1);
+            for (int i = 0; i < dentNumber; i++)
             {
                 // 전체 소스 배치 경로 뽑기
-                var Path = DentNoiseResourcePaths[UniformRandom.Next(0, DentNoiseResourcePaths.Count)];
+                var resourcePath = DentNoiseResourcePaths[UniformRandom.Next(0, DentNoiseResourcePaths.Count)];
 
                 // 이미지에 있는 알파채널 가져오기
-                var target = new Mat(Path, ImreadModes.Unchanged);
+                var target = new Mat(resourcePath, ImreadModes.Unchanged);
                 var splitted = target.Split();
 
                 // The resource image must have four channels, with alpha at index 3.
@@ -719,13 +719,13 @@ namespace SolviTra.Core.NN.Trainer
                 var alphaContourVec = new VectorOfVectorOfPoint();
                 var alphaHierarchyMat = new Mat();
 
-                using (var alphaMat2 = new Mat())
+                using (var binaryAlphaMat = new Mat())
                 {
                     // Alpha values above 128 count as inside the dent shape.
-                    CvInvoke.Threshold(splitted[3], alphaMat2, 128, 255, ThresholdType.Binary);
+                    CvInvoke.Threshold(splitted[3], binaryAlphaMat, 128, 255, ThresholdType.Binary);
 
                     CvInvoke.FindContours(
-                        alphaMat2,
+                        binaryAlphaMat,
                         alphaContourVec,
                         alphaHierarchyMat,
                         RetrType.Ccomp,
