@@ -495,12 +495,12 @@ namespace SolviTra.Core.NN.Trainer
                 double heightRatio = DotPatchSizeMin + (DotPatchSizeMax - DotPatchSizeMin) * UniformRandom.NextDouble();
                 double angle = Math.PI * UniformRandom.NextDouble();
                 var randomDot = new RotatedRect(new PointF((float)randomX, (float)randomY), new SizeF((float)widthRatio, (float)heightRatio), (float)angle);
-                int gaussianBlueLevel = UniformRandom.Next(DotGaussianLevelMin, DotGaussianLevelMax + 1) * 2 + 1;
+                int blurKernelSize = UniformRandom.Next(DotGaussianLevelMin, DotGaussianLevelMax + 1) * 2 + 1;
 
                 CvInvoke.Ellipse(alphaMat, randomDot, new MCvScalar(1), -1);
                 // The blur runs on the whole alpha after each new dot, so earlier dots are blurred
                 // more times than later ones.
-                CvInvoke.GaussianBlur(alphaMat, alphaMat, new Size(gaussianBlueLevel, gaussianBlueLevel), 0, 0, BorderType.Reflect101);
+                CvInvoke.GaussianBlur(alphaMat, alphaMat, new Size(blurKernelSize, blurKernelSize), 0, 0, BorderType.Reflect101);
             }
 
             noisedInputMat = inputMat.Clone();
