@@ -167,7 +167,7 @@ namespace SolviTra.Core.NN.Trainer
 
                                 // The same sequence index picks both the file and its ImageInfo,
                                 // which were built from one list.
-                                var datasetDir = info.FileInfos[BatchSequence[BatchIndex]].FullName;
+                                var filePath = info.FileInfos[BatchSequence[BatchIndex]].FullName;
                                 var imageInfo = info.ImageInfos[BatchSequence[BatchIndex]];
 
                                 tensorData.SetData(imageInfo);
@@ -178,7 +178,7 @@ namespace SolviTra.Core.NN.Trainer
                                 {
                                     // For the label tensor the file read is the ".label.png"
                                     // sibling of the image, e.g. a.bmp becomes a.label.png.
-                                    datasetDir = Path.ChangeExtension(datasetDir, ".label.png");
+                                    filePath = Path.ChangeExtension(filePath, ".label.png");
                             
                                 }
 
@@ -192,7 +192,7 @@ namespace SolviTra.Core.NN.Trainer
                                     roiRect = ProjectInfo.RoiInfoList.FirstRoiInfo().LabelNode.GlobalBound.ToRectangle();
                                 }
 
-                                tensorData.LoadFromFile(datasetDir, ProjectInfo.ImageChannel , roiRect );
+                                tensorData.LoadFromFile(filePath, ProjectInfo.ImageChannel , roiRect );
 
 
                                 Buffer[descriptor.Key].Enqueue(tensorData);
