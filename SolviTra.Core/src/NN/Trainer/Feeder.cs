@@ -308,13 +308,13 @@ namespace SolviTra.Core.NN.Trainer
 
                 foreach (var info in ProjectInfo.ImageInfoList.ReadOnlyInfos)
                 {
-                    foreach (var lableInfo in info.LabelInfos)
+                    foreach (var labelInfo in info.LabelInfos)
                     {
-                        classCount[lableInfo.Class]++;
+                        classCount[labelInfo.Class]++;
                     }
                 }
 
-                ClassBallance = classCount.Select(item => (float)item / (float)classCount[0]).ToList();
+                ClassBallance = classCount.Select(item => (float)item / classCount[0]).ToList();
 
             }
             else
