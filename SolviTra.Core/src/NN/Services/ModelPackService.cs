@@ -90,13 +90,13 @@ namespace SolviTra.Core.NN.Services
             // Strings are written as an Int32 byte count followed by UTF-8 bytes, not with
             // BinaryWriter's own prefixed string format. The reader decodes them with ReadInt32
             // plus ReadBytes.
-            byte[] projectNameBytes = Encoding.UTF8.GetBytes(ProjectInfo.ModelType);
-            writer.Write(projectNameBytes.Length);
-            writer.Write(projectNameBytes);
+            byte[] modelTypeBytes = Encoding.UTF8.GetBytes(ProjectInfo.ModelType);
+            writer.Write(modelTypeBytes.Length);
+            writer.Write(modelTypeBytes);
 
-            byte[] OptimizerBytes = Encoding.UTF8.GetBytes(ProjectInfo.OptimizerType);
-            writer.Write(OptimizerBytes.Length);
-            writer.Write(OptimizerBytes);
+            byte[] optimizerBytes = Encoding.UTF8.GetBytes(ProjectInfo.OptimizerType);
+            writer.Write(optimizerBytes.Length);
+            writer.Write(optimizerBytes);
 
             // The fixed Int32 fields must keep this order: channel, width, height, divide factor,
             // divided width, divided height, then ROI x, y, width, height. Without an ROI the net
@@ -272,11 +272,11 @@ namespace SolviTra.Core.NN.Services
 
             var optimReader = new BinaryReader(new MemoryStream(optimData));
 
-            if (Enum.TryParse<OptimizerType>(optimizerName, out var result))
+            if (Enum.TryParse<OptimizerType>(optimizerName, out var optimizerType))
             {
                 // The learning rate given here is only the constructor value. The Load call below
                 // then applies the saved optimizer state.
-                optimizer = result switch
+                optimizer = optimizerType switch
                 {
                     OptimizerType.Adam => new AdamOptimizer(moduleTensor.parameters(), 0.001),
                     OptimizerType.AdamW => new AdamWOptimizer(moduleTensor.parameters(), 0.001),
