@@ -276,12 +276,12 @@ namespace SolviTra.Core.NN.Trainer
         /// </summary>
         public void Write(IList<float[]> floatsList)
         {
-            var maxInxes = MaxIndexList(floatsList);
+            var maxIndexes = MaxIndexList(floatsList);
 
             using var ms = new MemoryStream();
 
-            ms.Write(BitConverter.GetBytes(maxInxes.Count), 0, 4); // 결과 수
-            foreach (var result in maxInxes)
+            ms.Write(BitConverter.GetBytes(maxIndexes.Count), 0, 4); // 결과 수
+            foreach (var result in maxIndexes)
             {
                 ms.Write(BitConverter.GetBytes(result), 0, 4); // 결과
             }
