@@ -52,15 +52,14 @@ namespace SolviTra.Core.NN.Tester
                                 while (IsPaused && !IsStopped) Thread.Sleep(10);
                                 // Stopped while waiting: the empty list gets no answer.
                                 if (IsStopped) break;
-                                var networkOutputs = new Dictionary<string, IList<float[]>>();
-                                List<float[]> ResultList;
+                                List<float[]> resultList;
                                 // Test and Write share one lock, so each result list is written
                                 // back for its own minibatch before other code locking Network can
                                 // run.
                                 lock (Network)
                                 {
-                                    Network.Test(minibatch, out ResultList);
-                                    comFeeder.Write(ResultList);
+                                    Network.Test(minibatch, out resultList);
+                                    comFeeder.Write(resultList);
                                 }
                                 // Counts the answered messages; the pipe test answers until it is
                                 // stopped, whatever the loaded test images.
