@@ -52,12 +52,11 @@ namespace SolviTra.Core.NN.Data
 
             for (int i = 0; i < convertedArray.Length; i++)
             {
-                // The variable names are swapped relative to byte order, but the packed index puts
-                // byte 0 high, matching the B-high packing of the table for BGR pixels.
-                byte b = imageArray[i * 3 + 2];
+                // Pixels are stored B, G, R; the packed index puts B high, matching the table.
+                byte r = imageArray[i * 3 + 2];
                 byte g = imageArray[i * 3 + 1];
-                byte r = imageArray[i * 3 + 0];
-                int color = r * 256 * 256 + g * 256 + b;
+                byte b = imageArray[i * 3 + 0];
+                int color = b * 256 * 256 + g * 256 + r;
                 convertedArray[i] = GrayColorMap[color];
             }
 
