@@ -19,7 +19,7 @@ namespace SolviTra.Core.NN.Data
         {
             MCvScalar colorMean = new MCvScalar();
             MCvScalar colorStddev = new MCvScalar();
-            CvInvoke.MeanStdDev(ResizedImage, ref colorMean, ref colorStddev); ;
+            CvInvoke.MeanStdDev(ResizedImage, ref colorMean, ref colorStddev);
 
             double mean = colorMean.V0;
             // A flat image has stddev 0; every output then becomes 0 instead of dividing by zero.
