@@ -156,7 +156,7 @@ namespace DeepManager.Trainer
             int nextValidIndex = (int)(CurrentEpoch / ValidationPerBatch);
             // This is the epoch advance per minibatch, not a count: MinibatchSize 32 over
             // BatchSize 3200 adds 0.01, so 100 steps make one epoch.
-            var minibatchPerEpoch = (double)MinibatchSize / TrainFeeder.BatchSize;
+            var epochPerMinibatch = (double)MinibatchSize / TrainFeeder.BatchSize;
 
             while (IsStopped == false)
             {
@@ -191,7 +191,7 @@ namespace DeepManager.Trainer
                             Network.Train(minibatch, out loss);
                         }
 
-                        CurrentEpoch += minibatchPerEpoch;       
+                        CurrentEpoch += epochPerMinibatch;       
                         
                         MinibatchTrained?.Invoke(minibatch, loss, _trainCount, CurrentEpoch);
                         // The step is counted after the event, so the first report carries
