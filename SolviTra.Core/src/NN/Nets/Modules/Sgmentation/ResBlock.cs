@@ -67,14 +67,14 @@ namespace SolviTra.Core.NN.Nets.Modules.Sgmentation
                 var output = nn.functional.relu(_bn_connect.forward(input));
                 output = _conv_connect.forward(output);
 
-                var concat_output = output.add(bn_outout);
-                return concat_output;
+                var sum_output = output.add(bn_outout);
+                return sum_output;
             }
             else
             {
                 // Identity skip: only valid because input_channel equals output_channel here.
-                var concat_output = input.add(bn_outout);
-                return concat_output;
+                var sum_output = input.add(bn_outout);
+                return sum_output;
             }
 
         }
