@@ -33,7 +33,7 @@ namespace SolviTra.Core.NN.Structure
             
         }
 
-        public void Load<T>(string configDir, ConfigCreatedEventHandler<T> ConfigCreated, params INamedEntity[] dependencies) where T : Config
+        public void Load<T>(string configDir, ConfigCreatedEventHandler<T> configCreated, params INamedEntity[] dependencies) where T : Config
         {
             // Uses typeof(T) rather than the runtime type, so T must be the concrete type or this
             // path differs from the one Save writes.
@@ -42,7 +42,7 @@ namespace SolviTra.Core.NN.Structure
             {
                 // The handler can fill in defaults before the first file is written; casting
                 // throws if this instance is not a T.
-                ConfigCreated?.Invoke((T)this);
+                configCreated?.Invoke((T)this);
                 Save(configDir, dependencies);
             }
             else
