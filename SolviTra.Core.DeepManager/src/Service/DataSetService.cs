@@ -222,7 +222,7 @@ namespace SolviTra.Core.DeepManager.Service
             }
         }
 
-        private void BackgroundTrainer_Trained(IDictionary<string, IList<IData>> minibatch, double currentEpoch)
+        private void BackgroundTrainer_Trained(IDictionary<string, IList<IData>> minibatch, double trainCount)
         {
             var inputs = minibatch[InputKey];
 
