@@ -97,14 +97,14 @@ namespace SolviTra.Core.DeepManager.Pages.Home.Controls.ViewModels {
         /// Keeps SelectedHomeRecentProjectViewModels in sync from the added and removed deltas; a
         /// null argument resets the selection.
         /// </summary>
-        private void SelectionChangedCommandAction(SelectionChangedEventArgs e) {
-            if (e == null) {
+        private void SelectionChangedCommandAction(SelectionChangedEventArgs args) {
+            if (args == null) {
                 SelectedHomeRecentProjectViewModels.Clear();
                 return;
             }
 
-            var addedItems = e.AddedItems.OfType<HomeRecentProjectItemViewModel>().ToList();
-            var removedSet = new HashSet<HomeRecentProjectItemViewModel>(e.RemovedItems.OfType<HomeRecentProjectItemViewModel>());
+            var addedItems = args.AddedItems.OfType<HomeRecentProjectItemViewModel>().ToList();
+            var removedSet = new HashSet<HomeRecentProjectItemViewModel>(args.RemovedItems.OfType<HomeRecentProjectItemViewModel>());
             var selectedSet = new HashSet<HomeRecentProjectItemViewModel>(SelectedHomeRecentProjectViewModels);
 
             addedItems.ForEach(added => {
