@@ -18,12 +18,12 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
         DataSetLabelInfomationViewModel DataSetLabelInfomationViewModel { get; }
         DataSetGroupViewModel DataSetGroupsViewModel { get; }
         public DataSetManagerViewModel(DataSetService dataSetService,
-                                           DataSetClassesViewModel.Factory dataSetClassesViewModel,
-                                           DataSetImageListViewModel.Factory dataSetImageListViewModel,
-                                           DataSetImageTopBarViewModel.Factory dataSetImageTopBarViewModel,
-                                           DataSetImageViewModel.Factory dataSetImageViewModel,
-                                           DataSetLabelInfomationViewModel.Factory dataSetLabelInfomationViewModel,
-                                           DataSetGroupViewModel.Factory dataSetGroupsViewModel)
+                                           DataSetClassesViewModel.Factory dataSetClassesViewModelFactory,
+                                           DataSetImageListViewModel.Factory dataSetImageListViewModelFactory,
+                                           DataSetImageTopBarViewModel.Factory dataSetImageTopBarViewModelFactory,
+                                           DataSetImageViewModel.Factory dataSetImageViewModelFactory,
+                                           DataSetLabelInfomationViewModel.Factory dataSetLabelInfomationViewModelFactory,
+                                           DataSetGroupViewModel.Factory dataSetGroupsViewModelFactory)
         {
             DataSetService = dataSetService;
             // A fresh messenger for each manager, so events from one data set page never reach
@@ -32,12 +32,12 @@ namespace SolviTra.Core.DeepManager.Pages.DataSet.Controls.ViewModels
 
             // Each factory takes the shared messenger; building every child from it is what
             // connects the label list, image view and class panel.
-            DataSetClassesViewModel = dataSetClassesViewModel(DataSetManagerMessenger);
-            DataSetImageListViewModel = dataSetImageListViewModel(DataSetManagerMessenger);
-            DataSetImageTopBarViewModel = dataSetImageTopBarViewModel(DataSetManagerMessenger);
-            DataSetImageViewModel = dataSetImageViewModel(DataSetManagerMessenger);
-            DataSetLabelInfomationViewModel = dataSetLabelInfomationViewModel(DataSetManagerMessenger);
-            DataSetGroupsViewModel = dataSetGroupsViewModel(DataSetManagerMessenger);
+            DataSetClassesViewModel = dataSetClassesViewModelFactory(DataSetManagerMessenger);
+            DataSetImageListViewModel = dataSetImageListViewModelFactory(DataSetManagerMessenger);
+            DataSetImageTopBarViewModel = dataSetImageTopBarViewModelFactory(DataSetManagerMessenger);
+            DataSetImageViewModel = dataSetImageViewModelFactory(DataSetManagerMessenger);
+            DataSetLabelInfomationViewModel = dataSetLabelInfomationViewModelFactory(DataSetManagerMessenger);
+            DataSetGroupsViewModel = dataSetGroupsViewModelFactory(DataSetManagerMessenger);
         }
 
         /// <summary>

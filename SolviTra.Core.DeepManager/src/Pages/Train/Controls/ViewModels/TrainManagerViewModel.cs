@@ -23,11 +23,11 @@ namespace SolviTra.Core.DeepManager.Pages.Train.Controls.ViewModels
             TrainingService trainingService,
             IDialogService dialogService,
             StatusLeftBarViewModel statusLeftBarViewModel,
-            LeftMenuBarViewModel.Factory leftMenuBarViewModel,
-            TrainAddModelListViewModel.Factory trainAddModelListViewModel,
-            TrainProgressViewModel.Factory trainProgressViewModel,
-            ValidationImageViewModel.Factory validationImageViewModel,
-            TrainDataListViewModel.Factory trainDataListViewModel
+            LeftMenuBarViewModel.Factory leftMenuBarViewModelFactory,
+            TrainAddModelListViewModel.Factory trainAddModelListViewModelFactory,
+            TrainProgressViewModel.Factory trainProgressViewModelFactory,
+            ValidationImageViewModel.Factory validationImageViewModelFactory,
+            TrainDataListViewModel.Factory trainDataListViewModelFactory
             )
         {
             TrainingService = trainingService;
@@ -37,11 +37,11 @@ namespace SolviTra.Core.DeepManager.Pages.Train.Controls.ViewModels
             // One messenger per manager, shared by every child built below.
             TrainManagerMessenger = new TrainManagerMessenger();
 
-            LeftMenuBarViewModel = leftMenuBarViewModel(TrainManagerMessenger);
-            TrainAddModelListViewModel = trainAddModelListViewModel(TrainManagerMessenger);
-            TrainProgressViewModel = trainProgressViewModel(TrainManagerMessenger);
-            ValidationImageViewModel = validationImageViewModel(TrainManagerMessenger);
-            DataSetInfoViewModel = trainDataListViewModel(TrainManagerMessenger);
+            LeftMenuBarViewModel = leftMenuBarViewModelFactory(TrainManagerMessenger);
+            TrainAddModelListViewModel = trainAddModelListViewModelFactory(TrainManagerMessenger);
+            TrainProgressViewModel = trainProgressViewModelFactory(TrainManagerMessenger);
+            ValidationImageViewModel = validationImageViewModelFactory(TrainManagerMessenger);
+            DataSetInfoViewModel = trainDataListViewModelFactory(TrainManagerMessenger);
 
             TrainManagerMessenger.TrainStartOrPauseCommandClicked += TrainManagerMessenger_TrainStartOrPauseCommandClicked;
             TrainManagerMessenger.TrainStopCommandClicked += TrainManagerMessenger_TrainStopCommandClicked;
